@@ -371,25 +371,25 @@ public sealed class PoligonKatipSektoru : ArayuzSektoru
         var ziyaretci = app.Listele("atici", new Kosul { ["kara_liste"] = 0, ["anonim"] = 0,
             ["ziyaret_sayisi >"] = 3 }, "son_ziyaret DESC", 1).FirstOrDefault();
         if (ziyaretci is not null)
-            yield return new EkranSenaryosu("sayfa-karsilama-atici", "s:karsilama", new { id = ziyaretci.Id });
+            yield return new EkranSenaryosu("sayfa-karsilama-atici", "s:karsilama", new { atici = ziyaretci.Id });
         var kara = app.Listele("atici", new Kosul { ["kara_liste"] = 1 }, "id ASC", 1).FirstOrDefault();
         if (kara is not null)
-            yield return new EkranSenaryosu("sayfa-karsilama-kara-liste", "s:karsilama", new { id = kara.Id });
+            yield return new EkranSenaryosu("sayfa-karsilama-kara-liste", "s:karsilama", new { atici = kara.Id });
         // Yeni ziyaretçi: kayıtlı olmayan T.C. — ilk sekme boş form
-        yield return new EkranSenaryosu("sayfa-karsilama-yeni-kayit", "s:karsilama", new { k = "10000000146" });
+        yield return new EkranSenaryosu("sayfa-karsilama-yeni-kayit", "s:karsilama", new { q = "10000000146" });
 
         var acik = app.Listele("atis_seans", new Kosul { ["durum"] = "acik" }, "giris_saati ASC", 1).FirstOrDefault();
         if (acik is not null)
             yield return new EkranSenaryosu("sayfa-hat-panosu-kapat", "s:hat-panosu", new { seans = acik.Id });
 
-        yield return new EkranSenaryosu("sayfa-merkezi-kayit-dun", "s:merkezi-kayit", new { tarih = Pk.GunOnce(1) });
-        yield return new EkranSenaryosu("sayfa-gun-sonu-dun", "s:gun-sonu", new { tarih = Pk.GunOnce(1) });
+        yield return new EkranSenaryosu("sayfa-merkezi-kayit-dun", "s:merkezi-kayit", new { gun = Pk.GunOnce(1) });
+        yield return new EkranSenaryosu("sayfa-gun-sonu-dun", "s:gun-sonu", new { gun = Pk.GunOnce(1) });
         var silahId = app.Db.DegerTam("SELECT `silah_id` FROM `atis_seans_kalem` WHERE `silah_id` IS NOT NULL GROUP BY `silah_id` ORDER BY COUNT(*) DESC LIMIT 1");
         if (silahId != 0)
-            yield return new EkranSenaryosu("sayfa-defterler-silah", "s:defterler", new { tip = "silah", silah_id = silahId });
-        yield return new EkranSenaryosu("sayfa-defterler-cap", "s:defterler", new { tip = "cap", fisek_cap = "9x19" });
+            yield return new EkranSenaryosu("sayfa-defterler-silah", "s:defterler", new { tur = "silah", silah = silahId });
+        yield return new EkranSenaryosu("sayfa-defterler-cap", "s:defterler", new { tur = "cap", cap = "9x19" });
         var kurumId = app.Db.DegerTam("SELECT `kurum_id` FROM `atis_seans` WHERE `odeme_durumu` = 'cari' GROUP BY `kurum_id` ORDER BY COUNT(*) DESC LIMIT 1");
         if (kurumId != 0)
-            yield return new EkranSenaryosu("sayfa-kurum-ekstre", "s:kurum-ekstre-sayfa", new { kurum_id = kurumId });
+            yield return new EkranSenaryosu("sayfa-kurum-ekstre", "s:kurum-ekstre-sayfa", new { kurum = kurumId });
     }
 }

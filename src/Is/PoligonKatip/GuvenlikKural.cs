@@ -98,6 +98,7 @@ public static partial class Pk
         k["sonraki_bakim_tarihi"] = k.Tam("bakim_periyot_gun") > 0 ? Tr.TarihEkle(bKok, (int)k.Tam("bakim_periyot_gun"), "day") : null;
         // Bakım eşiği aşılmışsa yalnız depodaki silah "bakım gerekli" olur.
         var kalan = k.Tam("bakim_periyot_atis") - (toplam - k.Tam("son_bakim_sayaci"));
+        k["bakima_kalan_atis"] = kalan;
         if (yeni == "depoda")
         {
             var karard = k.Tam("bakim_periyot_atis") > 0 && kalan <= 0 || string.CompareOrdinal(Metin(k["sonraki_bakim_tarihi"]), Tr.Bugun()) < 0 && Metin(k["sonraki_bakim_tarihi"]).Length >= 10;

@@ -86,7 +86,7 @@ public static class KurumEkstreSayfasi
                 donem.Select(h => (IReadOnlyList<object>)new object[] { Tr.TarihBicim(h.Tarih), h.Tur, h.Aciklama, h.Borc, h.Alacak, h.Vade.Length > 0 ? Tr.TarihBicim(h.Vade) : null }).ToList())),
             app.Kimlik.Izin("tahsilat", "yaz") ? Ui.Buton("Cari tahsilat", "ana", "para", () =>
             {
-                if (Gezgin.YeniKayit("tahsilat", new { kaynak = "cari_tahsilat", kurum_id = kurum.Id, odeme_sekli = "havale_eft",
+                if (Gezgin.YeniKayit("tahsilat", new { kaynak = "cari_tahsilat", kurum_id = kurum.Id, odeme_yontemi = "havale_eft",
                     tutar = guncel > 0 ? guncel : 0 })
                     is { }) b.Yenile();
             }) : null

@@ -129,7 +129,7 @@ public static class PkTestler
         return id;
     }
 
-    private static long Egitmen(Uygulama app) => Id(app, "personel", "ad_soyad", "Deniz Kaya");
+    private static long Egitmen(Uygulama app) => Id(app, "personel", "ad_soyad", "Ufuk Aksoy");
 
     private static long Seans(Uygulama app, long atici, long hat,
         long? silah = null, long? fisek = null, long adet = 50, string? kaynak = null,
@@ -373,7 +373,7 @@ public static class PkTestler
             var a = Atici(app);
             app.Dogrula(Engellendi(() => Seans(app, a, hat, silah, fisek)),
                 "Ruhsatsız atıcı eğitmensiz kiralık silahla atış yapamamalı.");
-            var belgesiz = Id(app, "personel", "ad_soyad", "Emre Tas");
+            var belgesiz = Id(app, "personel", "ad_soyad", "Hakan Yurt");
             app.Dogrula(Engellendi(() => Seans(app, a, hat, silah, fisek, 50, null, null, belgesiz)),
                 "Belgesi geçersiz eğitmen gözetimi kabul edilmemeli.");
             app.Dogrula(Seans(app, a, hat, silah, fisek, 50, null, null, Egitmen(app)) > 0,
