@@ -17,8 +17,8 @@ public static partial class Ui
     public static UIElement Izgara(IEnumerable<UIElement> ogeler, int sutun, double bosluk, double minGenislik) => throw new NotImplementedException();
     public static TabloGorunumu Tablo(IEnumerable<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar, IEnumerable<object?>? toplam = null,
         Action<int>? satirTiklaninca = null, string? bos = null, bool cizgili = true, double? maksYukseklik = null, bool ayrac = true) => throw new NotImplementedException();
-    public static TabloGorunumu Tablo(IEnumerable<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar, IEnumerable<object?>? toplam,
-        Action<int>? satirTiklaninca, string? bosMetin) => throw new NotImplementedException();
+    public static TabloGorunumu Tablo(IEnumerable<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar, IEnumerable<object?>? toplam = null,
+        Action<int>? satirTiklaninca = null, string? bosMetin = null) => throw new NotImplementedException();
     public static UIElement TanimListesi(params (string Etiket, object? Deger)[] satirlar) => throw new NotImplementedException();
     public static UIElement Form(params (UIElement Alan, AlanGenisligi Genislik)[] alanlar) => throw new NotImplementedException();
     public static UIElement Segment(IEnumerable<(string Etiket, bool Secili, Action Tiklaninca)> secenekler) => throw new NotImplementedException();
