@@ -65,9 +65,10 @@ public abstract class BelgeIcerigi
             var c = r!.Cells[i % n * 2];
             c.Borders.Width = 0.5;
             c.Borders.Color = Cizgi;
-            var b = c.AddParagraph(kutular[i].Baslik.ToUpperInvariant());
+            var b = c.AddParagraph(kutular[i].Baslik);
             b.Format.Font.Size = Kucuk;
             b.Format.Font.Color = Gri;
+            b.Format.Font.Bold = true;
             foreach (var satir in kutular[i].Satirlar.Where(x => x.Length > 0)) Yaz(c.AddParagraph(), satir);
         }
         Bosluk(s, 6);
@@ -173,11 +174,11 @@ public abstract class BelgeIcerigi
             var c = r!.Cells[i % n];
             c.Format.Alignment = ParagraphAlignment.Center;
             c.AddParagraph(imzalar[i].Unvan).Format.Font.Bold = true;
-            if (imzalar[i].Aciklama is { Length: > 0 } a) c.AddParagraph(a).Format.Font.Size = Kucuk;
             var ad = c.AddParagraph(imzalar[i].Ad ?? "");
             ad.Format.SpaceBefore = 32;
             ad.Format.LeftIndent = ad.Format.RightIndent = 12;
             ad.Format.Borders.Top.Width = 0.5;
+            if (imzalar[i].Aciklama is { Length: > 0 } a) c.AddParagraph(a).Format.Font.Size = Kucuk;
         }
     });
 
@@ -201,7 +202,7 @@ public abstract class BelgeIcerigi
         b.Format.Font.Bold = true;
         b.Format.KeepWithNext = true;
         b.Format.SpaceAfter = 2;
-        Paragraf(s, BelgeBicim.Kacis(metin), 0).Format.Alignment = ParagraphAlignment.Justify;
+        Paragraf(s, BelgeBicim.Kacis(metin), 0);
     });
 
     /// <summary>Vertical space in points.</summary>
