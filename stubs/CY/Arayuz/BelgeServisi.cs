@@ -36,7 +36,7 @@ public static class BelgeServisi
         if (!app.Davranis.BelgeYazicilar.TryGetValue(belge, out var yaz)) throw new Hata("Belge tanımlı değil: " + belge);
         // "seans-fisi-80" → "Seans fisi 80"
         string baslik = char.ToUpperInvariant(belge[0]) + belge[1..].Replace('-', ' ');
-        var b = Yazici(app, baslik, app.GorunumAdi(tablo, id), null, Saat.Bugun);
+        var b = Yazici(app, baslik, "", null, Saat.Bugun);
         yaz(b, k, app);
         return Kaydet(b, belge + "-" + id);
     }
