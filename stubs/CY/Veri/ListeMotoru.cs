@@ -9,9 +9,18 @@ public sealed class ListeSonucu
 }
 
 /// <summary>The list query of the screens: the request's filter merged with the sector's d.ListeKosul for the current user.</summary>
-public sealed class ListeMotoru
+public sealed class ListeMotoru(Uygulama app)
 {
-    public ListeMotoru(Uygulama app) => throw new NotImplementedException();
-
-    public ListeSonucu ListeSorgula(string tablo, ListeIstegi istek) => throw new NotImplementedException();
+    public ListeSonucu ListeSorgula(string tablo, ListeIstegi istek)
+    {
+        var kosul = new Kosul();
+        foreach (var (a, v) in istek.Kosul ?? []) kosul[a] = v;
+        if (app.Davranis.ListeKosullari.TryGetValue(tablo, out var f) && f(app) is { } ek)
+            foreach (var (a, v) in ek) kosul[a] = v;
+        return new ListeSonucu
+        {
+            Kayitlar = app.Listele(tablo, kosul, istek.Siralama ?? "`id` DESC", istek.Adet > 0 ? istek.Adet : null, istek.Baslangic),
+            Toplam = app.Say(tablo, kosul),
+        };
+    }
 }

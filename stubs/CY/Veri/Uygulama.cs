@@ -1,55 +1,256 @@
 // Stand-in for the absent CY framework: the running application over one SQLite file, written from PoligonKatip's callers.
+using System.Text.RegularExpressions;
+
 namespace CY.Veri;
 
 /// <summary>The running application: database, session, settings and the record services the hooks run through.</summary>
 public sealed partial class Uygulama : IDisposable
 {
-    public Uygulama(string dosya, Sema sema, Davranis davranis, Marka marka) => throw new NotImplementedException();
+    private static readonly string[] Damgalar = ["olusturma", "guncelleme"];
 
-    public string Dosya { get; } = "";
-    public Sema Sema { get; } = null!;
-    public Davranis Davranis { get; } = null!;
-    public Marka Marka { get; } = null!;
-    public Veritabani Db { get; } = null!;
-    public Oturum Kimlik { get; } = null!;
-    public ListeMotoru Motor { get; } = null!;
+    public Uygulama(string dosya, Sema sema, Davranis davranis, Marka marka)
+    {
+        Dosya = dosya;
+        Sema = sema;
+        Davranis = davranis;
+        Marka = marka;
+        Db = new Veritabani(dosya);
+        Kimlik = new Oturum(sema);
+        Motor = new ListeMotoru(this);
+        Db.Islem(TablolariKur);
+    }
 
-    public event Action<string, string>? Bildirim;
+    public string Dosya { get; }
+    public Sema Sema { get; }
+    public Davranis Davranis { get; }
+    public Marka Marka { get; }
+    public Veritabani Db { get; }
+    public Oturum Kimlik { get; }
+    public ListeMotoru Motor { get; }
 
-    public Kayit? Bul(string tablo, long id) => throw new NotImplementedException();
-    public List<Kayit> Kalemler(string tablo, long id) => throw new NotImplementedException();
-    public List<Kayit> Listele(string tablo, Kosul? kosul = null, string? siralama = null, int? adet = null, int baslangic = 0) => throw new NotImplementedException();
-    public long Say(string tablo, Kosul? kosul = null) => throw new NotImplementedException();
-    public long Kaydet(string tablo, Kayit veri, long? id = null, IEnumerable<Kayit>? kalemler = null, KaydetSecenek? secenek = null) => throw new NotImplementedException();
+    /// <summary>Row by id with its d.Sanal fields; null when missing.</summary>
+    public Kayit? Bul(string tablo, long id) => Ham(tablo, id) is { } k ? Sanalla(tablo, k) : null;
+
+    /// <summary>Child rows of a parent record (schema "kalem").</summary>
+    public List<Kayit> Kalemler(string tablo, long id)
+    {
+        var t = TabloAl(tablo);
+        if (t.KalemTablo is null) throw new Hata($"'{tablo}' tablosunun kalemi yok.");
+        return Db.Satirlar($"SELECT * FROM `{t.KalemTablo}` WHERE `{t.KalemAnahtar}` = ? ORDER BY `id`", id);
+    }
+
+    public List<Kayit> Listele(string tablo, Kosul? kosul = null, string? siralama = null, int? adet = null, int baslangic = 0)
+    {
+        var (where, p) = Where(kosul);
+        var limit = adet is > 0 ? $" LIMIT {adet} OFFSET {baslangic}" : baslangic > 0 ? $" LIMIT -1 OFFSET {baslangic}" : "";
+        return Db.Satirlar($"SELECT * FROM `{TabloAl(tablo).Ad}`{where} ORDER BY {(string.IsNullOrWhiteSpace(siralama) ? "`id`" : siralama)}{limit}", [.. p])
+            .Select(k => Sanalla(tablo, k)).ToList();
+    }
+
+    public long Say(string tablo, Kosul? kosul = null)
+    {
+        var (where, p) = Where(kosul);
+        return Db.DegerTam($"SELECT COUNT(*) FROM `{TabloAl(tablo).Ad}`{where}", [.. p]);
+    }
+
     public long Kaydet(string tablo, Kayit veri, IEnumerable<Kayit> kalemler) => Kaydet(tablo, veri, null, kalemler);
-    public void Sil(string tablo, long id) => throw new NotImplementedException();
-    public void KayitEkle(string islem, string? varlik, long? kayitId, string ozet) => throw new NotImplementedException();
-    public string GorunumAdi(string tablo, long id) => throw new NotImplementedException();
-    public string Goster(string tablo, string alan, object? deger) => throw new NotImplementedException();
-    public string? Ayar(string anahtar, string? varsayilan = null) => throw new NotImplementedException();
-    public void AyarYaz(string anahtar, string deger) => throw new NotImplementedException();
-    public string SektorAyar(string anahtar, string varsayilan) => throw new NotImplementedException();
-    public decimal SektorAyarOndalik(string anahtar, decimal varsayilan) => throw new NotImplementedException();
-    public bool SektorAyarBool(string anahtar, bool varsayilan) => throw new NotImplementedException();
-    public long SektorAyarTam(string anahtar, long varsayilan) => throw new NotImplementedException();
-    public string KvkkMetin(string tablo, string alan, string deger) => throw new NotImplementedException();
-    public string IslemAdi(string islem, string? varlik) => throw new NotImplementedException();
-    public string? KullaniciAdi(long kullaniciId) => throw new NotImplementedException();
-    public long KullaniciOlustur(string adSoyad, string eposta, string sifre, string rol) => throw new NotImplementedException();
-    public Kayit? GirisYap(string eposta, string sifre) => throw new NotImplementedException();
-    public void Bildir(string tur, string mesaj) => Bildirim?.Invoke(tur, mesaj);
-    public void Dogrula(bool kosul, string mesaj) => throw new NotImplementedException();
-    public bool Bos => throw new NotImplementedException();
-    public void DemoYukle(string firmaAdi) => throw new NotImplementedException();
 
-    public string? SatirRengi(string tablo, Kayit k) => throw new NotImplementedException();
-    public bool IslemKosulu(string tablo, int sira, Kayit k) => throw new NotImplementedException();
-    public bool BelgeKosulu(string belge, Kayit k) => throw new NotImplementedException();
-    public Kayit YeniKayitVarsayilanlari(string tablo) => throw new NotImplementedException();
-    public IEnumerable<string> OkunabilirTablolar() => throw new NotImplementedException();
+    /// <summary>Insert (id null/0) or update through the hooks, child rows included, all in one savepoint; returns the id.</summary>
+    public long Kaydet(string tablo, Kayit veri, long? id = null, IEnumerable<Kayit>? kalemler = null, KaydetSecenek? secenek = null)
+    {
+        var t = TabloAl(tablo);
+        long sonuc = 0;
+        Db.KayitNoktasi(() =>
+        {
+            var eski = id is > 0 ? Ham(tablo, id.Value) ?? throw new Hata($"{t.Tekil} kaydı bulunamadı (#{id}).") : null;
+            var k = eski?.Kopya() ?? new Kayit();
+            foreach (var (a, v) in veri) k[a] = v;
+            if (eski is null)
+            {
+                foreach (var (a, v) in YeniKayitVarsayilanlari(tablo)) k[a] ??= v;
+                k.Remove("id");
+                k["olusturma"] = Tr.Simdi();
+            }
+            else k["id"] = eski.Id;
+            k["guncelleme"] = Tr.Simdi();
 
-    public void Dispose() => throw new NotImplementedException();
+            var liste = kalemler as List<Kayit> ?? kalemler?.ToList();
+            foreach (var once in Davranis.KaydetOnceler.GetValueOrDefault(tablo) ?? []) k = once(k, eski, this, liste);
+
+            foreach (var a in t.Alanlar.Where(a => a.Benzersiz && !Cevir.NullVeyaBos(k[a.Ad])))
+                if (Db.DegerTam($"SELECT COUNT(*) FROM `{tablo}` WHERE `{a.Ad}` = ? AND `id` != ?", k[a.Ad], eski?.Id ?? 0) > 0)
+                    throw new Hata($"{a.Etiket} zaten kayıtlı: {Cevir.Metin(k[a.Ad])}");
+            foreach (var a in t.Alanlar.Where(a => a.OtomatikNo is not null && Cevir.NullVeyaBos(k[a.Ad])))
+            {
+                var son = Db.DegerTam($"SELECT COALESCE(MAX(CAST(substr(`{a.Ad}`, {a.OtomatikNo!.Length + 1}) AS INTEGER)), 0) FROM `{tablo}` WHERE `{a.Ad}` LIKE ?", a.OtomatikNo + "%");
+                k[a.Ad] = a.OtomatikNo + (son + 1).ToString("D6");
+            }
+
+            var satir = Sutunlar(t, k);
+            if (eski is null) k["id"] = Db.Ekle(tablo, satir);
+            else
+            {
+                foreach (var a in satir.Keys.Where(a => Ayni(satir[a], eski[a])).ToList()) satir.Remove(a);
+                Db.Guncelle(tablo, satir, eski.Id);
+            }
+            sonuc = k.Id;
+
+            if (liste is not null && t.KalemTablo is { } kt) KalemleriYaz(TabloAl(kt), t.KalemAnahtar!, sonuc, liste);
+            var turetilmis = t.Alanlar.Where(a => a.Turetilmis).Select(a => $"`{a.Ad}`").ToList();
+            if (turetilmis.Count > 0 && Db.Satir($"SELECT {string.Join(", ", turetilmis)} FROM `{tablo}` WHERE `id` = ?", sonuc) is { } yeni)
+                foreach (var (a, v) in yeni) k[a] = v;
+
+            foreach (var sonra in Davranis.KaydetSonralar.GetValueOrDefault(tablo) ?? []) sonra(k, eski, this, liste);
+        });
+        return sonuc;
+    }
+
+    /// <summary>Deletes a record and its child rows through SilOnce/SilSonra.</summary>
+    public void Sil(string tablo, long id)
+    {
+        var t = TabloAl(tablo);
+        var k = Bul(tablo, id) ?? throw new Hata($"{t.Tekil} kaydı bulunamadı (#{id}).");
+        Db.KayitNoktasi(() =>
+        {
+            foreach (var once in Davranis.SilOnceler.GetValueOrDefault(tablo) ?? []) once(k, this);
+            if (t.KalemTablo is { } kt) Db.Sorgu($"DELETE FROM `{kt}` WHERE `{t.KalemAnahtar}` = ?", id);
+            Db.Sorgu($"DELETE FROM `{tablo}` WHERE `id` = ?", id);
+            foreach (var sonra in Davranis.SilSonralar.GetValueOrDefault(tablo) ?? []) sonra(k, this);
+        });
+    }
+
+    /// <summary>Display name from the schema's "gorunum" template; "" when the record is missing.</summary>
+    public string GorunumAdi(string tablo, long id)
+    {
+        if (id <= 0 || Ham(tablo, id) is not { } k) return "";
+        var sablon = TabloAl(tablo).Gorunum;
+        return sablon.Length == 0 ? "#" + id : Regex.Replace(sablon, @"\{(\w+)\}", m => Cevir.Metin(k[m.Groups[1].Value])).Trim();
+    }
+
+    /// <summary>Label of a choice value; the value's text when it is not a choice.</summary>
+    public string Goster(string tablo, string alan, object? deger)
+    {
+        var metin = Cevir.Metin(deger);
+        return Sema.Alan(tablo, alan)?.Secenekler?.Find(s => s.Deger == metin)?.Etiket ?? metin;
+    }
+
+    public void Dispose() => Db.Dispose();
+
+    internal SemaTablo TabloAl(string tablo) => Sema.Tablo(tablo) ?? throw new Hata($"Şemada '{tablo}' tablosu yok.");
+
+    private Kayit? Ham(string tablo, long id) => Db.Satir($"SELECT * FROM `{TabloAl(tablo).Ad}` WHERE `id` = ?", id);
+
+    private Kayit Sanalla(string tablo, Kayit k)
+    {
+        foreach (var ((tb, alan), hesapla) in Davranis.Sanallar)
+            if (tb == tablo) k[alan] = hesapla(k, this);
+        return k;
+    }
+
+    /// <summary>The writable columns of a record; a key the table does not know is an error.</summary>
+    private Kayit Sutunlar(SemaTablo t, Kayit k)
+    {
+        var satir = new Kayit();
+        foreach (var (a, v) in k)
+        {
+            if (a == "id" || Davranis.Sanallar.ContainsKey((t.Ad, a))) continue;
+            var alan = t.Alan(a);
+            if (alan is null && !Damgalar.Contains(a)) throw new Hata($"'{t.Ad}' tablosunda '{a}' alanı yok.");
+            if (alan?.Turetilmis != true) satir[a] = v;
+        }
+        return satir;
+    }
+
+    /// <summary>Replaces a parent's child rows: rows with an id of this parent are updated, others inserted, the rest deleted.</summary>
+    private void KalemleriYaz(SemaTablo kt, string anahtar, long ebeveyn, List<Kayit> liste)
+    {
+        var mevcut = Db.KolonTam($"SELECT `id` FROM `{kt.Ad}` WHERE `{anahtar}` = ?", ebeveyn).ToHashSet();
+        var kalan = new HashSet<long>();
+        foreach (var r in liste)
+        {
+            r[anahtar] = ebeveyn;
+            var satir = Sutunlar(kt, r);
+            satir["guncelleme"] = Tr.Simdi();
+            if (mevcut.Contains(r.Id))
+            {
+                Db.Guncelle(kt.Ad, satir, r.Id);
+                kalan.Add(r.Id);
+            }
+            else
+            {
+                satir["olusturma"] = satir["guncelleme"];
+                r["id"] = Db.Ekle(kt.Ad, satir);
+            }
+        }
+        foreach (var sil in mevcut.Except(kalan)) Db.Sorgu($"DELETE FROM `{kt.Ad}` WHERE `id` = ?", sil);
+    }
+
+    /// <summary>WHERE from a Kosul: "alan" (=), "alan OP" (!=, &gt;, &gt;=, &lt;, &lt;=), "alan ara" (contains); arrays mean IN; null means IS NULL.</summary>
+    internal static (string Sql, List<object?> P) Where(Kosul? kosul)
+    {
+        var parcalar = new List<string>();
+        var p = new List<object?>();
+        foreach (var (anahtar, deger) in kosul ?? [])
+        {
+            var b = anahtar.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var (alan, op) = ($"`{b[0]}`", b.Length > 1 ? b[1] : "=");
+            if (op == "ara")
+            {
+                parcalar.Add($"{alan} LIKE ?");
+                p.Add("%" + Cevir.Metin(deger) + "%");
+            }
+            else if (deger is System.Collections.IEnumerable liste and not string)
+            {
+                var ogeler = liste.Cast<object?>().ToList();
+                var degil = op == "!=" ? "NOT " : "";
+                parcalar.Add(ogeler.Count == 0 ? (degil.Length > 0 ? "1" : "0") : $"{alan} {degil}IN ({string.Join(", ", ogeler.Select(_ => "?"))})");
+                p.AddRange(ogeler);
+            }
+            else if (op is "=" or "!=")
+            {
+                parcalar.Add(deger is null ? $"{alan} IS {(op == "!=" ? "NOT " : "")}NULL" : op == "=" ? $"{alan} = ?" : $"{alan} IS NOT ?");
+                if (deger is not null) p.Add(deger);
+            }
+            else if (op is ">" or ">=" or "<" or "<=")
+            {
+                parcalar.Add($"{alan} {op} ?");
+                p.Add(deger);
+            }
+            else throw new Hata($"Geçersiz koşul: {anahtar}");
+        }
+        return (parcalar.Count == 0 ? "" : " WHERE " + string.Join(" AND ", parcalar), p);
+    }
+
+    private static bool Ayni(object? a, object? b)
+    {
+        object x = Veritabani.Deger(a), y = Veritabani.Deger(b);
+        return x is long or double && y is long or double ? Convert.ToDouble(x) == Convert.ToDouble(y) : Equals(x, y);
+    }
+
+    private void TablolariKur()
+    {
+        foreach (var t in Sema.Tablolar.Values)
+        {
+            var kolonlar = t.Alanlar.Select(a => $"`{a.Ad}` {a.Tip}" + (a.Hesap is not null ? $" GENERATED ALWAYS AS ({a.Hesap}) VIRTUAL" : a.ToplamTablo is not null ? " DEFAULT 0" : ""));
+            Db.Sorgu($"CREATE TABLE IF NOT EXISTS `{t.Ad}` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, {string.Join(", ", kolonlar)}, `olusturma` TEXT, `guncelleme` TEXT)");
+            foreach (var a in t.Alanlar.Where(a => a.Bag is not null && a.Hesap is null))
+                Db.Sorgu($"CREATE INDEX IF NOT EXISTS `ix_{t.Ad}_{a.Ad}` ON `{t.Ad}` (`{a.Ad}`)");
+        }
+        // toplam fields: kept by triggers on the child table, so raw writes keep them right too
+        foreach (var t in Sema.Tablolar.Values)
+            foreach (var a in t.Alanlar.Where(a => a.ToplamTablo is not null))
+            {
+                var fk = t.KalemTablo == a.ToplamTablo ? t.KalemAnahtar : TabloAl(a.ToplamTablo!).Alanlar.Find(x => x.Bag == t.Ad)?.Ad;
+                if (fk is null) throw new Hata($"'{t.Ad}.{a.Ad}' toplamı için '{a.ToplamTablo}' tablosunda '{t.Ad}' bağı yok.");
+                string Yenile(string satir) =>
+                    $"UPDATE `{t.Ad}` SET `{a.Ad}` = (SELECT COALESCE(SUM(`{a.ToplamAlan}`), 0) FROM `{a.ToplamTablo}` WHERE `{fk}` = {satir}.`{fk}`) WHERE `id` = {satir}.`{fk}`;";
+                foreach (var (olay, govde) in new[] { ("INSERT", Yenile("NEW")), ("UPDATE", Yenile("OLD") + Yenile("NEW")), ("DELETE", Yenile("OLD")) })
+                    Db.Sorgu($"CREATE TRIGGER IF NOT EXISTS `tg_{t.Ad}_{a.Ad}_{olay.ToLowerInvariant()}` AFTER {olay} ON `{a.ToplamTablo}` BEGIN {govde} END");
+            }
+        Db.Sorgu("""
+            CREATE TABLE IF NOT EXISTS `sistem_kullanici` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `ad` TEXT, `eposta` TEXT UNIQUE, `sifre_hash` TEXT, `rol` TEXT, `aktif` INTEGER DEFAULT 1, `olusturma` TEXT);
+            CREATE TABLE IF NOT EXISTS `sistem_kayit` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `tarih` TEXT, `islem` TEXT, `varlik` TEXT, `kayit_id` INTEGER, `kullanici_id` INTEGER, `kullanici_ad` TEXT, `ozet` TEXT);
+            CREATE TABLE IF NOT EXISTS `sistem_ayar` (`anahtar` TEXT PRIMARY KEY, `deger` TEXT);
+            """);
+    }
 }
-
-/// <summary>A failed behaviour-test assertion (deliberately not a <see cref="Hata"/>).</summary>
-public sealed class DogrulamaBasarisiz(string mesaj) : Exception(mesaj);

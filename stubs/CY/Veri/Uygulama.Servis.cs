@@ -1,0 +1,133 @@
+// Stand-in for the absent CY framework: settings, users, audit trail and the decisions the screens show, written from PoligonKatip's callers.
+using System.Security.Cryptography;
+
+namespace CY.Veri;
+
+public sealed partial class Uygulama
+{
+    private const int Tur = 100_000;
+
+    /// <summary>Raised by <see cref="Bildir"/> (kind: basari, uyari, bilgi, hata; message); the window shows it.</summary>
+    public event Action<string, string>? Bildirim;
+
+    /// <summary>No user yet: the first run asks for the firm and the first yonetici, or loads the demo.</summary>
+    public bool Bos => Db.DegerTam("SELECT COUNT(*) FROM `sistem_kullanici`") == 0;
+
+    public string? Ayar(string anahtar, string? varsayilan = null) =>
+        Db.DegerMetin("SELECT `deger` FROM `sistem_ayar` WHERE `anahtar` = ?", anahtar) ?? varsayilan;
+
+    public void AyarYaz(string anahtar, string deger) =>
+        Db.Sorgu("INSERT OR REPLACE INTO `sistem_ayar` (`anahtar`, `deger`) VALUES (?, ?)", anahtar, deger);
+
+    public string SektorAyar(string anahtar, string varsayilan) => Ayar("sektor_" + anahtar) ?? varsayilan;
+
+    public decimal SektorAyarOndalik(string anahtar, decimal varsayilan) =>
+        Ayar("sektor_" + anahtar) is { } m && Cevir.SayisalMi(m) ? Cevir.Ondalik(m) : varsayilan;
+
+    public long SektorAyarTam(string anahtar, long varsayilan) =>
+        Ayar("sektor_" + anahtar) is { } m && Cevir.SayisalMi(m) ? Cevir.Tam(m) : varsayilan;
+
+    public bool SektorAyarBool(string anahtar, bool varsayilan) => Ayar("sektor_" + anahtar)?.Trim().ToLowerInvariant() switch
+    {
+        "1" or "true" or "evet" => true,
+        "0" or "false" or "hayir" or "hayır" => false,
+        _ => varsayilan,
+    };
+
+    /// <summary>Appends a line to the audit trail (sistem_kayit) with the current user.</summary>
+    public void KayitEkle(string islem, string? varlik, long? kayitId, string ozet) => Db.Ekle("sistem_kayit", new Kayit
+    {
+        ["tarih"] = Tr.Simdi(), ["islem"] = islem, ["varlik"] = varlik, ["kayit_id"] = kayitId,
+        ["kullanici_id"] = Kimlik.Kullanici is null ? null : Kimlik.KullaniciId, ["kullanici_ad"] = Kimlik.KullaniciAdSoyad, ["ozet"] = ozet,
+    });
+
+    public string IslemAdi(string islem, string? varlik) => Davranis.IslemAdlari.GetValueOrDefault(islem) ?? islem;
+
+    /// <summary>A personal-data ("kisisel") value as the current role may see it: first 2 and last 2 characters when masked.</summary>
+    public string KvkkMetin(string tablo, string alan, string deger)
+    {
+        if (Sema.Alan(tablo, alan)?.Kisisel != true || Kimlik.Kullanici is null || Kimlik.RolTanimi?.Kisisel == true || deger.Length == 0) return deger;
+        return deger.Length <= 4 ? new string('*', deger.Length) : deger[..2] + new string('*', deger.Length - 4) + deger[^2..];
+    }
+
+    public string? KullaniciAdi(long kullaniciId) => Db.DegerMetin("SELECT `ad` FROM `sistem_kullanici` WHERE `id` = ?", kullaniciId);
+
+    /// <summary>Creates a login user (password stored as a salted PBKDF2 hash); returns its id.</summary>
+    public long KullaniciOlustur(string adSoyad, string eposta, string sifre, string rol)
+    {
+        eposta = eposta.Trim().ToLowerInvariant();
+        if (Db.DegerTam("SELECT COUNT(*) FROM `sistem_kullanici` WHERE `eposta` = ?", eposta) > 0) throw new Hata($"E-posta zaten kayıtlı: {eposta}");
+        var tuz = RandomNumberGenerator.GetBytes(16);
+        var ozet = Rfc2898DeriveBytes.Pbkdf2(sifre, tuz, Tur, HashAlgorithmName.SHA256, 32);
+        return Db.Ekle("sistem_kullanici", new Kayit
+        {
+            ["ad"] = adSoyad.Trim(), ["eposta"] = eposta, ["sifre_hash"] = $"pbkdf2-sha256${Tur}${Convert.ToBase64String(tuz)}${Convert.ToBase64String(ozet)}",
+            ["rol"] = rol, ["aktif"] = 1, ["olusturma"] = Tr.Simdi(),
+        });
+    }
+
+    /// <summary>Checks e-mail and password of an active user and opens the session; null when they do not match.</summary>
+    public Kayit? GirisYap(string eposta, string sifre)
+    {
+        var k = Db.Satir("SELECT * FROM `sistem_kullanici` WHERE `eposta` = ? AND `aktif` = 1", eposta.Trim().ToLowerInvariant());
+        if (k?.Metin("sifre_hash").Split('$') is not [_, var tur, var tuz, var ozet]) return null;
+        var hesap = Rfc2898DeriveBytes.Pbkdf2(sifre, Convert.FromBase64String(tuz), int.Parse(tur), HashAlgorithmName.SHA256, 32);
+        if (!CryptographicOperations.FixedTimeEquals(hesap, Convert.FromBase64String(ozet))) return null;
+        Kimlik.OturumAc(k);
+        return k;
+    }
+
+    public void Bildir(string tur, string mesaj) => Bildirim?.Invoke(tur, mesaj);
+
+    /// <summary>Behaviour-test assertion: throws <see cref="DogrulamaBasarisiz"/> (not a Hata) with the message.</summary>
+    public void Dogrula(bool kosul, string mesaj)
+    {
+        if (!kosul) throw new DogrulamaBasarisiz(mesaj);
+    }
+
+    /// <summary>Empty database only: the firm name, the first yonetici (logged in) and every d.Demo loader, in one transaction.</summary>
+    public void DemoYukle(string firmaAdi)
+    {
+        if (!Bos) throw new Hata("Demo yalnız boş veritabanına yüklenir.");
+        Demo.Sifirla();
+        Db.Islem(() =>
+        {
+            AyarYaz("firma_adi", firmaAdi);
+            KullaniciOlustur("Demo Yönetici", "yonetici@demo.local", "Demo1234", "yonetici");
+            GirisYap("yonetici@demo.local", "Demo1234");
+            foreach (var yukle in Davranis.DemoYukleyiciler) yukle(this);
+        });
+    }
+
+    // ---- decisions the screens show -------------------------------------------------------------
+
+    public string? SatirRengi(string tablo, Kayit k) => Davranis.SatirRenkleri.TryGetValue(tablo, out var f) ? f(k, this) : null;
+
+    /// <summary>Record action number <paramref name="sira"/> of the table is enabled (true when no condition is registered).</summary>
+    public bool IslemKosulu(string tablo, int sira, Kayit k) => !Davranis.IslemKosullari.TryGetValue((tablo, sira), out var f) || f(k, this);
+
+    public bool BelgeKosulu(string belge, Kayit k) => !Davranis.BelgeKosullari.TryGetValue(belge, out var f) || f(k, this);
+
+    /// <summary>Defaults of a new record: the schema's "varsayilan", then d.Varsayilan (which wins).</summary>
+    public Kayit YeniKayitVarsayilanlari(string tablo)
+    {
+        var k = new Kayit();
+        foreach (var a in TabloAl(tablo).Alanlar.Where(a => a.Varsayilan is not null))
+            k[a.Ad] = a.Varsayilan switch
+            {
+                "bugun" => Tr.Bugun(),
+                "simdi" => Tr.Simdi(),
+                "kullanici" => Kimlik.Kullanici is null ? null : Kimlik.KullaniciId,
+                var x => x,
+            };
+        foreach (var ((tb, alan), deger) in Davranis.Varsayilanlar)
+            if (tb == tablo) k[alan] = deger(this);
+        return k;
+    }
+
+    /// <summary>Schema tables the current role may read.</summary>
+    public IEnumerable<string> OkunabilirTablolar() => Sema.Tablolar.Keys.Where(t => Kimlik.Izin(t, "oku"));
+}
+
+/// <summary>A failed behaviour-test assertion (deliberately not a <see cref="Hata"/>).</summary>
+public sealed class DogrulamaBasarisiz(string mesaj) : Exception(mesaj);
