@@ -1,53 +1,202 @@
 // Stand-in for the absent CY framework: CY.Arayuz input widgets (plain WPF), written from PoligonKatip's callers.
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using CY.Veri;
 
 namespace CY.Arayuz;
 
+/// <summary>Column span of a field in <see cref="Ui.Form"/> (of six).</summary>
 public enum AlanGenisligi { Tam, Yarim, Ucte, UcteBir = Ucte, IkiUcte }
 
 public sealed record SecimOgesi(string Deger, string Etiket, string? Renk = null);
 
-/// <summary>Base of the input widgets: a label over the control.</summary>
+/// <summary>Base of the input widgets: the label over the control, an optional note under it.</summary>
 public abstract class GirdiAlani : ContentControl
 {
     public event EventHandler? Degisti;
-    public string? Etiket { get; protected set; }
+
+    public string? Etiket { get; }
+
+    protected GirdiAlani(string? etiket, bool zorunlu, UIElement kontrol, string? aciklama = null)
+    {
+        Etiket = etiket;
+        Focusable = false;
+        var yigin = new StackPanel();
+        if (!string.IsNullOrEmpty(etiket))
+            yigin.Children.Add(new TextBlock { Text = zorunlu ? etiket + " *" : etiket, Foreground = Tema.Soluk, FontSize = 12, Margin = new(0, 0, 0, 3) });
+        yigin.Children.Add(kontrol);
+        if (!string.IsNullOrEmpty(aciklama))
+            yigin.Children.Add(new TextBlock { Text = aciklama, Foreground = Tema.Soluk, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new(0, 2, 0, 0) });
+        Content = yigin;
+    }
+
     protected void Degistir() => Degisti?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>The control with a muted hint shown while it is empty.</summary>
+    protected static UIElement Ipuculu(Control kontrol, string? ipucu, Func<bool> bos, Action<Action> degisince)
+    {
+        if (string.IsNullOrEmpty(ipucu)) return kontrol;
+        var yazi = new TextBlock
+        {
+            Text = ipucu, Foreground = Tema.Soluk, IsHitTestVisible = false, Margin = new(6, 0, 6, 0),
+            VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        void Guncelle() => yazi.Visibility = bos() ? Visibility.Visible : Visibility.Collapsed;
+        degisince(Guncelle);
+        Guncelle();
+        return new Grid { Children = { kontrol, yazi } };
+    }
 }
 
 public class MetinAlani : GirdiAlani
 {
-    public TextBox Kutu { get; } = new();
-    public string Deger => throw new NotImplementedException();
+    public TextBox Kutu { get; }
+
+    public string Deger => Kutu.Text ?? "";
+
+    public MetinAlani(string? etiket, string? deger, string? ipucu, bool zorunlu, string? aciklama = null, int azamiUzunluk = 0, bool cokSatir = false)
+        : this(YeniKutu(deger, azamiUzunluk, cokSatir), etiket, ipucu, zorunlu, aciklama) { }
+
+    private MetinAlani(TextBox kutu, string? etiket, string? ipucu, bool zorunlu, string? aciklama)
+        : base(etiket, zorunlu, Ipuculu(kutu, ipucu, () => kutu.Text.Length == 0, g => kutu.TextChanged += (_, _) => g()), aciklama)
+    {
+        Kutu = kutu;
+        Kutu.TextChanged += (_, _) => Degistir();
+    }
+
+    private static TextBox YeniKutu(string? deger, int azami, bool cokSatir) => new()
+    {
+        Text = deger ?? "", MaxLength = azami, Padding = new(4, 3, 4, 3),
+        AcceptsReturn = cokSatir, TextWrapping = cokSatir ? TextWrapping.Wrap : TextWrapping.NoWrap, MinHeight = cokSatir ? 70 : 0,
+        VerticalContentAlignment = cokSatir ? VerticalAlignment.Top : VerticalAlignment.Center,
+    };
 }
 
+/// <summary>A number box: accepts "1234,5" or "1234.5"; the value is rounded to the digits and kept within the bounds.</summary>
 public class SayiAlani : GirdiAlani
 {
-    public decimal? Deger => throw new NotImplementedException();
+    private readonly TextBox _kutu;
+    private readonly int _ondalik;
+    private readonly decimal? _en, _enCok;
+
+    public SayiAlani(string? etiket, decimal? deger, int ondalik, string? ipucu, bool zorunlu, string? aciklama, decimal? minimum, decimal? maksimum)
+        : this(new TextBox { Padding = new(4, 3, 4, 3), HorizontalContentAlignment = HorizontalAlignment.Right },
+            etiket, deger, ondalik, ipucu, zorunlu, aciklama, minimum, maksimum) { }
+
+    private SayiAlani(TextBox kutu, string? etiket, decimal? deger, int ondalik, string? ipucu, bool zorunlu, string? aciklama, decimal? minimum, decimal? maksimum)
+        : base(etiket, zorunlu, Ipuculu(kutu, ipucu, () => kutu.Text.Length == 0, g => kutu.TextChanged += (_, _) => g()), aciklama)
+    {
+        (_kutu, _ondalik, _en, _enCok) = (kutu, ondalik, minimum, maksimum);
+        kutu.Text = Yaz(deger);
+        kutu.TextChanged += (_, _) => Degistir();
+        kutu.LostFocus += (_, _) => kutu.Text = Yaz(Deger);
+    }
+
+    public decimal? Deger
+    {
+        get
+        {
+            string m = _kutu.Text.Trim().Replace(" ", "").Replace("₺", "");
+            if (m.Contains(',')) m = m.Replace(".", "").Replace(',', '.');
+            if (!decimal.TryParse(m, NumberStyles.Number, CultureInfo.InvariantCulture, out var d)) return null;
+            d = Math.Round(d, _ondalik);
+            if (_en is { } en && d < en) d = en;
+            if (_enCok is { } enCok && d > enCok) d = enCok;
+            return d;
+        }
+    }
+
+    private string Yaz(decimal? d) => d?.ToString(_ondalik > 0 ? "0." + new string('#', _ondalik) : "0", Tr.TrKultur) ?? "";
 }
 
-public sealed class ParaAlani : SayiAlani
-{
-}
+public sealed class ParaAlani(string etiket, decimal? deger) : SayiAlani(etiket, deger, 2, "₺", false, null, null, null);
 
 public sealed class TarihAlani : GirdiAlani
 {
-    public DateTime? Deger => throw new NotImplementedException();
+    private readonly DatePicker _secici;
+
+    public DateTime? Deger => _secici.SelectedDate;
+
+    public TarihAlani(string? etiket, DateTime? deger, bool zorunlu, DateTime? enErken, DateTime? enGec)
+        : this(new DatePicker { SelectedDate = deger, DisplayDateStart = enErken, DisplayDateEnd = enGec }, etiket, zorunlu) { }
+
+    private TarihAlani(DatePicker secici, string? etiket, bool zorunlu) : base(etiket, zorunlu, secici)
+    {
+        _secici = secici;
+        secici.SelectedDateChanged += (_, _) => Degistir();
+    }
 }
 
 public sealed class SecimAlani : GirdiAlani
 {
-    public string? SeciliDeger => throw new NotImplementedException();
+    private readonly ComboBox _kutu;
+
+    public string? SeciliDeger => (_kutu.SelectedItem as ComboBoxItem)?.Tag as string;
+
+    public SecimAlani(string? etiket, IEnumerable<SecimOgesi> ogeler, string? secili, string? ipucu, bool zorunlu)
+        : this(YeniKutu(ogeler, secili), etiket, ipucu, zorunlu) { }
+
+    private SecimAlani(ComboBox kutu, string? etiket, string? ipucu, bool zorunlu)
+        : base(etiket, zorunlu, Ipuculu(kutu, ipucu, () => kutu.SelectedItem is null, g => kutu.SelectionChanged += (_, _) => g()))
+    {
+        _kutu = kutu;
+        kutu.SelectionChanged += (_, _) => Degistir();
+    }
+
+    private static ComboBox YeniKutu(IEnumerable<SecimOgesi> ogeler, string? secili)
+    {
+        var kutu = new ComboBox { Padding = new(6, 3, 6, 3) };
+        foreach (var o in ogeler)
+        {
+            var yazi = new TextBlock { Text = o.Etiket };
+            object icerik = o.Renk is null ? yazi : new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Children = { new System.Windows.Shapes.Ellipse { Width = 8, Height = 8, Fill = Tema.Firca(o.Renk), Margin = new(0, 0, 6, 0) }, yazi },
+            };
+            var oge = new ComboBoxItem { Content = icerik, Tag = o.Deger };
+            kutu.Items.Add(oge);
+            if (secili is not null && o.Deger == secili) kutu.SelectedItem = oge;
+        }
+        return kutu;
+    }
 }
 
+/// <summary>The check box <see cref="Ui.OnayKutusu"/> returns.</summary>
 public sealed class OnayAlani : GirdiAlani
 {
-    public bool Deger => throw new NotImplementedException();
+    private readonly CheckBox _kutu;
+
+    public bool Deger => _kutu.IsChecked == true;
+
+    public OnayAlani(string metin, bool deger, string? aciklama)
+        : this(new CheckBox { IsChecked = deger, Content = new TextBlock { Text = metin, TextWrapping = TextWrapping.Wrap } }, aciklama) { }
+
+    private OnayAlani(CheckBox kutu, string? aciklama) : base(null, false, kutu, aciklama)
+    {
+        _kutu = kutu;
+        kutu.Checked += (_, _) => Degistir();
+        kutu.Unchecked += (_, _) => Degistir();
+    }
 }
 
 /// <summary>Field helpers without WPF.</summary>
 public static class Alan
 {
-    public static string? TarihCoz(string? metin) => throw new NotImplementedException();
+    private static readonly string[] Bicimler = ["dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd"];
+
+    /// <summary>User or URL date text (dd.MM.yyyy, d.M.yyyy, yyyy-MM-dd, "bugün", "dün") as yyyy-MM-dd; null if it is not a date.</summary>
+    public static string? TarihCoz(string? metin)
+    {
+        string m = (metin ?? "").Trim().ToLower(Tr.TrKultur);
+        DateTime? gun = m switch
+        {
+            "bugün" or "bugun" => Saat.Bugun,
+            "dün" or "dun" => Saat.Bugun.AddDays(-1),
+            _ => DateTime.TryParseExact(m, Bicimler, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null,
+        };
+        return gun?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    }
 }

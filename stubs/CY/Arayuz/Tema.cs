@@ -4,8 +4,51 @@ using System.Windows.Media;
 
 namespace CY.Arayuz;
 
+/// <summary>Colour names (mavi, yesil, kirmizi, sari, turuncu, mor, gri, ana) and the theme brushes the pages ask for by key.</summary>
 public static class Tema
 {
-    public static ResourceDictionary Kaynaklar() => throw new NotImplementedException();
-    public static Brush Renk(string? ad) => throw new NotImplementedException();
+    private static readonly Dictionary<string, Color> Renkler = new()
+    {
+        ["ana"] = Renk("#4d6b1f"), ["mavi"] = Renk("#2563eb"), ["yesil"] = Renk("#16a34a"), ["kirmizi"] = Renk("#dc2626"),
+        ["sari"] = Renk("#ca8a04"), ["turuncu"] = Renk("#ea580c"), ["mor"] = Renk("#7c3aed"), ["gri"] = Renk("#6b7280"),
+    };
+
+    public static Brush Yazi { get; } = Firca(Renk("#1f2937"));
+    public static Brush Soluk { get; } = Firca(Renk("#6b7280"));
+    public static Brush Cizgi { get; } = Firca(Renk("#e5e7eb"));
+    public static Brush KartZemin { get; } = Firca(Colors.White);
+    public static Brush KartAlt { get; } = Firca(Renk("#f9fafb"));
+    public static Brush Zemin { get; } = Firca(Renk("#f3f4f6"));
+
+    /// <summary>Brush of a colour name; unknown names are grey.</summary>
+    public static Brush Firca(string? ad) => Firca(RenkAl(ad));
+
+    /// <summary>Light tint of a colour name (badge and alert backgrounds).</summary>
+    public static Brush AcikFirca(string? ad) => Firca(Color.FromArgb(0x26, RenkAl(ad).R, RenkAl(ad).G, RenkAl(ad).B));
+
+    public static Color RenkAl(string? ad) =>
+        ad is not null && Renkler.TryGetValue(ad, out var r) ? r : ad is ['#', ..] ? Renk(ad) : Renkler["gri"];
+
+    /// <summary>The resources the window merges into the application (keys used by pages with SetResourceReference).</summary>
+    public static ResourceDictionary Kaynaklar(string? anaRenk = null)
+    {
+        if (anaRenk is ['#', ..]) Renkler["ana"] = Renk(anaRenk);
+        return new ResourceDictionary
+        {
+            ["AccentBrush"] = Firca("ana"), ["AccentLightBrush"] = AcikFirca("ana"),
+            ["DangerBrush"] = Firca("kirmizi"), ["DangerLightBrush"] = AcikFirca("kirmizi"),
+            ["SuccessBrush"] = Firca("yesil"), ["WarningBrush"] = Firca("sari"),
+            ["LineBrush"] = Cizgi, ["CardBrush"] = KartZemin, ["CardAltBrush"] = KartAlt,
+            ["TextBrush"] = Yazi, ["MutedBrush"] = Soluk, ["BackgroundBrush"] = Zemin,
+        };
+    }
+
+    private static Color Renk(string hex) => (Color)ColorConverter.ConvertFromString(hex);
+
+    private static Brush Firca(Color c)
+    {
+        var f = new SolidColorBrush(c);
+        f.Freeze();
+        return f;
+    }
 }
