@@ -121,10 +121,11 @@ public static partial class Ui
     /// <summary>Equal cells, as many columns (at most <paramref name="sutun"/>) as the width holds at <paramref name="minGenislik"/>.</summary>
     public static UIElement DengeliIzgara(IEnumerable<UIElement> ogeler, int sutun = 4, double bosluk = 16, double minGenislik = 200)
     {
-        var izgara = new UniformGrid { Columns = sutun, Margin = new(-bosluk / 2) };
+        var izgara = new UniformGrid { Margin = new(-bosluk / 2) };
         foreach (var o in ogeler) izgara.Children.Add(new Border { Child = o, Margin = new(bosluk / 2) });
-        izgara.SizeChanged += (_, e) =>
-            izgara.Columns = Math.Clamp((int)((e.NewSize.Width + bosluk) / (minGenislik + bosluk)), 1, Math.Max(1, sutun));
+        int enCok = Math.Max(1, Math.Min(sutun, izgara.Children.Count));
+        izgara.Columns = enCok;
+        izgara.SizeChanged += (_, e) => izgara.Columns = Math.Clamp((int)((e.NewSize.Width + bosluk) / (minGenislik + bosluk)), 1, enCok);
         return izgara;
     }
 
