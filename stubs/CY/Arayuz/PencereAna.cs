@@ -1,0 +1,266 @@
+// Stand-in for the absent CY framework: CY.Arayuz main window (navigation, dashboard, pages, table lists), plain WPF, written from PoligonKatip's callers.
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using CY.Veri;
+
+namespace CY.Arayuz;
+
+/// <summary>The main window: a left navigation and the view it opens; it fills the Gezgin, KayitIslemleri and Ileti hooks.</summary>
+internal sealed class PencereAna : Window
+{
+    private readonly ArayuzSektoru _sektor;
+    private readonly Uygulama _app;
+    private readonly ListBox _menu = new() { Width = 250, BorderThickness = new(0, 0, 1, 0), BorderBrush = Tema.Cizgi, Background = Tema.KartZemin };
+    private readonly ContentControl _govde = new();
+    private readonly TextBlock _durum = new() { Margin = new(12, 6, 12, 6), TextTrimming = TextTrimming.CharacterEllipsis };
+    private readonly DispatcherTimer _durumSayaci = new() { Interval = TimeSpan.FromSeconds(8) };
+    /// <summary>What shows now: "pano", "t:&lt;tablo&gt;" or "s:&lt;sayfa&gt;", and how to redraw it.</summary>
+    private string _gosterilen = "";
+    private Action? _yenile;
+
+    public PencereAna(ArayuzSektoru sektor, Uygulama app)
+    {
+        (_sektor, _app) = (sektor, app);
+        var marka = app.Marka;
+        Title = marka.Ad + (app.Ayar("firma_adi") is { Length: > 0 } firma ? " — " + firma : "");
+        Width = 1280;
+        Height = 800;
+        Background = Tema.Zemin;
+
+        var kullanici = Ui.Yazi($"{app.Kimlik.KullaniciAdSoyad} · {app.Kimlik.RolTanimi?.Ad ?? app.Kimlik.Rol}", true, 12);
+        kullanici.VerticalAlignment = VerticalAlignment.Center;
+        DockPanel.SetDock(kullanici, Dock.Right);
+        var ust = new Border
+        {
+            Background = Tema.KartZemin, BorderBrush = Tema.Cizgi, BorderThickness = new(0, 0, 0, 1), Padding = new(16, 10, 16, 10),
+            Child = new DockPanel { Children = { kullanici, Ui.Dikey(2, Ui.Yazi(Ui.Simge(marka.Ikon) + " " + marka.Ad, false, 18, true), Ui.Yazi(marka.Slogan, true, 12)) } },
+        };
+        var alt = new Border { Background = Tema.KartZemin, BorderBrush = Tema.Cizgi, BorderThickness = new(0, 1, 0, 0), Child = _durum };
+        DockPanel.SetDock(ust, Dock.Top);
+        DockPanel.SetDock(alt, Dock.Bottom);
+        DockPanel.SetDock(_menu, Dock.Left);
+        Content = new DockPanel { Children = { ust, alt, _menu, _govde } };
+
+        MenuKur();
+        _menu.SelectionChanged += (_, _) => { if (_menu.SelectedItem is ListBoxItem { Tag: Action ac }) ac(); };
+        _durumSayaci.Tick += (_, _) => { _durum.Text = ""; _durumSayaci.Stop(); };
+
+        Gezgin.AcIslemi = (tablo, id) =>
+        {
+            // Ac returns nothing to its caller: a page it came from is redrawn here
+            if (Form(tablo, id, null) is not null && _gosterilen.StartsWith("s:", StringComparison.Ordinal)) _yenile?.Invoke();
+        };
+        Gezgin.YeniKayitIslemi = (tablo, degerler) => Form(tablo, null, degerler);
+        Gezgin.DuzenleIslemi = (tablo, id) => Form(tablo, id, null) is not null;
+        Gezgin.SayfaIslemi = (sayfa, p) =>
+        {
+            _menu.SelectedIndex = -1;
+            Sayfa(sayfa, p, null, null);
+        };
+        KayitIslemleri.HataGosterici = mesaj => MessageBox.Show(Aktif(), mesaj, marka.Ad, MessageBoxButton.OK, MessageBoxImage.Warning);
+        KayitIslemleri.Degisti += Degisti;
+        Ileti.SorIslemi = (mesaj, baslik, evet, hayir) => PencereGiris.Sor(Aktif(), mesaj, baslik, evet, hayir);
+        app.Bildirim += Bildir;
+        Closed += (_, _) =>
+        {
+            KayitIslemleri.Degisti -= Degisti;
+            app.Bildirim -= Bildir;
+        };
+
+        _menu.SelectedIndex = 0;
+    }
+
+    /// <summary>Title of a registered key: "gun-sonu" → "Gun sonu".</summary>
+    internal static string Ad(string anahtar) =>
+        anahtar.Length == 0 ? anahtar : char.ToUpper(anahtar[0], Tr.TrKultur) + anahtar[1..].Replace('-', ' ').Replace('_', ' ');
+
+    /// <summary>The window in front (a form or this one): owner of messages and questions.</summary>
+    internal Window Aktif() => Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? this;
+
+    private void MenuKur()
+    {
+        var d = _app.Davranis;
+        void Baslik(string metin) => _menu.Items.Add(new ListBoxItem { Content = Ui.UstBaslik(metin), IsEnabled = false, Margin = new(0, 12, 0, 2) });
+        void Oge(string metin, Action ac) => _menu.Items.Add(new ListBoxItem { Content = metin, Tag = ac, Padding = new(10, 4, 10, 4) });
+
+        Oge(Ui.Simge("izgara") + " Pano", Pano);
+        Baslik("Sayfalar");
+        foreach (var s in d.Sayfalar.Keys) Oge(Ad(s), () => Sayfa(s, null, null, null));
+        Baslik("Raporlar");
+        foreach (var r in d.Raporlar.Keys) Oge(Ad(r), () => Sayfa(r, null, null, null));
+        Baslik("Listeler");
+        foreach (var t in _app.OkunabilirTablolar()) Oge(_app.Sema.Tablo(t)!.Baslik, () => Liste(t));
+        var senaryolar = _sektor.EkranSenaryolari(_app).ToList();
+        if (senaryolar.Count > 0) Baslik("Ekran senaryoları");
+        foreach (var e in senaryolar)
+            if (e.Hedef.StartsWith("s:", StringComparison.Ordinal))
+                Oge(Ad(e.Ad), () => Sayfa(e.Hedef[2..], SayfaBaglami.Parametre(e.Parametreler), null, null));
+    }
+
+    /// <summary>Puts a view in the body (inside a ScrollViewer unless it scrolls itself).</summary>
+    private void Goster(string ne, UIElement icerik, bool kaydir = true, Action? yenile = null)
+    {
+        (_gosterilen, _yenile) = (ne, yenile);
+        _govde.Content = kaydir
+            ? new ScrollViewer { Content = new Border { Padding = new(24), Child = icerik }, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled }
+            : icerik;
+    }
+
+    // ---- dashboard ---------------------------------------------------------------------------------
+
+    private void Pano()
+    {
+        var maddeler = _app.Marka.GirisMaddeleri.Select(m => m.Split('|', 2)).Select(p => (UIElement?)Ui.ZenginYazi(
+            Ui.Simge(p[0]) + "  ", p.Length > 1 ? p[1] : "")).ToArray();
+        var kutucuklar = new WrapPanel();
+        foreach (var ciz in _app.Davranis.Panolar.Values)
+        {
+            UIElement? oge;
+            try { oge = ciz(_app); }
+            catch { oge = null; }  // a failing tile shows nothing
+            if (oge is not null) kutucuklar.Children.Add(new Border { Child = oge, Width = 380, Margin = new(0, 0, 16, 16), VerticalAlignment = VerticalAlignment.Top });
+        }
+        Goster("pano", Ui.Dikey(16,
+            Ui.Dikey(4, Ui.Yazi(_sektor.GirisBasligi, false, 20, true, true), Ui.Yazi(_sektor.SektorSatiri, true, 13)),
+            Ui.Kart(Ui.Dikey(6, maddeler)),
+            kutucuklar), true, Pano);
+    }
+
+    // ---- pages and reports -------------------------------------------------------------------------
+
+    /// <summary>Runs a d.Sayfa / d.Rapor with a bag whose Yenile redraws it (only while it is still the page shown).</summary>
+    private void Sayfa(string ad, IDictionary<string, string?>? parametreler, string? varlik, long? id)
+    {
+        var d = _app.Davranis;
+        if ((d.Sayfalar.GetValueOrDefault(ad) ?? d.Raporlar.GetValueOrDefault(ad)) is not { } ciz)
+        {
+            _app.Bildir("hata", "Sayfa bulunamadı: " + ad);
+            return;
+        }
+        SayfaBaglami b = null!;
+        void Ciz()
+        {
+            UIElement icerik;
+            try
+            {
+                icerik = ciz(_app, b) switch
+                {
+                    SayfaIcerigi s => Ui.Dikey(16,
+                        Ui.Dikey(2, Ui.Yazi(s.Baslik, false, 20, true, true), s.AltBaslik is null ? null : Ui.Yazi(s.AltBaslik, true, 13, false, true)),
+                        s.Icerik),
+                    UIElement u => u,
+                    var x => Ui.Yazi(x?.ToString() ?? "", false, 13, false, true),
+                };
+            }
+            catch (Exception e)
+            {
+                icerik = Ui.Uyari(e.Message, "hata", Ad(ad));
+            }
+            Goster("s:" + ad, icerik, true, Yenile);
+        }
+        void Yenile()
+        {
+            if (_yenile == Yenile) Dispatcher.BeginInvoke(Ciz);
+        }
+        b = new SayfaBaglami(varlik, id, new Dictionary<string, string?>(parametreler ?? new Dictionary<string, string?>()), Yenile);
+        Ciz();
+    }
+
+    /// <summary>A record action: its page opened with the record (Varlik = table, Id = id).</summary>
+    private void IslemAc(string sayfa, string tablo, long id)
+    {
+        _menu.SelectedIndex = -1;
+        Sayfa(sayfa, null, tablo, id);
+    }
+
+    // ---- table lists -------------------------------------------------------------------------------
+
+    private void Liste(string tablo)
+    {
+        var t = _app.Sema.Tablo(tablo)!;
+        var sanallar = _app.Davranis.Sanallar.Keys.Where(k => k.Tablo == tablo).Select(k => k.Alan).ToList();
+        var sutunlar = t.Alanlar.Select(a => new TabloSutunu(a.Etiket, a.Tip != "TEXT" && a.Secenekler is null && a.Bag is null && a.Bicim != "evet"))
+            .Concat(sanallar.Select(s => new TabloSutunu(Ad(s)))).ToList();
+        var araAlan = Regex.Match(t.Gorunum, @"\{(\w+)\}") is { Success: true } m ? m.Groups[1].Value : null;
+        var filtre = Ui.Metin(null, null, araAlan is null ? null : "Ara: " + (t.Alan(araAlan)?.Etiket ?? araAlan));
+        filtre.Width = 260;
+        filtre.Visibility = araAlan is null ? Visibility.Collapsed : Visibility.Visible;
+        var sayi = Ui.Yazi("", true, 12);
+        sayi.VerticalAlignment = VerticalAlignment.Center;
+        var yeni = Ui.Buton("Yeni", "ana", "ekle", () => Gezgin.YeniKayit(tablo));
+        yeni.IsEnabled = _app.Kimlik.Izin(tablo, "yaz");
+        var tabloYeri = new ContentControl();
+
+        void Doldur()
+        {
+            var istek = new ListeIstegi { Adet = 200 };
+            if (araAlan is not null && filtre.Deger.Trim() is { Length: > 0 } ara) istek.Kosul = new Kosul { [araAlan + " ara"] = ara };
+            var sonuc = _app.Motor.ListeSorgula(tablo, istek);
+            var adlar = new Dictionary<(string, long), string>();
+            string Hucre(SemaAlan a, object? v)
+            {
+                if (Cevir.NullVeyaBos(v)) return "";
+                if (a.Bag is { } bag)
+                {
+                    var anahtar = (bag, Cevir.Tam(v));
+                    return adlar.TryGetValue(anahtar, out var ad) ? ad : adlar[anahtar] = _app.GorunumAdi(bag, anahtar.Item2);
+                }
+                if (a.Secenekler is not null) return _app.Goster(tablo, a.Ad, v);
+                return a.Bicim switch
+                {
+                    "evet" => Cevir.Tam(v) != 0 ? "Evet" : "",
+                    "tarih" => Tr.TarihBicim(v),
+                    "para" => Tr.ParaBicim(v),
+                    _ => _app.KvkkMetin(tablo, a.Ad, Cevir.Metin(v)),
+                };
+            }
+            var satirlar = sonuc.Kayitlar.Select(k => t.Alanlar.Select(a => (object?)Hucre(a, k[a.Ad])).Concat(sanallar.Select(s => (object?)Cevir.Metin(k[s]))));
+            var gorunum = Ui.Tablo(sutunlar, satirlar.ToList(), null, i => Gezgin.Ac(tablo, sonuc.Kayitlar[i].Id), "Kayıt yok.");
+            // row colours (d.SatirRengi) on the rows' backgrounds: the Borders spanning each grid row
+            if (gorunum.Content is Grid izgara)
+                foreach (var zemin in izgara.Children.OfType<Border>().Where(z => Grid.GetColumnSpan(z) == Math.Max(1, sutunlar.Count)))
+                    if (Grid.GetRow(zemin) - 1 is var r && r >= 0 && r < sonuc.Kayitlar.Count && _app.SatirRengi(tablo, sonuc.Kayitlar[r]) is { } renk)
+                        zemin.Background = Tema.AcikFirca(renk);
+            tabloYeri.Content = gorunum;
+            sayi.Text = sonuc.Kayitlar.Count < sonuc.Toplam ? $"{sonuc.Kayitlar.Count} / {sonuc.Toplam} kayıt" : $"{sonuc.Toplam} kayıt";
+        }
+
+        filtre.Kutu.TextChanged += (_, _) => Doldur();
+        Doldur();
+        var baslik = Ui.Yazi(t.Baslik, false, 20, true);
+        var arac = Ui.Yatay(12, yeni, filtre, sayi);
+        DockPanel.SetDock(arac, Dock.Right);
+        var ust = new DockPanel { Margin = new(24, 20, 24, 12), Children = { arac, baslik } };
+        DockPanel.SetDock(ust, Dock.Top);
+        var kaydirici = new ScrollViewer
+        {
+            Content = Ui.Kart(tabloYeri), Padding = new(24, 0, 24, 24),
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+        };
+        Goster("t:" + tablo, new DockPanel { Children = { ust, kaydirici } }, false, Doldur);
+    }
+
+    // ---- record form, notices ----------------------------------------------------------------------
+
+    private long? Form(string tablo, long? id, Kayit? degerler)
+    {
+        var f = new PencereForm(_app, tablo, id, degerler, IslemAc) { Owner = Aktif() };
+        return f.ShowDialog() == true ? f.KayitId : null;
+    }
+
+    /// <summary>KayitIslemleri.Duyur: the list of that table and the dashboard redraw.</summary>
+    private void Degisti(string tablo, long id)
+    {
+        if (_gosterilen == "t:" + tablo || _gosterilen == "pano") _yenile?.Invoke();
+    }
+
+    private void Bildir(string tur, string mesaj)
+    {
+        _durum.Text = Ui.Simge(tur == "basari" ? "onay" : "uyari") + " " + mesaj;
+        _durum.Foreground = Tema.Firca(tur switch { "hata" => "kirmizi", "uyari" => "turuncu", "basari" => "yesil", _ => "mavi" });
+        _durumSayaci.Stop();
+        _durumSayaci.Start();
+    }
+}
