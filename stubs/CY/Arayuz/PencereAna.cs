@@ -218,11 +218,8 @@ internal sealed class PencereAna : Window
             }
             var satirlar = sonuc.Kayitlar.Select(k => t.Alanlar.Select(a => (object?)Hucre(a, k[a.Ad])).Concat(sanallar.Select(s => (object?)Cevir.Metin(k[s]))));
             var gorunum = Ui.Tablo(sutunlar, satirlar.ToList(), null, i => Gezgin.Ac(tablo, sonuc.Kayitlar[i].Id), "Kayıt yok.");
-            // row colours (d.SatirRengi) on the rows' backgrounds: the Borders spanning each grid row
-            if (gorunum.Content is Grid izgara)
-                foreach (var zemin in izgara.Children.OfType<Border>().Where(z => Grid.GetColumnSpan(z) == Math.Max(1, sutunlar.Count)))
-                    if (Grid.GetRow(zemin) - 1 is var r && r >= 0 && r < sonuc.Kayitlar.Count && _app.SatirRengi(tablo, sonuc.Kayitlar[r]) is { } renk)
-                        zemin.Background = Tema.AcikFirca(renk);
+            for (int r = 0; r < sonuc.Kayitlar.Count; r++)
+                if (_app.SatirRengi(tablo, sonuc.Kayitlar[r]) is { } renk) gorunum.SatirZemini(r, Tema.AcikFirca(renk));
             tabloYeri.Content = gorunum;
             sayi.Text = sonuc.Kayitlar.Count < sonuc.Toplam ? $"{sonuc.Kayitlar.Count} / {sonuc.Toplam} kayıt" : $"{sonuc.Toplam} kayıt";
         }

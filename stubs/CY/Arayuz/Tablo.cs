@@ -17,7 +17,7 @@ public sealed class TabloGorunumu : ContentControl
 {
     private static readonly GridLengthConverter Uzunluk = new();
     private readonly Grid _izgara = new();
-    private readonly List<double> _satirUstleri = [];
+    private readonly List<Border> _zeminler = [];
 
     public TabloGorunumu(IReadOnlyList<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar, IEnumerable<object?>? toplam,
         Action<int>? satirTiklaninca, string? bos, bool cizgili, double? maksYukseklik, bool ayrac)
@@ -30,6 +30,7 @@ public sealed class TabloGorunumu : ContentControl
         foreach (var satir in satirlar)
         {
             var zemin = Satir(sutunlar, satir, cizgili && adet % 2 == 1 ? Tema.KartAlt : null, false, ayrac);
+            _zeminler.Add(zemin);
             if (satirTiklaninca is not null) zemin.Cursor = Cursors.Hand;
             adet++;
         }
@@ -51,6 +52,9 @@ public sealed class TabloGorunumu : ContentControl
             Satir(sutunlar, toplam, Tema.KartAlt, true, false).BorderThickness = new(0, 1, 0, 0);
         Content = maksYukseklik is { } y ? new ScrollViewer { Content = _izgara, MaxHeight = y, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } : _izgara;
     }
+
+    /// <summary>Colours data row <paramref name="satir"/> (0-based), e.g. by d.SatirRengi.</summary>
+    public void SatirZemini(int satir, Brush firca) => _zeminler[satir].Background = firca;
 
     /// <summary>Grid row of the cell a click landed in (-1 outside the cells).</summary>
     private int SatirNo(DependencyObject? o)
