@@ -94,10 +94,17 @@ public abstract class BelgeIcerigi
             t.Format.Font.Size = boyut;
             t.Borders.Width = 0.4;
             t.Borders.Color = Cizgi;
-            var dogal = bas.Select((b, i) => Math.Max(enDar, boyut * 0.55 * Math.Min(40, govde.Append(alt ?? []).Select(x => i < x.Count ? Uzunluk(x[i]) : 0)
-                .Append(Uzunluk(b)).Max()) + 6)).ToList();
-            double oran = Genislik / dogal.Sum();
-            foreach (var d in dogal) t.AddColumn(d * oran);
+            // each column at least its longest word (a number: its whole line); the width left is shared by how much longer the
+            // columns' lines run; what is left after that goes to the widest column
+            var metinler = bas.Select((b, i) => govde.Append(alt ?? []).Select(x => i < x.Count ? x[i] : null).Append(b).ToList()).ToList();
+            double En(int harf) => harf * boyut * 0.64 + 7;
+            var enAz = metinler.Select((m, i) => Math.Max(enDar, En(m.Max(x => Uzunluk(x, sag.Contains(i) ? '\n' : ' '))))).ToList();
+            var dogal = metinler.Select((m, i) => Math.Max(enAz[i], En(Math.Min(40, m.Max(x => Uzunluk(x, '\n')))))).ToList();
+            double kalan = Genislik - enAz.Sum(), ek = dogal.Sum() - enAz.Sum();
+            int genis = dogal.IndexOf(dogal.Max());
+            for (int i = 0; i < enAz.Count; i++)
+                t.AddColumn(kalan <= 0 ? enAz[i] * Genislik / enAz.Sum() : kalan < ek ? enAz[i] + (dogal[i] - enAz[i]) * kalan / ek
+                    : dogal[i] + (i == genis ? kalan - ek : 0));
             var r = Satir(t, bas, sag);
             r.HeadingFormat = true;
             r.Shading.Color = Zemin;
@@ -264,9 +271,9 @@ public abstract class BelgeIcerigi
         return r;
     }
 
-    /// <summary>Longest line of a cell, markup left out.</summary>
-    private static int Uzunluk(string? metin) =>
-        (metin ?? "").Replace("**", "").Split('\n').Max(x => x.Length);
+    /// <summary>Longest piece of a cell split at <paramref name="ayrac"/> (and line breaks), markup left out.</summary>
+    private static int Uzunluk(string? metin, char ayrac) =>
+        (metin ?? "").Replace("**", "").Split([ayrac, '\n']).Max(x => x.Length);
 
     /// <summary>Writes the markup: <c>**bold**</c>, <c>\n</c> line breaks, <c>\</c> escapes.</summary>
     private static void Yaz(Paragraph p, string metin)

@@ -1,0 +1,94 @@
+using System.IO;
+using CY.Arayuz;
+using CY.Veri;
+using PoligonKatip;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace PoligonKatip.Tests;
+
+/// <summary>Every registered document and the audit pack render to a PDF that holds their records' text.</summary>
+[Collection("demo")]
+public sealed class BelgeTestleri
+{
+    private readonly Uygulama app;
+
+    public BelgeTestleri(DemoFixture f)
+    {
+        app = f.App;
+        BelgeServisi.Klasor = Path.Combine(Path.GetTempPath(), "pk-belge-testleri");
+    }
+
+    public static TheoryData<string> Belgeler()
+    {
+        var d = new Davranis();
+        new PoligonKatipSektoru().Davranislar(d);
+        return new TheoryData<string>(d.BelgeYazicilar.Keys);
+    }
+
+    /// <summary>Text of the record that the document itself prints.</summary>
+    private string KendiMetni(string belge, Kayit k) => belge switch
+    {
+        "atici-kayit-formu" or "feragatname" or "veli-izin" => Pk.AdSoyad(k),
+        "seans-fisi" or "seans-fisi-80" or "silah-teslim" => k.Metin("seans_no"),
+        "makbuz" => k.Metin("makbuz_no"),
+        "merkezi-kayit-listesi" => Tr.TarihUzun(k["tarih"], true),
+        "kapanis-tutanagi" => k.Metin("kapanis_no"),
+        "silah-defteri" => k.Metin("seri_no"),
+        "cap-defteri" => Pk.CapAdi(app, k["cap"]),
+        "olay-tutanagi" => k.Metin("olay_no"),
+        "kurs-devam" or "sertifika" => k.Metin("kurs_no"),
+        "kurum-ekstre" => k.Metin("unvan"),
+        "uyelik-sozlesmesi" => k.Metin("uyelik_no"),
+        _ => throw new InvalidOperationException("Beklenen metni yazılmamış belge: " + belge)
+    };
+
+    private static string Metin(string yol)
+    {
+        using var pdf = PdfDocument.Open(yol);
+        return Bosluksuz(string.Concat(pdf.GetPages().Select(p => p.Text)));
+    }
+
+    private static string Bosluksuz(string s) => string.Concat(s.Where(c => !char.IsWhiteSpace(c)));
+
+    [Theory]
+    [MemberData(nameof(Belgeler))]
+    public void Belge_kaydinin_metniyle_yazilir(string belge)
+    {
+        string tablo = app.Sema.Tablolar.Values.Single(t => t.Belgeler.Contains(belge)).Ad;
+        var k = app.Listele(tablo).First(x => app.BelgeKosulu(belge, x));
+        string beklenen = KendiMetni(belge, k);
+        Assert.False(string.IsNullOrWhiteSpace(beklenen), belge + ": kaydın metni boş");
+
+        string yol = BelgeServisi.Yaz(app, tablo, k.Id, belge);
+
+        Assert.StartsWith(BelgeServisi.Klasor, yol);
+        Assert.Contains(Bosluksuz(beklenen), Metin(yol));
+    }
+
+    [Theory]
+    [InlineData("veli-izin", "atici")]
+    [InlineData("silah-teslim", "atis_seans")]
+    public void Belge_kosulu_tutmayan_kayit_icin_yazilmaz(string belge, string tablo)
+    {
+        var k = app.Listele(tablo).First(x => !app.BelgeKosulu(belge, x));
+        Assert.Throws<Hata>(() => BelgeServisi.Yaz(app, tablo, k.Id, belge));
+    }
+
+    [Fact]
+    public void Denetim_paketi_donemin_seanslarini_ve_defterlerini_tasir()
+    {
+        var seans = app.Listele("atis_seans", new Kosul { ["durum"] = "kapali" }, "tarih DESC", 1).Single();
+        string bit = seans.Metin("tarih"), bas = Tr.TarihEkle(bit, -6);
+        var y = BelgeServisi.Yazici(app, "Denetim rapor paketi", Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit), "DNT-1", Saat.Bugun, true);
+
+        PkBelgeler.DenetimPaketi(y, app, bas, bit);
+        string? yol = DisaAktar.Pdf(app, y, "denetim-paketi-" + bas + "-" + bit);
+
+        string metin = Metin(yol!);
+        Assert.Contains("İçindekiler", metin);
+        Assert.Contains(Bosluksuz(seans.Metin("seans_no")), metin);
+        Assert.Contains("2.Silahdefteri", metin);
+        Assert.Contains("3.Çapdefteri", metin);
+    }
+}
