@@ -4,7 +4,6 @@ using MigraDocCore.DocumentObjectModel;
 using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
 using MigraDocCore.DocumentObjectModel.Tables;
 using QRCoder;
-using Tablo_ = MigraDocCore.DocumentObjectModel.Tables.Table;
 
 namespace CY.Belge;
 
@@ -251,7 +250,7 @@ public abstract class BelgeIcerigi
         p.Format.LineSpacing = yukseklik;
     }
 
-    private static Tablo_ YeniTablo(Section s)
+    private static Table YeniTablo(Section s)
     {
         var t = s.AddTable();
         t.LeftPadding = t.RightPadding = 3;
@@ -259,7 +258,7 @@ public abstract class BelgeIcerigi
         return t;
     }
 
-    private static Row Satir(Tablo_ t, IReadOnlyList<string?> hucreler, HashSet<int> sag)
+    private static Row Satir(Table t, IReadOnlyList<string?> hucreler, HashSet<int> sag)
     {
         var r = t.AddRow();
         for (int i = 0; i < t.Columns.Count && i < hucreler.Count; i++)
