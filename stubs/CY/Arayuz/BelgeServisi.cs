@@ -34,9 +34,7 @@ public static class BelgeServisi
         var k = app.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı.");
         if (!app.BelgeKosulu(belge, k)) throw new Hata("Bu belge bu kayıt için yazdırılamaz.");
         if (!app.Davranis.BelgeYazicilar.TryGetValue(belge, out var yaz)) throw new Hata("Belge tanımlı değil: " + belge);
-        // "seans-fisi-80" → "Seans fisi 80"
-        string baslik = char.ToUpperInvariant(belge[0]) + belge[1..].Replace('-', ' ');
-        var b = Yazici(app, baslik, "", null, Saat.Bugun);
+        var b = Yazici(app, app.Sema.Baslik(belge), "", null, Saat.Bugun);
         yaz(b, k, app);
         return Kaydet(b, belge + "-" + id);
     }

@@ -72,9 +72,8 @@ internal sealed class PencereAna : Window
         _menu.SelectedIndex = 0;
     }
 
-    /// <summary>Title of a registered key: "gun-sonu" → "Gun sonu".</summary>
-    internal static string Ad(string anahtar) =>
-        anahtar.Length == 0 ? anahtar : char.ToUpper(anahtar[0], Tr.TrKultur) + anahtar[1..].Replace('-', ' ').Replace('_', ' ');
+    /// <summary>Title of a registered key (the schema's "basliklar").</summary>
+    private string Ad(string anahtar) => _app.Sema.Baslik(anahtar);
 
     /// <summary>The window in front (a form or this one): owner of messages and questions.</summary>
     internal Window Aktif() => Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? this;

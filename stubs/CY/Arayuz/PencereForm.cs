@@ -73,7 +73,7 @@ internal sealed class PencereForm : Window
                 Ekle(butonlar, b);
             }
             foreach (var belge in _t.Belgeler.Where(bl => app.BelgeKosulu(bl, kayit)))
-                Ekle(butonlar, Ui.Buton(PencereAna.Ad(belge), "hayalet", "yazdir", () => Gezgin.Yazdir(tablo, kid, belge)));
+                Ekle(butonlar, Ui.Buton(app.Sema.Baslik(belge), "hayalet", "yazdir", () => Gezgin.Yazdir(tablo, kid, belge)));
         }
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", Kaydet);
         kaydet.IsEnabled = app.Kimlik.Izin(tablo, "yaz");

@@ -6,6 +6,12 @@ public sealed class Sema
     /// <summary>Tables in file order.</summary>
     public Dictionary<string, SemaTablo> Tablolar { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, SemaRol> Roller { get; } = new(StringComparer.Ordinal);
+    /// <summary>Titles of registered keys: documents, pages, reports.</summary>
+    public Dictionary<string, string> Basliklar { get; } = new(StringComparer.Ordinal);
+
+    /// <summary>The key's title; without one the key itself, readable: "gun-sonu" → "Gun sonu".</summary>
+    public string Baslik(string anahtar) => Basliklar.TryGetValue(anahtar, out var b) ? b
+        : anahtar.Length == 0 ? anahtar : char.ToUpperInvariant(anahtar[0]) + anahtar[1..].Replace('-', ' ').Replace('_', ' ');
 
     public SemaTablo? Tablo(string ad) => Tablolar.TryGetValue(ad, out var t) ? t : null;
 

@@ -40,6 +40,7 @@ public static class SemaOkuyucu
             }
             sema.Tablolar[t.Name] = tablo;
         }
+        foreach (var b in Nesne(kok, "basliklar")) sema.Basliklar[b.Name] = b.Value.GetString()!;
         foreach (var r in Nesne(kok, "roller"))
         {
             var rol = new SemaRol { Kod = r.Name, Ad = Metin(r.Value, "ad") ?? r.Name, Hepsi = Bool(r.Value, "hepsi"), Kisisel = Bool(r.Value, "kisisel") };
