@@ -222,7 +222,7 @@ public static partial class Pk
         else
         {
             var gecen = Tr.GunFarki(atici["feragat_imza_tarihi"], g);
-            var gecerli = gecen <= geGun && gecen >= 0;
+            var gecerli = gecen < geGun && gecen >= 0;
             m.Add(new("Feragatname", gecerli,
                 gecerli ? "İmza: " + Tr.TarihBicim(atici["feragat_imza_tarihi"]) + " · " + (geGun - gecen) + " gün geçerli"
                         : "Feragatnamenin süresi dolmuş (" + Tr.TarihBicim(atici["feragat_imza_tarihi"]) + "); yeniden imzalatın"));
