@@ -1,3 +1,4 @@
+using CY.Arayuz;
 using CY.Veri;
 using Xunit;
 
@@ -57,5 +58,23 @@ public sealed class PencereTestleri(DemoFixture f)
             Assert.DoesNotContain("tahsilat", tablolar);
         }
         finally { f.App.Kimlik.OturumAc(once); }
+    }
+
+    [Fact]
+    public void IlkCalistirma_FirmaVeYoneticiSonraGiris()
+    {
+        var dosya = Path.Combine(Path.GetTempPath(), $"poligonkatip-ilk-{Guid.NewGuid():N}.db");
+        using (var app = Baslat.Ac(f.Sektor, dosya))
+        {
+            Assert.True(app.Bos);
+            app.AyarYaz("firma_adi", "Deneme Poligonu");
+            app.KullaniciOlustur("Ayşe Kara", "ayse@deneme.local", "Gizli123", "yonetici");
+            Assert.Null(app.GirisYap("ayse@deneme.local", "yanlis"));
+            Assert.Null(app.Kimlik.Kullanici);
+            Assert.NotNull(app.GirisYap("AYSE@deneme.local", "Gizli123"));
+            Assert.True(app.Kimlik.Yonetici);
+            Assert.Equal("Ayşe Kara", app.Kimlik.KullaniciAdSoyad);
+        }
+        File.Delete(dosya);
     }
 }
