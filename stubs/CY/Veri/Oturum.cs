@@ -14,8 +14,6 @@ public sealed class Oturum(Sema sema)
 
     public void OturumAc(Kayit kullanici) => Kullanici = kullanici;
 
-    public void OturumKapat() => Kullanici = null;
-
     /// <summary>Role permission: "oku" or "yaz" (yaz implies oku); "hepsi" allows all; a table not listed is closed.</summary>
     public bool Izin(string tablo, string islem)
     {

@@ -10,7 +10,6 @@ public sealed partial class Uygulama : IDisposable
 
     public Uygulama(string dosya, Sema sema, Davranis davranis, Marka marka)
     {
-        Dosya = dosya;
         Sema = sema;
         Davranis = davranis;
         Marka = marka;
@@ -20,7 +19,6 @@ public sealed partial class Uygulama : IDisposable
         Db.Islem(TablolariKur);
     }
 
-    public string Dosya { get; }
     public Sema Sema { get; }
     public Davranis Davranis { get; }
     public Marka Marka { get; }
