@@ -77,4 +77,15 @@ public sealed class PencereTestleri(DemoFixture f)
         }
         File.Delete(dosya);
     }
+
+    [Fact]
+    public void EkranSenaryolari_SayfalarinOkuduguParametrelerle()
+    {
+        var b = f.Sektor.EkranSenaryolari(f.App).ToDictionary(e => e.Ad, e => new SayfaBaglami(null, null, SayfaBaglami.Parametre(e.Parametreler)));
+        Assert.NotNull(b["sayfa-karsilama-atici"].Al("atici"));
+        Assert.Equal("10000000146", b["sayfa-karsilama-yeni-kayit"].Al("q"));
+        Assert.Equal(Pk.GunOnce(1), b["sayfa-gun-sonu-dun"].Al("gun"));
+        Assert.Equal("cap", b["sayfa-defterler-cap"].Al("tur"));
+        Assert.NotNull(b["sayfa-kurum-ekstre"].Al("kurum"));
+    }
 }
