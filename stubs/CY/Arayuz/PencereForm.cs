@@ -146,7 +146,7 @@ internal sealed class PencereForm : Window
     /// <summary>Choice list of a field: the schema's choices, or the display names of the linked table's rows; an empty first item.</summary>
     private List<SecimOgesi> Secenekler(SemaAlan a) => a.Secenekler is { } s
         ? [Bos, .. s.Select(x => new SecimOgesi(x.Deger, x.Etiket, x.Renk))]
-        : [Bos, .. _app.Listele(a.Bag!).Select(k => new SecimOgesi(k.Id.ToString(CultureInfo.InvariantCulture), _app.GorunumAdi(a.Bag!, k.Id)))];
+        : [Bos, .. _app.Listele(a.Bag!).Select(k => new SecimOgesi(k.Id.ToString(CultureInfo.InvariantCulture), _app.GorunumAdi(a.Bag!, k)))];
 
     /// <summary>Text from a control or grid cell as the field's value: null when empty, a number for INTEGER/REAL.</summary>
     private static object? Donustur(SemaAlan a, object? x)

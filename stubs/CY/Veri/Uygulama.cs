@@ -118,11 +118,13 @@ public sealed partial class Uygulama : IDisposable
     }
 
     /// <summary>Display name from the schema's "gorunum" template; "" when the record is missing.</summary>
-    public string GorunumAdi(string tablo, long id)
+    public string GorunumAdi(string tablo, long id) => id > 0 && Ham(tablo, id) is { } k ? GorunumAdi(tablo, k) : "";
+
+    /// <summary>Display name of a row already read.</summary>
+    public string GorunumAdi(string tablo, Kayit k)
     {
-        if (id <= 0 || Ham(tablo, id) is not { } k) return "";
         var sablon = TabloAl(tablo).Gorunum;
-        return sablon.Length == 0 ? "#" + id : Regex.Replace(sablon, @"\{(\w+)\}", m => Cevir.Metin(k[m.Groups[1].Value])).Trim();
+        return sablon.Length == 0 ? "#" + k.Id : Regex.Replace(sablon, @"\{(\w+)\}", m => Cevir.Metin(k[m.Groups[1].Value])).Trim();
     }
 
     /// <summary>Label of a choice value; the value's text when it is not a choice.</summary>
