@@ -88,7 +88,8 @@ public static partial class Pk
         if (son is not null && string.CompareOrdinal(son.Metin("tarih"), Metin(k["son_bakim_tarihi"])) >= 0)
         {
             k["son_bakim_tarihi"] = son.Metin("tarih");
-            k["son_bakim_sayaci"] = Cevir.Bos(son["sayac_degeri"]) ? toplam : son.Tam("sayac_degeri");
+            if (Cevir.Bos(son["sayac_degeri"])) son["sayac_degeri"] = toplam;
+            k["son_bakim_sayaci"] = son.Tam("sayac_degeri");
             // Yeni bakım kalemi eklendiyse bakım bekleyen silah depoya döner.
             if (kl.Count > bs && yeni is "bakim_gerekli" or "bakimda" or "arizali") k["durum"] = yeni = "depoda";
         }

@@ -48,7 +48,7 @@ public static class KarsilamaSayfasi
                             [new TabloSutunu("Atıcı", false, "*"), new TabloSutunu("Kimlik", false, "Auto"), new TabloSutunu("Son ziyaret", false, "Auto")],
                             bulunan.Select(a => (IEnumerable<object?>)[Ui.Kalin(Pk.AdSoyad(a)), Pk.KimlikMaskeli(a), Tr.TarihBicim(a["son_ziyaret"])]).ToList(),
                             bos: "Kayıt bulunamadı.",
-                            satirTiklaninca: i => Git(b, new() { ["atici"] = bulunan[i].Id.ToString(Pk.Inv) })),
+                            satirTiklaninca: i => Git(b, new() { ["atici"] = bulunan[i].Id.ToString(Pk.Inv), ["rez"] = b.Al("rez") })),
                         $"{bulunan.Count} atıcı bulundu"));
                 else if (bulunan.Count == 0)
                 {
@@ -233,7 +233,7 @@ public static class KarsilamaSayfasi
             {
                 KayitIslemleri.Duyur("atici", id);
                 app.Bildir("basari", "Atıcı kaydedildi.");
-                Git(b, new() { ["atici"] = id.ToString(Pk.Inv) });
+                Git(b, new() { ["atici"] = id.ToString(Pk.Inv), ["rez"] = b.Al("rez") });
             }
         });
         return Ui.Kart(Ui.Dikey(12,
@@ -241,7 +241,7 @@ public static class KarsilamaSayfasi
             Ui.Dikey(6, kvkk, feragat, riza),
             Ui.Yatay(8, kaydet, Ui.Buton("Ayrıntılı kayıt formu", "hayalet", "duzenle", () =>
             {
-                if (Gezgin.YeniKayit("atici") is { } id) Git(b, new() { ["atici"] = id.ToString(Pk.Inv) });
+                if (Gezgin.YeniKayit("atici") is { } id) Git(b, new() { ["atici"] = id.ToString(Pk.Inv), ["rez"] = b.Al("rez") });
             }))), "Kısa atıcı kaydı", aciklama: "Acil durum kişisi, ruhsat ve diğer bilgiler sonra atıcı kartından tamamlanabilir");
     }
 

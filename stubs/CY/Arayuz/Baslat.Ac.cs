@@ -1,11 +1,11 @@
-// Stand-in for the absent CY framework: opening a sector's database (shared by Baslat.Calistir and the tests), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: bir sektörün veritabanını açma (Baslat.Calistir ve testler ortak kullanır), PoligonKatip'in çağrılarından yazıldı.
 using CY.Veri;
 
 namespace CY.Arayuz;
 
 public static partial class Baslat
 {
-    /// <summary>Collects the sector's registrations, reads its embedded *.sema.json and opens (creating tables) the SQLite file.</summary>
+    /// <summary>Sektörün davranış tanımlarını toplar, gömülü *.sema.json dosyasını okur ve SQLite dosyasını açar (tabloları oluşturarak).</summary>
     public static Uygulama Ac(ArayuzSektoru sektor, string dosya)
     {
         var d = new Davranis();

@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Arayuz start-up (WPF application and window), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz başlatma (WPF uygulaması ve penceresi), PoligonKatip'in çağrılarından yazıldı.
 using System.IO;
 using System.Windows;
 using CY.Veri;
@@ -7,7 +7,7 @@ namespace CY.Arayuz;
 
 public static partial class Baslat
 {
-    /// <summary>Opens the database (args[0], else the user's local application data), runs first run / login and the main window; returns the exit code.</summary>
+    /// <summary>Veritabanını açar (args[0], yoksa kullanıcının yerel uygulama verisi), ilk kurulum / giriş ve ana pencereyi çalıştırır; çıkış kodunu döndürür.</summary>
     public static int Calistir(ArayuzSektoru sektor, string[] args)
     {
         string dosya = args.Length > 0 ? args[0]
@@ -15,10 +15,10 @@ public static partial class Baslat
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dosya))!);
         using var app = Ac(sektor, dosya);
         Gezgin.App = app;
-        // the dialogs before the main window must not end the application when they close
+        // ana pencereden önceki iletişim kutuları kapanınca uygulamayı sonlandırmamalı
         var uygulama = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         uygulama.Resources.MergedDictionaries.Add(Tema.Kaynaklar(sektor.Marka.Renk));
-        // a refused action outside KayitIslemleri.Dene: its message, and the window goes on
+        // KayitIslemleri.Dene dışında reddedilen bir işlem: mesajı gösterilir, pencere açık kalır
         uygulama.DispatcherUnhandledException += (_, e) =>
         {
             if (e.Exception is not Hata h) return;

@@ -1,26 +1,26 @@
-// Stand-in for the absent CY framework: CY.Arayuz document service, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz belge hizmeti, PoligonKatip'in çağrılarından yazıldı.
 using System.IO;
 using CY.Belge;
 using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>Makes documents and writes them as PDF files into <see cref="Klasor"/>.</summary>
+/// <summary>Belgeleri hazırlar ve PDF dosyası olarak <see cref="Klasor"/> içine yazar.</summary>
 public static class BelgeServisi
 {
-    /// <summary>Output folder (tests set a temporary one).</summary>
+    /// <summary>Çıktı klasörü (testler geçici bir klasör atar).</summary>
     public static string Klasor { get; set; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "PoligonKatip", "Belgeler");
 
     public static BelgeYazici Yazici(Uygulama app, string baslik, string altBaslik, string? belgeNo, DateTime tarih, bool yatay = false) =>
         new(app.Ayar("firma_adi", app.Marka.Ad)!, baslik, altBaslik, belgeNo, tarih) { Yatay = yatay };
 
-    /// <summary>A wide table: smaller type, columns sized by their text, at least <paramref name="varsayilanBoyut"/> points, scaled to the page.</summary>
+    /// <summary>Geniş bir tablo: küçük yazı, sütunlar metnine göre boyutlanır, en az <paramref name="varsayilanBoyut"/> nokta, sayfaya ölçeklenir.</summary>
     public static void TabloYaz(BelgeIcerigi b, IEnumerable<string> basliklar, IEnumerable<IReadOnlyList<string?>> satirlar,
         IEnumerable<int>? sayilar = null, IEnumerable<string?>? toplam = null, double varsayilanBoyut = 36) =>
         b.TabloEkle(basliklar, satirlar, sayilar, toplam, 7, varsayilanBoyut);
 
-    /// <summary>Writes the PDF into <see cref="Klasor"/>; returns its path.</summary>
+    /// <summary>PDF'i <see cref="Klasor"/> içine yazar; yolunu döndürür.</summary>
     public static string Kaydet(BelgeYazici b, string dosyaAdi)
     {
         string yol = Yol(dosyaAdi, ".pdf");
@@ -28,7 +28,7 @@ public static class BelgeServisi
         return yol;
     }
 
-    /// <summary>Writes document <paramref name="belge"/> (its d.BelgeYaz writer) for a record; returns the PDF path.</summary>
+    /// <summary>Bir kayıt için <paramref name="belge"/> belgesini (d.BelgeYaz yazıcısıyla) yazar; PDF yolunu döndürür.</summary>
     public static string Yaz(Uygulama app, string tablo, long id, string belge)
     {
         var k = app.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı.");
@@ -39,7 +39,7 @@ public static class BelgeServisi
         return Kaydet(b, belge + "-" + id);
     }
 
-    /// <summary>A path in <see cref="Klasor"/>; the file name is cleaned of characters a file system refuses.</summary>
+    /// <summary><see cref="Klasor"/> içinde bir yol; dosya adından dosya sisteminin kabul etmediği karakterler temizlenir.</summary>
     internal static string Yol(string dosyaAdi, string uzanti)
     {
         Directory.CreateDirectory(Klasor);

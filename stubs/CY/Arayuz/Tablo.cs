@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Arayuz table view (plain WPF Grid), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz tablo görünümü (düz WPF Grid), PoligonKatip'in çağrılarından yazıldı.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -6,13 +6,13 @@ using System.Windows.Media;
 
 namespace CY.Arayuz;
 
-/// <summary>A table column: header, right-aligned (numbers), width ("Auto", "*", "1.4*", "34"), minimum width, bold cells.</summary>
+/// <summary>Bir tablo sütunu: başlık, sağa yaslı (sayılar), genişlik ("Auto", "*", "1.4*", "34"), en az genişlik, kalın hücreler.</summary>
 public sealed record TabloSutunu(string Baslik, bool Sag = false, string Genislik = "Auto", double MinGenislik = 0, bool Kalin = false)
 {
     public TabloSutunu(string baslik, string genislik) : this(baslik, false, genislik) { }
 }
 
-/// <summary>A table on a Grid: cells are text, null, or live elements; an optional totals row; row click by index.</summary>
+/// <summary>Grid üzerinde bir tablo: hücreler metin, null ya da canlı öğe; isteğe bağlı toplam satırı; sıra numarasıyla satır tıklaması.</summary>
 public sealed class TabloGorunumu : ContentControl
 {
     private static readonly GridLengthConverter Uzunluk = new();
@@ -53,10 +53,10 @@ public sealed class TabloGorunumu : ContentControl
         Content = maksYukseklik is { } y ? new ScrollViewer { Content = _izgara, MaxHeight = y, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } : _izgara;
     }
 
-    /// <summary>Colours data row <paramref name="satir"/> (0-based), e.g. by d.SatirRengi.</summary>
+    /// <summary><paramref name="satir"/> veri satırını (0'dan başlar) boyar, ör. d.SatirRengi ile.</summary>
     public void SatirZemini(int satir, Brush firca) => _zeminler[satir].Background = firca;
 
-    /// <summary>Grid row of the cell a click landed in (-1 outside the cells).</summary>
+    /// <summary>Tıklamanın düştüğü hücrenin Grid satırı (hücrelerin dışında -1).</summary>
     private int SatirNo(DependencyObject? o)
     {
         while (o is not null)
@@ -68,7 +68,7 @@ public sealed class TabloGorunumu : ContentControl
         return -1;
     }
 
-    /// <summary>Adds a row; its background (under the cells, spanning the row) takes the clicks.</summary>
+    /// <summary>Bir satır ekler; zemini (hücrelerin altında, satır boyunca) tıklamaları alır.</summary>
     private Border Satir(IReadOnlyList<TabloSutunu> sutunlar, IEnumerable<object?> hucreler, Brush? renk, bool kalin, bool cizgi)
     {
         int r = _izgara.RowDefinitions.Count;

@@ -1,10 +1,10 @@
-// Stand-in for the absent CY framework: CY.Arayuz theme brushes and colour names, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz tema fırçaları ve renk adları, PoligonKatip'in çağrılarından yazıldı.
 using System.Windows;
 using System.Windows.Media;
 
 namespace CY.Arayuz;
 
-/// <summary>Colour names (mavi, yesil, kirmizi, sari, turuncu, mor, gri, ana) and the theme brushes the pages ask for by key.</summary>
+/// <summary>Renk adları (mavi, yesil, kirmizi, sari, turuncu, mor, gri, ana) ve sayfaların anahtarla istediği tema fırçaları.</summary>
 public static class Tema
 {
     private static readonly Dictionary<string, Color> Renkler = new()
@@ -20,30 +20,28 @@ public static class Tema
     public static Brush KartAlt { get; } = Firca(Renk("#f9fafb"));
     public static Brush Zemin { get; } = Firca(Renk("#f3f4f6"));
 
-    /// <summary>Brush of a colour name; unknown names are grey.</summary>
+    /// <summary>Bir renk adının fırçası; bilinmeyen adlar gridir.</summary>
     public static Brush Firca(string? ad) => Firca(RenkAl(ad));
 
-    /// <summary>Light tint of a colour name (badge and alert backgrounds).</summary>
+    /// <summary>Bir renk adının açık tonu (rozet ve uyarı zeminleri).</summary>
     public static Brush AcikFirca(string? ad) => Firca(Color.FromArgb(0x26, RenkAl(ad).R, RenkAl(ad).G, RenkAl(ad).B));
 
     public static Color RenkAl(string? ad) =>
         ad is not null && Renkler.TryGetValue(ad, out var r) ? r : ad is ['#', ..] ? Renk(ad) : Renkler["gri"];
 
-    /// <summary>The resources the window merges into the application (keys used by pages with SetResourceReference).</summary>
+    /// <summary>Pencerenin uygulamaya kattığı kaynaklar (sayfaların SetResourceReference ile kullandığı anahtarlar).</summary>
     public static ResourceDictionary Kaynaklar(string? anaRenk = null)
     {
         if (anaRenk is ['#', ..]) Renkler["ana"] = Renk(anaRenk);
         return new ResourceDictionary
         {
-            ["AccentBrush"] = Firca("ana"), ["AccentLightBrush"] = AcikFirca("ana"),
+            ["AccentBrush"] = Firca("ana"),
             ["DangerBrush"] = Firca("kirmizi"), ["DangerLightBrush"] = AcikFirca("kirmizi"),
-            ["SuccessBrush"] = Firca("yesil"), ["WarningBrush"] = Firca("sari"),
-            ["LineBrush"] = Cizgi, ["CardBrush"] = KartZemin, ["CardAltBrush"] = KartAlt,
-            ["TextBrush"] = Yazi, ["MutedBrush"] = Soluk, ["BackgroundBrush"] = Zemin,
+            ["LineBrush"] = Cizgi, ["CardAltBrush"] = KartAlt,
         };
     }
 
-    private static Color Renk(string hex) => (Color)ColorConverter.ConvertFromString(hex);
+    private static Color Renk(string onaltilik) => (Color)ColorConverter.ConvertFromString(onaltilik);
 
     private static Brush Firca(Color c)
     {

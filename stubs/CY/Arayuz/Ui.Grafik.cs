@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Arayuz charts drawn plainly with WPF shapes, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: WPF şekilleriyle sade çizilen CY.Arayuz grafikleri, PoligonKatip'in çağrılarından yazıldı.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -11,11 +11,11 @@ public static partial class Ui
 {
     private static readonly string[] Palet = ["mavi", "yesil", "turuncu", "mor", "sari", "kirmizi", "ana", "gri"];
 
-    /// <summary>A chart value as text; bicim: sayi, para.</summary>
+    /// <summary>Bir grafik değerinin metni; bicim: sayi, para.</summary>
     private static string Bicimle(double deger, string bicim) =>
         bicim == "para" ? Tr.ParaBicim((decimal)deger) : Tr.SayiBicim((decimal)deger);
 
-    /// <summary>Bars as rectangles, the value above and the label below each.</summary>
+    /// <summary>Dikdörtgen çubuklar; her birinin üstünde değeri, altında etiketi.</summary>
     public static UIElement CubukGrafik(IEnumerable<(string Etiket, double Deger)> veri, string bicim, double yukseklik, string renk)
     {
         var liste = veri.ToList();
@@ -43,7 +43,7 @@ public static partial class Ui
         return g;
     }
 
-    /// <summary>A donut of arc segments with the centre text and, with <paramref name="gosterge"/>, a legend.</summary>
+    /// <summary>Yay dilimlerinden bir halka; ortada metin ve <paramref name="gosterge"/> ise bir renk açıklaması.</summary>
     public static UIElement HalkaGrafik(IEnumerable<(string Etiket, double Deger)> veri, string merkezDeger, string merkezEtiket, double boyut, string bicim, bool gosterge)
     {
         var liste = veri.Where(v => v.Deger > 0).ToList();
@@ -80,7 +80,7 @@ public static partial class Ui
         return gosterge ? Yatay(0, halka, gostergeler) : halka;
     }
 
-    /// <summary>An area under a polyline, redrawn to the width; first and last labels below, the peak above.</summary>
+    /// <summary>Kırık çizginin altında bir alan, genişliğe göre yeniden çizilir; ilk ve son etiket altta, tepe değer üstte.</summary>
     public static UIElement AlanGrafik(IEnumerable<(string Etiket, double Deger)> veri, string bicim, double yukseklik, string renk, bool noktalar, string? altyazi)
     {
         var liste = veri.ToList();
@@ -91,16 +91,16 @@ public static partial class Ui
             tuval.Children.Clear();
             double w = tuval.ActualWidth, h = tuval.ActualHeight;
             if (liste.Count == 0 || w <= 0) return;
-            var noktaList = liste.Select((v, i) => new Point(liste.Count == 1 ? w / 2 : i * w / (liste.Count - 1), h - Math.Max(0, v.Deger) / enBuyuk * (h - 4))).ToList();
-            var alan = new Polygon { Fill = Tema.AcikFirca(renk), Points = new PointCollection(noktaList.Prepend(new Point(noktaList[0].X, h)).Append(new Point(noktaList[^1].X, h))) };
+            var noktaListesi = liste.Select((v, i) => new Point(liste.Count == 1 ? w / 2 : i * w / (liste.Count - 1), h - Math.Max(0, v.Deger) / enBuyuk * (h - 4))).ToList();
+            var alan = new Polygon { Fill = Tema.AcikFirca(renk), Points = new PointCollection(noktaListesi.Prepend(new Point(noktaListesi[0].X, h)).Append(new Point(noktaListesi[^1].X, h))) };
             tuval.Children.Add(alan);
-            tuval.Children.Add(new Polyline { Stroke = Tema.Firca(renk), StrokeThickness = 2, Points = new PointCollection(noktaList) });
+            tuval.Children.Add(new Polyline { Stroke = Tema.Firca(renk), StrokeThickness = 2, Points = new PointCollection(noktaListesi) });
             if (!noktalar) return;
-            for (int i = 0; i < noktaList.Count; i++)
+            for (int i = 0; i < noktaListesi.Count; i++)
             {
                 var e = new Ellipse { Width = 6, Height = 6, Fill = Tema.Firca(renk), ToolTip = liste[i].Etiket + ": " + Bicimle(liste[i].Deger, bicim) };
-                Canvas.SetLeft(e, noktaList[i].X - 3);
-                Canvas.SetTop(e, noktaList[i].Y - 3);
+                Canvas.SetLeft(e, noktaListesi[i].X - 3);
+                Canvas.SetTop(e, noktaListesi[i].Y - 3);
                 tuval.Children.Add(e);
             }
         };

@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Arayuz widget factory (plain WPF), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz bileşen fabrikası (düz WPF), PoligonKatip'in çağrılarından yazıldı.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -9,7 +9,7 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>Factories of the page widgets. Colours, button styles and icons are names (Tema, <see cref="Simge"/>).</summary>
+/// <summary>Sayfa bileşenlerinin fabrikaları. Renkler, buton stilleri ve simgeler adla verilir (Tema, <see cref="Simge"/>).</summary>
 public static partial class Ui
 {
     private static readonly Dictionary<string, string> Simgeler = new()
@@ -23,7 +23,7 @@ public static partial class Ui
         ["sertifika"] = "📜", ["sil"] = "🗑", ["takvim"] = "📅", ["uyari"] = "⚠", ["whatsapp"] = "💬", ["yazdir"] = "🖨",
     };
 
-    /// <summary>The short glyph of an icon name.</summary>
+    /// <summary>Bir simge adının kısa işareti.</summary>
     public static string Simge(string? ikon) => ikon is not null && Simgeler.TryGetValue(ikon, out var s) ? s : "•";
 
     private static string TurRengi(string tur) => tur switch { "hata" => "kirmizi", "uyari" => "turuncu", "basari" => "yesil", _ => "mavi" };
@@ -71,7 +71,7 @@ public static partial class Ui
         };
     }
 
-    /// <summary>A button; stil: ana, ikincil, hayalet, tehlike, basari.</summary>
+    /// <summary>Bir buton; stil: ana, ikincil, hayalet, tehlike, basari.</summary>
     public static Button Buton(string metin, string stil, string ikon, Action tiklaninca)
     {
         var icerik = Yatay(6, ikon.Length == 0 ? null : new TextBlock { Text = Simge(ikon) }, new TextBlock { Text = metin });
@@ -118,7 +118,7 @@ public static partial class Ui
         return kutu;
     }
 
-    /// <summary>Equal cells, as many columns (at most <paramref name="sutun"/>) as the width holds at <paramref name="minGenislik"/>.</summary>
+    /// <summary>Eşit hücreler; genişliğe <paramref name="minGenislik"/> ile sığdığı kadar sütun (en çok <paramref name="sutun"/>).</summary>
     public static UIElement DengeliIzgara(IEnumerable<UIElement> ogeler, int sutun = 4, double bosluk = 16, double minGenislik = 200)
     {
         var izgara = new UniformGrid { Margin = new(-bosluk / 2) };
@@ -140,7 +140,7 @@ public static partial class Ui
         Action<int>? satirTiklaninca = null, string? bosMetin = null) =>
         new(sutunlar.ToList(), satirlar, toplam, satirTiklaninca, bosMetin, true, null, true);
 
-    /// <summary>Label/value pairs; a value is text or an element.</summary>
+    /// <summary>Etiket/değer çiftleri; değer metin ya da bir öğedir.</summary>
     public static UIElement TanimListesi(params (string Etiket, object? Deger)[] satirlar)
     {
         var g = new Grid { ColumnDefinitions = { new() { Width = GridLength.Auto }, new() } };
@@ -161,7 +161,7 @@ public static partial class Ui
         return g;
     }
 
-    /// <summary>Fields on a six-column grid (Tam 6, Yarim 3, Ucte 2, IkiUcte 4), wrapping to a new row when full.</summary>
+    /// <summary>Altı sütunlu ızgarada alanlar (Tam 6, Yarim 3, Ucte 2, IkiUcte 4); satır dolunca yenisine geçer.</summary>
     public static UIElement Form(params (UIElement Alan, AlanGenisligi Genislik)[] alanlar)
     {
         var g = new Grid { Margin = new(0, 0, -12, 0) };
@@ -198,7 +198,7 @@ public static partial class Ui
         string? sonEk = null, decimal? minimum = null, decimal? maksimum = null) =>
         SonEkli(new SayiAlani(etiket, deger, ondalik, ipucu, zorunlu, aciklama, minimum, maksimum), sonEk);
 
-    /// <summary>A unit text after the field (e.g. "dk").</summary>
+    /// <summary>Alandan sonra bir birim metni (ör. "dk").</summary>
     private static T SonEkli<T>(T alan, string? sonEk) where T : GirdiAlani
     {
         if (!string.IsNullOrEmpty(sonEk) && alan.Content is StackPanel { Children.Count: > 0 } y)
@@ -225,7 +225,7 @@ public static partial class Ui
 
     public static OnayAlani OnayKutusu(string metin, bool deger = false, string? aciklama = null) => new(metin, deger, aciklama);
 
-    /// <summary>A badge: solid colour (dolu) or a light tint.</summary>
+    /// <summary>Bir rozet: düz renk (dolu) ya da açık ton.</summary>
     public static UIElement Rozet(string metin, string renk, bool dolu = false) => new Border
     {
         CornerRadius = new(10), Padding = new(8, 2, 8, 2), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
@@ -233,7 +233,7 @@ public static partial class Ui
         Child = new TextBlock { Text = metin, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = dolu ? Brushes.White : Tema.Firca(renk) },
     };
 
-    /// <summary>Badge of a choice value: label from <c>app.Goster</c>, colour from the schema's choice list.</summary>
+    /// <summary>Bir seçim değerinin rozeti: etiket <c>app.Goster</c>'den, renk şemanın seçenek listesinden.</summary>
     public static UIElement SecimRozeti(Uygulama app, string tablo, string alan, object? deger)
     {
         string metin = Cevir.Metin(deger);
@@ -241,7 +241,7 @@ public static partial class Ui
         return metin.Length == 0 ? Yazi("—", true, 13) : Rozet(app.Goster(tablo, alan, deger), secenek?.Renk ?? "gri", true);
     }
 
-    /// <summary>An alert box; tur: bilgi, uyari, hata, basari.</summary>
+    /// <summary>Bir uyarı kutusu; tur: bilgi, uyari, hata, basari.</summary>
     public static UIElement Uyari(string mesaj, string tur = "bilgi", string? baslik = null)
     {
         string renk = TurRengi(tur);
@@ -261,7 +261,7 @@ public static partial class Ui
     public static UIElement IkiSatir(string ust, string? alt) =>
         Dikey(1, Yazi(ust, false, 13), string.IsNullOrEmpty(alt) ? null : Yazi(alt, true, 11));
 
-    /// <summary>Empty state: icon, message, optional action.</summary>
+    /// <summary>Boş durum: simge, mesaj, isteğe bağlı eylem.</summary>
     public static UIElement Bos(string mesaj, string ikon, UIElement? eylem = null)
     {
         var simge = Yazi(Simge(ikon), true, 28);
@@ -281,7 +281,7 @@ public static partial class Ui
         FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = sar ? TextWrapping.Wrap : TextWrapping.NoWrap,
     };
 
-    /// <summary>A list row with a colour bar on the left, an element on the right and a click.</summary>
+    /// <summary>Solunda renk çubuğu, sağında bir öğe olan, tıklanabilen bir liste satırı.</summary>
     public static UIElement ListeOgesi(string baslik, string alt, string renk, UIElement? sag, Action? tiklaninca)
     {
         var d = new DockPanel();
@@ -304,7 +304,7 @@ public static partial class Ui
         return b;
     }
 
-    /// <summary>Inline text from strings, (text, bold) pairs and elements.</summary>
+    /// <summary>Metinlerden, (metin, kalın) çiftlerinden ve öğelerden satır içi yazı.</summary>
     public static UIElement ZenginYazi(params object[] parcalar)
     {
         var t = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Tema.Yazi };

@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Belge document content calls, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Belge belge içeriği çağrıları, PoligonKatip'in çağrılarından yazıldı.
 using System.Text;
 using MigraDocCore.DocumentObjectModel;
 using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
@@ -7,15 +7,15 @@ using QRCoder;
 
 namespace CY.Belge;
 
-/// <summary>The content calls of a document, kept in order; <see cref="BelgeYazici"/> lays them out on its pages.</summary>
+/// <summary>Bir belgenin içerik çağrıları, sırasıyla tutulur; <see cref="BelgeYazici"/> onları sayfalarına yerleştirir.</summary>
 public abstract class BelgeIcerigi
 {
     private readonly List<Action<Section>> _parcalar = [];
     private static readonly Color Gri = new(0x66, 0x66, 0x66), Cizgi = new(0xAA, 0xAA, 0xAA), Zemin = new(0xEE, 0xEE, 0xEE);
 
-    /// <summary>Usable page width in points, known when the pages are laid out.</summary>
+    /// <summary>Nokta cinsinden kullanılabilir sayfa genişliği; sayfalar yerleştirilirken belli olur.</summary>
     protected double Genislik { get; private set; }
-    /// <summary>Receipt roll: smaller type, boxes stacked.</summary>
+    /// <summary>Fiş rulosu: daha küçük yazı, kutular alt alta.</summary>
     protected abstract bool Dar { get; }
     private double Kucuk => Dar ? 6.5 : 7.5;
 
@@ -42,7 +42,7 @@ public abstract class BelgeIcerigi
         p.Format.Font.Color = Gri;
     });
 
-    /// <summary>A paragraph; <paramref name="kucuk"/> = small print; <paramref name="boyut"/> = font size in points (0: normal).</summary>
+    /// <summary>Bir paragraf; <paramref name="kucuk"/> = küçük yazı; <paramref name="boyut"/> = nokta cinsinden yazı boyutu (0: normal).</summary>
     public void Paragraf(string metin, Hiza hiza, bool kucuk, double boyut = 0) => _parcalar.Add(s =>
         Paragraf(s, metin, boyut > 0 ? boyut : kucuk ? Kucuk : 0).Format.Alignment = Yasla(hiza));
 
@@ -75,11 +75,11 @@ public abstract class BelgeIcerigi
 
     public void Kutu(string baslik, params string[] satirlar) => Kutular(new KutuIcerigi(baslik, satirlar));
 
-    /// <summary>A table; <paramref name="sayilar"/> = right-aligned numeric columns; <paramref name="toplam"/> = a bold totals row.</summary>
+    /// <summary>Bir tablo; <paramref name="sayilar"/> = sağa yaslı sayı sütunları; <paramref name="toplam"/> = kalın bir toplam satırı.</summary>
     public void Tablo(IEnumerable<string> basliklar, IEnumerable<IReadOnlyList<string?>> satirlar, IEnumerable<int>? sayilar = null,
         IEnumerable<string?>? toplam = null) => TabloEkle(basliklar, satirlar, sayilar, toplam, Dar ? 7 : 8, 0);
 
-    /// <summary>Columns sized by their longest text (at least <paramref name="enDar"/> points), scaled to the page width.</summary>
+    /// <summary>Sütunlar en uzun metinlerine göre boyutlanır (en az <paramref name="enDar"/> nokta), sayfa genişliğine ölçeklenir.</summary>
     internal void TabloEkle(IEnumerable<string> basliklar, IEnumerable<IReadOnlyList<string?>> satirlar, IEnumerable<int>? sayilar,
         IEnumerable<string?>? toplam, double boyut, double enDar)
     {
@@ -93,8 +93,8 @@ public abstract class BelgeIcerigi
             t.Format.Font.Size = boyut;
             t.Borders.Width = 0.4;
             t.Borders.Color = Cizgi;
-            // each column at least its longest word (a number: its whole line); the width left is shared by how much longer the
-            // columns' lines run; what is left after that goes to the widest column
+            // her sütun en az en uzun sözcüğü kadar (sayıysa bütün satırı kadar); kalan genişlik, sütunların satırları ne kadar
+            // uzun sürüyorsa o oranda paylaşılır; bundan da artan en geniş sütuna gider
             var metinler = bas.Select((b, i) => govde.Append(alt ?? []).Select(x => i < x.Count ? x[i] : null).Append(b).ToList()).ToList();
             double En(int harf) => harf * boyut * 0.64 + 7;
             var enAz = metinler.Select((m, i) => Math.Max(enDar, En(m.Max(x => Uzunluk(x, sag.Contains(i) ? '\n' : ' '))))).ToList();
@@ -116,7 +116,7 @@ public abstract class BelgeIcerigi
 
     public void TanimTablosu(params (string Etiket, string Deger)[] satirlar) => TanimTablosu(satirlar, Dar ? 1 : 2);
 
-    /// <summary>Label/value pairs, <paramref name="sutun"/> pairs on a row.</summary>
+    /// <summary>Etiket/değer çiftleri, bir satırda <paramref name="sutun"/> çift.</summary>
     public void TanimTablosu((string Etiket, string Deger)[] satirlar, int sutun) => _parcalar.Add(s =>
     {
         int n = Dar ? 1 : sutun;
@@ -201,7 +201,7 @@ public abstract class BelgeIcerigi
         p.Format.SpaceAfter = 8;
     });
 
-    /// <summary>A titled block of plain (unmarked) text.</summary>
+    /// <summary>Başlıklı bir düz (işaretlemesiz) metin bloğu.</summary>
     public void UzunMetin(string baslik, string metin) => _parcalar.Add(s =>
     {
         var b = Paragraf(s, baslik, 0);
@@ -211,10 +211,10 @@ public abstract class BelgeIcerigi
         Paragraf(s, BelgeBicim.Kacis(metin), 0);
     });
 
-    /// <summary>Vertical space in points.</summary>
+    /// <summary>Nokta cinsinden dikey boşluk.</summary>
     public void Bosluk(double yukseklik) => _parcalar.Add(s => Bosluk(s, yukseklik));
 
-    /// <summary>A QR code <paramref name="boyut"/> points wide.</summary>
+    /// <summary><paramref name="boyut"/> nokta genişliğinde bir karekod.</summary>
     public void Karekod(string veri, double boyut, Hiza hiza) => _parcalar.Add(s =>
     {
         using var uretec = new QRCodeGenerator();
@@ -229,7 +229,7 @@ public abstract class BelgeIcerigi
 
     public void SayfaSonu() => _parcalar.Add(s => s.AddPageBreak());
 
-    // ---- layout helpers
+    // ---- yerleşim yardımcıları
 
     private static ParagraphAlignment Yasla(Hiza h) =>
         h switch { Hiza.Ortala => ParagraphAlignment.Center, Hiza.IkiYana => ParagraphAlignment.Justify, _ => ParagraphAlignment.Left };
@@ -270,11 +270,11 @@ public abstract class BelgeIcerigi
         return r;
     }
 
-    /// <summary>Longest piece of a cell split at <paramref name="ayrac"/> (and line breaks), markup left out.</summary>
+    /// <summary>Hücrenin <paramref name="ayrac"/> (ve satır sonları) ile bölünmüş en uzun parçası, işaretleme sayılmaz.</summary>
     private static int Uzunluk(string? metin, char ayrac) =>
         (metin ?? "").Replace("**", "").Split([ayrac, '\n']).Max(x => x.Length);
 
-    /// <summary>Writes the markup: <c>**bold**</c>, <c>\n</c> line breaks, <c>\</c> escapes.</summary>
+    /// <summary>İşaretlemeyi yazar: <c>**kalın**</c>, <c>\n</c> satır sonu, <c>\</c> kaçış.</summary>
     private static void Yaz(Paragraph p, string metin)
     {
         bool kalin = false;

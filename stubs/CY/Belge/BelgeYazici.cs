@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Belge document writer (MigraDoc → PDF), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Belge belge yazıcısı (MigraDoc → PDF), PoligonKatip'in çağrılarından yazıldı.
 using System.Globalization;
 using System.IO;
 using MigraDocCore.DocumentObjectModel;
@@ -9,10 +9,10 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace CY.Belge;
 
-/// <summary>A document with its header (firm, title, subtitle, number, date), rendered to PDF.</summary>
+/// <summary>Üst bilgisiyle (firma, başlık, alt başlık, numara, tarih) bir belge; PDF olarak çizilir.</summary>
 public sealed class BelgeYazici(string firma, string baslik, string? altBaslik, string? belgeNo, DateTime tarih) : BelgeIcerigi
 {
-    /// <summary>DejaVu Sans where it is installed (Linux), else Arial (Windows); both carry the Turkish letters.</summary>
+    /// <summary>Kuruluysa DejaVu Sans (Linux), değilse Arial (Windows); ikisinde de Türkçe harfler var.</summary>
     private static readonly string Yazi = OperatingSystem.IsWindows() ? "Arial" : "DejaVu Sans";
 
     static BelgeYazici()
@@ -53,7 +53,7 @@ public sealed class BelgeYazici(string firma, string baslik, string? altBaslik, 
         return akis.ToArray();
     }
 
-    /// <summary>Letterhead on the first page; A4 pages also get a numbered footer.</summary>
+    /// <summary>İlk sayfada antet; A4 sayfalara ayrıca numaralı bir alt bilgi eklenir.</summary>
     private void Ust(Section s)
     {
         string tarih = Tarih.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
@@ -99,6 +99,6 @@ public sealed class BelgeYazici(string firma, string baslik, string? altBaslik, 
         alt.AddNumPagesField();
     }
 
-    /// <summary>Writes the PDF file.</summary>
+    /// <summary>PDF dosyasını yazar.</summary>
     public void Kaydet(string yol) => File.WriteAllBytes(yol, Pdf());
 }

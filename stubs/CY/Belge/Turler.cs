@@ -1,23 +1,23 @@
-// Stand-in for the absent CY framework: CY.Belge small document types, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Belge küçük belge türleri, PoligonKatip'in çağrılarından yazıldı.
 namespace CY.Belge;
 
-/// <summary>Paragraph / QR code alignment.</summary>
+/// <summary>Paragraf / karekod hizası.</summary>
 public enum Hiza { Sol, Ortala, IkiYana }
 
-/// <summary>Paper: A4 (default) or an 80 mm receipt roll.</summary>
+/// <summary>Kâğıt: A4 (varsayılan) ya da 80 mm fiş rulosu.</summary>
 public enum SayfaBoyutu { A4, Fis80 }
 
-/// <summary>One box of <see cref="BelgeIcerigi.Kutular"/>: a title and its lines (markup allowed).</summary>
+/// <summary><see cref="BelgeIcerigi.Kutular"/> için tek kutu: bir başlık ve satırları (işaretleme olabilir).</summary>
 public sealed class KutuIcerigi(string baslik, params string[] satirlar)
 {
     public string Baslik { get; } = baslik;
     public string[] Satirlar { get; } = satirlar;
 }
 
-/// <summary>One signature slot: title, name under it, a short line above the signature.</summary>
+/// <summary>Tek imza yeri: unvan, altında ad, imzanın üstünde kısa bir satır.</summary>
 public sealed record Imza(string Unvan, string? Ad = null, string? Aciklama = null);
 
-/// <summary>The document markup: <c>**bold**</c> and <c>\n</c> line breaks; <see cref="Kacis"/> makes user text literal.</summary>
+/// <summary>Belge işaretlemesi: <c>**kalın**</c> ve <c>\n</c> satır sonu; <see cref="Kacis"/> kullanıcı metnini olduğu gibi bırakır.</summary>
 public static class BelgeBicim
 {
     public static string Kacis(string metin) => metin.Replace("\\", "\\\\").Replace("*", "\\*");

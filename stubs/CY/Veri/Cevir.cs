@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: value conversion across the shapes a value takes (form, row, code), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: bir değerin aldığı biçimler (form, satır, kod) arasında dönüşüm, PoligonKatip'in çağrılarından yazıldı.
 using System.Globalization;
 
 namespace CY.Veri;
@@ -9,7 +9,7 @@ public static class Cevir
     private static readonly string[] TarihBicimleri =
         ["yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "dd.MM.yyyy", "dd.MM.yyyy HH:mm"];
 
-    /// <summary>Invariant text; "" for null. Dates as yyyy-MM-dd (with HH:mm:ss when they carry a time).</summary>
+    /// <summary>Kültürden bağımsız metin; null için "". Tarihler yyyy-MM-dd (saat taşıyorsa HH:mm:ss ile).</summary>
     public static string Metin(object? x) => x switch
     {
         null or DBNull => "",
@@ -54,10 +54,10 @@ public static class Cevir
         }
     }
 
-    /// <summary>Empty: null, blank text or a numeric zero (an unset id or amount).</summary>
+    /// <summary>Boş: null, boş metin ya da sayısal sıfır (atanmamış bir id ya da tutar).</summary>
     public static bool Bos(object? x) => NullVeyaBos(x) || (SayisalMi(Metin(x)) && Ondalik(x) == 0m);
 
-    /// <summary>Empty: null or blank text only (0 is a value).</summary>
+    /// <summary>Boş: yalnız null ya da boş metin (0 bir değerdir).</summary>
     public static bool NullVeyaBos(object? x) => x is null or DBNull || (x is string s && string.IsNullOrWhiteSpace(s));
 
     public static bool SayisalMi(string? x) => x is not null && SayiOku(x) is not null;
@@ -71,7 +71,7 @@ public static class Cevir
         _ => null,
     };
 
-    /// <summary>Equal across representations: 1 / 1L / "1" / 1.0 / true; null equals "".</summary>
+    /// <summary>Gösterimden bağımsız eşitlik: 1 / 1L / "1" / 1.0 / true; null, "" ile eşittir.</summary>
     public static bool AyniMi(object? a, object? b)
     {
         string ma = Metin(a), mb = Metin(b);

@@ -1,11 +1,11 @@
-// Stand-in for the absent CY framework: CY.Veri behaviour registry, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Veri davranış kaydı, PoligonKatip'in çağrılarından yazıldı.
 using System.Windows;
 using CY.Arayuz;
 using CY.Belge;
 
 namespace CY.Veri;
 
-/// <summary>What a sector registers: rules, hooks, pages, reports, documents, tiles, demo data and behaviour tests.</summary>
+/// <summary>Bir sektörün kaydettikleri: kurallar, kancalar, sayfalar, raporlar, belgeler, pano kutucukları, demo verisi ve davranış testleri.</summary>
 public sealed class Davranis
 {
     public delegate Kayit KaydetOnceIslem(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler);

@@ -1,7 +1,7 @@
-// Stand-in for the absent CY framework: random Turkish demo data from one fixed seed, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: tek sabit tohumdan rastgele Türkçe demo verisi, PoligonKatip'in çağrılarından yazıldı.
 namespace CY.Veri;
 
-/// <summary>Random demo data; one fixed seed, reset at each demo load, so the demo repeats exactly.</summary>
+/// <summary>Rastgele demo verisi; tek sabit tohum her demo yüklemesinde sıfırlanır, böylece demo aynen tekrarlanır.</summary>
 public static class Demo
 {
     private const int Tohum = 20260529;
@@ -32,7 +32,7 @@ public static class Demo
 
     public static string AdSoyad() => Ad() + " " + Soyad();
 
-    /// <summary>A T.C. kimlik no that passes the checksum.</summary>
+    /// <summary>Sağlama denetiminden geçen bir T.C. kimlik no.</summary>
     public static string Tckn()
     {
         var d = new int[11];
@@ -43,7 +43,7 @@ public static class Demo
         return string.Concat(d);
     }
 
-    /// <summary>A 10-digit tax number with the VKN check digit.</summary>
+    /// <summary>VKN kontrol basamağıyla 10 haneli bir vergi numarası.</summary>
     public static string Vkn()
     {
         var d = Enumerable.Range(0, 9).Select(_ => _r.Next(10)).ToArray();
@@ -67,12 +67,12 @@ public static class Demo
     public static string Adres(string il) =>
         $"{Sec(Mahalleler)} Mah. {Sec(Sokaklar)} Sok. No:{Sayi(1, 120)}/{Sayi(1, 20)} {(il == "Ankara" ? Sec(AnkaraIlceleri) : "Merkez")}/{il}";
 
-    /// <summary>A random integer in [min, max].</summary>
+    /// <summary>[min, max] aralığında rastgele bir tam sayı.</summary>
     public static long Sayi(long min, long max) => _r.NextInt64(min, max + 1);
 
     public static bool Olasilik(int yuzde) => _r.Next(100) < yuzde;
 
-    /// <summary>A random element; default when the list is empty.</summary>
+    /// <summary>Rastgele bir öğe; liste boşsa varsayılan değer.</summary>
     public static T Sec<T>(IReadOnlyList<T> liste) => liste.Count == 0 ? default! : liste[_r.Next(liste.Count)];
 
     private static string Rakam(int n) => string.Concat(Enumerable.Range(0, n).Select(_ => _r.Next(10)));

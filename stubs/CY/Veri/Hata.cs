@@ -1,13 +1,13 @@
-// Stand-in for the absent CY framework: CY.Veri errors and small option types, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Veri hataları ve küçük seçenek türleri, PoligonKatip'in çağrılarından yazıldı.
 namespace CY.Veri;
 
-/// <summary>A business-rule failure; its message is shown to the user.</summary>
+/// <summary>Bir iş kuralı ihlali; mesajı kullanıcıya gösterilir.</summary>
 public class Hata : Exception
 {
     public Hata(string mesaj) : base(mesaj) { }
 }
 
-/// <summary>A field validation failure.</summary>
+/// <summary>Bir alanın doğrulama hatası.</summary>
 public class DogrulamaHatasi : Hata
 {
     public string Alan { get; }
@@ -15,7 +15,7 @@ public class DogrulamaHatasi : Hata
     public DogrulamaHatasi(string alan, string mesaj) : base(mesaj) => Alan = alan;
 }
 
-/// <summary>Options of a save (hooks always run): Sessiz = no notification to the screens; Denetimsiz = no audit line.</summary>
+/// <summary>Kaydetme seçenekleri (kancalar her zaman çalışır): Sessiz = ekranlara bildirim yok; Denetimsiz = denetim satırı yok.</summary>
 public sealed class KaydetSecenek
 {
     public bool Sessiz { get; init; }
@@ -25,7 +25,7 @@ public sealed class KaydetSecenek
     public static KaydetSecenek DenetimsizSecenek { get; } = new() { Denetimsiz = true };
 }
 
-/// <summary>A list request; Adet 0 = no limit.</summary>
+/// <summary>Bir liste isteği; Adet 0 = sınır yok.</summary>
 public sealed class ListeIstegi
 {
     public int Adet { get; set; } = 50;
@@ -34,7 +34,7 @@ public sealed class ListeIstegi
     public Kosul? Kosul { get; set; }
 }
 
-/// <summary>Branding of the running sector.</summary>
+/// <summary>Çalışan sektörün markası.</summary>
 public sealed class Marka
 {
     public string Ad { get; init; } = "";

@@ -1,7 +1,7 @@
-// Stand-in for the absent CY framework: CY.Veri record bag and list filter, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Veri kayıt torbası ve liste süzgeci, PoligonKatip'in çağrılarından yazıldı.
 namespace CY.Veri;
 
-/// <summary>One row or form record: a string-keyed bag of values; an absent key reads as null.</summary>
+/// <summary>Bir satır ya da form kaydı: metin anahtarlı değer torbası; olmayan anahtar null okunur.</summary>
 public class Kayit : Dictionary<string, object?>
 {
     public Kayit() : base(StringComparer.Ordinal) { }
@@ -39,7 +39,7 @@ public class Kayit : Dictionary<string, object?>
     public Kayit Kopya() => new(this);
 }
 
-/// <summary>WHERE filter: key "alan" or "alan OP" (=, !=, &gt;, &gt;=, &lt;, &lt;=, ara); an array value means IN.</summary>
+/// <summary>WHERE süzgeci: anahtar "alan" ya da "alan OP" (=, !=, &gt;, &gt;=, &lt;, &lt;=, ara); dizi değer IN demektir.</summary>
 public class Kosul : Dictionary<string, object?>
 {
     public Kosul() : base(StringComparer.Ordinal) { }

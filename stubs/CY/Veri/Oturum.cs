@@ -1,10 +1,10 @@
-// Stand-in for the absent CY framework: the logged-in user and role permissions (app.Kimlik), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: oturum açmış kullanıcı ve rol izinleri (app.Kimlik), PoligonKatip'in çağrılarından yazıldı.
 namespace CY.Veri;
 
-/// <summary>The current session; no user logged in = system (everything allowed).</summary>
+/// <summary>Geçerli oturum; oturum açmış kullanıcı yoksa sistem (her şeye izin var).</summary>
 public sealed class Oturum(Sema sema)
 {
-    /// <summary>The sistem_kullanici row of the logged-in user, or null.</summary>
+    /// <summary>Oturum açmış kullanıcının sistem_kullanici satırı ya da null.</summary>
     public Kayit? Kullanici { get; private set; }
     public long KullaniciId => Kullanici?.Id ?? 0;
     public string? KullaniciAdSoyad => Kullanici?.MetinVeyaNull("ad");
@@ -14,7 +14,7 @@ public sealed class Oturum(Sema sema)
 
     public void OturumAc(Kayit kullanici) => Kullanici = kullanici;
 
-    /// <summary>Role permission: "oku" or "yaz" (yaz implies oku); "hepsi" allows all; a table not listed is closed.</summary>
+    /// <summary>Rol izni: "oku" ya da "yaz" (yaz, oku'yu da kapsar); "hepsi" her şeye izin verir; listede olmayan tablo kapalıdır.</summary>
     public bool Izin(string tablo, string islem)
     {
         if (Kullanici is null) return true;

@@ -1,7 +1,7 @@
-// Stand-in for the absent CY framework: the clock that can be frozen, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: dondurulabilen saat, PoligonKatip'in çağrılarından yazıldı.
 namespace CY.Veri;
 
-/// <summary>Current time; <see cref="Sabitle"/> freezes it until disposed (nested calls restore the outer value).</summary>
+/// <summary>Şimdiki zaman; <see cref="Sabitle"/> onu Dispose edilene dek dondurur (iç içe çağrılar dıştaki değeri geri getirir).</summary>
 public static class Saat
 {
     private static DateTime? _sabit;

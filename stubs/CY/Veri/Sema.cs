@@ -1,15 +1,15 @@
-// Stand-in for the absent CY framework: the schema model read from the sector's embedded schema JSON (format: see README).
+// Eksik CY çatısının yerine geçen parça: sektörün gömülü şema JSON'undan okunan şema modeli (biçim: README'ye bakın).
 namespace CY.Veri;
 
 public sealed class Sema
 {
-    /// <summary>Tables in file order.</summary>
+    /// <summary>Dosyadaki sırasıyla tablolar.</summary>
     public Dictionary<string, SemaTablo> Tablolar { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, SemaRol> Roller { get; } = new(StringComparer.Ordinal);
-    /// <summary>Titles of registered keys: documents, pages, reports.</summary>
+    /// <summary>Kayıtlı anahtarların başlıkları: belgeler, sayfalar, raporlar.</summary>
     public Dictionary<string, string> Basliklar { get; } = new(StringComparer.Ordinal);
 
-    /// <summary>The key's title; without one the key itself, readable: "gun-sonu" → "Gun sonu".</summary>
+    /// <summary>Anahtarın başlığı; başlık yoksa anahtarın kendisi, okunur hâlde: "gun-sonu" → "Gun sonu".</summary>
     public string Baslik(string anahtar) => Basliklar.TryGetValue(anahtar, out var b) ? b
         : anahtar.Length == 0 ? anahtar : char.ToUpperInvariant(anahtar[0]) + anahtar[1..].Replace('-', ' ').Replace('_', ' ');
 
@@ -28,7 +28,7 @@ public sealed class SemaTablo
     public string? KalemAnahtar { get; init; }
     public List<SemaIslem> Islemler { get; } = new();
     public List<string> Belgeler { get; } = new();
-    /// <summary>Fields in file order (without id, olusturma, guncelleme).</summary>
+    /// <summary>Dosyadaki sırasıyla alanlar (id, olusturma, guncelleme hariç).</summary>
     public List<SemaAlan> Alanlar { get; } = new();
 
     public SemaAlan? Alan(string ad) => Alanlar.Find(a => a.Ad == ad);
@@ -51,7 +51,7 @@ public sealed class SemaAlan
     public string? ToplamTablo { get; init; }
     public string? ToplamAlan { get; init; }
 
-    /// <summary>Callers never write it: a generated or summed column.</summary>
+    /// <summary>Çağıranlar hiç yazmaz: hesaplanan ya da toplanan bir sütun.</summary>
     public bool Turetilmis => Hesap is not null || ToplamTablo is not null;
 }
 
@@ -65,6 +65,6 @@ public sealed class SemaRol
     public string Ad { get; init; } = "";
     public bool Hepsi { get; init; }
     public bool Kisisel { get; init; }
-    /// <summary>table → "oku" or "yaz".</summary>
+    /// <summary>tablo → "oku" ya da "yaz".</summary>
     public Dictionary<string, string> Izin { get; } = new(StringComparer.Ordinal);
 }

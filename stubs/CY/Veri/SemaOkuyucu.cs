@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: reads the schema JSON (src/PoligonKatip.sema.json format), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: şema JSON'unu okur (src/PoligonKatip.sema.json biçimi), PoligonKatip'in çağrılarından yazıldı.
 using System.IO;
 using System.Text.Json;
 
@@ -60,7 +60,7 @@ public static class SemaOkuyucu
 
     private static bool Bool(JsonElement e, string ad) => e.TryGetProperty(ad, out var x) && x.ValueKind == JsonValueKind.True;
 
-    /// <summary>A JSON literal as a row value: text, long, decimal, or 1/0 for booleans.</summary>
+    /// <summary>Bir JSON değişmezi satır değeri olarak: metin, long, decimal ya da mantıksal değer için 1/0.</summary>
     private static object? Deger(JsonElement x) => x.ValueKind switch
     {
         JsonValueKind.String => x.GetString(),

@@ -1,10 +1,10 @@
-// Stand-in for the absent CY framework: Turkish formats and dates, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: Türkçe biçimler ve tarihler, PoligonKatip'in çağrılarından yazıldı.
 using System.Globalization;
 using System.Text;
 
 namespace CY.Veri;
 
-/// <summary>Dates travel as "yyyy-MM-dd", time stamps as "yyyy-MM-dd HH:mm:ss"; display forms are Turkish.</summary>
+/// <summary>Tarihler "yyyy-MM-dd", zaman damgaları "yyyy-MM-dd HH:mm:ss" olarak taşınır; gösterim biçimleri Türkçedir.</summary>
 public static class Tr
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -15,7 +15,7 @@ public static class Tr
 
     public static string Simdi() => Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv);
 
-    /// <summary>Adds days ("day"), weeks, months or years to a date; "" when it is not a date.</summary>
+    /// <summary>Bir tarihe gün ("day"), hafta, ay ya da yıl ekler; tarih değilse "".</summary>
     public static string TarihEkle(object? tarih, int miktar, string birim = "day")
     {
         if (Cevir.Tarih(tarih) is not { } t) return "";
@@ -28,7 +28,7 @@ public static class Tr
         }).ToString("yyyy-MM-dd", Inv);
     }
 
-    /// <summary>Days from a to b (0 when either is not a date).</summary>
+    /// <summary>a'dan b'ye gün sayısı (biri tarih değilse 0).</summary>
     public static int GunFarki(object? a, object? b) =>
         Cevir.Tarih(a) is { } x && Cevir.Tarih(b) is { } y ? (int)(y.Date - x.Date).TotalDays : 0;
 
@@ -36,24 +36,24 @@ public static class Tr
 
     public static string TarihSaatBicim(object? zaman) => Cevir.Tarih(zaman) is { } t ? t.ToString("dd.MM.yyyy HH:mm", Inv) : Cevir.Metin(zaman);
 
-    /// <summary>"29 Mayıs 2026", with the weekday "29 Mayıs 2026 Cuma".</summary>
+    /// <summary>"29 Mayıs 2026", haftanın günüyle "29 Mayıs 2026 Cuma".</summary>
     public static string TarihUzun(object? tarih, bool haftaGunu = false) =>
         Cevir.Tarih(tarih) is { } t ? t.ToString(haftaGunu ? "d MMMM yyyy dddd" : "d MMMM yyyy", TrKultur) : Cevir.Metin(tarih);
 
-    /// <summary>Grouped number: 1.234 / 1.234,50.</summary>
+    /// <summary>Basamakları gruplanmış sayı: 1.234 / 1.234,50.</summary>
     public static string SayiBicim(object? sayi, int basamak = 0) => Cevir.Ondalik(sayi).ToString("N" + basamak, TrKultur);
 
-    /// <summary>Number without trailing zeros: 12,5 / 1.200.</summary>
+    /// <summary>Sondaki sıfırları atılmış sayı: 12,5 / 1.200.</summary>
     public static string SayiKisa(object? sayi, int basamak = 2) =>
         Math.Round(Cevir.Ondalik(sayi), basamak).ToString("#,##0." + new string('#', basamak), TrKultur);
 
-    /// <summary>Money: 1.234,50 (with the sign when given: 1.234,50 ₺).</summary>
+    /// <summary>Para: 1.234,50 (simge verilirse onunla: 1.234,50 ₺).</summary>
     public static string ParaBicim(object? tutar, string? simge = null) =>
         Cevir.Ondalik(tutar).ToString("N2", TrKultur) + (string.IsNullOrEmpty(simge) ? "" : " " + simge);
 
     public static string Kisalt(string metin, int uzunluk) => metin.Length <= uzunluk ? metin : metin[..Math.Max(0, uzunluk - 1)].TrimEnd() + "…";
 
-    /// <summary>T.C. kimlik no checksum; an empty text counts as valid only when <paramref name="bosKabul"/>.</summary>
+    /// <summary>T.C. kimlik no sağlaması; boş metin yalnız <paramref name="bosKabul"/> ise geçerli sayılır.</summary>
     public static bool TcknGecerli(string tckn, bool bosKabul = true)
     {
         tckn = (tckn ?? "").Trim();
@@ -64,14 +64,14 @@ public static class Tr
         return ((tek * 7 - cift) % 10 + 10) % 10 == d[9] && d.Take(10).Sum() % 10 == d[10];
     }
 
-    /// <summary>"+90" form of a Turkish phone number.</summary>
+    /// <summary>Bir Türk telefon numarasının "+90" biçimi.</summary>
     public static string TelefonUluslararasi(string telefon)
     {
         var r = new string((telefon ?? "").Where(char.IsAsciiDigit).ToArray());
         return r.Length == 0 ? "" : r.StartsWith("90") && r.Length == 12 ? "+" + r : r.StartsWith('0') ? "+90" + r[1..] : r.Length == 10 ? "+90" + r : "+" + r;
     }
 
-    /// <summary>Display phone: 0532 123 45 67.</summary>
+    /// <summary>Gösterim için telefon: 0532 123 45 67.</summary>
     public static string TelefonBicim(string? telefon)
     {
         var r = new string((telefon ?? "").Where(char.IsAsciiDigit).ToArray());
@@ -80,7 +80,7 @@ public static class Tr
         return r.Length == 11 ? $"{r[..4]} {r[4..7]} {r[7..9]} {r[9..]}" : telefon ?? "";
     }
 
-    /// <summary>ASCII slug: Turkish letters folded, other characters replaced by the separator.</summary>
+    /// <summary>ASCII kısa ad: Türkçe harfler sadeleştirilir, öteki karakterlerin yerine ayraç konur.</summary>
     public static string KisaAdYap(string metin, string ayrac)
     {
         var sb = new StringBuilder();
@@ -98,7 +98,7 @@ public static class Tr
     private static readonly string[] Onlar = ["", "on", "yirmi", "otuz", "kırk", "elli", "altmış", "yetmiş", "seksen", "doksan"];
     private static readonly string[] Buyukler = ["", "bin", "milyon", "milyar", "trilyon"];
 
-    /// <summary>An amount in Turkish words: "bin iki yüz elli Türk lirası otuz kuruş".</summary>
+    /// <summary>Bir tutarın Türkçe yazıyla hâli: "bin iki yüz elli Türk lirası otuz kuruş".</summary>
     public static string Yaziyla(decimal tutar)
     {
         tutar = Math.Round(Math.Abs(tutar), 2);

@@ -39,16 +39,16 @@ public sealed partial class Uygulama : IDisposable
 
     public List<Kayit> Listele(string tablo, Kosul? kosul = null, string? siralama = null, int? adet = null, int baslangic = 0)
     {
-        var (where, p) = Where(kosul);
-        var limit = adet is > 0 ? $" LIMIT {adet} OFFSET {baslangic}" : baslangic > 0 ? $" LIMIT -1 OFFSET {baslangic}" : "";
-        return Db.Satirlar($"SELECT * FROM `{TabloAl(tablo).Ad}`{where} ORDER BY {(string.IsNullOrWhiteSpace(siralama) ? "`id`" : siralama)}{limit}", [.. p])
+        var (cumle, degerler) = KosulCumlesi(kosul);
+        var sinir = adet is > 0 ? $" LIMIT {adet} OFFSET {baslangic}" : baslangic > 0 ? $" LIMIT -1 OFFSET {baslangic}" : "";
+        return Db.Satirlar($"SELECT * FROM `{TabloAl(tablo).Ad}`{cumle} ORDER BY {(string.IsNullOrWhiteSpace(siralama) ? "`id`" : siralama)}{sinir}", [.. degerler])
             .Select(k => Sanalla(tablo, k)).ToList();
     }
 
     public long Say(string tablo, Kosul? kosul = null)
     {
-        var (where, p) = Where(kosul);
-        return Db.DegerTam($"SELECT COUNT(*) FROM `{TabloAl(tablo).Ad}`{where}", [.. p]);
+        var (cumle, degerler) = KosulCumlesi(kosul);
+        return Db.DegerTam($"SELECT COUNT(*) FROM `{TabloAl(tablo).Ad}`{cumle}", [.. degerler]);
     }
 
     public long Kaydet(string tablo, Kayit veri, IEnumerable<Kayit> kalemler) => Kaydet(tablo, veri, null, kalemler);
@@ -73,8 +73,12 @@ public sealed partial class Uygulama : IDisposable
             k["guncelleme"] = Tr.Simdi();
 
             var liste = kalemler as List<Kayit> ?? kalemler?.ToList();
+            if (liste is not null && t.KalemTablo is { } yt)
+                foreach (var r in liste.Where(r => r.Id == 0))
+                    foreach (var (a, v) in YeniKayitVarsayilanlari(yt)) r[a] ??= v;
             foreach (var once in Davranis.KaydetOnceler.GetValueOrDefault(tablo) ?? []) k = once(k, eski, this, liste);
 
+            ZorunlulariDenetle(t, k);
             foreach (var a in t.Alanlar.Where(a => a.Benzersiz && !Cevir.NullVeyaBos(k[a.Ad])))
                 if (Db.DegerTam($"SELECT COUNT(*) FROM `{tablo}` WHERE `{a.Ad}` = ? AND `id` != ?", k[a.Ad], eski?.Id ?? 0) > 0)
                     throw new Hata($"{a.Etiket} zaten kayıtlı: {Cevir.Metin(k[a.Ad])}");
@@ -161,6 +165,13 @@ public sealed partial class Uygulama : IDisposable
         return satir;
     }
 
+    /// <summary>Şemada zorunlu olup boş kalan ilk alan, etiketiyle bir DogrulamaHatasi olur.</summary>
+    private static void ZorunlulariDenetle(SemaTablo t, Kayit k)
+    {
+        if (t.Alanlar.Find(a => a.Zorunlu && a.OtomatikNo is null && Cevir.NullVeyaBos(k[a.Ad])) is { } a)
+            throw new DogrulamaHatasi(a.Ad, $"{a.Etiket} boş bırakılamaz.");
+    }
+
     /// <summary>Replaces a parent's child rows: rows with an id of this parent are updated, others inserted, the rest deleted.</summary>
     private void KalemleriYaz(SemaTablo kt, string anahtar, long ebeveyn, List<Kayit> liste)
     {
@@ -169,6 +180,7 @@ public sealed partial class Uygulama : IDisposable
         foreach (var r in liste)
         {
             r[anahtar] = ebeveyn;
+            ZorunlulariDenetle(kt, r);
             var satir = Sutunlar(kt, r);
             satir["guncelleme"] = Tr.Simdi();
             if (mevcut.Contains(r.Id))
@@ -186,7 +198,7 @@ public sealed partial class Uygulama : IDisposable
     }
 
     /// <summary>WHERE from a Kosul: "alan" (=), "alan OP" (!=, &gt;, &gt;=, &lt;, &lt;=), "alan ara" (contains); arrays mean IN; null means IS NULL.</summary>
-    internal static (string Sql, List<object?> P) Where(Kosul? kosul)
+    internal static (string Cumle, List<object?> Degerler) KosulCumlesi(Kosul? kosul)
     {
         var parcalar = new List<string>();
         var p = new List<object?>();

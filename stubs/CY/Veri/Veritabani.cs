@@ -1,11 +1,11 @@
-// Stand-in for the absent CY framework: raw SQL access to the SQLite file (app.Db), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: SQLite dosyasına ham SQL erişimi (app.Db), PoligonKatip'in çağrılarından yazıldı.
 using System.Globalization;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
 namespace CY.Veri;
 
-/// <summary>Raw SQL with "?" placeholders; rows come back as <see cref="Kayit"/> keyed by column alias.</summary>
+/// <summary>"?" yer tutuculu ham SQL; satırlar sütun takma adıyla anahtarlanmış <see cref="Kayit"/> olarak döner.</summary>
 public sealed class Veritabani : IDisposable
 {
     private int _derinlik;
@@ -43,7 +43,7 @@ public sealed class Veritabani : IDisposable
         return k.ExecuteNonQuery();
     }
 
-    /// <summary>Raw UPDATE of the given columns (no hooks); stamps guncelleme.</summary>
+    /// <summary>Verilen sütunlara ham UPDATE (kanca yok); guncelleme damgasını basar.</summary>
     public void Guncelle(string tablo, Kayit degerler, long id)
     {
         var d = new Kayit(degerler);
@@ -52,7 +52,7 @@ public sealed class Veritabani : IDisposable
         Sorgu($"UPDATE `{tablo}` SET {string.Join(", ", d.Keys.Select(a => $"`{a}` = ?"))} WHERE `id` = ?", [.. d.Values, id]);
     }
 
-    /// <summary>Raw INSERT of the given columns (no hooks, no stamps); returns the new id.</summary>
+    /// <summary>Verilen sütunlarla ham INSERT (kanca yok, damga yok); yeni id'yi döndürür.</summary>
     public long Ekle(string tablo, Kayit degerler)
     {
         var d = new Kayit(degerler);
@@ -61,10 +61,10 @@ public sealed class Veritabani : IDisposable
         return DegerTam("SELECT last_insert_rowid()");
     }
 
-    /// <summary>Transaction: commits, or rolls back and rethrows. Nested calls become savepoints.</summary>
+    /// <summary>İşlem (transaction): onaylar ya da geri alıp yeniden fırlatır. İç içe çağrılar kayıt noktası olur.</summary>
     public void Islem(Action islem) => KayitNoktasi(islem);
 
-    /// <summary>Savepoint: rolls back only this block on an exception and rethrows it.</summary>
+    /// <summary>Kayıt noktası: istisnada yalnız bu bloğu geri alır ve istisnayı yeniden fırlatır.</summary>
     public void KayitNoktasi(Action islem)
     {
         var ad = "kn" + (++_derinlik);
@@ -84,7 +84,7 @@ public sealed class Veritabani : IDisposable
 
     public void Dispose() => Baglanti.Dispose();
 
-    /// <summary>A value as SQLite stores it: bool 0/1, dates as text, numbers as long/double.</summary>
+    /// <summary>Bir değerin SQLite'ta saklandığı hâli: bool 0/1, tarihler metin, sayılar long/double.</summary>
     public static object Deger(object? x) => x switch
     {
         null or DBNull => DBNull.Value,
@@ -126,7 +126,7 @@ public sealed class Veritabani : IDisposable
         return k;
     }
 
-    /// <summary>Microsoft.Data.Sqlite refuses bare "?": numbers each one outside quotes as ?1, ?2, ...</summary>
+    /// <summary>Microsoft.Data.Sqlite yalın "?" kabul etmez: tırnak dışındaki her birini ?1, ?2, ... diye numaralar.</summary>
     private static string Numarala(string sql)
     {
         var sb = new StringBuilder(sql.Length + 16);
