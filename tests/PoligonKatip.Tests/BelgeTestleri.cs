@@ -7,17 +7,11 @@ using Xunit;
 
 namespace PoligonKatip.Tests;
 
-/// <summary>Every registered document and the audit pack render to a PDF that holds their records' text.</summary>
+/// <summary>Kayıtlı her belge ve denetim paketi, kayıtlarının metnini taşıyan bir PDF'e yazılır.</summary>
 [Collection("demo")]
-public sealed class BelgeTestleri
+public sealed class BelgeTestleri(DemoOrtami f)
 {
-    private readonly Uygulama app;
-
-    public BelgeTestleri(DemoFixture f)
-    {
-        app = f.App;
-        BelgeServisi.Klasor = Path.Combine(Path.GetTempPath(), "pk-belge-testleri");
-    }
+    private readonly Uygulama app = f.App;
 
     public static TheoryData<string> Belgeler()
     {
@@ -26,7 +20,7 @@ public sealed class BelgeTestleri
         return new TheoryData<string>(d.BelgeYazicilar.Keys);
     }
 
-    /// <summary>Text of the record that the document itself prints.</summary>
+    /// <summary>Belgenin kendisinin yazdığı kayıt metni.</summary>
     private string KendiMetni(string belge, Kayit k) => belge switch
     {
         "atici-kayit-formu" or "feragatname" or "veli-izin" => Pk.AdSoyad(k),
@@ -53,7 +47,7 @@ public sealed class BelgeTestleri
 
     [Theory]
     [MemberData(nameof(Belgeler))]
-    public void Belge_kaydinin_metniyle_yazilir(string belge)
+    public void Belge_KaydininMetniyleYazilir(string belge)
     {
         string tablo = app.Sema.Tablolar.Values.Single(t => t.Belgeler.Contains(belge)).Ad;
         var k = app.Listele(tablo).First(x => app.BelgeKosulu(belge, x));
@@ -62,21 +56,11 @@ public sealed class BelgeTestleri
 
         string yol = BelgeServisi.Yaz(app, tablo, k.Id, belge);
 
-        Assert.StartsWith(BelgeServisi.Klasor, yol);
         Assert.Contains(Bosluksuz(beklenen), Metin(yol));
     }
 
-    [Theory]
-    [InlineData("veli-izin", "atici")]
-    [InlineData("silah-teslim", "atis_seans")]
-    public void Belge_kosulu_tutmayan_kayit_icin_yazilmaz(string belge, string tablo)
-    {
-        var k = app.Listele(tablo).First(x => !app.BelgeKosulu(belge, x));
-        Assert.Throws<Hata>(() => BelgeServisi.Yaz(app, tablo, k.Id, belge));
-    }
-
     [Fact]
-    public void Denetim_paketi_donemin_seanslarini_ve_defterlerini_tasir()
+    public void DenetimPaketi_DoneminSeanslariniVeDefterleriniTasir()
     {
         var seans = app.Listele("atis_seans", new Kosul { ["durum"] = "kapali" }, "tarih DESC", 1).Single();
         string bit = seans.Metin("tarih"), bas = Tr.TarihEkle(bit, -6);

@@ -8,23 +8,22 @@ using Xunit;
 
 namespace PoligonKatip.Tests;
 
-/// <summary>One temporary database opened the way Baslat opens it, with the demo firm loaded and its first yonetici logged in.
-/// Shared by every test class through <c>[Collection("demo")]</c>, so the demo loads once.</summary>
-public sealed class DemoFixture : IDisposable
+/// <summary>Baslat'ın açtığı gibi açılmış geçici bir veritabanı: demo firma yüklü, ilk yönetici oturumda.
+/// Her test sınıfı <c>[Collection("demo")]</c> ile paylaşır; demo bir kez yüklenir.</summary>
+public sealed class DemoOrtami : IDisposable
 {
-    public DemoFixture()
+    public DemoOrtami()
     {
         Dosya = Path.Combine(Path.GetTempPath(), $"poligonkatip-test-{Guid.NewGuid():N}.db");
         Sektor = new PoligonKatipSektoru();
+        BelgeServisi.Klasor = Path.Combine(Path.GetTempPath(), "pk-belge-testleri");
         App = Baslat.Ac(Sektor, Dosya);
         App.DemoYukle(Sektor.DemoFirmaAdi);
-        Yonetici = App.Kimlik.Kullanici!;
     }
 
     public PoligonKatipSektoru Sektor { get; }
     public Uygulama App { get; }
     public string Dosya { get; }
-    public Kayit Yonetici { get; }
 
     public void Dispose()
     {
@@ -34,10 +33,10 @@ public sealed class DemoFixture : IDisposable
 }
 
 [CollectionDefinition("demo")]
-public sealed class DemoKoleksiyonu : ICollectionFixture<DemoFixture>;
+public sealed class DemoKoleksiyonu : ICollectionFixture<DemoOrtami>;
 
-/// <summary>The sector's registrations name UIElement in delegate types (d.DetayEk, d.PanoOzel), and the test host has no WPF
-/// assemblies: it gets a PresentationCore holding an empty UIElement, so those delegates can exist. No test draws a screen.</summary>
+/// <summary>Sektörün kayıtları temsilci türlerinde UIElement anar (d.DetayEk, d.PanoOzel), test ortamında ise WPF derlemeleri yok:
+/// bu temsilciler var olabilsin diye boş bir UIElement taşıyan bir PresentationCore verilir. Hiçbir test ekran çizmez.</summary>
 internal static class WpfYerine
 {
     [ModuleInitializer]

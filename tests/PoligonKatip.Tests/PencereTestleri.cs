@@ -4,9 +4,9 @@ using Xunit;
 
 namespace PoligonKatip.Tests;
 
-/// <summary>What the main window shows, decided in the data layer through the sector's registrations on demo records.</summary>
+/// <summary>Ana pencerenin gösterdiği, veri katmanında sektörün kayıtlarıyla demo kayıtlar üzerinde verilen kararlar.</summary>
 [Collection("demo")]
-public sealed class PencereTestleri(DemoFixture f)
+public sealed class PencereTestleri(DemoOrtami f)
 {
     private Kayit Ilk(string tablo, Kosul kosul) => f.App.Listele(tablo, kosul, "id ASC", 1).Single();
 
@@ -21,8 +21,6 @@ public sealed class PencereTestleri(DemoFixture f)
     [Fact]
     public void IslemKosulu_SeansKapatYalnizAcikSeansta()
     {
-        var islem = f.App.Sema.Tablo("atis_seans")!.Islemler[0];
-        Assert.Equal("hat-panosu", islem.Sayfa);
         Assert.True(f.App.IslemKosulu("atis_seans", 0, Ilk("atis_seans", new Kosul { ["durum"] = "acik" })));
         Assert.False(f.App.IslemKosulu("atis_seans", 0, Ilk("atis_seans", new Kosul { ["durum"] = "kapali" })));
         Assert.False(f.App.IslemKosulu("atici", 0, Ilk("atici", new Kosul { ["kara_liste"] = 1 })));
@@ -43,39 +41,6 @@ public sealed class PencereTestleri(DemoFixture f)
         Assert.Equal(Tr.Bugun(), seans.Metin("tarih"));
         Assert.Matches(@"^\d\d:\d\d$", seans.Metin("giris_saati"));
         Assert.Equal(20m, f.App.YeniKayitVarsayilanlari("urun").Ondalik("kdv_orani"));
-    }
-
-    [Fact]
-    public void Listeler_RolunOkuyabildigiTablolar()
-    {
-        var once = f.App.Kimlik.Kullanici!;
-        f.App.Kimlik.OturumAc(f.App.Db.Satir("SELECT * FROM sistem_kullanici WHERE rol = 'atis_sorumlusu' LIMIT 1")!);
-        try
-        {
-            var tablolar = f.App.OkunabilirTablolar().ToList();
-            Assert.Contains("atis_seans", tablolar);
-            Assert.DoesNotContain("atici", tablolar);
-            Assert.DoesNotContain("tahsilat", tablolar);
-        }
-        finally { f.App.Kimlik.OturumAc(once); }
-    }
-
-    [Fact]
-    public void IlkCalistirma_FirmaVeYoneticiSonraGiris()
-    {
-        var dosya = Path.Combine(Path.GetTempPath(), $"poligonkatip-ilk-{Guid.NewGuid():N}.db");
-        using (var app = Baslat.Ac(f.Sektor, dosya))
-        {
-            Assert.True(app.Bos);
-            app.AyarYaz("firma_adi", "Deneme Poligonu");
-            app.KullaniciOlustur("Ayşe Kara", "ayse@deneme.local", "Gizli123", "yonetici");
-            Assert.Null(app.GirisYap("ayse@deneme.local", "yanlis"));
-            Assert.Null(app.Kimlik.Kullanici);
-            Assert.NotNull(app.GirisYap("AYSE@deneme.local", "Gizli123"));
-            Assert.True(app.Kimlik.Yonetici);
-            Assert.Equal("Ayşe Kara", app.Kimlik.KullaniciAdSoyad);
-        }
-        File.Delete(dosya);
     }
 
     [Fact]

@@ -3,9 +3,9 @@ using Xunit;
 
 namespace PoligonKatip.Tests;
 
-/// <summary>Runs every behaviour test that PkTestler registers, by name, against the demo; each fails with its own Dogrula message.</summary>
+/// <summary>PkTestler'in kaydettiği her davranış testini adıyla demoda çalıştırır; her biri kendi Dogrula iletisiyle düşer.</summary>
 [Collection("demo")]
-public sealed class PkTestleri(DemoFixture f)
+public sealed class PkTestleri(DemoOrtami f)
 {
     public static TheoryData<string> Adlar()
     {
@@ -16,5 +16,5 @@ public sealed class PkTestleri(DemoFixture f)
 
     [Theory]
     [MemberData(nameof(Adlar))]
-    public void DavranisTesti(string ad) => f.App.Davranis.Testler.Single(t => t.Ad == ad).Govde(f.App);
+    public void DavranisTesti_Gecer(string ad) => f.App.Davranis.Testler.Single(t => t.Ad == ad).Govde(f.App);
 }

@@ -3,9 +3,9 @@ using Xunit;
 
 namespace PoligonKatip.Tests;
 
-/// <summary>The report figures the pages show (pure data: no WPF object is made).</summary>
+/// <summary>Sayfaların gösterdiği rapor rakamları (yalnız veri: WPF nesnesi yapılmaz).</summary>
 [Collection("demo")]
-public sealed class RaporTestleri(DemoFixture f)
+public sealed class RaporTestleri(DemoOrtami f)
 {
     private readonly string _bas = Pk.GunOnce(60), _bit = Tr.Bugun();
 

@@ -3,10 +3,10 @@ using Xunit;
 namespace PoligonKatip.Tests;
 
 [Collection("demo")]
-public sealed class VeriTestleri(DemoFixture f)
+public sealed class VeriTestleri(DemoOrtami f)
 {
     [Fact]
-    public void DemoYuklenir()
+    public void Demo_Yuklenir()
     {
         long Say(string sql) => f.App.Db.DegerTam(sql);
         Assert.True(f.App.Say("atici") >= 46);

@@ -8,7 +8,7 @@ namespace CY.Arayuz;
 /// <summary>Exports into <see cref="BelgeServisi.Klasor"/> (the real program asks where with a save dialog); returns the path.</summary>
 public static class DisaAktar
 {
-    public static string? Pdf(Uygulama app, BelgeYazici yazici, string dosyaAdi) => BelgeServisi.Kaydet(yazici, dosyaAdi);
+    public static string? Pdf(Uygulama app, BelgeYazici yazici, string dosyaAdi) => Bildir(app, BelgeServisi.Kaydet(yazici, dosyaAdi));
 
     /// <summary>An xlsx with one sheet: the header row, then the rows.</summary>
     public static string? Tablo(Uygulama app, string dosyaAdi, string sayfaAdi, IEnumerable<string> basliklar,
@@ -23,6 +23,13 @@ public static class DisaAktar
             return d;
         });
         MiniExcel.SaveAs(yol, veri, sheetName: sayfaAdi, overwriteFile: true);
+        return Bildir(app, yol);
+    }
+
+    /// <summary>Dosyanın yolu kullanıcıya bildirilir (pencerenin durum satırı).</summary>
+    private static string Bildir(Uygulama app, string yol)
+    {
+        app.Bildir("basari", "Dosya kaydedildi: " + yol);
         return yol;
     }
 }

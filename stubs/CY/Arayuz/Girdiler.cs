@@ -136,7 +136,7 @@ public sealed class SecimAlani : GirdiAlani
     public string? SeciliDeger => (_kutu.SelectedItem as ComboBoxItem)?.Tag as string;
 
     public SecimAlani(string? etiket, IEnumerable<SecimOgesi> ogeler, string? secili, string? ipucu, bool zorunlu)
-        : this(YeniKutu(ogeler, secili), etiket, ipucu, zorunlu) { }
+        : this(YeniKutu(ogeler, secili, ipucu), etiket, ipucu, zorunlu) { }
 
     private SecimAlani(ComboBox kutu, string? etiket, string? ipucu, bool zorunlu)
         : base(etiket, zorunlu, Ipuculu(kutu, ipucu, () => kutu.SelectedItem is null, g => kutu.SelectionChanged += (_, _) => g()))
@@ -145,9 +145,11 @@ public sealed class SecimAlani : GirdiAlani
         kutu.SelectionChanged += (_, _) => Degistir();
     }
 
-    private static ComboBox YeniKutu(IEnumerable<SecimOgesi> ogeler, string? secili)
+    private static ComboBox YeniKutu(IEnumerable<SecimOgesi> ogeler, string? secili, string? ipucu)
     {
         var kutu = new ComboBox { Padding = new(6, 3, 6, 3) };
+        // ipucu boş seçimin adıdır ("Üyeliksiz"): ilk öğe olur, değeri null
+        if (!string.IsNullOrEmpty(ipucu)) kutu.Items.Add(new ComboBoxItem { Content = ipucu, Tag = null });
         foreach (var o in ogeler)
         {
             var yazi = new TextBlock { Text = o.Etiket };

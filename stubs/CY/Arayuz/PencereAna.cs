@@ -47,15 +47,13 @@ internal sealed class PencereAna : Window
         _menu.SelectionChanged += (_, _) => { if (_menu.SelectedItem is ListBoxItem { Tag: Action ac }) ac(); };
         _durumSayaci.Tick += (_, _) => { _durum.Text = ""; _durumSayaci.Stop(); };
 
-        Gezgin.AcIslemi = (tablo, id) =>
-        {
-            // Ac returns nothing to its caller: a page it came from is redrawn here
-            if (Form(tablo, id, null) is not null && _gosterilen.StartsWith("s:", StringComparison.Ordinal)) _yenile?.Invoke();
-        };
+        Gezgin.AcIslemi = (tablo, id) => Form(tablo, id, null);
         Gezgin.YeniKayitIslemi = (tablo, degerler) => Form(tablo, null, degerler);
         Gezgin.DuzenleIslemi = (tablo, id) => Form(tablo, id, null) is not null;
         Gezgin.SayfaIslemi = (sayfa, p) =>
         {
+            // açık kayıt formları önce kapanır, sayfa arkada açılmasın
+            foreach (var f in Application.Current.Windows.OfType<PencereForm>().Reverse().ToList()) f.Close();
             _menu.SelectedIndex = -1;
             Sayfa(sayfa, p, null, null);
         };
@@ -90,7 +88,9 @@ internal sealed class PencereAna : Window
         Baslik("Raporlar");
         foreach (var r in d.Raporlar.Keys) Oge(Ad(r), () => Sayfa(r, null, null, null));
         Baslik("Listeler");
-        foreach (var t in _app.OkunabilirTablolar()) Oge(_app.Sema.Tablo(t)!.Baslik, () => Liste(t));
+        var kalemTablolari = _app.Sema.Tablolar.Values.Select(x => x.KalemTablo).ToHashSet();
+        foreach (var t in _app.OkunabilirTablolar().Where(t => !kalemTablolari.Contains(t))) Oge(_app.Sema.Tablo(t)!.Baslik, () => Liste(t));
+        if (_app.Kimlik.Yonetici) Oge(Ui.Simge("kullanici") + " Kullanıcılar", Kullanicilar);
         var senaryolar = _sektor.EkranSenaryolari(_app).ToList();
         if (senaryolar.Count > 0) Baslik("Ekran senaryoları");
         foreach (var e in senaryolar)
@@ -180,7 +180,7 @@ internal sealed class PencereAna : Window
     {
         var t = _app.Sema.Tablo(tablo)!;
         var sanallar = _app.Davranis.Sanallar.Keys.Where(k => k.Tablo == tablo).Select(k => k.Alan).ToList();
-        var sutunlar = t.Alanlar.Select(a => new TabloSutunu(a.Etiket, a.Tip != "TEXT" && a.Secenekler is null && a.Bag is null && a.Bicim != "evet"))
+        var sutunlar = t.Alanlar.Select(a => new TabloSutunu(a.Etiket, a.Tip != "TEXT" && a.Secenekler is null && a.Bag is null && a.Bicim is not ("evet" or "kullanici")))
             .Concat(sanallar.Select(s => new TabloSutunu(Ad(s)))).ToList();
         var araAlan = Regex.Match(t.Gorunum, @"\{(\w+)\}") is { Success: true } m ? m.Groups[1].Value : null;
         var filtre = Ui.Metin(null, null, araAlan is null ? null : "Ara: " + (t.Alan(araAlan)?.Etiket ?? araAlan));
@@ -210,6 +210,7 @@ internal sealed class PencereAna : Window
                 return a.Bicim switch
                 {
                     "evet" => Cevir.Tam(v) != 0 ? "Evet" : "",
+                    "kullanici" => _app.KullaniciAdi(Cevir.Tam(v)) ?? "",
                     "tarih" => Tr.TarihBicim(v),
                     "para" => Tr.ParaBicim(v),
                     _ => _app.KvkkMetin(tablo, a.Ad, Cevir.Metin(v)),
@@ -238,6 +239,32 @@ internal sealed class PencereAna : Window
         Goster("t:" + tablo, new DockPanel { Children = { ust, kaydirici } }, false, Doldur);
     }
 
+    // ---- kullanıcılar ---------------------------------------------------------------------------------
+
+    /// <summary>Yalnız yönetici: yeni giriş kullanıcısı (ad, e-posta, şifre, şemadaki rollerden biri) ve firmanın kullanıcıları.</summary>
+    private void Kullanicilar()
+    {
+        var ad = Ui.Metin("Ad soyad", null, null, true);
+        var posta = Ui.Metin("E-posta", null, null, true);
+        var sifre = new PasswordBox { Padding = new(4, 3, 4, 3) };
+        var rol = Ui.Secim("Rol", _app.Sema.Roller.Values.Select(r => new SecimOgesi(r.Kod, r.Ad)), null, null, true);
+        var ekle = Ui.Buton("Kullanıcı ekle", "ana", "ekle", () =>
+        {
+            if (KayitIslemleri.Dene(_app, () =>
+                {
+                    if (ad.Deger.Trim().Length == 0 || posta.Deger.Trim().Length == 0 || sifre.Password.Length == 0 || rol.SeciliDeger is null)
+                        throw new Hata("Ad soyad, e-posta, şifre ve rol gerekli.");
+                    _app.KullaniciOlustur(ad.Deger, posta.Deger, sifre.Password, rol.SeciliDeger);
+                })) Kullanicilar();
+        });
+        var satirlar = _app.Kullanicilar().Select(k => (IEnumerable<object?>)[k.Metin("ad"), k.Metin("eposta"), _app.Sema.Roller.GetValueOrDefault(k.Metin("rol"))?.Ad ?? k.Metin("rol")]);
+        Goster("kullanicilar", Ui.Dikey(16, Ui.Yazi("Kullanıcılar", false, 20, true),
+            Ui.Kart(Ui.Dikey(10, Ui.Form((ad, AlanGenisligi.Yarim), (posta, AlanGenisligi.Yarim), (PencereGiris.Etiketli("Şifre *", sifre), AlanGenisligi.Yarim),
+                (rol, AlanGenisligi.Yarim)), ekle), "Yeni kullanıcı"),
+            Ui.Kart(Ui.Tablo([new TabloSutunu("Ad soyad"), new TabloSutunu("E-posta"), new TabloSutunu("Rol")], satirlar.ToList(), null, null, "Kullanıcı yok."), "Firmanın kullanıcıları")),
+            true, Kullanicilar);
+    }
+
     // ---- record form, notices ----------------------------------------------------------------------
 
     private long? Form(string tablo, long? id, Kayit? degerler)
@@ -246,10 +273,10 @@ internal sealed class PencereAna : Window
         return f.ShowDialog() == true ? f.KayitId : null;
     }
 
-    /// <summary>KayitIslemleri.Duyur: the list of that table and the dashboard redraw.</summary>
+    /// <summary>KayitIslemleri.Duyur: the list of that table, the dashboard or the page on show redraws.</summary>
     private void Degisti(string tablo, long id)
     {
-        if (_gosterilen == "t:" + tablo || _gosterilen == "pano") _yenile?.Invoke();
+        if (_gosterilen == "t:" + tablo || _gosterilen == "pano" || _gosterilen.StartsWith("s:", StringComparison.Ordinal)) _yenile?.Invoke();
     }
 
     private void Bildir(string tur, string mesaj)

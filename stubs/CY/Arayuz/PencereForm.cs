@@ -74,6 +74,7 @@ internal sealed class PencereForm : Window
             }
             foreach (var belge in _t.Belgeler.Where(bl => app.BelgeKosulu(bl, kayit)))
                 Ekle(butonlar, Ui.Buton(app.Sema.Baslik(belge), "hayalet", "yazdir", () => Gezgin.Yazdir(tablo, kid, belge)));
+            if (app.Kimlik.Izin(tablo, "yaz")) Ekle(butonlar, Ui.Buton("Sil", "tehlike", "sil", Sil));
         }
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", Kaydet);
         kaydet.IsEnabled = app.Kimlik.Izin(tablo, "yaz");
@@ -119,7 +120,7 @@ internal sealed class PencereForm : Window
             o.VerticalAlignment = VerticalAlignment.Bottom;
             g = (o, () => o.Deger ? 1L : 0L);
         }
-        else if (a.Secenekler is not null || a.Bag is not null)
+        else if (a.Secenekler is not null || a.Bag is not null || a.Bicim == "kullanici")
         {
             var s = Ui.Secim(a.Etiket, Secenekler(a), metin, null, a.Zorunlu);
             g = (s, () => Donustur(a, s.SeciliDeger));
@@ -146,6 +147,7 @@ internal sealed class PencereForm : Window
     /// <summary>Choice list of a field: the schema's choices, or the display names of the linked table's rows; an empty first item.</summary>
     private List<SecimOgesi> Secenekler(SemaAlan a) => a.Secenekler is { } s
         ? [Bos, .. s.Select(x => new SecimOgesi(x.Deger, x.Etiket, x.Renk))]
+        : a.Bicim == "kullanici" ? [Bos, .. _app.Kullanicilar().Select(k => new SecimOgesi(k.Id.ToString(CultureInfo.InvariantCulture), k.Metin("ad")))]
         : [Bos, .. _app.Listele(a.Bag!).Select(k => new SecimOgesi(k.Id.ToString(CultureInfo.InvariantCulture), _app.GorunumAdi(a.Bag!, k)))];
 
     /// <summary>Text from a control or grid cell as the field's value: null when empty, a number for INTEGER/REAL.</summary>
@@ -202,6 +204,14 @@ internal sealed class PencereForm : Window
             foreach (var a in _kalemAlanlari.Where(a => !a.Turetilmis)) k[a.Ad] = Donustur(a, r[a.Ad]);
             return k;
         }).ToList();
+    }
+
+    /// <summary>Sorup KayitIslemleri.Dene içinde siler (SilOnce reddederse form açık kalır); sonra değişikliği duyurup kapanır.</summary>
+    private void Sil()
+    {
+        if (!Ileti.Sor($"{Title} silinsin mi?", "Kaydı sil", "Sil", "Vazgeç") || !KayitIslemleri.Dene(_app, () => _app.Sil(_t.Ad, _id!.Value))) return;
+        KayitIslemleri.Duyur(_t.Ad, _id!.Value);
+        Close();
     }
 
     /// <summary>Saves inside KayitIslemleri.Dene (a refusal keeps the form open), then announces the change and closes.</summary>

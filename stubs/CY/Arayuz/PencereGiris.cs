@@ -114,5 +114,5 @@ internal static class PencereGiris
 
     private static TextBlock UyariYazisi() => new() { Foreground = Tema.Firca("kirmizi"), TextWrapping = TextWrapping.Wrap };
 
-    private static UIElement Etiketli(string etiket, UIElement kontrol) => Ui.Dikey(3, Ui.Yazi(etiket, true, 12), kontrol);
+    internal static UIElement Etiketli(string etiket, UIElement kontrol) => Ui.Dikey(3, Ui.Yazi(etiket, true, 12), kontrol);
 }

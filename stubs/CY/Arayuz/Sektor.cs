@@ -49,11 +49,6 @@ public sealed class SayfaBaglami
     {
         var sonuc = new Dictionary<string, string?>();
         if (nesne is null) return sonuc;
-        if (nesne is IEnumerable<KeyValuePair<string, string?>> hazir)
-        {
-            foreach (var (k, v) in hazir) sonuc[k] = v;
-            return sonuc;
-        }
         foreach (var p in nesne.GetType().GetProperties())
             sonuc[p.Name] = Cevir.Metin(p.GetValue(nesne)) is { Length: > 0 } m ? m : null;
         return sonuc;

@@ -52,6 +52,9 @@ public sealed partial class Uygulama
 
     public string? KullaniciAdi(long kullaniciId) => Db.DegerMetin("SELECT `ad` FROM `sistem_kullanici` WHERE `id` = ?", kullaniciId);
 
+    /// <summary>Firmanın giriş kullanıcıları (ad, e-posta, rol), ada göre.</summary>
+    public List<Kayit> Kullanicilar() => Db.Satirlar("SELECT `id`, `ad`, `eposta`, `rol` FROM `sistem_kullanici` ORDER BY `ad`");
+
     /// <summary>Creates a login user (password stored as a salted PBKDF2 hash); returns its id.</summary>
     public long KullaniciOlustur(string adSoyad, string eposta, string sifre, string rol)
     {
