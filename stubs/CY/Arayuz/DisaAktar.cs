@@ -1,16 +1,16 @@
-// Stand-in for the absent CY framework: CY.Arayuz file export, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz dosyaya dışa aktarma, PoligonKatip'in çağrılarından yazıldı.
 using CY.Belge;
 using CY.Veri;
 using MiniExcelLibs;
 
 namespace CY.Arayuz;
 
-/// <summary>Exports into <see cref="BelgeServisi.Klasor"/> (the real program asks where with a save dialog); returns the path.</summary>
+/// <summary><see cref="BelgeServisi.Klasor"/> içine aktarır (gerçek program yeri bir kaydetme penceresiyle sorar); yolu döndürür.</summary>
 public static class DisaAktar
 {
     public static string? Pdf(Uygulama app, BelgeYazici yazici, string dosyaAdi) => Bildir(app, BelgeServisi.Kaydet(yazici, dosyaAdi));
 
-    /// <summary>An xlsx with one sheet: the header row, then the rows.</summary>
+    /// <summary>Tek sayfalı bir xlsx: başlık satırı, sonra satırlar.</summary>
     public static string? Tablo(Uygulama app, string dosyaAdi, string sayfaAdi, IEnumerable<string> basliklar,
         IEnumerable<IReadOnlyList<object?>> satirlar)
     {

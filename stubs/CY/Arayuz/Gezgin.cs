@@ -1,22 +1,22 @@
-// Stand-in for the absent CY framework: CY.Arayuz navigation, save helper and dialogs; the main window fills the hooks, plain WPF otherwise.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz gezinme, kaydetme yardımcısı ve iletişim kutuları; kancaları ana pencere doldurur, gerisi düz WPF, PoligonKatip'in çağrılarından yazıldı.
 using System.Diagnostics;
 using System.Windows;
 using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>Navigation the pages call; the main window sets <see cref="App"/> and the hooks.</summary>
+/// <summary>Sayfaların çağırdığı gezinme; <see cref="App"/>'i ve kancaları ana pencere atar.</summary>
 public static class Gezgin
 {
     public static Uygulama? App { get; set; }
 
-    /// <summary>Opens a record's form (table, id).</summary>
+    /// <summary>Bir kaydın formunu açar (tablo, id).</summary>
     public static Action<string, long>? AcIslemi { get; set; }
-    /// <summary>Shows a registered page with its parameters.</summary>
+    /// <summary>Kayıtlı bir sayfayı parametreleriyle gösterir.</summary>
     public static Action<string, Dictionary<string, string?>>? SayfaIslemi { get; set; }
-    /// <summary>New-record form pre-filled with the given values; the new id, null if cancelled.</summary>
+    /// <summary>Verilen değerlerle önceden doldurulmuş yeni kayıt formu; yeni id, vazgeçilirse null.</summary>
     public static Func<string, Kayit, long?>? YeniKayitIslemi { get; set; }
-    /// <summary>Edit dialog; true when saved.</summary>
+    /// <summary>Düzenleme iletişim kutusu; kaydedilirse true.</summary>
     public static Func<string, long, bool>? DuzenleIslemi { get; set; }
 
     public static void Ac(string tablo, long id) => AcIslemi?.Invoke(tablo, id);
@@ -27,14 +27,14 @@ public static class Gezgin
 
     public static bool Duzenle(string tablo, long id) => DuzenleIslemi?.Invoke(tablo, id) ?? false;
 
-    /// <summary>Writes document <paramref name="belge"/> of the record to PDF and opens it with the shell.</summary>
+    /// <summary>Kaydın <paramref name="belge"/> belgesini PDF'e yazar ve sistem kabuğuyla açar.</summary>
     public static void Yazdir(string tablo, long id, string belge)
     {
         var app = App ?? throw new InvalidOperationException("Gezgin.App atanmadı.");
         KayitIslemleri.Dene(app, () => Process.Start(new ProcessStartInfo(BelgeServisi.Yaz(app, tablo, id, belge)) { UseShellExecute = true }));
     }
 
-    /// <summary>An anonymous object's properties as record values (kept as they are).</summary>
+    /// <summary>Anonim bir nesnenin özellikleri, kayıt değerleri olarak (olduğu gibi tutulur).</summary>
     public static Kayit Degerler(object? nesne)
     {
         var k = new Kayit();
@@ -46,13 +46,13 @@ public static class Gezgin
 
 public static class KayitIslemleri
 {
-    /// <summary>Shows a refused save's message; a message box when the window sets none.</summary>
+    /// <summary>Reddedilen bir kaydetmenin mesajını gösterir; pencere atamadıysa mesaj kutusu çıkar.</summary>
     public static Action<string>? HataGosterici { get; set; }
 
-    /// <summary>Records of a table changed (id 0 = unspecified): open views refresh.</summary>
+    /// <summary>Bir tablonun kayıtları değişti (id 0 = belirsiz): açık görünümler yenilenir.</summary>
     public static event Action<string, long>? Degisti;
 
-    /// <summary>Runs <paramref name="islem"/>; on <see cref="Hata"/> shows its message and returns false.</summary>
+    /// <summary><paramref name="islem"/>'i çalıştırır; <see cref="Hata"/> olursa mesajını gösterip false döndürür.</summary>
     public static bool Dene(Uygulama app, Action islem)
     {
         try
@@ -73,14 +73,14 @@ public static class KayitIslemleri
 
 public static class Ileti
 {
-    /// <summary>Yes/no question with the given button texts; a message box when the window sets none.</summary>
+    /// <summary>Verilen buton metinleriyle evet/hayır sorusu; pencere atamadıysa mesaj kutusu çıkar.</summary>
     public static Func<string, string, string, string, bool>? SorIslemi { get; set; }
 
     public static bool Sor(string mesaj, string baslik, string evet, string hayir) =>
         SorIslemi?.Invoke(mesaj, baslik, evet, hayir)
         ?? MessageBox.Show(mesaj + "\n\n" + evet + " / " + hayir + "?", baslik, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
-    public static void Baglanti(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+    public static void Baglanti(string adres) => Process.Start(new ProcessStartInfo(adres) { UseShellExecute = true });
 
     public static void Kopyala(string metin, string bildirim)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Arayuz input widgets (plain WPF), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz girdi bileşenleri (düz WPF), PoligonKatip'in çağrılarından yazıldı.
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -7,12 +7,12 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>Column span of a field in <see cref="Ui.Form"/> (of six).</summary>
+/// <summary>Bir alanın <see cref="Ui.Form"/> içinde kapladığı sütun sayısı (altı sütundan).</summary>
 public enum AlanGenisligi { Tam, Yarim, Ucte, UcteBir = Ucte, IkiUcte }
 
 public sealed record SecimOgesi(string Deger, string Etiket, string? Renk = null);
 
-/// <summary>Base of the input widgets: the label over the control, an optional note under it.</summary>
+/// <summary>Girdi bileşenlerinin tabanı: kontrolün üstünde etiket, altında isteğe bağlı bir not.</summary>
 public abstract class GirdiAlani : ContentControl
 {
     public event EventHandler? Degisti;
@@ -34,7 +34,7 @@ public abstract class GirdiAlani : ContentControl
 
     protected void Degistir() => Degisti?.Invoke(this, EventArgs.Empty);
 
-    /// <summary>The control with a muted hint shown while it is empty.</summary>
+    /// <summary>Boşken soluk bir ipucu gösteren kontrol.</summary>
     protected static UIElement Ipuculu(Control kontrol, string? ipucu, Func<bool> bos, Action<Action> degisince)
     {
         if (string.IsNullOrEmpty(ipucu)) return kontrol;
@@ -74,7 +74,7 @@ public class MetinAlani : GirdiAlani
     };
 }
 
-/// <summary>A number box: accepts "1234,5" or "1234.5"; the value is rounded to the digits and kept within the bounds.</summary>
+/// <summary>Sayı kutusu: "1234,5" ya da "1234.5" kabul eder; değer basamak sayısına yuvarlanır ve sınırlar içinde tutulur.</summary>
 public class SayiAlani : GirdiAlani
 {
     private readonly TextBox _kutu;
@@ -166,7 +166,7 @@ public sealed class SecimAlani : GirdiAlani
     }
 }
 
-/// <summary>The check box <see cref="Ui.OnayKutusu"/> returns.</summary>
+/// <summary><see cref="Ui.OnayKutusu"/>'nun döndürdüğü onay kutusu.</summary>
 public sealed class OnayAlani : GirdiAlani
 {
     private readonly CheckBox _kutu;
@@ -184,12 +184,12 @@ public sealed class OnayAlani : GirdiAlani
     }
 }
 
-/// <summary>Field helpers without WPF.</summary>
+/// <summary>WPF'siz alan yardımcıları.</summary>
 public static class Alan
 {
     private static readonly string[] Bicimler = ["dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd"];
 
-    /// <summary>User or URL date text (dd.MM.yyyy, d.M.yyyy, yyyy-MM-dd, "bugün", "dün") as yyyy-MM-dd; null if it is not a date.</summary>
+    /// <summary>Kullanıcıdan ya da URL'den gelen tarih metni (dd.MM.yyyy, d.M.yyyy, yyyy-MM-dd, "bugün", "dün") yyyy-MM-dd olarak; tarih değilse null.</summary>
     public static string? TarihCoz(string? metin)
     {
         string m = (metin ?? "").Trim().ToLower(Tr.TrKultur);

@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Arayuz main window (navigation, dashboard, pages, table lists), plain WPF, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz ana pencere (gezinme, pano, sayfalar, tablo listeleri), düz WPF, PoligonKatip'in çağrılarından yazıldı.
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -7,7 +7,7 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>The main window: a left navigation and the view it opens; it fills the Gezgin, KayitIslemleri and Ileti hooks.</summary>
+/// <summary>Ana pencere: soldaki gezinme ve onun açtığı görünüm; Gezgin, KayitIslemleri ve Ileti kancalarını doldurur.</summary>
 internal sealed class PencereAna : Window
 {
     private readonly ArayuzSektoru _sektor;
@@ -16,7 +16,7 @@ internal sealed class PencereAna : Window
     private readonly ContentControl _govde = new();
     private readonly TextBlock _durum = new() { Margin = new(12, 6, 12, 6), TextTrimming = TextTrimming.CharacterEllipsis };
     private readonly DispatcherTimer _durumSayaci = new() { Interval = TimeSpan.FromSeconds(8) };
-    /// <summary>What shows now: "pano", "t:&lt;tablo&gt;" or "s:&lt;sayfa&gt;", and how to redraw it.</summary>
+    /// <summary>Şu an gösterilen ("pano", "t:&lt;tablo&gt;" ya da "s:&lt;sayfa&gt;") ve nasıl yeniden çizileceği.</summary>
     private string _gosterilen = "";
     private Action? _yenile;
 
@@ -70,10 +70,10 @@ internal sealed class PencereAna : Window
         _menu.SelectedIndex = 0;
     }
 
-    /// <summary>Title of a registered key (the schema's "basliklar").</summary>
+    /// <summary>Kayıtlı bir anahtarın başlığı (şemanın "basliklar"ı).</summary>
     private string Ad(string anahtar) => _app.Sema.Baslik(anahtar);
 
-    /// <summary>The window in front (a form or this one): owner of messages and questions.</summary>
+    /// <summary>Öndeki pencere (bir form ya da bu pencere): mesajların ve soruların sahibi.</summary>
     internal Window Aktif() => Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? this;
 
     private void MenuKur()
@@ -98,7 +98,7 @@ internal sealed class PencereAna : Window
                 Oge(Ad(e.Ad), () => Sayfa(e.Hedef[2..], SayfaBaglami.Parametre(e.Parametreler), null, null));
     }
 
-    /// <summary>Puts a view in the body (inside a ScrollViewer unless it scrolls itself).</summary>
+    /// <summary>Gövdeye bir görünüm koyar (kendisi kaydırmıyorsa bir ScrollViewer içinde).</summary>
     private void Goster(string ne, UIElement icerik, bool kaydir = true, Action? yenile = null)
     {
         (_gosterilen, _yenile) = (ne, yenile);
@@ -107,7 +107,7 @@ internal sealed class PencereAna : Window
             : icerik;
     }
 
-    // ---- dashboard ---------------------------------------------------------------------------------
+    // ---- pano --------------------------------------------------------------------------------------
 
     private void Pano()
     {
@@ -118,7 +118,7 @@ internal sealed class PencereAna : Window
         {
             UIElement? oge;
             try { oge = ciz(_app); }
-            catch { oge = null; }  // a failing tile shows nothing
+            catch { oge = null; }  // hata veren kutucuk hiçbir şey göstermez
             if (oge is not null) kutucuklar.Children.Add(new Border { Child = oge, Width = 380, Margin = new(0, 0, 16, 16), VerticalAlignment = VerticalAlignment.Top });
         }
         Goster("pano", Ui.Dikey(16,
@@ -127,9 +127,9 @@ internal sealed class PencereAna : Window
             kutucuklar), true, Pano);
     }
 
-    // ---- pages and reports -------------------------------------------------------------------------
+    // ---- sayfalar ve raporlar ----------------------------------------------------------------------
 
-    /// <summary>Runs a d.Sayfa / d.Rapor with a bag whose Yenile redraws it (only while it is still the page shown).</summary>
+    /// <summary>Bir d.Sayfa / d.Rapor'u, Yenile'si onu yeniden çizen bir bağlamla çalıştırır (yalnız hâlâ gösterilen sayfaysa).</summary>
     private void Sayfa(string ad, IDictionary<string, string?>? parametreler, string? varlik, long? id)
     {
         var d = _app.Davranis;
@@ -167,14 +167,14 @@ internal sealed class PencereAna : Window
         Ciz();
     }
 
-    /// <summary>A record action: its page opened with the record (Varlik = table, Id = id).</summary>
+    /// <summary>Bir kayıt işlemi: sayfası kayıtla açılır (Varlik = tablo, Id = id).</summary>
     private void IslemAc(string sayfa, string tablo, long id)
     {
         _menu.SelectedIndex = -1;
         Sayfa(sayfa, null, tablo, id);
     }
 
-    // ---- table lists -------------------------------------------------------------------------------
+    // ---- tablo listeleri ---------------------------------------------------------------------------
 
     private void Liste(string tablo)
     {
@@ -265,7 +265,7 @@ internal sealed class PencereAna : Window
             true, Kullanicilar);
     }
 
-    // ---- record form, notices ----------------------------------------------------------------------
+    // ---- kayıt formu, bildirimler ------------------------------------------------------------------
 
     private long? Form(string tablo, long? id, Kayit? degerler)
     {
@@ -273,7 +273,7 @@ internal sealed class PencereAna : Window
         return f.ShowDialog() == true ? f.KayitId : null;
     }
 
-    /// <summary>KayitIslemleri.Duyur: the list of that table, the dashboard or the page on show redraws.</summary>
+    /// <summary>KayitIslemleri.Duyur: o tablonun listesi, pano ya da gösterilen sayfa yeniden çizilir.</summary>
     private void Degisti(string tablo, long id)
     {
         if (_gosterilen == "t:" + tablo || _gosterilen == "pano" || _gosterilen.StartsWith("s:", StringComparison.Ordinal)) _yenile?.Invoke();

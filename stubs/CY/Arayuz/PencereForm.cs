@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Arayuz record form (schema fields, child rows, actions, documents), plain WPF, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz kayıt formu (şema alanları, kalem satırları, işlemler, belgeler), düz WPF, PoligonKatip'in çağrılarından yazıldı.
 using System.Data;
 using System.Globalization;
 using System.Windows;
@@ -8,7 +8,7 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>A record's form as a modal dialog: new (id null, prefilled values) or existing; saved through app.Kaydet.</summary>
+/// <summary>Modal iletişim kutusunda bir kaydın formu: yeni (id null, önceden doldurulmuş değerler) ya da var olan; app.Kaydet ile kaydedilir.</summary>
 internal sealed class PencereForm : Window
 {
     private static readonly SecimOgesi Bos = new("", "—");
@@ -20,7 +20,7 @@ internal sealed class PencereForm : Window
     private readonly DataGrid? _kalemIzgarasi;
     private readonly List<SemaAlan> _kalemAlanlari = [];
 
-    /// <summary>The saved record's id once saved.</summary>
+    /// <summary>Kaydedilince kaydın id'si.</summary>
     public long? KayitId { get; private set; }
 
     public PencereForm(Uygulama app, string tablo, long? id, Kayit? degerler, Action<string, string, long> islemAc)
@@ -33,7 +33,7 @@ internal sealed class PencereForm : Window
         else
         {
             kayit = app.YeniKayitVarsayilanlari(tablo);
-            foreach (var (a, v) in degerler ?? []) if (_t.Alan(a) is not null) kayit[a] = v;  // unknown keys are ignored
+            foreach (var (a, v) in degerler ?? []) if (_t.Alan(a) is not null) kayit[a] = v;  // bilinmeyen anahtarlar yok sayılır
         }
         Title = id is null ? "Yeni " + _t.Tekil : $"{_t.Tekil} — {app.GorunumAdi(tablo, id.Value)}";
         Width = 860;
@@ -58,7 +58,7 @@ internal sealed class PencereForm : Window
             {
                 UIElement? ek;
                 try { ek = detay(kayit, app); }
-                catch { ek = null; }  // a failing panel shows nothing
+                catch { ek = null; }  // hata veren panel hiçbir şey göstermez
                 if (ek is not null) govde.Children.Add(ek);
             }
             for (int i = 0; i < _t.Islemler.Count; i++)
@@ -79,7 +79,7 @@ internal sealed class PencereForm : Window
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", Kaydet);
         kaydet.IsEnabled = app.Kimlik.Izin(tablo, "yaz");
         var kapat = Ui.Buton("Kapat", "ikincil", "", () => { });
-        kapat.IsCancel = true;  // closes the modal form
+        kapat.IsCancel = true;  // modal formu kapatır
         var sag = Ui.Yatay(8, kaydet, kapat);
         sag.VerticalAlignment = VerticalAlignment.Bottom;
         DockPanel.SetDock(sag, Dock.Right);
@@ -101,7 +101,7 @@ internal sealed class PencereForm : Window
         panel.Children.Add(b);
     }
 
-    /// <summary>The input of a field and how to read it back; derived, auto-numbered and masked fields are shown read-only and not saved.</summary>
+    /// <summary>Bir alanın girdisi ve nasıl geri okunacağı; türetilmiş, otomatik numaralı ve maskeli alanlar salt okunur gösterilir, kaydedilmez.</summary>
     private (UIElement, AlanGenisligi) Girdi(SemaAlan a, object? deger)
     {
         string metin = Cevir.Metin(deger);
@@ -144,13 +144,13 @@ internal sealed class PencereForm : Window
         return (g.Alan, genislik);
     }
 
-    /// <summary>Choice list of a field: the schema's choices, or the display names of the linked table's rows; an empty first item.</summary>
+    /// <summary>Bir alanın seçim listesi: şemanın seçenekleri ya da bağlı tablonun satırlarının görünen adları; ilk öğe boştur.</summary>
     private List<SecimOgesi> Secenekler(SemaAlan a) => a.Secenekler is { } s
         ? [Bos, .. s.Select(x => new SecimOgesi(x.Deger, x.Etiket, x.Renk))]
         : a.Bicim == "kullanici" ? [Bos, .. _app.Kullanicilar().Select(k => new SecimOgesi(k.Id.ToString(CultureInfo.InvariantCulture), k.Metin("ad")))]
         : [Bos, .. _app.Listele(a.Bag!).Select(k => new SecimOgesi(k.Id.ToString(CultureInfo.InvariantCulture), _app.GorunumAdi(a.Bag!, k)))];
 
-    /// <summary>Text from a control or grid cell as the field's value: null when empty, a number for INTEGER/REAL.</summary>
+    /// <summary>Bir kontrolden ya da ızgara hücresinden gelen metin, alanın değeri olarak: boşsa null, INTEGER/REAL için sayı.</summary>
     private static object? Donustur(SemaAlan a, object? x)
     {
         if (x is bool b) return b ? 1L : 0L;
@@ -159,7 +159,7 @@ internal sealed class PencereForm : Window
         return a.Tip switch { "INTEGER" => Cevir.Tam(m), "REAL" => Cevir.Ondalik(m), _ => m };
     }
 
-    /// <summary>Child rows in an editable grid over a DataTable; the hidden "id" column keeps each existing row's id.</summary>
+    /// <summary>DataTable üzerinde düzenlenebilir bir ızgarada kalem satırları; gizli "id" sütunu var olan her satırın id'sini tutar.</summary>
     private (DataTable, DataGrid) KalemIzgarasi(SemaTablo kt, string anahtar, List<Kayit> satirlar)
     {
         var tablo = new DataTable();
@@ -214,7 +214,7 @@ internal sealed class PencereForm : Window
         Close();
     }
 
-    /// <summary>Saves inside KayitIslemleri.Dene (a refusal keeps the form open), then announces the change and closes.</summary>
+    /// <summary>KayitIslemleri.Dene içinde kaydeder (reddedilirse form açık kalır); sonra değişikliği duyurup kapanır.</summary>
     private void Kaydet()
     {
         var veri = new Kayit();

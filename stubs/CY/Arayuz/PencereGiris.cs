@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: CY.Arayuz first-run, login and question dialogs (plain WPF), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz ilk kurulum, giriş ve soru iletişim kutuları (düz WPF), PoligonKatip'in çağrılarından yazıldı.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -6,10 +6,10 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>The dialogs before the main window (first run, login) and the yes/no question.</summary>
+/// <summary>Ana pencereden önceki iletişim kutuları (ilk kurulum, giriş) ve evet/hayır sorusu.</summary>
 internal static class PencereGiris
 {
-    /// <summary>First run on an empty database, then the login unless a session is open (the demo opens one); false when closed.</summary>
+    /// <summary>Boş veritabanında ilk kurulum, sonra oturum açık değilse giriş (demo bir oturum açar); kapatılırsa false.</summary>
     public static bool Ac(ArayuzSektoru sektor, Uygulama app)
     {
         string? eposta = null;
@@ -17,7 +17,7 @@ internal static class PencereGiris
         return app.Kimlik.Kullanici is not null || Giris(app, eposta);
     }
 
-    /// <summary>The firm and the first yonetici, or the demo firm; the new user's e-mail ("" after the demo), null when closed.</summary>
+    /// <summary>Firma ve ilk yönetici ya da demo firma; yeni kullanıcının e-postası (demodan sonra ""), kapatılırsa null.</summary>
     private static string? IlkKurulum(ArayuzSektoru sektor, Uygulama app)
     {
         var firma = Ui.Metin(sektor.FirmaEtiketi, null, sektor.FirmaOrnegi, true);
@@ -64,7 +64,7 @@ internal static class PencereGiris
         return w.ShowDialog() == true ? sonuc : null;
     }
 
-    /// <summary>Login by e-mail and password; a wrong pair shows a message and asks again.</summary>
+    /// <summary>E-posta ve şifreyle giriş; yanlış bir çift mesaj gösterir ve yeniden sorar.</summary>
     private static bool Giris(Uygulama app, string? eposta)
     {
         var posta = Ui.Metin("E-posta", eposta);
@@ -91,12 +91,12 @@ internal static class PencereGiris
         return w.ShowDialog() == true;
     }
 
-    /// <summary>Modal yes/no with the caller's button texts (Ileti.SorIslemi).</summary>
+    /// <summary>Çağıranın buton metinleriyle modal evet/hayır (Ileti.SorIslemi).</summary>
     public static bool Sor(Window? sahip, string mesaj, string baslik, string evet, string hayir)
     {
         Window w = null!;
         var hayirButon = Ui.Buton(hayir, "ikincil", "", () => { });
-        hayirButon.IsCancel = true;  // answers no and closes
+        hayirButon.IsCancel = true;  // hayır diye yanıtlayıp kapatır
         var metin = Ui.Yazi(mesaj, false, 13, false, true);
         metin.MaxWidth = 440;
         var butonlar = Ui.Yatay(8, Ui.Buton(evet, "ana", "onay", () => w.DialogResult = true), hayirButon);

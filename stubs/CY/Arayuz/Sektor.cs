@@ -1,10 +1,10 @@
-// Stand-in for the absent CY framework: CY.Arayuz sector base, screen scenarios and page context, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: CY.Arayuz sektör tabanı, ekran senaryoları ve sayfa bağlamı, PoligonKatip'in çağrılarından yazıldı.
 using System.Windows;
 using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>A sector module: its branding, first-run texts and its registrations.</summary>
+/// <summary>Bir sektör modülü: markası, ilk kurulum metinleri ve davranış kayıtları.</summary>
 public abstract class ArayuzSektoru
 {
     public abstract Marka Marka { get; }
@@ -19,10 +19,10 @@ public abstract class ArayuzSektoru
     public virtual IEnumerable<EkranSenaryosu> EkranSenaryolari(Uygulama app) => [];
 }
 
-/// <summary>A named screen state: a target ("s:&lt;page&gt;") opened with parameters.</summary>
+/// <summary>Adı olan bir ekran durumu: parametrelerle açılan bir hedef ("s:&lt;sayfa&gt;").</summary>
 public sealed record EkranSenaryosu(string Ad, string Hedef, object? Parametreler);
 
-/// <summary>Context of a page or report: the record it was opened from and its live parameters.</summary>
+/// <summary>Bir sayfanın ya da raporun bağlamı: açıldığı kayıt ve canlı parametreleri.</summary>
 public sealed class SayfaBaglami
 {
     private readonly Action? _yenile;
@@ -44,7 +44,7 @@ public sealed class SayfaBaglami
 
     public void Yenile() => _yenile?.Invoke();
 
-    /// <summary>Turns an anonymous object's properties into parameter strings.</summary>
+    /// <summary>Anonim bir nesnenin özelliklerini parametre metinlerine çevirir.</summary>
     public static Dictionary<string, string?> Parametre(object? nesne)
     {
         var sonuc = new Dictionary<string, string?>();
@@ -55,7 +55,7 @@ public sealed class SayfaBaglami
     }
 }
 
-/// <summary>A page's content with the title the shell shows.</summary>
+/// <summary>Bir sayfanın içeriği ve ana pencerenin gösterdiği başlık.</summary>
 public sealed class SayfaIcerigi
 {
     public SayfaIcerigi(UIElement icerik, string baslik)

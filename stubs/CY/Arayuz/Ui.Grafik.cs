@@ -48,7 +48,7 @@ public static partial class Ui
     {
         var liste = veri.Where(v => v.Deger > 0).ToList();
         double toplam = liste.Sum(v => v.Deger);
-        double R = boyut / 2, r = R * 0.62, aci = -Math.PI / 2;
+        double yaricap = boyut / 2, r = yaricap * 0.62, aci = -Math.PI / 2;
         var tuval = new Canvas { Width = boyut, Height = boyut };
         var gostergeler = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new(16, 0, 0, 0) };
         for (int i = 0; i < liste.Count; i++)
@@ -56,12 +56,12 @@ public static partial class Ui
             var (etiket, deger) = liste[i];
             string renk = Palet[i % Palet.Length];
             double pay = deger / toplam, son = aci + Math.Min(pay, 0.9999) * 2 * Math.PI;
-            Point N(double a, double y) => new(R + y * Math.Cos(a), R + y * Math.Sin(a));
+            Point NoktaAl(double a, double y) => new(yaricap + y * Math.Cos(a), yaricap + y * Math.Sin(a));
             bool buyuk = pay > 0.5;
-            var sekil = new PathFigure { StartPoint = N(aci, R), IsClosed = true };
-            sekil.Segments.Add(new ArcSegment(N(son, R), new Size(R, R), 0, buyuk, SweepDirection.Clockwise, true));
-            sekil.Segments.Add(new LineSegment(N(son, r), true));
-            sekil.Segments.Add(new ArcSegment(N(aci, r), new Size(r, r), 0, buyuk, SweepDirection.Counterclockwise, true));
+            var sekil = new PathFigure { StartPoint = NoktaAl(aci, yaricap), IsClosed = true };
+            sekil.Segments.Add(new ArcSegment(NoktaAl(son, yaricap), new Size(yaricap, yaricap), 0, buyuk, SweepDirection.Clockwise, true));
+            sekil.Segments.Add(new LineSegment(NoktaAl(son, r), true));
+            sekil.Segments.Add(new ArcSegment(NoktaAl(aci, r), new Size(r, r), 0, buyuk, SweepDirection.Counterclockwise, true));
             tuval.Children.Add(new Path
             {
                 Data = new PathGeometry { Figures = { sekil } }, Fill = Tema.Firca(renk),

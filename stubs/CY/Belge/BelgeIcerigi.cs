@@ -218,11 +218,11 @@ public abstract class BelgeIcerigi
     public void Karekod(string veri, double boyut, Hiza hiza) => _parcalar.Add(s =>
     {
         using var uretec = new QRCodeGenerator();
-        byte[] png = new PngByteQRCode(uretec.CreateQrCode(veri, QRCodeGenerator.ECCLevel.M)).GetGraphic(8);
+        byte[] resim = new PngByteQRCode(uretec.CreateQrCode(veri, QRCodeGenerator.ECCLevel.M)).GetGraphic(8);
         var p = s.AddParagraph();
         p.Format.Alignment = Yasla(hiza);
         p.Format.SpaceAfter = 6;
-        var r = p.AddImage(ImageSource.FromBinary("karekod-" + Guid.NewGuid(), () => png, 100));
+        var r = p.AddImage(ImageSource.FromBinary("karekod-" + Guid.NewGuid(), () => resim, 100));
         r.Width = boyut;
         r.LockAspectRatio = true;
     });
@@ -278,21 +278,21 @@ public abstract class BelgeIcerigi
     private static void Yaz(Paragraph p, string metin)
     {
         bool kalin = false;
-        var sb = new StringBuilder();
+        var biriken = new StringBuilder();
         void Bosalt()
         {
-            if (sb.Length == 0) return;
-            if (kalin) p.AddFormattedText(sb.ToString(), TextFormat.Bold);
-            else p.AddText(sb.ToString());
-            sb.Clear();
+            if (biriken.Length == 0) return;
+            if (kalin) p.AddFormattedText(biriken.ToString(), TextFormat.Bold);
+            else p.AddText(biriken.ToString());
+            biriken.Clear();
         }
         for (int i = 0; i < metin.Length; i++)
         {
             char c = metin[i];
-            if (c == '\\' && i + 1 < metin.Length) sb.Append(metin[++i]);
+            if (c == '\\' && i + 1 < metin.Length) biriken.Append(metin[++i]);
             else if (c == '*' && i + 1 < metin.Length && metin[i + 1] == '*') { Bosalt(); kalin = !kalin; i++; }
             else if (c == '\n') { Bosalt(); p.AddLineBreak(); }
-            else sb.Append(c);
+            else biriken.Append(c);
         }
         Bosalt();
     }

@@ -34,15 +34,15 @@ public sealed class BelgeYazici(string firma, string baslik, string? altBaslik, 
     {
         var belge = new Document();
         belge.Info.Title = Baslik;
-        var normal = belge.Styles[StyleNames.Normal];
-        normal.Font.Name = Yazi;
-        normal.Font.Size = Fis ? 8 : 9;
+        var duzStil = belge.Styles[StyleNames.Normal];
+        duzStil.Font.Name = Yazi;
+        duzStil.Font.Size = Fis ? 8 : 9;
         var s = belge.AddSection();
-        var ps = s.PageSetup;
+        var sayfaAyari = s.PageSetup;
         double kenar = Fis ? 4 : 15, en = Fis ? 80 : Yatay ? 297 : 210, boy = Fis ? 297 : Yatay ? 210 : 297;
-        ps.PageWidth = Unit.FromMillimeter(en);
-        ps.PageHeight = Unit.FromMillimeter(boy);
-        ps.LeftMargin = ps.RightMargin = ps.TopMargin = ps.BottomMargin = Unit.FromMillimeter(kenar);
+        sayfaAyari.PageWidth = Unit.FromMillimeter(en);
+        sayfaAyari.PageHeight = Unit.FromMillimeter(boy);
+        sayfaAyari.LeftMargin = sayfaAyari.RightMargin = sayfaAyari.TopMargin = sayfaAyari.BottomMargin = Unit.FromMillimeter(kenar);
         Ust(s);
         Yerlestir(s, Unit.FromMillimeter(en - 2 * kenar).Point);
 

@@ -5,7 +5,7 @@ namespace CY.Veri;
 public static class Demo
 {
     private const int Tohum = 20260529;
-    private static Random _r = new(Tohum);
+    private static Random _rastgele = new(Tohum);
 
     private static readonly string[] Adlar =
     [
@@ -24,7 +24,7 @@ public static class Demo
     private static readonly string[] Sokaklar = ["Lale", "Menekşe", "Çınar", "Gül", "Papatya", "Akasya", "Ihlamur", "Söğüt", "Meltem", "Güneş"];
     private static readonly string[] AnkaraIlceleri = ["Çankaya", "Keçiören", "Yenimahalle", "Etimesgut", "Gölbaşı", "Mamak", "Sincan", "Altındağ"];
 
-    internal static void Sifirla() => _r = new Random(Tohum);
+    internal static void Sifirla() => _rastgele = new Random(Tohum);
 
     public static string Ad() => Sec(Adlar);
 
@@ -36,8 +36,8 @@ public static class Demo
     public static string Tckn()
     {
         var d = new int[11];
-        d[0] = _r.Next(1, 10);
-        for (var i = 1; i < 9; i++) d[i] = _r.Next(10);
+        d[0] = _rastgele.Next(1, 10);
+        for (var i = 1; i < 9; i++) d[i] = _rastgele.Next(10);
         d[9] = ((d[0] + d[2] + d[4] + d[6] + d[8]) * 7 - (d[1] + d[3] + d[5] + d[7]) + 100) % 10;
         d[10] = d.Take(10).Sum() % 10;
         return string.Concat(d);
@@ -46,7 +46,7 @@ public static class Demo
     /// <summary>VKN kontrol basamağıyla 10 haneli bir vergi numarası.</summary>
     public static string Vkn()
     {
-        var d = Enumerable.Range(0, 9).Select(_ => _r.Next(10)).ToArray();
+        var d = Enumerable.Range(0, 9).Select(_ => _rastgele.Next(10)).ToArray();
         var toplam = 0;
         for (var i = 0; i < 9; i++)
         {
@@ -67,13 +67,13 @@ public static class Demo
     public static string Adres(string il) =>
         $"{Sec(Mahalleler)} Mah. {Sec(Sokaklar)} Sok. No:{Sayi(1, 120)}/{Sayi(1, 20)} {(il == "Ankara" ? Sec(AnkaraIlceleri) : "Merkez")}/{il}";
 
-    /// <summary>[min, max] aralığında rastgele bir tam sayı.</summary>
-    public static long Sayi(long min, long max) => _r.NextInt64(min, max + 1);
+    /// <summary>[enAz, enCok] aralığında rastgele bir tam sayı.</summary>
+    public static long Sayi(long enAz, long enCok) => _rastgele.NextInt64(enAz, enCok + 1);
 
-    public static bool Olasilik(int yuzde) => _r.Next(100) < yuzde;
+    public static bool Olasilik(int yuzde) => _rastgele.Next(100) < yuzde;
 
     /// <summary>Rastgele bir öğe; liste boşsa varsayılan değer.</summary>
-    public static T Sec<T>(IReadOnlyList<T> liste) => liste.Count == 0 ? default! : liste[_r.Next(liste.Count)];
+    public static T Sec<T>(IReadOnlyList<T> liste) => liste.Count == 0 ? default! : liste[_rastgele.Next(liste.Count)];
 
-    private static string Rakam(int n) => string.Concat(Enumerable.Range(0, n).Select(_ => _r.Next(10)));
+    private static string Rakam(int n) => string.Concat(Enumerable.Range(0, n).Select(_ => _rastgele.Next(10)));
 }

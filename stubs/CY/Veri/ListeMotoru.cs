@@ -1,14 +1,14 @@
-// Stand-in for the absent CY framework: the list query behind the screens (app.Motor), written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: ekranların arkasındaki liste sorgusu (app.Motor), PoligonKatip'in çağrılarından yazıldı.
 namespace CY.Veri;
 
-/// <summary>One page of a list and the total count behind it.</summary>
+/// <summary>Bir listenin tek sayfası ve arkasındaki toplam sayı.</summary>
 public sealed class ListeSonucu
 {
     public List<Kayit> Kayitlar { get; init; } = new();
     public long Toplam { get; init; }
 }
 
-/// <summary>The list query of the screens: the request's filter merged with the sector's d.ListeKosul for the current user.</summary>
+/// <summary>Ekranların liste sorgusu: isteğin süzgeci, sektörün geçerli kullanıcı için d.ListeKosul'uyla birleşir.</summary>
 public sealed class ListeMotoru(Uygulama app)
 {
     public ListeSonucu ListeSorgula(string tablo, ListeIstegi istek)

@@ -83,14 +83,14 @@ public static class Tr
     /// <summary>ASCII kısa ad: Türkçe harfler sadeleştirilir, öteki karakterlerin yerine ayraç konur.</summary>
     public static string KisaAdYap(string metin, string ayrac)
     {
-        var sb = new StringBuilder();
+        var biriken = new StringBuilder();
         foreach (var c in metin.ToLower(TrKultur))
         {
             var h = c switch { 'ç' => 'c', 'ğ' => 'g', 'ı' => 'i', 'ö' => 'o', 'ş' => 's', 'ü' => 'u', 'â' => 'a', 'î' => 'i', 'û' => 'u', _ => c };
-            if (char.IsAsciiLetterOrDigit(h)) sb.Append(h);
-            else if (ayrac.Length > 0 && sb.Length > 0 && !sb.ToString().EndsWith(ayrac)) sb.Append(ayrac);
+            if (char.IsAsciiLetterOrDigit(h)) biriken.Append(h);
+            else if (ayrac.Length > 0 && biriken.Length > 0 && !biriken.ToString().EndsWith(ayrac)) biriken.Append(ayrac);
         }
-        var s = sb.ToString();
+        var s = biriken.ToString();
         return ayrac.Length > 0 && s.EndsWith(ayrac) ? s[..^ayrac.Length] : s;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the absent CY framework: settings, users, audit trail and the decisions the screens show, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: ayarlar, kullanıcılar, denetim kaydı ve ekranların gösterdiği kararlar, PoligonKatip'in çağrılarından yazıldı.
 using System.Security.Cryptography;
 
 namespace CY.Veri;
@@ -7,10 +7,10 @@ public sealed partial class Uygulama
 {
     private const int Tur = 100_000;
 
-    /// <summary>Raised by <see cref="Bildir"/> (kind: basari, uyari, bilgi, hata; message); the window shows it.</summary>
+    /// <summary><see cref="Bildir"/> tetikler (tür: basari, uyari, bilgi, hata; mesaj); pencere gösterir.</summary>
     public event Action<string, string>? Bildirim;
 
-    /// <summary>No user yet: the first run asks for the firm and the first yonetici, or loads the demo.</summary>
+    /// <summary>Henüz kullanıcı yok: ilk çalıştırma firmayı ve ilk yöneticiyi sorar ya da demoyu yükler.</summary>
     public bool Bos => Db.DegerTam("SELECT COUNT(*) FROM `sistem_kullanici`") == 0;
 
     public string? Ayar(string anahtar, string? varsayilan = null) =>
@@ -34,7 +34,7 @@ public sealed partial class Uygulama
         _ => varsayilan,
     };
 
-    /// <summary>Appends a line to the audit trail (sistem_kayit) with the current user.</summary>
+    /// <summary>Denetim kaydına (sistem_kayit) geçerli kullanıcıyla bir satır ekler.</summary>
     public void KayitEkle(string islem, string? varlik, long? kayitId, string ozet) => Db.Ekle("sistem_kayit", new Kayit
     {
         ["tarih"] = Tr.Simdi(), ["islem"] = islem, ["varlik"] = varlik, ["kayit_id"] = kayitId,
@@ -43,7 +43,7 @@ public sealed partial class Uygulama
 
     public string IslemAdi(string islem, string? varlik) => Davranis.IslemAdlari.GetValueOrDefault(islem) ?? islem;
 
-    /// <summary>A personal-data ("kisisel") value as the current role may see it: first 2 and last 2 characters when masked.</summary>
+    /// <summary>Kişisel veri ("kisisel") değeri, geçerli rolün görebileceği hâliyle: maskeliyse ilk 2 ve son 2 karakter.</summary>
     public string KvkkMetin(string tablo, string alan, string deger)
     {
         if (Sema.Alan(tablo, alan)?.Kisisel != true || Kimlik.Kullanici is null || Kimlik.RolTanimi?.Kisisel == true || deger.Length == 0) return deger;
@@ -55,7 +55,7 @@ public sealed partial class Uygulama
     /// <summary>Firmanın giriş kullanıcıları (ad, e-posta, rol), ada göre.</summary>
     public List<Kayit> Kullanicilar() => Db.Satirlar("SELECT `id`, `ad`, `eposta`, `rol` FROM `sistem_kullanici` ORDER BY `ad`");
 
-    /// <summary>Creates a login user (password stored as a salted PBKDF2 hash); returns its id.</summary>
+    /// <summary>Bir giriş kullanıcısı oluşturur (şifre tuzlu PBKDF2 özeti olarak saklanır); id'sini döndürür.</summary>
     public long KullaniciOlustur(string adSoyad, string eposta, string sifre, string rol)
     {
         eposta = eposta.Trim().ToLowerInvariant();
@@ -69,7 +69,7 @@ public sealed partial class Uygulama
         });
     }
 
-    /// <summary>Checks e-mail and password of an active user and opens the session; null when they do not match.</summary>
+    /// <summary>Etkin bir kullanıcının e-postasını ve şifresini denetler, oturumu açar; eşleşmezlerse null.</summary>
     public Kayit? GirisYap(string eposta, string sifre)
     {
         var k = Db.Satir("SELECT * FROM `sistem_kullanici` WHERE `eposta` = ? AND `aktif` = 1", eposta.Trim().ToLowerInvariant());
@@ -82,13 +82,13 @@ public sealed partial class Uygulama
 
     public void Bildir(string tur, string mesaj) => Bildirim?.Invoke(tur, mesaj);
 
-    /// <summary>Behaviour-test assertion: throws <see cref="DogrulamaBasarisiz"/> (not a Hata) with the message.</summary>
+    /// <summary>Davranış testi doğrulaması: mesajla <see cref="DogrulamaBasarisiz"/> fırlatır (Hata değil).</summary>
     public void Dogrula(bool kosul, string mesaj)
     {
         if (!kosul) throw new DogrulamaBasarisiz(mesaj);
     }
 
-    /// <summary>Empty database only: the firm name, the first yonetici (logged in) and every d.Demo loader, in one transaction.</summary>
+    /// <summary>Yalnız boş veritabanı: firma adı, ilk yönetici (oturumu açık) ve her d.Demo yükleyicisi, tek işlemde.</summary>
     public void DemoYukle(string firmaAdi)
     {
         if (!Bos) throw new Hata("Demo yalnız boş veritabanına yüklenir.");
@@ -102,16 +102,16 @@ public sealed partial class Uygulama
         });
     }
 
-    // ---- decisions the screens show -------------------------------------------------------------
+    // ---- ekranların gösterdiği kararlar ---------------------------------------------------------
 
     public string? SatirRengi(string tablo, Kayit k) => Davranis.SatirRenkleri.TryGetValue(tablo, out var f) ? f(k, this) : null;
 
-    /// <summary>Record action number <paramref name="sira"/> of the table is enabled (true when no condition is registered).</summary>
+    /// <summary>Tablonun <paramref name="sira"/> numaralı kayıt işlemi etkin mi (kayıtlı koşul yoksa true).</summary>
     public bool IslemKosulu(string tablo, int sira, Kayit k) => !Davranis.IslemKosullari.TryGetValue((tablo, sira), out var f) || f(k, this);
 
     public bool BelgeKosulu(string belge, Kayit k) => !Davranis.BelgeKosullari.TryGetValue(belge, out var f) || f(k, this);
 
-    /// <summary>Defaults of a new record: the schema's "varsayilan", then d.Varsayilan (which wins).</summary>
+    /// <summary>Yeni kaydın varsayılanları: şemanın "varsayilan"ı, sonra d.Varsayilan (o baskın gelir).</summary>
     public Kayit YeniKayitVarsayilanlari(string tablo)
     {
         var k = new Kayit();
@@ -128,9 +128,9 @@ public sealed partial class Uygulama
         return k;
     }
 
-    /// <summary>Schema tables the current role may read.</summary>
+    /// <summary>Geçerli rolün okuyabildiği şema tabloları.</summary>
     public IEnumerable<string> OkunabilirTablolar() => Sema.Tablolar.Keys.Where(t => Kimlik.Izin(t, "oku"));
 }
 
-/// <summary>A failed behaviour-test assertion (deliberately not a <see cref="Hata"/>).</summary>
+/// <summary>Başarısız bir davranış testi doğrulaması (bilerek <see cref="Hata"/> değil).</summary>
 public sealed class DogrulamaBasarisiz(string mesaj) : Exception(mesaj);

@@ -1,9 +1,9 @@
-// Stand-in for the absent CY framework: the running application over one SQLite file, written from PoligonKatip's callers.
+// Eksik CY çatısının yerine geçen parça: tek SQLite dosyası üzerinde çalışan uygulama, PoligonKatip'in çağrılarından yazıldı.
 using System.Text.RegularExpressions;
 
 namespace CY.Veri;
 
-/// <summary>The running application: database, session, settings and the record services the hooks run through.</summary>
+/// <summary>Çalışan uygulama: veritabanı, oturum, ayarlar ve kancaların içinden geçtiği kayıt hizmetleri.</summary>
 public sealed partial class Uygulama : IDisposable
 {
     private static readonly string[] Damgalar = ["olusturma", "guncelleme"];
@@ -26,10 +26,10 @@ public sealed partial class Uygulama : IDisposable
     public Oturum Kimlik { get; }
     public ListeMotoru Motor { get; }
 
-    /// <summary>Row by id with its d.Sanal fields; null when missing.</summary>
+    /// <summary>id ile satır, d.Sanal alanlarıyla birlikte; yoksa null.</summary>
     public Kayit? Bul(string tablo, long id) => Ham(tablo, id) is { } k ? Sanalla(tablo, k) : null;
 
-    /// <summary>Child rows of a parent record (schema "kalem").</summary>
+    /// <summary>Bir üst kaydın kalem satırları (şemadaki "kalem").</summary>
     public List<Kayit> Kalemler(string tablo, long id)
     {
         var t = TabloAl(tablo);
@@ -53,7 +53,7 @@ public sealed partial class Uygulama : IDisposable
 
     public long Kaydet(string tablo, Kayit veri, IEnumerable<Kayit> kalemler) => Kaydet(tablo, veri, null, kalemler);
 
-    /// <summary>Insert (id null/0) or update through the hooks, child rows included, all in one savepoint; returns the id.</summary>
+    /// <summary>Kancalardan geçerek ekler (id null/0) ya da günceller, kalem satırları dahil, hepsi tek kayıt noktasında; id'yi döndürür.</summary>
     public long Kaydet(string tablo, Kayit veri, long? id = null, IEnumerable<Kayit>? kalemler = null, KaydetSecenek? secenek = null)
     {
         var t = TabloAl(tablo);
@@ -107,7 +107,7 @@ public sealed partial class Uygulama : IDisposable
         return sonuc;
     }
 
-    /// <summary>Deletes a record and its child rows through SilOnce/SilSonra.</summary>
+    /// <summary>Bir kaydı ve kalem satırlarını SilOnce/SilSonra üzerinden siler.</summary>
     public void Sil(string tablo, long id)
     {
         var t = TabloAl(tablo);
@@ -121,17 +121,17 @@ public sealed partial class Uygulama : IDisposable
         });
     }
 
-    /// <summary>Display name from the schema's "gorunum" template; "" when the record is missing.</summary>
+    /// <summary>Şemanın "gorunum" şablonundan görünen ad; kayıt yoksa "".</summary>
     public string GorunumAdi(string tablo, long id) => id > 0 && Ham(tablo, id) is { } k ? GorunumAdi(tablo, k) : "";
 
-    /// <summary>Display name of a row already read.</summary>
+    /// <summary>Önceden okunmuş bir satırın görünen adı.</summary>
     public string GorunumAdi(string tablo, Kayit k)
     {
         var sablon = TabloAl(tablo).Gorunum;
         return sablon.Length == 0 ? "#" + k.Id : Regex.Replace(sablon, @"\{(\w+)\}", m => Cevir.Metin(k[m.Groups[1].Value])).Trim();
     }
 
-    /// <summary>Label of a choice value; the value's text when it is not a choice.</summary>
+    /// <summary>Bir seçim değerinin etiketi; değer bir seçenek değilse değerin metni.</summary>
     public string Goster(string tablo, string alan, object? deger)
     {
         var metin = Cevir.Metin(deger);
@@ -151,7 +151,7 @@ public sealed partial class Uygulama : IDisposable
         return k;
     }
 
-    /// <summary>The writable columns of a record; a key the table does not know is an error.</summary>
+    /// <summary>Bir kaydın yazılabilir sütunları; tablonun tanımadığı bir anahtar hatadır.</summary>
     private Kayit Sutunlar(SemaTablo t, Kayit k)
     {
         var satir = new Kayit();
@@ -172,7 +172,7 @@ public sealed partial class Uygulama : IDisposable
             throw new DogrulamaHatasi(a.Ad, $"{a.Etiket} boş bırakılamaz.");
     }
 
-    /// <summary>Replaces a parent's child rows: rows with an id of this parent are updated, others inserted, the rest deleted.</summary>
+    /// <summary>Bir üst kaydın kalem satırlarını yeniler: bu üst kayda ait id'li satırlar güncellenir, diğerleri eklenir, kalanlar silinir.</summary>
     private void KalemleriYaz(SemaTablo kt, string anahtar, long ebeveyn, List<Kayit> liste)
     {
         var mevcut = Db.KolonTam($"SELECT `id` FROM `{kt.Ad}` WHERE `{anahtar}` = ?", ebeveyn).ToHashSet();
@@ -197,7 +197,7 @@ public sealed partial class Uygulama : IDisposable
         foreach (var sil in mevcut.Except(kalan)) Db.Sorgu($"DELETE FROM `{kt.Ad}` WHERE `id` = ?", sil);
     }
 
-    /// <summary>WHERE from a Kosul: "alan" (=), "alan OP" (!=, &gt;, &gt;=, &lt;, &lt;=), "alan ara" (contains); arrays mean IN; null means IS NULL.</summary>
+    /// <summary>Bir Kosul'dan WHERE: "alan" (=), "alan OP" (!=, &gt;, &gt;=, &lt;, &lt;=), "alan ara" (içerir); dizi IN, null IS NULL demektir.</summary>
     internal static (string Cumle, List<object?> Degerler) KosulCumlesi(Kosul? kosul)
     {
         var parcalar = new List<string>();
@@ -205,8 +205,8 @@ public sealed partial class Uygulama : IDisposable
         foreach (var (anahtar, deger) in kosul ?? [])
         {
             var b = anahtar.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            var (alan, op) = ($"`{b[0]}`", b.Length > 1 ? b[1] : "=");
-            if (op == "ara")
+            var (alan, islec) = ($"`{b[0]}`", b.Length > 1 ? b[1] : "=");
+            if (islec == "ara")
             {
                 parcalar.Add($"{alan} LIKE ?");
                 p.Add("%" + Cevir.Metin(deger) + "%");
@@ -214,18 +214,18 @@ public sealed partial class Uygulama : IDisposable
             else if (deger is System.Collections.IEnumerable liste and not string)
             {
                 var ogeler = liste.Cast<object?>().ToList();
-                var degil = op == "!=" ? "NOT " : "";
+                var degil = islec == "!=" ? "NOT " : "";
                 parcalar.Add(ogeler.Count == 0 ? (degil.Length > 0 ? "1" : "0") : $"{alan} {degil}IN ({string.Join(", ", ogeler.Select(_ => "?"))})");
                 p.AddRange(ogeler);
             }
-            else if (op is "=" or "!=")
+            else if (islec is "=" or "!=")
             {
-                parcalar.Add(deger is null ? $"{alan} IS {(op == "!=" ? "NOT " : "")}NULL" : op == "=" ? $"{alan} = ?" : $"{alan} IS NOT ?");
+                parcalar.Add(deger is null ? $"{alan} IS {(islec == "!=" ? "NOT " : "")}NULL" : islec == "=" ? $"{alan} = ?" : $"{alan} IS NOT ?");
                 if (deger is not null) p.Add(deger);
             }
-            else if (op is ">" or ">=" or "<" or "<=")
+            else if (islec is ">" or ">=" or "<" or "<=")
             {
-                parcalar.Add($"{alan} {op} ?");
+                parcalar.Add($"{alan} {islec} ?");
                 p.Add(deger);
             }
             else throw new Hata($"Geçersiz koşul: {anahtar}");
@@ -248,14 +248,14 @@ public sealed partial class Uygulama : IDisposable
             foreach (var a in t.Alanlar.Where(a => a.Bag is not null && a.Hesap is null))
                 Db.Sorgu($"CREATE INDEX IF NOT EXISTS `ix_{t.Ad}_{a.Ad}` ON `{t.Ad}` (`{a.Ad}`)");
         }
-        // toplam fields: kept by triggers on the child table, so raw writes keep them right too
+        // toplam alanlarını kalem tablosundaki tetikleyiciler tutar; böylece ham yazmalarda da doğru kalırlar
         foreach (var t in Sema.Tablolar.Values)
             foreach (var a in t.Alanlar.Where(a => a.ToplamTablo is not null))
             {
-                var fk = t.KalemTablo == a.ToplamTablo ? t.KalemAnahtar : TabloAl(a.ToplamTablo!).Alanlar.Find(x => x.Bag == t.Ad)?.Ad;
-                if (fk is null) throw new Hata($"'{t.Ad}.{a.Ad}' toplamı için '{a.ToplamTablo}' tablosunda '{t.Ad}' bağı yok.");
+                var bagAlani = t.KalemTablo == a.ToplamTablo ? t.KalemAnahtar : TabloAl(a.ToplamTablo!).Alanlar.Find(x => x.Bag == t.Ad)?.Ad;
+                if (bagAlani is null) throw new Hata($"'{t.Ad}.{a.Ad}' toplamı için '{a.ToplamTablo}' tablosunda '{t.Ad}' bağı yok.");
                 string Yenile(string satir) =>
-                    $"UPDATE `{t.Ad}` SET `{a.Ad}` = (SELECT COALESCE(SUM(`{a.ToplamAlan}`), 0) FROM `{a.ToplamTablo}` WHERE `{fk}` = {satir}.`{fk}`) WHERE `id` = {satir}.`{fk}`;";
+                    $"UPDATE `{t.Ad}` SET `{a.Ad}` = (SELECT COALESCE(SUM(`{a.ToplamAlan}`), 0) FROM `{a.ToplamTablo}` WHERE `{bagAlani}` = {satir}.`{bagAlani}`) WHERE `id` = {satir}.`{bagAlani}`;";
                 foreach (var (olay, govde) in new[] { ("INSERT", Yenile("NEW")), ("UPDATE", Yenile("OLD") + Yenile("NEW")), ("DELETE", Yenile("OLD")) })
                     Db.Sorgu($"CREATE TRIGGER IF NOT EXISTS `tg_{t.Ad}_{a.Ad}_{olay.ToLowerInvariant()}` AFTER {olay} ON `{a.ToplamTablo}` BEGIN {govde} END");
             }

@@ -129,16 +129,16 @@ public sealed class Veritabani : IDisposable
     /// <summary>Microsoft.Data.Sqlite yalın "?" kabul etmez: tırnak dışındaki her birini ?1, ?2, ... diye numaralar.</summary>
     private static string Numarala(string sql)
     {
-        var sb = new StringBuilder(sql.Length + 16);
+        var biriken = new StringBuilder(sql.Length + 16);
         char tirnak = '\0';
         var n = 0;
         foreach (var c in sql)
         {
-            sb.Append(c);
+            biriken.Append(c);
             if (tirnak != '\0') { if (c == tirnak) tirnak = '\0'; }
             else if (c is '\'' or '"' or '`') tirnak = c;
-            else if (c == '?') sb.Append(++n);
+            else if (c == '?') biriken.Append(++n);
         }
-        return sb.ToString();
+        return biriken.ToString();
     }
 }
