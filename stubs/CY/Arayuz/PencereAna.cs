@@ -250,12 +250,7 @@ internal sealed class PencereAna : Window
         var rol = Ui.Secim("Rol", _app.Sema.Roller.Values.Select(r => new SecimOgesi(r.Kod, r.Ad)), null, null, true);
         var ekle = Ui.Buton("Kullanıcı ekle", "ana", "ekle", () =>
         {
-            if (KayitIslemleri.Dene(_app, () =>
-                {
-                    if (ad.Deger.Trim().Length == 0 || posta.Deger.Trim().Length == 0 || sifre.Password.Length == 0 || rol.SeciliDeger is null)
-                        throw new Hata("Ad soyad, e-posta, şifre ve rol gerekli.");
-                    _app.KullaniciOlustur(ad.Deger, posta.Deger, sifre.Password, rol.SeciliDeger);
-                })) Kullanicilar();
+            if (KayitIslemleri.Dene(_app, () => _app.KullaniciOlustur(ad.Deger, posta.Deger, sifre.Password, rol.SeciliDeger ?? ""))) Kullanicilar();
         });
         var satirlar = _app.Kullanicilar().Select(k => (IEnumerable<object?>)[k.Metin("ad"), k.Metin("eposta"), _app.Sema.Roller.GetValueOrDefault(k.Metin("rol"))?.Ad ?? k.Metin("rol")]);
         Goster("kullanicilar", Ui.Dikey(16, Ui.Yazi("Kullanıcılar", false, 20, true),

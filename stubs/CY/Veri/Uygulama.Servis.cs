@@ -59,6 +59,7 @@ public sealed partial class Uygulama
     public long KullaniciOlustur(string adSoyad, string eposta, string sifre, string rol)
     {
         eposta = eposta.Trim().ToLowerInvariant();
+        if (adSoyad.Trim().Length == 0 || eposta.Length == 0 || sifre.Length == 0 || rol.Length == 0) throw new Hata("Ad soyad, e-posta, şifre ve rol gerekli.");
         if (Db.DegerTam("SELECT COUNT(*) FROM `sistem_kullanici` WHERE `eposta` = ?", eposta) > 0) throw new Hata($"E-posta zaten kayıtlı: {eposta}");
         var tuz = RandomNumberGenerator.GetBytes(16);
         var ozet = Rfc2898DeriveBytes.Pbkdf2(sifre, tuz, Tur, HashAlgorithmName.SHA256, 32);
