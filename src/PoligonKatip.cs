@@ -162,7 +162,7 @@ public static partial class Pk
         else
         {
             var tckn = Metin(k["tckn"]);
-            if (tckn.Length == 0 && !k.Bool("anonim")) throw new DogrulamaHatasi("tckn", "T.C. vatandaşında T.C. kimlik no zorunludur.");
+            if (tckn.Length == 0 && !(Ic && k.Bool("anonim"))) throw new DogrulamaHatasi("tckn", "T.C. vatandaşında T.C. kimlik no zorunludur.");
             if (tckn.Length > 0 && !Tr.TcknGecerli(tckn))
                 throw new DogrulamaHatasi("tckn", "Geçerli bir T.C. kimlik numarası girin.");
             k["pasaport_no"] = null;

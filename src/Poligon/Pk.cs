@@ -105,7 +105,7 @@ public static partial class Pk
             .Select(r => new Lot { KalemId = r.Tam("id"), LotNo = r.Metin("lot_no"), Tarih = r.Metin("tarih"), Tedarikci = r.Metin("tedarikci"), Adet = r.Tam("adet"), Kalan = r.Tam("adet") })
             .ToList();
         List<(string Tarih, long KalemId, long Adet, long SeansId, long AticiId, string Tur)> cikislar = [];
-        foreach (Kayit satis in app.Db.Satirlar("SELECT s.`tarih`, s.`id` AS `sid`, s.`atici_id`, k.`id` AS `kid`, COALESCE(k.`satin_alinan_adet`,0) - COALESCE(k.`iade_adet`,0) AS `net` FROM `atis_seans_kalem` k JOIN `atis_seans` s ON s.`id` = k.`seans_id` WHERE k.`urun_id` = ? AND k.`kalem_turu` = 'poligon_fisegi' AND COALESCE(s.`durum`,'') != 'iptal' ORDER BY s.`tarih`, s.`id`, k.`id`", urunId))
+        foreach (Kayit satis in app.Db.Satirlar("SELECT s.`tarih`, s.`id` AS `sid`, s.`atici_id`, k.`id` AS `kid`, CASE WHEN k.`kalem_turu` = 'urun' THEN CAST(ROUND(COALESCE(k.`miktar`,0)) AS INTEGER) ELSE COALESCE(k.`satin_alinan_adet`,0) - COALESCE(k.`iade_adet`,0) END AS `net` FROM `atis_seans_kalem` k JOIN `atis_seans` s ON s.`id` = k.`seans_id` WHERE k.`urun_id` = ? AND k.`kalem_turu` IN ('poligon_fisegi','urun') AND COALESCE(s.`durum`,'') != 'iptal' ORDER BY s.`tarih`, s.`id`, k.`id`", urunId))
         {
             if (satis.Tam("net") > 0L)
             {

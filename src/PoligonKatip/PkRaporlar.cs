@@ -130,7 +130,7 @@ public static partial class PkRaporlar
         var satirlar = new List<IEnumerable<object?>>();
         var excel = new List<IReadOnlyList<object?>>();
         var lotlar = new List<IEnumerable<object?>>();
-        var izler = new List<IEnumerable<object?>>();
+        var izler = new List<(string Tarih, object?[] Satir)>();
         foreach (var u in urunler)
         {
             var mevcut = u.Tam("mevcut_stok");
@@ -151,7 +151,7 @@ public static partial class PkRaporlar
             foreach (var l in fifo.Lotlar.Where(l => l.Kalan > 0))
                 lotlar.Add(new object?[] { u.Metin("ad"), l.LotNo, Tr.TarihBicim(l.Tarih), l.Tedarikci, Tr.SayiBicim(l.Adet), Ui.Kalin(Tr.SayiBicim(l.Kalan)) });
             foreach (var t in fifo.Tahsisler.Where(t => t.Tur == "seans").OrderByDescending(t => t.Tarih, StringComparer.Ordinal).Take(15))
-                izler.Add(new object?[] { Tr.TarihBicim(t.Tarih), u.Metin("ad"), t.LotNo, DefterlerSayfasi.AticiMetni(app, t.AticiId, true), app.GorunumAdi("atis_seans", t.SeansId), Tr.SayiBicim(t.Adet) });
+                izler.Add((t.Tarih, new object?[] { Tr.TarihBicim(t.Tarih), u.Metin("ad"), t.LotNo, DefterlerSayfasi.AticiMetni(app, t.AticiId, true), app.GorunumAdi("atis_seans", t.SeansId), Tr.SayiBicim(t.Adet) }));
         }
         var toplamFisek = urunler.Where(u => u.Metin("tur") == "fisek").Sum(u => u.Tam("mevcut_stok"));
         var azami = Pk.AyarTam(app, "azami_muhimmat_adedi", 60000);
@@ -184,7 +184,7 @@ public static partial class PkRaporlar
                     new TabloSutunu("Tarih", false, "Auto", 0, false), new TabloSutunu("Ürün", false, "*", 0, false),
                     new TabloSutunu("Lot", false, "Auto", 0, false), new TabloSutunu("Atıcı", false, "1.3*", 0, false),
                     new TabloSutunu("Seans", false, "Auto", 0, false), new TabloSutunu("Adet", true, "Auto", 0, false),
-                }, izler, null, null, "Lot tahsisi yok.", true, null, true),
+                }, T(izler.OrderByDescending(x => x.Tarih, StringComparer.Ordinal).Take(15).Select(x => x.Satir)), null, null, "Lot tahsisi yok.", true, null, true),
                 "Lot izi: hangi atıcıya hangi lot satıldı (son 15)"));
     }
 
@@ -207,13 +207,13 @@ public static partial class PkRaporlar
         var fark = app.Db.Satirlar(
             "SELECT g.`tarih`, g.`id` AS `gid`, k.`urun_id`, k.`beklenen`, k.`sayilan`, k.`fark`, k.`fark_aciklama`, g.`sayim_yapan_id` " +
             "FROM `gunluk_kapanis_kalem` k JOIN `gunluk_kapanis` g ON g.`id` = k.`kapanis_id` WHERE g.`tarih` >= ? AND g.`tarih` <= ? AND k.`fark` != 0 ORDER BY g.`tarih` DESC", bas, bit);
-        // Personel bazında: aynı kişinin tekrar eden fark satırları.
+        // Personel bazında: aynı kişinin farklı günlerde tekrar eden fark satırları.
         var tekrar = fark.GroupBy(f => f.Tam("sayim_yapan_id"))
-            .Where(g => g.Count() >= 2)
+            .Where(g => g.Select(x => x.Metin("tarih")).Distinct().Count() >= 2)
             .Select(g => new object?[]
             {
                 g.Key > 0 ? app.GorunumAdi("personel", g.Key) : "Belirtilmemiş",
-                g.Count().ToString(Pk.Inv), Tr.SayiBicim(g.Sum(x => x.Tam("fark"))),
+                g.Select(x => x.Metin("tarih")).Distinct().Count().ToString(Pk.Inv), Tr.SayiBicim(g.Sum(x => x.Tam("fark"))),
             }).ToList();
         return Ui.Dikey(16,
             Filtre(b, bas, bit),
@@ -398,6 +398,7 @@ public static partial class PkRaporlar
     {
         var (bas, bit) = Donem(b, 30);
         var erisim = app.Db.Satirlar("SELECT * FROM sistem_kayit WHERE islem IN ('kimlik_goruntuleme','kimlik_disa_aktarma','anonimlestirildi','kara_listeye_alindi','kara_listeden_cikarildi') AND substr(tarih,1,10) >= ? AND substr(tarih,1,10) <= ? ORDER BY tarih DESC LIMIT 300", bas, bit);
+        long Say(string islem) => app.Db.DegerTam("SELECT COUNT(*) FROM sistem_kayit WHERE islem = ? AND substr(tarih,1,10) >= ? AND substr(tarih,1,10) <= ?", islem, bas, bit);
         var dolmus = Pk.SaklamaSuresiDolanlar(app);
         var saklama = Pk.AyarTam(app, "saklama_suresi_yil", 10);
         var iletisim = app.Db.DegerTam("SELECT COUNT(*) FROM `atici` WHERE `acik_riza_iletisim` = 1 AND COALESCE(`anonim`,0) = 0");
@@ -413,8 +414,8 @@ public static partial class PkRaporlar
             Ui.Uyari("Kimlik verisi listelerde ve belgelerde maskelenir (12*******34). Maskesiz görüntüleme ve kimlikli dışa aktarma yalnız yönetici ve resepsiyonda açıktır ve her biri burada kayda geçer. VERBİS kaydı ve yasal saklama süresi mevzuatla teyit edilmelidir.", "bilgi"),
             Ui.DengeliIzgara(new UIElement[]
             {
-                Ui.Istatistik("Maskesiz görüntüleme", erisim.Count(k => k.Metin("islem") == "kimlik_goruntuleme").ToString(Pk.Inv), "goz", "mavi", "Dönemde"),
-                Ui.Istatistik("Kimlikli dışa aktarma", erisim.Count(k => k.Metin("islem") == "kimlik_disa_aktarma").ToString(Pk.Inv), "indir", "turuncu"),
+                Ui.Istatistik("Maskesiz görüntüleme", Say("kimlik_goruntuleme").ToString(Pk.Inv), "goz", "mavi", "Dönemde"),
+                Ui.Istatistik("Kimlikli dışa aktarma", Say("kimlik_disa_aktarma").ToString(Pk.Inv), "indir", "turuncu"),
                 Ui.Istatistik("Saklama süresi dolan", dolmus.Count.ToString(Pk.Inv), "arsiv", dolmus.Count > 0 ? "kirmizi" : "yesil", "Son ziyaret + " + saklama + " yıl"),
                 Ui.Istatistik("İletişim izni", iletisim.ToString(Pk.Inv), "mesaj", "yesil", eksikRiza + " atıcıda aydınlatma eksik"),
             }, 4, 16, 200),

@@ -41,6 +41,25 @@ public sealed class KuralTestleri(DemoOrtami f)
     }
 
     [Fact]
+    public void Fifo_UrunKalemiOlarakSatilanFisekLottanDuser()
+    {
+        var app = f.App;
+        var seans = app.Listele("atis_seans", new Kosul { ["durum"] = "acik" }, "id ASC", 1).Single().Id;
+        var urun = app.Listele("urun", new Kosul { ["tur"] = "fisek", ["mevcut_stok >"] = 100 }, "id ASC", 1).Single().Id;
+        var kalemler = app.Kalemler("atis_seans", seans).Select(k => { var c = k.Kopya(); c.Remove("seans_id"); return c; }).ToList();
+        long Kalan() { var fifo = Pk.Fifo(app, urun); return fifo.Lotlar.Sum(l => l.Kalan) - fifo.Eksik; }
+        var once = Kalan();
+
+        app.Kaydet("atis_seans", new Kayit(), seans, [.. kalemler, new Kayit { ["kalem_turu"] = "urun", ["urun_id"] = urun, ["miktar"] = 5, ["birim_fiyat"] = 20 }]);
+        try
+        {
+            Assert.Equal(once - 5, Kalan());
+            Assert.Equal(Pk.StokHesapla(app, urun), Kalan());
+        }
+        finally { app.Kaydet("atis_seans", new Kayit(), seans, kalemler); }
+    }
+
+    [Fact]
     public void Sil_TahsilatiOlanSeansReddedilirKayitKalir()
     {
         long seans = f.App.Db.DegerTam("SELECT `atis_seans_id` FROM `tahsilat` WHERE `atis_seans_id` > 0 ORDER BY `id` LIMIT 1");

@@ -97,7 +97,7 @@ public static partial class Pk
                 Kayit katilimci = app.Kalemler("kurs", kurs.Id).FirstOrDefault(x => x.Tam("atici_id") == k.Tam("atici_id"))
                     ?? throw new Hata("Seçilen atıcı bu kursun katılımcısı değil.");
                 if (!Cevir.Bos(kurs["kurum_id"])) k["kurum_id"] = kurs["kurum_id"];
-                decimal planKurs = eski != null && eski.Tam("kurs_id") == kurs.Id ? eskiTutar : 0;
+                decimal planKurs = eski != null && eski.Tam("kurs_id") == kurs.Id && eski.Tam("atici_id") == k.Tam("atici_id") ? eskiTutar : 0;
                 if (tutar > katilimci.Ondalik("ucret") - katilimci.Ondalik("odenen") + planKurs + 0.009m)
                     throw new Hata("Tahsilat katılım ücretinin kalanını aşıyor (kalan " + ParaBicim(katilimci.Ondalik("ucret") - katilimci.Ondalik("odenen") + planKurs, "₺") + ").");
                 break;

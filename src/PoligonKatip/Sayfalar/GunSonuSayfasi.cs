@@ -112,7 +112,7 @@ public static class GunSonuSayfasi
         var silahPan = new System.Windows.Controls.WrapPanel();
         foreach (var silah in silahlar)
         {
-            var varKasada = onayli ? !sayimNotu.Contains(silah.Metin("seri_no"), System.StringComparison.Ordinal)
+            var varKasada = kapanis is not null ? !sayimNotu.Split([' ', ','], StringSplitOptions.RemoveEmptyEntries).Contains(silah.Metin("seri_no"))
                                    : silah.Metin("durum") != "kullanimda";
             var kutu = new System.Windows.Controls.CheckBox
             {

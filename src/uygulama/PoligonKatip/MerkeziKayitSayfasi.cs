@@ -119,7 +119,7 @@ public static class MerkeziKayitSayfasi
     {
         var kalemler = app.Kalemler("atis_seans", s.Id);
         var alanlar = Pk.MerkeziSatir(app, s, kalemler, maskeli);
-        var kopyalar = Pk.MerkeziSatir(app, s, kalemler, false); // kimlik gizliyken bile kopya GERÇEK olmalı
+        var kopyalar = Pk.MerkeziSatir(app, s, kalemler, maskeli); // kimlik gizliyken kopya da maskeli
         var eksikler = alanlar.Where(a => a.Eksik).Select(a => a.Etiket).ToList();
 
         // Gönderim hücreleri (tek tık kopyalanır!)
