@@ -240,7 +240,7 @@ public static partial class Pk
 
     // ---- Cari defteri ------------------------------------------------------
 
-    /// <summary>Bir kurumun cari hareketleri: kapalı cari seanslar, iptal edilmemiş kurslar ve cari tahsilatlar, tarih sırasına göre.
+    /// <summary>Bir kurumun cari hareketleri: kapalı cari seanslar, iptal edilmemiş kurslar ve cari / kurs tahsilatları, tarih sırasına göre.
     /// Her hareket kaynak tablo ve kayıt no'sunu taşır.</summary>
     public static List<CariHareket> CariHareketler(Uygulama app, long kurumId)
     {
@@ -250,18 +250,18 @@ public static partial class Pk
             hareketler.Add(new CariHareket(s.Metin("tarih"), "Seans", s.Metin("seans_no") + " · " + app.GorunumAdi("atici", s.Tam("atici_id")), s.Ondalik("toplam"), 0, Tr.TarihEkle(s.Metin("tarih"), vade, "day"), "atis_seans", s.Tam("id")));
         foreach (var k in app.Db.Satirlar("SELECT k.`id` AS `kid`, kk.`id`, kk.`kurs_no`, kk.`ad`, kk.`baslangic_tarihi`, k.`atici_id`, k.`ucret` FROM `kurs_katilimci` k JOIN `kurs` kk ON kk.`id` = k.`kurs_id` WHERE kk.`kurum_id` = ? AND COALESCE(kk.`durum`,'') != 'iptal' AND COALESCE(k.`ucret`,0) > 0 ORDER BY kk.`baslangic_tarihi`", kurumId))
             hareketler.Add(new CariHareket(k.Metin("baslangic_tarihi"), "Kurs", k.Metin("kurs_no") + " " + k.Metin("ad") + " · " + app.GorunumAdi("atici", k.Tam("atici_id")), k.Ondalik("ucret"), 0, Tr.TarihEkle(k.Metin("baslangic_tarihi"), vade, "day"), "kurs", k.Tam("id")));
-        foreach (var t in app.Db.Satirlar("SELECT `id`, `tarih`, `makbuz_no`, `odeme_yontemi`, `tutar` FROM `tahsilat` WHERE `kurum_id` = ? AND `kaynak` = 'cari_tahsilat' ORDER BY `tarih`", kurumId))
+        foreach (var t in app.Db.Satirlar("SELECT `id`, `tarih`, `makbuz_no`, `odeme_yontemi`, `tutar` FROM `tahsilat` WHERE `kurum_id` = ? AND `kaynak` IN ('cari_tahsilat','kurs') ORDER BY `tarih`", kurumId))
             hareketler.Add(new CariHareket(Gun(t["tarih"]), "Tahsilat", t.Metin("makbuz_no") + " · " + app.Goster("tahsilat", "odeme_yontemi", t["odeme_yontemi"]), 0, t.Ondalik("tutar"), "", "tahsilat", t.Tam("id")));
         // Aynı gün: önce borçlar, sonra tahsilatlar.
         return hareketler.OrderBy(h => h.Tarih, System.StringComparer.Ordinal).ThenBy(h => h.Alacak > 0 ? 1 : 0).ToList();
     }
 
-    /// <summary>Kurumun cari bakiyesi: kapalı cari seanslar + kurslar − cari tahsilatlar. Negatif = alacaklı (fazla tahsilat / peşin).</summary>
+    /// <summary>Kurumun cari bakiyesi: kapalı cari seanslar + kurslar − cari ve kurs tahsilatları. Negatif = alacaklı (fazla tahsilat / peşin).</summary>
     public static decimal KurumBakiye(Uygulama app, long kurumId)
     {
         var seans = app.Db.DegerOndalik("SELECT COALESCE(SUM(`toplam`),0) FROM `atis_seans` WHERE `kurum_id` = ? AND `odeme_durumu` = 'cari' AND `durum` = 'kapali'", kurumId);
         var kurs = app.Db.DegerOndalik("SELECT COALESCE(SUM(k.`ucret`),0) FROM `kurs_katilimci` k JOIN `kurs` kk ON kk.`id` = k.`kurs_id` WHERE kk.`kurum_id` = ? AND COALESCE(kk.`durum`,'') != 'iptal'", kurumId);
-        var tahsilat = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat` WHERE `kurum_id` = ? AND `kaynak` = 'cari_tahsilat'", kurumId);
+        var tahsilat = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat` WHERE `kurum_id` = ? AND `kaynak` IN ('cari_tahsilat','kurs')", kurumId);
         return Yuvarla(seans + kurs - tahsilat, 2);
     }
 

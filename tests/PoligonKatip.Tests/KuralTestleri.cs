@@ -60,6 +60,30 @@ public sealed class KuralTestleri(DemoOrtami f)
     }
 
     [Fact]
+    public void Kurs_UcretsizKaydedilenKatilimciSonradanGirilenKisiUcretiniAlir()
+    {
+        var app = f.App;
+        long atici = app.Db.DegerTam("SELECT `id` FROM `atici` WHERE COALESCE(`anonim`,0) = 0 AND `kara_liste` = 0 ORDER BY `id` LIMIT 1");
+        long egitmen = app.Db.DegerTam("SELECT `egitmen_id` FROM `kurs` WHERE `egitmen_id` > 0 LIMIT 1");
+        long id = app.Kaydet("kurs", new Kayit { ["ad"] = "Ücretsiz açılan kurs", ["kurs_turu"] = "temel_atis", ["egitmen_id"] = egitmen, ["baslangic_tarihi"] = Tr.Bugun(), ["oturum_sayisi"] = 4, ["kontenjan"] = 10, ["durum"] = "devam" },
+            null, [new Kayit { ["atici_id"] = atici }]);
+        app.Kaydet("kurs", new Kayit { ["kisi_ucreti"] = 1500 }, id);
+        Assert.Equal(1500m, app.Kalemler("kurs", id).Single().Ondalik("ucret"));
+    }
+
+    [Fact]
+    public void KurumBakiye_KurumKursununTahsilatiBorcuDusurur()
+    {
+        var app = f.App;
+        var c = app.Db.Satir("SELECT c.`kurs_id`, c.`atici_id`, k.`kurum_id` FROM `kurs_katilimci` c JOIN `kurs` k ON k.`id` = c.`kurs_id` " +
+            "WHERE k.`kurum_id` > 0 AND k.`durum` != 'iptal' AND COALESCE(c.`ucret`,0) - COALESCE(c.`odenen`,0) >= 100 ORDER BY c.`id` LIMIT 1")!;
+        var once = Pk.KurumBakiye(app, c.Tam("kurum_id"));
+        app.Kaydet("tahsilat", new Kayit { ["kaynak"] = "kurs", ["kurs_id"] = c["kurs_id"], ["atici_id"] = c["atici_id"], ["tutar"] = 100, ["odeme_yontemi"] = "havale_eft" });
+        Assert.Equal(once - 100, Pk.KurumBakiye(app, c.Tam("kurum_id")));
+        Assert.Equal(once - 100, Pk.CariHareketler(app, c.Tam("kurum_id")).Sum(h => h.Borc - h.Alacak));
+    }
+
+    [Fact]
     public void Sil_TahsilatiOlanSeansReddedilirKayitKalir()
     {
         long seans = f.App.Db.DegerTam("SELECT `atis_seans_id` FROM `tahsilat` WHERE `atis_seans_id` > 0 ORDER BY `id` LIMIT 1");

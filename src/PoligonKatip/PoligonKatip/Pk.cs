@@ -23,7 +23,7 @@ public static partial class Pk
             if (oran != kalem.Ondalik("devam_yuzde")) d["devam_yuzde"] = oran;
 
             decimal ucret = kalem.Ondalik("ucret");
-            if (Cevir.NullVeyaBos(kalem["ucret"])) { ucret = k.Ondalik("kisi_ucreti"); d["ucret"] = ucret; }
+            if (Cevir.NullVeyaBos(kalem["ucret"]) && !Cevir.NullVeyaBos(k["kisi_ucreti"])) { ucret = k.Ondalik("kisi_ucreti"); d["ucret"] = ucret; }
             gelir += ucret;
 
             decimal odenen = app.Db.DegerOndalik(
