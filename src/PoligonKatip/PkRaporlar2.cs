@@ -60,14 +60,14 @@ public static partial class PkRaporlar
     public static object AticiZiyaret(Uygulama app, SayfaBaglami b)
     {
         var para = Pk.ParaGorur(app);
-        var sorgu =
+        var tumu = app.Db.Satirlar(
             "SELECT a.`id`, a.`ad`, a.`soyad`, a.`telefon`, a.`acik_riza_iletisim`, a.`son_ziyaret`, a.`ziyaret_sayisi`, " +
             "COALESCE(SUM(s.`toplam`),0) AS `harcama`, COALESCE(AVG(s.`kullanilan_fisek`),0) AS `ort` " +
             "FROM `atici` a LEFT JOIN `atis_seans` s ON s.`atici_id` = a.`id` AND s.`durum` = 'kapali' " +
-            "WHERE COALESCE(a.`anonim`,0) = 0 GROUP BY a.`id` ORDER BY a.`ziyaret_sayisi` DESC, `harcama` DESC";
-        var satirlar = app.Db.Satirlar(sorgu + " LIMIT 60");
+            "WHERE COALESCE(a.`anonim`,0) = 0 GROUP BY a.`id` ORDER BY a.`ziyaret_sayisi` DESC, `harcama` DESC");
+        var satirlar = tumu.Take(60).ToList();
         var sinir = Pk.GunOnce(60);
-        var geriDonmesin = app.Db.Satirlar(sorgu).Where(r => r.Tam("ziyaret_sayisi") > 0 && string.CompareOrdinal(r.Metin("son_ziyaret"), sinir) < 0).ToList();
+        var geriDonmesin = tumu.Where(r => r.Tam("ziyaret_sayisi") > 0 && string.CompareOrdinal(r.Metin("son_ziyaret"), sinir) < 0).ToList();
         var excel = satirlar.Select(r => (IReadOnlyList<object?>)new object?[] { r.Metin("ad") + " " + r.Metin("soyad"), r.Tam("ziyaret_sayisi"), Tr.TarihBicim(r["son_ziyaret"]), para ? r.Ondalik("harcama") : null, Pk.Yuvarla(r.Ondalik("ort"), 0) }).ToList();
         return Ui.Dikey(16,
             Ui.DengeliIzgara(new UIElement[]
