@@ -107,12 +107,12 @@ public static class GunSonuSayfasi
         // ---- 3 · silah kasası ----
         var silahlar = app.Listele("silah", new Kosul { ["durum !="] = "hurda" },
                                    "dolap_no ASC, envanter_no ASC");
-        var sayimNotu = kapanis?.Metin("silah_sayim_notu") ?? string.Empty;
+        var eksikSeriler = (kapanis?.Metin("silah_sayim_notu") ?? string.Empty).Split([' ', ','], StringSplitOptions.RemoveEmptyEntries);
         var kutular = new System.Collections.Generic.List<(Kayit Silah, System.Windows.Controls.CheckBox Kutu)>();
         var silahPan = new System.Windows.Controls.WrapPanel();
         foreach (var silah in silahlar)
         {
-            var varKasada = kapanis is not null ? !sayimNotu.Split([' ', ','], StringSplitOptions.RemoveEmptyEntries).Contains(silah.Metin("seri_no"))
+            var varKasada = kapanis is not null ? !eksikSeriler.Contains(silah.Metin("seri_no"))
                                    : silah.Metin("durum") != "kullanimda";
             var kutu = new System.Windows.Controls.CheckBox
             {

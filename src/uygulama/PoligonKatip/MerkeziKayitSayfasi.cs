@@ -119,7 +119,6 @@ public static class MerkeziKayitSayfasi
     {
         var kalemler = app.Kalemler("atis_seans", s.Id);
         var alanlar = Pk.MerkeziSatir(app, s, kalemler, maskeli);
-        var kopyalar = Pk.MerkeziSatir(app, s, kalemler, maskeli); // kimlik gizliyken kopya da maskeli
         var eksikler = alanlar.Where(a => a.Eksik).Select(a => a.Etiket).ToList();
 
         // Gönderim hücreleri (tek tık kopyalanır!)
@@ -127,7 +126,7 @@ public static class MerkeziKayitSayfasi
         for (var i = 0; i < alanlar.Count; i++)
         {
             var a = alanlar[i];
-            var kopya = kopyalar[i].Deger;
+            var kopya = a.Deger; // kimlik gizliyken kopya da maskeli
             var kutu = new Border { Padding = new Thickness(10, 6, 6, 6), Margin = new Thickness(0, 0, 8, 8), CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(1), MinWidth = 160 };
             kutu.SetResourceReference(Border.BorderBrushProperty, a.Eksik ? "DangerBrush" : "LineBrush");
             kutu.SetResourceReference(Border.BackgroundProperty, a.Eksik ? "DangerLightBrush" : "CardAltBrush");
