@@ -81,7 +81,7 @@ public static partial class Pk
             "SELECT `id` FROM `urun` WHERE `tur` = 'fisek' AND `cap` = ?", cap);
         long acilis = urunler.Sum(u => StokHesapla(app, u, bas));
         string Liste(List<long> ids) => ids.Count == 0 ? "0" : string.Join(",", ids);
-        var hamRows = new List<(string Tarih, int Oncelik, CapDefterSatiri Satir)>();
+        var hamSatirlar = new List<(string Tarih, int Oncelik, CapDefterSatiri Satir)>();
 
         string urunListesi = Liste(urunler);
         foreach (Kayit r in app.Db.Satirlar(
@@ -97,7 +97,7 @@ public static partial class Pk
                 Metin(r["fatura_no"]) is { Length: > 0 } fatura ? "Fatura " + fatura : string.Empty,
                 Metin(r["lot_no"]) is { Length: > 0 } lot ? "Lot " + lot : string.Empty,
             }.Where(x => x.Length > 0));
-            hamRows.Add((r.Metin("tarih"), 0, new CapDefterSatiri(r.Metin("tarih"),
+            hamSatirlar.Add((r.Metin("tarih"), 0, new CapDefterSatiri(r.Metin("tarih"),
                 app.Goster("stok_hareket", "hareket_turu", r["hareket_turu"]), r.Metin("belge_no"),
                 aciklama, giris ? r.Tam("adet") : 0L, 0L, 0L, 0L, 0L,
                 giris ? 0L : r.Tam("adet"), 0L, 0L, 0L)));
@@ -114,7 +114,7 @@ public static partial class Pk
             + "AND x.`durum` != 'iptal' AND x.`tarih` >= ? AND x.`tarih` <= ? GROUP BY x.`id` "
             + "ORDER BY x.`tarih`, x.`giris_saati`, x.`id`", cap, bas, bit))
         {
-            hamRows.Add((r.Metin("tarih"), 1, new CapDefterSatiri(r.Metin("tarih"), "Seans",
+            hamSatirlar.Add((r.Metin("tarih"), 1, new CapDefterSatiri(r.Metin("tarih"), "Seans",
                 r.Metin("seans_no"), r.Metin("giris_saati"), 0L, r.Tam("satin"), r.Tam("iade"),
                 r.Tam("kul"), r.Tam("kendi"), 0L, 0L, 0L, r.Tam("atici_id"))));
         }
@@ -125,13 +125,13 @@ public static partial class Pk
             + "AND g.`durum` = 'onaylandi' AND g.`tarih` >= ? AND g.`tarih` <= ? GROUP BY g.`id` "
             + "HAVING SUM(k.`fark`) != 0", bas, bit))
         {
-            hamRows.Add((r.Metin("tarih"), 2, new CapDefterSatiri(r.Metin("tarih"), "Sayım farkı",
+            hamSatirlar.Add((r.Metin("tarih"), 2, new CapDefterSatiri(r.Metin("tarih"), "Sayım farkı",
                 r.Metin("kapanis_no"), "Gün sonu sayımı", 0L, 0L, 0L, 0L, 0L, 0L, r.Tam("fark"), 0L, 0L)));
         }
 
         long bakiye = acilis;
         var satirlar = new List<CapDefterSatiri>();
-        foreach ((_, _, CapDefterSatiri r) in hamRows.OrderBy(o => o.Tarih, StringComparer.Ordinal).ThenBy(o => o.Oncelik))
+        foreach ((_, _, CapDefterSatiri r) in hamSatirlar.OrderBy(o => o.Tarih, StringComparer.Ordinal).ThenBy(o => o.Oncelik))
         {
             bakiye += r.Giris - (r.Satis - r.Iade) - r.Cikis + r.Fark;
             satirlar.Add(r with { Bakiye = bakiye });
@@ -184,11 +184,11 @@ public static partial class Pk
             throw new DogrulamaHatasi("iletisim_adi", "Rezervasyon sahibinin adını girin ya da kayıtlı atıcı seçin.");
         }
         string durum = k.Metin("durum");
-        bool yeniYükü = eski == null || !EtkinRezervasyon.Contains(eski.Metin("durum"))
+        bool yenidenDenetle = eski == null || !EtkinRezervasyon.Contains(eski.Metin("durum"))
             || eski.Tam("hat_id") != k.Tam("hat_id") || eski.Metin("tarih") != k.Metin("tarih")
             || eski.Metin("baslangic_saati") != bas || eski.Metin("bitis_saati") != bit
             || eski.Tam("kisi_sayisi") != k.Tam("kisi_sayisi");
-        if (EtkinRezervasyon.Contains(durum) && yeniYükü)
+        if (EtkinRezervasyon.Contains(durum) && yenidenDenetle)
         {
             if (hat.Metin("durum") != "aktif")
             {

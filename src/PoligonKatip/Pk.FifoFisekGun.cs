@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using CY.Arayuz;
-using CY.Belge;
-using CY.Veri;
 
 namespace PoligonKatip;
 
@@ -16,7 +13,7 @@ public static partial class Pk
 
     #endregion
 
-    #region B Belgesi : fişek / çıkış (eksiksiz defter)
+    #region Fişek / çıkış (eksiksiz defter)
 
     /// <summary>Gün-gün fişek defteri.</summary>
     public sealed record FisekGun(long Acilis, long Giris, long Satis, long DigerCikis)

@@ -67,23 +67,23 @@ public static partial class Pk
     {
         k["seri_no"] = Metin(k["seri_no"]).ToUpperInvariant();
         var sid = eski?.Id ?? 0;
-        var seans = sid > 0 ? app.Db.DegerTam(
+        var seansAtis = sid > 0 ? app.Db.DegerTam(
             "SELECT COALESCE(SUM(k.`kullanilan_adet`),0) FROM `atis_seans_kalem` k JOIN `atis_seans` x ON x.`id` = k.`seans_id`" +
             " WHERE k.`silah_id` = ? AND x.`durum` = 'kapali' AND k.`kalem_turu` IN ('poligon_fisegi','kendi_fisegi')", sid) : 0;
-        var toplam = k.Tam("baslangic_sayaci") + seans;
+        var toplam = k.Tam("baslangic_sayaci") + seansAtis;
         k["toplam_atis"] = toplam;
         var acik = sid > 0 && app.Db.DegerTam(
             "SELECT COUNT(*) FROM `atis_seans_kalem` k JOIN `atis_seans` x ON x.`id` = k.`seans_id`" +
             " WHERE k.`silah_id` = ? AND x.`durum` = 'acik'", sid) > 0;
         var yeni = k.Metin("durum");
-        var eskiD = eski?.Metin("durum");
-        if (!Ic && yeni == "kullanimda" && eskiD != "kullanimda")
+        var eskiDurum = eski?.Metin("durum");
+        if (!Ic && yeni == "kullanimda" && eskiDurum != "kullanimda")
             throw new Hata("'Kullanımda' durumu seanslardan kendiliğinden verilir.");
         if (acik && yeni != "kullanimda" && !Ic)
             throw new Hata("Silah açık bir seansta kullanılıyor; seans kapanmadan durumu değiştirilemez.");
         // En son tarihli bakım kalemi son bakım tarihini ve sayacını günceller.
         var kl = kalemler ?? (sid > 0 ? app.Kalemler("silah", sid) : []);
-        var bs = sid > 0 ? app.Db.DegerTam("SELECT COUNT(*) FROM `silah_bakim` WHERE `silah_id` = ?", sid) : 0;
+        var bakimSayisi = sid > 0 ? app.Db.DegerTam("SELECT COUNT(*) FROM `silah_bakim` WHERE `silah_id` = ?", sid) : 0;
         var son = kl.Where(b => !Cevir.Bos(b["tarih"])).OrderBy(b => b.Metin("tarih"), StringComparer.Ordinal).LastOrDefault();
         if (son is not null && string.CompareOrdinal(son.Metin("tarih"), Metin(k["son_bakim_tarihi"])) >= 0)
         {
@@ -91,19 +91,19 @@ public static partial class Pk
             if (Cevir.Bos(son["sayac_degeri"])) son["sayac_degeri"] = toplam;
             k["son_bakim_sayaci"] = son.Tam("sayac_degeri");
             // Yeni bakım kalemi eklendiyse bakım bekleyen silah depoya döner.
-            if (kl.Count > bs && yeni is "bakim_gerekli" or "bakimda" or "arizali") k["durum"] = yeni = "depoda";
+            if (kl.Count > bakimSayisi && yeni is "bakim_gerekli" or "bakimda" or "arizali") k["durum"] = yeni = "depoda";
         }
         if (k.Tam("son_bakim_sayaci") > toplam) k["son_bakim_sayaci"] = toplam;
-        var bKok = Metin(k["son_bakim_tarihi"]) is { Length: >= 10 } bt ? bt
+        var bakimKok = Metin(k["son_bakim_tarihi"]) is { Length: >= 10 } bt ? bt
                   : Metin(k["edinme_tarihi"]) is { Length: >= 10 } et ? et : Tr.Bugun();
-        k["sonraki_bakim_tarihi"] = k.Tam("bakim_periyot_gun") > 0 ? Tr.TarihEkle(bKok, (int)k.Tam("bakim_periyot_gun"), "day") : null;
+        k["sonraki_bakim_tarihi"] = k.Tam("bakim_periyot_gun") > 0 ? Tr.TarihEkle(bakimKok, (int)k.Tam("bakim_periyot_gun"), "day") : null;
         // Bakım eşiği aşılmışsa yalnız depodaki silah "bakım gerekli" olur.
         var kalan = k.Tam("bakim_periyot_atis") - (toplam - k.Tam("son_bakim_sayaci"));
         k["bakima_kalan_atis"] = kalan;
         if (yeni == "depoda")
         {
-            var karard = k.Tam("bakim_periyot_atis") > 0 && kalan <= 0 || string.CompareOrdinal(Metin(k["sonraki_bakim_tarihi"]), Tr.Bugun()) < 0 && Metin(k["sonraki_bakim_tarihi"]).Length >= 10;
-            if (karard) k["durum"] = "bakim_gerekli";
+            var bakimGerekli = k.Tam("bakim_periyot_atis") > 0 && kalan <= 0 || string.CompareOrdinal(Metin(k["sonraki_bakim_tarihi"]), Tr.Bugun()) < 0 && Metin(k["sonraki_bakim_tarihi"]).Length >= 10;
+            if (bakimGerekli) k["durum"] = "bakim_gerekli";
         }
         return k;
     }
@@ -176,8 +176,8 @@ public static partial class Pk
         }
         if (seans.Metin("silah_kaynagi") is "kendi" or "her_ikisi")
         {
-            var micro = Bul(app, "atici_silah", seans["atici_silah_id"]);
-            if (micro is not null) { bilinen = true; if (micro.Metin("silah_tipi") != "havali") return true; }
+            var aticiSilah = Bul(app, "atici_silah", seans["atici_silah_id"]);
+            if (aticiSilah is not null) { bilinen = true; if (aticiSilah.Metin("silah_tipi") != "havali") return true; }
         }
         return bilinen ? false : hat is null || hat.Metin("hat_tipi") != "havali";
     }
@@ -217,15 +217,15 @@ public static partial class Pk
             !Cevir.Bos(atici["kvkk_aydinlatma_tarihi"]),
             Cevir.Bos(atici["kvkk_aydinlatma_tarihi"]) ? "KVKK aydınlatma metni imzalatılmamış" : "Aydınlatma: " + Tr.TarihBicim(atici["kvkk_aydinlatma_tarihi"])));
 
-        var geGun = AyarTam(app, "feragat_gecerlilik_gun", 365);
+        var gecerlilikGun = AyarTam(app, "feragat_gecerlilik_gun", 365);
         if (Cevir.Bos(atici["feragat_imza_tarihi"]))
             m.Add(new("Feragatname", false, "Risk kabul ve sorumluluk beyanı (feragatname) imzalatılmamış"));
         else
         {
             var gecen = Tr.GunFarki(atici["feragat_imza_tarihi"], g);
-            var gecerli = gecen < geGun && gecen >= 0;
+            var gecerli = gecen < gecerlilikGun && gecen >= 0;
             m.Add(new("Feragatname", gecerli,
-                gecerli ? "İmza: " + Tr.TarihBicim(atici["feragat_imza_tarihi"]) + " · " + (geGun - gecen) + " gün geçerli"
+                gecerli ? "İmza: " + Tr.TarihBicim(atici["feragat_imza_tarihi"]) + " · " + (gecerlilikGun - gecen) + " gün geçerli"
                         : "Feragatnamenin süresi dolmuş (" + Tr.TarihBicim(atici["feragat_imza_tarihi"]) + "); yeniden imzalatın"));
         }
 
@@ -242,9 +242,9 @@ public static partial class Pk
             m.Add(new("Yaş", yas >= asgariHavali, yas + " yaş" + (yas >= asgariHavali ? " (havalı silah için en az " + asgariHavali + ")" : ": havalı silah için en az " + asgariHavali + " yaş gerekir")));
             if (yas >= asgariHavali && yas < 18)
             {
-                var velAle = !Cevir.Bos(atici["veli_izin_tarihi"]) || !Cevir.Bos(atici["veli_izin_belgesi"]);
-                m.Add(new("Veli izni", velAle,
-                    velAle ? "Veli izni: " + Metin(atici["veli_adi"])
+                var veliIzni = !Cevir.Bos(atici["veli_izin_tarihi"]) || !Cevir.Bos(atici["veli_izin_belgesi"]);
+                m.Add(new("Veli izni", veliIzni,
+                    veliIzni ? "Veli izni: " + Metin(atici["veli_adi"])
                            : "18 yaş altı atıcı için veli izin ve muvafakat formu gerekli"));
             }
         }
@@ -252,23 +252,23 @@ public static partial class Pk
         var kaynak = Metin(seans["silah_kaynagi"]);
         if (kaynak is "kendi" or "her_ikisi")
         {
-            var sq = Bul(app, "atici_silah", seans["atici_silah_id"]);
-            if (sq is null) m.Add(new("Ruhsat", false, "Kendi silahıyla atışta atıcının ruhsatlı silahı seçilmeli"));
+            var aticiSilah = Bul(app, "atici_silah", seans["atici_silah_id"]);
+            if (aticiSilah is null) m.Add(new("Ruhsat", false, "Kendi silahıyla atışta atıcının ruhsatlı silahı seçilmeli"));
             else
             {
                 var kabul = AyarListe(app, "kabul_edilen_ruhsat_turleri", "tasima,bulundurma,spor_atici,av_tufegi,kamu_gorevlisi,ozel_guvenlik_zimmet");
-                var bilgi = sq.Tam("atici_id") != atici.Id ? "Seçilen silah bu atıcıya ait değil"
-                          : !sq.Bool("aktif") ? "Silah kaydı pasif"
-                          : string.CompareOrdinal(Metin(sq["ruhsat_bitis"]), g) < 0 ? "Ruhsatın süresi dolmuş (" + Tr.TarihBicim(sq["ruhsat_bitis"]) + ")"
-                          : !kabul.Contains(sq.Metin("ruhsat_turu")) ? "Ruhsat türü poligonda kabul edilmiyor: " + app.Goster("atici_silah", "ruhsat_turu", sq["ruhsat_turu"])
+                var bilgi = aticiSilah.Tam("atici_id") != atici.Id ? "Seçilen silah bu atıcıya ait değil"
+                          : !aticiSilah.Bool("aktif") ? "Silah kaydı pasif"
+                          : string.CompareOrdinal(Metin(aticiSilah["ruhsat_bitis"]), g) < 0 ? "Ruhsatın süresi dolmuş (" + Tr.TarihBicim(aticiSilah["ruhsat_bitis"]) + ")"
+                          : !kabul.Contains(aticiSilah.Metin("ruhsat_turu")) ? "Ruhsat türü poligonda kabul edilmiyor: " + app.Goster("atici_silah", "ruhsat_turu", aticiSilah["ruhsat_turu"])
                           : null;
                 if (bilgi is not null) m.Add(new("Ruhsat", false, bilgi));
                 else
                 {
-                    var kls = Tr.GunFarki(g, sq["ruhsat_bitis"]);
+                    var kalanGun = Tr.GunFarki(g, aticiSilah["ruhsat_bitis"]);
                     m.Add(new("Ruhsat", true,
-                        app.Goster("atici_silah", "ruhsat_turu", sq["ruhsat_turu"]) + " · " + app.KvkkMetin("atici_silah", "ruhsat_no", Metin(sq["ruhsat_no"]))
-                        + (kls <= 30 ? " · " + kls + " gün içinde bitiyor" : string.Empty), true, kls <= 30));
+                        app.Goster("atici_silah", "ruhsat_turu", aticiSilah["ruhsat_turu"]) + " · " + app.KvkkMetin("atici_silah", "ruhsat_no", Metin(aticiSilah["ruhsat_no"]))
+                        + (kalanGun <= 30 ? " · " + kalanGun + " gün içinde bitiyor" : string.Empty), true, kalanGun <= 30));
                 }
             }
         }
@@ -286,11 +286,11 @@ public static partial class Pk
         else
         {
             var dolu = HattakiAcik(app, hat.Id, seansId);
-            var cap = Math.Max(1L, hat.Tam("kisi_kapasitesi"));
-            var uygun = hat.Metin("durum") == "aktif" && dolu < cap;
+            var kapasite = Math.Max(1L, hat.Tam("kisi_kapasitesi"));
+            var uygun = hat.Metin("durum") == "aktif" && dolu < kapasite;
             m.Add(new("Hat", uygun,
                 hat.Metin("durum") != "aktif" ? hat.Metin("hat_no") + " " + app.Goster("hat", "durum", hat["durum"]).ToLowerInvariant()
-                    : hat.Metin("hat_no") + ": " + dolu + " / " + cap + " dolu" + (uygun ? string.Empty : " (kapasite dolu)")));
+                    : hat.Metin("hat_no") + ": " + dolu + " / " + kapasite + " dolu" + (uygun ? string.Empty : " (kapasite dolu)")));
         }
 
         // Üyelik: atıcıya ait, aktif, seans tarihinde geçerli ve seans hakkı kalmış olmalı.

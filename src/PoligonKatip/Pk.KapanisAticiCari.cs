@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CY.Arayuz;
 using CY.Veri;
 using static CY.Veri.Cevir;
 
@@ -253,7 +252,7 @@ public static partial class Pk
         foreach (var t in app.Db.Satirlar("SELECT `id`, `tarih`, `makbuz_no`, `odeme_yontemi`, `tutar` FROM `tahsilat` WHERE `kurum_id` = ? AND `kaynak` IN ('cari_tahsilat','kurs') ORDER BY `tarih`", kurumId))
             hareketler.Add(new CariHareket(Gun(t["tarih"]), "Tahsilat", t.Metin("makbuz_no") + " · " + app.Goster("tahsilat", "odeme_yontemi", t["odeme_yontemi"]), 0, t.Ondalik("tutar"), "", "tahsilat", t.Tam("id")));
         // Aynı gün: önce borçlar, sonra tahsilatlar.
-        return hareketler.OrderBy(h => h.Tarih, System.StringComparer.Ordinal).ThenBy(h => h.Alacak > 0 ? 1 : 0).ToList();
+        return hareketler.OrderBy(h => h.Tarih, StringComparer.Ordinal).ThenBy(h => h.Alacak > 0 ? 1 : 0).ToList();
     }
 
     /// <summary>Kurumun cari bakiyesi: kapalı cari seanslar + kurslar − cari ve kurs tahsilatları. Negatif = alacaklı (fazla tahsilat / peşin).</summary>
@@ -270,15 +269,15 @@ public static partial class Pk
     {
         var hareketler = CariHareketler(app, kurumId);
         var tahsilatToplam = hareketler.Sum(x => x.Alacak);
-        decimal tahsisi = 0;
-        foreach (var b in hareketler.Where(x => x.Borc > 0).OrderBy(x => x.Tarih, System.StringComparer.Ordinal))
+        decimal gecikenToplam = 0;
+        foreach (var b in hareketler.Where(x => x.Borc > 0).OrderBy(x => x.Tarih, StringComparer.Ordinal))
         {
             var kapanan = Math.Min(tahsilatToplam, b.Borc);
             tahsilatToplam -= kapanan;
             var kalan = b.Borc - kapanan;
-            if (kalan > 0 && string.CompareOrdinal(b.Vade, Tr.Bugun()) < 0) tahsisi += kalan;
+            if (kalan > 0 && string.CompareOrdinal(b.Vade, Tr.Bugun()) < 0) gecikenToplam += kalan;
         }
-        return Yuvarla(tahsisi, 2);
+        return Yuvarla(gecikenToplam, 2);
     }
 
     // ---- Kurum -------------------------------------------------------------

@@ -1,4 +1,3 @@
-using CY.Arayuz;
 using CY.Veri;
 using static CY.Veri.Tr;
 
@@ -78,17 +77,17 @@ public static partial class Pk
                 if (seans.Metin("durum") == "iptal") throw new Hata("İptal edilmiş seansa tahsilat girilemez.");
                 k["atici_id"] = seans["atici_id"];
                 k["kurum_id"] = seans["kurum_id"];
-                decimal plan = eski != null && eski.Tam("atis_seans_id") == seans.Id ? eskiTutar : 0;
-                if (tutar > seans.Ondalik("kalan") + plan + 0.009m)
-                    throw new Hata("Tahsilat seansın kalan tutarını aşıyor (kalan " + ParaBicim(seans.Ondalik("kalan") + plan, "₺") + ").");
+                decimal eskiPay = eski != null && eski.Tam("atis_seans_id") == seans.Id ? eskiTutar : 0;
+                if (tutar > seans.Ondalik("kalan") + eskiPay + 0.009m)
+                    throw new Hata("Tahsilat seansın kalan tutarını aşıyor (kalan " + ParaBicim(seans.Ondalik("kalan") + eskiPay, "₺") + ").");
                 break;
             case "uyelik":
                 Kayit uyelik = Bul(app, "uyelik", k["uyelik_id"])
                     ?? throw new DogrulamaHatasi("uyelik_id", "Üyeliği seçin.");
                 k["atici_id"] = uyelik["atici_id"];
-                decimal planUyelik = eski != null && eski.Tam("uyelik_id") == uyelik.Id ? eskiTutar : 0;
-                if (tutar > uyelik.Ondalik("kalan_tutar") + planUyelik + 0.009m)
-                    throw new Hata("Tahsilat üyeliğin kalan tutarını aşıyor (kalan " + ParaBicim(uyelik.Ondalik("kalan_tutar") + planUyelik, "₺") + ").");
+                decimal eskiPayUyelik = eski != null && eski.Tam("uyelik_id") == uyelik.Id ? eskiTutar : 0;
+                if (tutar > uyelik.Ondalik("kalan_tutar") + eskiPayUyelik + 0.009m)
+                    throw new Hata("Tahsilat üyeliğin kalan tutarını aşıyor (kalan " + ParaBicim(uyelik.Ondalik("kalan_tutar") + eskiPayUyelik, "₺") + ").");
                 break;
             case "kurs":
                 Kayit kurs = Bul(app, "kurs", k["kurs_id"])
@@ -97,9 +96,9 @@ public static partial class Pk
                 Kayit katilimci = app.Kalemler("kurs", kurs.Id).FirstOrDefault(x => x.Tam("atici_id") == k.Tam("atici_id"))
                     ?? throw new Hata("Seçilen atıcı bu kursun katılımcısı değil.");
                 if (!Cevir.Bos(kurs["kurum_id"])) k["kurum_id"] = kurs["kurum_id"];
-                decimal planKurs = eski != null && eski.Tam("kurs_id") == kurs.Id && eski.Tam("atici_id") == k.Tam("atici_id") ? eskiTutar : 0;
-                if (tutar > katilimci.Ondalik("ucret") - katilimci.Ondalik("odenen") + planKurs + 0.009m)
-                    throw new Hata("Tahsilat katılım ücretinin kalanını aşıyor (kalan " + ParaBicim(katilimci.Ondalik("ucret") - katilimci.Ondalik("odenen") + planKurs, "₺") + ").");
+                decimal eskiPayKurs = eski != null && eski.Tam("kurs_id") == kurs.Id && eski.Tam("atici_id") == k.Tam("atici_id") ? eskiTutar : 0;
+                if (tutar > katilimci.Ondalik("ucret") - katilimci.Ondalik("odenen") + eskiPayKurs + 0.009m)
+                    throw new Hata("Tahsilat katılım ücretinin kalanını aşıyor (kalan " + ParaBicim(katilimci.Ondalik("ucret") - katilimci.Ondalik("odenen") + eskiPayKurs, "₺") + ").");
                 break;
             case "kapora":
                 Kayit rez = Bul(app, "rezervasyon", k["rezervasyon_id"])
@@ -214,15 +213,15 @@ public static partial class Pk
     {
         kalemler ??= seans.Id > 0 ? app.Kalemler("atis_seans", seans.Id) : [];
         Kayit? atici = Bul(app, "atici", seans["atici_id"]);
-        bool arastirina = seans.Metin("silah_kaynagi") is "kendi" or "her_ikisi";
+        bool kendiSilahi = seans.Metin("silah_kaynagi") is "kendi" or "her_ikisi";
         // Atıcının kendi silahı yalnız silah kaynağı 'kendi' veya 'her_ikisi' ise okunur.
-        Kayit? atici_silah = arastirina ? Bul(app, "atici_silah", seans["atici_silah_id"]) : null;
+        Kayit? atici_silah = kendiSilahi ? Bul(app, "atici_silah", seans["atici_silah_id"]) : null;
         // Kalemlerdeki bütün poligon silahları satıra dökülür, yalnız ilki değil.
         List<Kayit> silahlar = [.. kalemler.Where(x => !Cevir.Bos(x["silah_id"]))
             .Select(x => x.Tam("silah_id")).Distinct().Select(idx => Bul(app, "silah", idx)).Where(x => x != null)];
         List<string> seriler = [.. silahlar.Select(s => s.Metin("seri_no") + " (poligon)")];
         List<string> caplar = [.. silahlar.Select(s => CapAdi(app, s["cap"]))];
-        if (arastirina)
+        if (kendiSilahi)
         {
             seriler.Add(atici_silah?.Metin("seri_no") ?? string.Empty);
             caplar.Add(atici_silah == null ? string.Empty : CapAdi(app, atici_silah["cap"]));
@@ -238,8 +237,8 @@ public static partial class Pk
             ["silah_kaynagi"] = Cevir.Bos(seans["silah_kaynagi"]) ? string.Empty : app.Goster("atis_seans", "silah_kaynagi", seans["silah_kaynagi"]),
             ["seri_no"] = seriler.Count == 0 || seriler.Any(s => s.Length == 0) ? string.Empty : string.Join(" / ", seriler),
             ["cap"] = caplar.Count == 0 || caplar.Any(s => s.Length == 0) ? string.Empty : string.Join(" / ", caplar.Distinct()),
-            ["ruhsat_no"] = !arastirina ? "Kiralık (ruhsat gerekmez)" : atici_silah == null ? string.Empty : Metin(atici_silah["ruhsat_no"]),
-            ["ruhsat_turu"] = !arastirina ? "—" : atici_silah == null || Cevir.Bos(atici_silah["ruhsat_turu"]) ? string.Empty : app.Goster("atici_silah", "ruhsat_turu", atici_silah["ruhsat_turu"]),
+            ["ruhsat_no"] = !kendiSilahi ? "Kiralık (ruhsat gerekmez)" : atici_silah == null ? string.Empty : Metin(atici_silah["ruhsat_no"]),
+            ["ruhsat_turu"] = !kendiSilahi ? "—" : atici_silah == null || Cevir.Bos(atici_silah["ruhsat_turu"]) ? string.Empty : app.Goster("atici_silah", "ruhsat_turu", atici_silah["ruhsat_turu"]),
             ["satin_alinan"] = fisek.Sum(g => g.Sum(x => x.Tam("satin_alinan_adet"))).ToString(TrKultur),
             ["kullanilan"] = fisek.Sum(g => g.Sum(x => x.Tam("kullanilan_adet"))).ToString(TrKultur),
             ["giris_cikis"] = Cevir.Bos(seans["giris_saati"]) || Cevir.Bos(seans["cikis_saati"]) ? string.Empty : seans.Metin("giris_saati") + " – " + seans.Metin("cikis_saati"),

@@ -18,7 +18,7 @@ public static partial class Pk
         "merkezi_kayit_giren", "merkezi_kayit_gecikmeli", "guncelleme",
     }, StringComparer.Ordinal);
 
-    public static readonly System.Globalization.CultureInfo Inv = CultureInfo.InvariantCulture;
+    public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// Havalı silah çapları.
     public static readonly string[] HavaliCaplar = { "45havali", "55havali" };

@@ -1,5 +1,3 @@
-using CY.Belge;
-using CY.Arayuz;
 using CY.Veri;
 using System;
 using System.Collections.Generic;
@@ -18,7 +16,7 @@ public static partial class Pk
     public static void KalemDenetle(Uygulama app, Kayit k, Kayit hat, IReadOnlyList<Kayit> kalemler, long seansId)
     {
         var izinli = IzinliCaplar(hat);
-        var silah = k.Metin("silah_kaynagi") is "kendi" or "her_ikisi" ? Bul(app, "atici_silah", k["atici_silah_id"]) : null;
+        var aticiSilah = k.Metin("silah_kaynagi") is "kendi" or "her_ikisi" ? Bul(app, "atici_silah", k["atici_silah_id"]) : null;
         var yasakKiraliktaKendi = AyarEvet(app, "kiralik_silahta_kendi_fisegi_yasak", true);
         var disariYasak = AyarEvet(app, "poligon_fisegi_disari_cikamaz", true);
         var tarih = k.Metin("tarih");
@@ -56,7 +54,7 @@ public static partial class Pk
                 // Fişek çapı: kalemde > ürün kartı > poligon silahı > atıcının silahı.
                 var cap = kalem.Metin("cap");
                 var urunKart = Bul(app, "urun", kalem["urun_id"]);
-                if (cap.Length == 0) cap = urunKart?.Metin("cap") ?? kalemSilah?.Metin("cap") ?? silah?.Metin("cap") ?? "";
+                if (cap.Length == 0) cap = urunKart?.Metin("cap") ?? kalemSilah?.Metin("cap") ?? aticiSilah?.Metin("cap") ?? "";
                 if (cap.Length == 0) throw new Hata(onek + "fişek çapı seçilmeli.");
                 if (tur == "poligon_fisegi")
                 {
@@ -67,8 +65,8 @@ public static partial class Pk
                 // Poligon silahı yoksa fişek atıcının kendi silahına gider.
                 if (kalemSilah == null)
                 {
-                    if (silah == null) throw new Hata(onek + "fişeğin atılacağı silah belirtilmeli (poligon silahı ya da atıcının silahı).");
-                    if (silah.Metin("cap") != cap) throw new Hata(onek + CapAdi(app, cap) + " fişek atıcının silahının çapına (" + CapAdi(app, silah["cap"]) + ") uymuyor.");
+                    if (aticiSilah == null) throw new Hata(onek + "fişeğin atılacağı silah belirtilmeli (poligon silahı ya da atıcının silahı).");
+                    if (aticiSilah.Metin("cap") != cap) throw new Hata(onek + CapAdi(app, cap) + " fişek atıcının silahının çapına (" + CapAdi(app, aticiSilah["cap"]) + ") uymuyor.");
                 }
                 if (!izinli.Contains(cap)) throw new Hata(onek + CapAdi(app, cap) + " çapı " + hat.Metin("hat_no") + " hattında izinli değil.");
 

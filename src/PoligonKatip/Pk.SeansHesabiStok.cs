@@ -23,44 +23,44 @@ namespace PoligonKatip
             var hat = Bul(app, "hat", seans["hat_id"]);
             var uye = Bul(app, "uyelik", seans["uyelik_id"]);
             var kurum = Bul(app, "kurum", seans["kurum_id"]);
-            var kurumHatIndirim = kurum?.Ondalik("anlasmali_indirim_yuzde") ?? 0;
-            var hatIndirim = Math.Max(uye?.Ondalik("hat_indirim_yuzde") ?? 0, kurumHatIndirim);
-            var fisekIndirim = Math.Max(uye?.Ondalik("fisek_indirim_yuzde") ?? 0, kurumHatIndirim);
+            var kurumIndirim = kurum?.Ondalik("anlasmali_indirim_yuzde") ?? 0;
+            var hatIndirim = Math.Max(uye?.Ondalik("hat_indirim_yuzde") ?? 0, kurumIndirim);
+            var fisekIndirim = Math.Max(uye?.Ondalik("fisek_indirim_yuzde") ?? 0, kurumIndirim);
             var kdv = app.SektorAyarOndalik("kdv_orani", 20m);
             var iptal = seans.Metin("durum") == "iptal";
 
             // kurs atışı: bir oturuma düşen fişek paketteki fişeğin içindedir (kurum fişeği kalemidir).
-            var kalemlerK = app.Kalemler("atis_seans", id);
+            var kalemler = app.Kalemler("atis_seans", id);
             if (!iptal)
             {
                 var kurs = Bul(app, "kurs", seans["kurs_id"]);
                 var kursFisek = kurs is not null ? Bul(app, "urun", kurs["fisek_urun_id"]) : null;
                 if (kursFisek is not null && kurs!.Tam("fisek_dahil_adet") > 0
-                    && kalemlerK.All(x => x.Metin("kaynak") != "kurs"))
+                    && kalemler.All(x => x.Metin("kaynak") != "kurs"))
                 {
-                    long per = kurs.Tam("fisek_dahil_adet") / Math.Max(1, kurs.Tam("oturum_sayisi"));
-                    if (per > 0)
+                    long oturumBasi = kurs.Tam("fisek_dahil_adet") / Math.Max(1, kurs.Tam("oturum_sayisi"));
+                    if (oturumBasi > 0)
                     {
-                        if (StokHesapla(app, kursFisek.Id) < per)
+                        if (StokHesapla(app, kursFisek.Id) < oturumBasi)
                             throw new Hata($"{kursFisek.Metin("ad")}: kurs fişeği için stok yetersiz.");
-                        var silah0 = kalemlerK.FirstOrDefault(x => !Cevir.Bos(x["silah_id"])
+                        var silahId = kalemler.FirstOrDefault(x => !Cevir.Bos(x["silah_id"])
                             && Bul(app, "silah", x["silah_id"])?.Metin("cap") == kursFisek.Metin("cap"))?["silah_id"];
                         app.Db.Ekle("atis_seans_kalem", new Kayit
                         {
                             ["seans_id"] = id, ["kalem_turu"] = "poligon_fisegi", ["urun_id"] = kursFisek.Id,
-                            ["silah_id"] = silah0, ["cap"] = kursFisek["cap"], ["satin_alinan_adet"] = per,
-                            ["iade_adet"] = 0L, ["disari_cikan_adet"] = 0L, ["kullanilan_adet"] = per,
-                            ["miktar"] = (double)per, ["birim_fiyat"] = 0.0, ["indirim_yuzde"] = 0.0,
+                            ["silah_id"] = silahId, ["cap"] = kursFisek["cap"], ["satin_alinan_adet"] = oturumBasi,
+                            ["iade_adet"] = 0L, ["disari_cikan_adet"] = 0L, ["kullanilan_adet"] = oturumBasi,
+                            ["miktar"] = (double)oturumBasi, ["birim_fiyat"] = 0.0, ["indirim_yuzde"] = 0.0,
                             ["kdv_orani"] = (double)kursFisek.Ondalik("kdv_orani"), ["tutar"] = 0.0,
                             ["aciklama"] = "Kurs fişeği (ücrete dahil)", ["kaynak"] = "kurs",
                             ["olusturma"] = Tr.Simdi(), ["guncelleme"] = Tr.Simdi(),
                         });
-                        kalemlerK = app.Kalemler("atis_seans", id);
+                        kalemler = app.Kalemler("atis_seans", id);
                     }
                 }
             }
 
-            // 1) hat ücreti — kurs oturumu ücrete dahildir
+            // hat ücreti — kurs oturumu ücrete dahildir
             if (!iptal && hat is not null && !Cevir.Bos(seans["cikis_saati"]))
             {
                 var dk = SureDk(seans["giris_saati"], seans["cikis_saati"]);
@@ -69,7 +69,6 @@ namespace PoligonKatip
                 var aciklama = ucretsiz
                     ? hat.Metin("hat_no") + " · kurs oturumu (ücrete dahil)"
                     : hat.Metin("hat_no") + (hat.Metin("ucret_modeli") == "seans" ? " seans ücreti" : " · " + ucret.UcretliDk + " dk");
-                var kalemler = kalemlerK;
                 var ucretKalemi = kalemler.FirstOrDefault(x => x.Metin("kalem_turu") == "hat_ucreti");
                 if (ucretKalemi is null)
                     app.Db.Ekle("atis_seans_kalem", new Kayit
@@ -85,10 +84,10 @@ namespace PoligonKatip
                         ["birim_fiyat"] = (double)ucret.Tutar, ["miktar"] = 1.0,
                         ["aciklama"] = aciklama, ["indirim_yuzde"] = (double)hatIndirim, ["kaynak"] = "otomatik",
                     }, ucretKalemi.Id);
-                kalemlerK = app.Kalemler("atis_seans", id);
+                kalemler = app.Kalemler("atis_seans", id);
             }
 
-            // 1.b) üyelik fişek hakkı: ücretli fişek kalemleri kalan hak kadar ücretsiz kaleme çevrilir
+            // üyelik fişek hakkı: ücretli fişek kalemleri kalan hak kadar ücretsiz kaleme çevrilir
             if (!iptal && !Cevir.Bos(seans["cikis_saati"]) && uye is not null
                 && uye.Tam("fisek_hakki") > 0 && !Cevir.Bos(uye["fisek_cap"]))
             {
@@ -97,9 +96,9 @@ namespace PoligonKatip
                   + " JOIN `atis_seans` x ON x.`id` = k.`seans_id`"
                   + " WHERE x.`uyelik_id` = ? AND x.`id` != ? AND k.`kaynak` = 'uyelik'"
                   + " AND COALESCE(x.`durum`,'') != 'iptal'", uye.Id, id);
-                long buSeans = kalemlerK.Where(x => x.Metin("kaynak") == "uyelik").Sum(x => x.Tam("satin_alinan_adet") - x.Tam("iade_adet"));
+                long buSeans = kalemler.Where(x => x.Metin("kaynak") == "uyelik").Sum(x => x.Tam("satin_alinan_adet") - x.Tam("iade_adet"));
                 long kalanHak = uye.Tam("fisek_hakki") - kullanilan - buSeans;
-                foreach (var f in kalemlerK.Where(x => x.Metin("kalem_turu") == "poligon_fisegi"
+                foreach (var f in kalemler.Where(x => x.Metin("kalem_turu") == "poligon_fisegi"
                             && x.Metin("cap") == uye.Metin("fisek_cap")
                             && x.Metin("kaynak") is not ("uyelik" or "kurs")
                             && x.Ondalik("birim_fiyat") > 0).ToList())
@@ -116,8 +115,8 @@ namespace PoligonKatip
                         }, f.Id);
                     else
                     {
-                        long kurumAdet = f.Tam("satin_alinan_adet") - kullan;
-                        app.Db.Guncelle("atis_seans_kalem", new Kayit { ["satin_alinan_adet"] = kurumAdet }, f.Id);
+                        long ucretliAdet = f.Tam("satin_alinan_adet") - kullan;
+                        app.Db.Guncelle("atis_seans_kalem", new Kayit { ["satin_alinan_adet"] = ucretliAdet }, f.Id);
                         app.Db.Ekle("atis_seans_kalem", new Kayit
                         {
                             ["seans_id"] = id, ["kalem_turu"] = "poligon_fisegi", ["urun_id"] = f["urun_id"],
@@ -131,13 +130,13 @@ namespace PoligonKatip
                     }
                     kalanHak -= kullan;
                 }
-                kalemlerK = app.Kalemler("atis_seans", id);
+                kalemler = app.Kalemler("atis_seans", id);
             }
 
-            // 2-3) indirimler satır bazında
+            // indirimler satır bazında
             decimal ara = 0, kdvToplam = 0;
             long satinAlinan = 0, kullanilanF = 0, iadeF = 0, kendiF = 0;
-            foreach (var k in kalemlerK)
+            foreach (var k in kalemler)
             {
                 var tur = k.Metin("kalem_turu");
                 var g = new Kayit();
@@ -179,7 +178,7 @@ namespace PoligonKatip
                     kullanilanF += k.Tam("kullanilan_adet");
                 }
                 else
-                    miktar = g.ContainsKey(nameof(miktar)) ? Cevir.Ondalik(g[nameof(miktar)]!) : k.Ondalik("miktar");
+                    miktar = g.ContainsKey("miktar") ? Cevir.Ondalik(g["miktar"]!) : k.Ondalik("miktar");
                 if (miktar != k.Ondalik("miktar")) g["miktar"] = (double)miktar;
 
                 var tutar = Yuvarla(miktar * birimFiyat * (1 - indirim / 100m), 2);

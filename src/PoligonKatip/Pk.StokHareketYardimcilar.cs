@@ -71,7 +71,7 @@ public static partial class Pk
         {
             throw new Hata("Azami depolama aşımını yalnız yönetici onaylayabilir.");
         }
-        k["kilitli"] = eski?["kilitli"] ?? (object)0L;
+        k["kilitli"] = eski?["kilitli"] ?? 0L;
         return k;
     }
 
@@ -182,10 +182,10 @@ public static partial class Pk
         return Math.Round(x, n, MidpointRounding.AwayFromZero);
     }
 
-    public static Kayit? Bul(Uygulama app, string v, object id)
+    public static Kayit? Bul(Uygulama app, string tablo, object id)
     {
         long kimlik = Cevir.Tam(id);
-        return kimlik <= 0L ? null : app.Bul(v, kimlik);
+        return kimlik <= 0L ? null : app.Bul(tablo, kimlik);
     }
 
     public static string Gun(object ts)
@@ -201,8 +201,7 @@ public static partial class Pk
 
     public static string GunOnce(int gun)
     {
-        DateTime tarih = Saat.Bugun.AddDays(-gun);
-        return tarih.ToString("yyyy-MM-dd", Inv);
+        return Saat.Bugun.AddDays(-gun).ToString("yyyy-MM-dd", Inv);
     }
 
     public static string SaatSimdi()
