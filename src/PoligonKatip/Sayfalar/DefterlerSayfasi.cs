@@ -58,9 +58,9 @@ public static class DefterlerSayfasi
         var sec = Ui.Secim(null, silahlar.Select(s => new SecimOgesi(s.Id.ToString(Pk.Inv),
             s.Metin("envanter_no") + " · " + s.Metin("marka") + " " + s.Metin("model") + " · " + s.Metin("seri_no"))),
             silahId > 0 ? silahId.ToString(Pk.Inv) : null, "Poligon silahı…"); sec.Width = 330;
-        var atici = app.Db.Satirlar("SELECT `id` FROM `atici_silah` WHERE `id` IN (SELECT DISTINCT `atici_silah_id` FROM `atis_seans` WHERE `atici_silah_id` IS NOT NULL) ORDER BY `seri_no`")
+        var aticiSilahlari = app.Db.Satirlar("SELECT `id` FROM `atici_silah` WHERE `id` IN (SELECT DISTINCT `atici_silah_id` FROM `atis_seans` WHERE `atici_silah_id` IS NOT NULL) ORDER BY `seri_no`")
             .Select(r => app.Bul("atici_silah", r.Tam("id"))!).ToList();
-        var asec = Ui.Secim(null, atici.Select(s => new SecimOgesi(s.Id.ToString(Pk.Inv),
+        var asec = Ui.Secim(null, aticiSilahlari.Select(s => new SecimOgesi(s.Id.ToString(Pk.Inv),
             s.Metin("seri_no") + " · " + s.Metin("marka") + " · " + app.GorunumAdi("atici", s.Tam("atici_id")))),
             asilahId > 0 ? asilahId.ToString(Pk.Inv) : null, "ya da atıcı silahı…"); asec.Width = 300;
         var (d1, d2) = Donem(bas, bit);
@@ -141,7 +141,7 @@ public static class DefterlerSayfasi
     private static UIElement DenetimKarti(Uygulama app, string bas, string bit)
     {
         var (d1, d2) = Donem(bas, bit);
-        long gun = app.Db.DegerTam("SELECT COUNT(DISTINCT `tarih`) FROM `atis_seans` WHERE `tarih` >= ? AND `tarih` <= ? AND `durum` != 'iptal'", bas, bit);
+        long gunSayisi = app.Db.DegerTam("SELECT COUNT(DISTINCT `tarih`) FROM `atis_seans` WHERE `tarih` >= ? AND `tarih` <= ? AND `durum` != 'iptal'", bas, bit);
         return Ui.Kart(Ui.Dikey(10,
             Cubuk(d1, d2, Ui.Buton("Denetim paketini hazırla (PDF)", "ana", "pdf", () =>
             {
@@ -154,7 +154,7 @@ public static class DefterlerSayfasi
                 if (DisaAktar.Pdf(app, y, "denetim-paketi-" + a + "-" + d) != null)
                     app.KayitEkle("denetim_paketi", null, null, Tr.TarihBicim(a) + " – " + Tr.TarihBicim(d) + " denetim paketi hazırlandı");
             })),
-            Ui.Ipucu("İçerik: kapak ve içindekiler, günlük merkezi kayıt dökümleri (" + gun + " gün), kullanılan her silahın ve her çapın defteri, gün sonu mutabakat tutanakları, olay kayıtları ve belge geçerlilik listesi.")),
+            Ui.Ipucu("İçerik: kapak ve içindekiler, günlük merkezi kayıt dökümleri (" + gunSayisi + " gün), kullanılan her silahın ve her çapın defteri, gün sonu mutabakat tutanakları, olay kayıtları ve belge geçerlilik listesi.")),
             "Denetim paketi", null, "Kolluk denetimi için seçilen tarih aralığının tüm kayıtları tek dosyada");
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
@@ -17,8 +18,8 @@ public static class GunSonuSayfasi
                   ?? Tr.Bugun();
         if (b.Varlik == "gunluk_kapanis" && b.Id is long cid)
         {
-            var co = app.Bul("gunluk_kapanis", cid);
-            if (co is not null && Pk.Metin(b.Al("gun")).Length == 0) gun = co.Metin("tarih");
+            var kapanisKaydi = app.Bul("gunluk_kapanis", cid);
+            if (kapanisKaydi is not null && Pk.Metin(b.Al("gun")).Length == 0) gun = kapanisKaydi.Metin("tarih");
         }
 
         var kapanis = app.Listele("gunluk_kapanis", new Kosul { ["tarih"] = gun },
@@ -63,19 +64,19 @@ public static class GunSonuSayfasi
 
         // ---- 2 · fişek sayımı ----
         var sayilacaklar = Pk.SayilacakFisekler(app, gun);
-        var kalemler = kapanis is null ? new System.Collections.Generic.List<Kayit>()
+        var kalemler = kapanis is null ? new List<Kayit>()
                                        : app.Kalemler("gunluk_kapanis", kapanis.Id);
-        var sayimlar = new System.Collections.Generic.List<(Kayit Urun, SayiAlani Kutu, SayiAlani Acik, MetinAlani
+        var sayimlar = new List<(Kayit Urun, SayiAlani Kutu, SayiAlani Acik, MetinAlani
             Aciklama, Pk.FisekGun Hesap, long? KalemId)>();
-        var satirlar = new System.Collections.Generic.List<System.Collections.Generic.IEnumerable<object?>>();
+        var satirlar = new List<IEnumerable<object?>>();
         foreach (var urun in sayilacaklar)
         {
             var h = Pk.FisekGunHesabi(app, urun.Id, gun);
             var kutu = Math.Max(1, urun.Tam("kutu_adet"));
             var mevcut = kalemler.FirstOrDefault(x => x.Tam("urun_id") == urun.Id);
-            var sayKutu = Ui.Sayi(null, (decimal?)(mevcut?.Tam("sayilan_kutu") ?? h.Beklenen / kutu));
+            var sayKutu = Ui.Sayi(null, mevcut?.Tam("sayilan_kutu") ?? h.Beklenen / kutu);
             sayKutu.Width = 80;
-            var sayAcik = Ui.Sayi(null, (decimal?)(mevcut?.Tam("sayilan_acik") ?? h.Beklenen % kutu));
+            var sayAcik = Ui.Sayi(null, mevcut?.Tam("sayilan_acik") ?? h.Beklenen % kutu);
             sayAcik.Width = 80;
             var fkAciklama = Ui.Metin(null, mevcut?.MetinVeyaNull("fark_aciklama"),
                                       "Fark varsa açıklama", false, null, null);
@@ -87,10 +88,10 @@ public static class GunSonuSayfasi
                 Ui.IkiSatir(Pk.CapAdi(app, urun["cap"]), urun.Metin("ad") + " · kutu " + kutu),
                 Tr.SayiBicim(h.Acilis, 0), Tr.SayiBicim(h.Giris, 0), Tr.SayiBicim(h.Satis, 0),
                 Tr.SayiBicim(h.DigerCikis, 0), Ui.Kalin(Tr.SayiBicim(h.Beklenen, 0)),
-                onayli ? Tr.SayiBicim(mevcut?["sayilan_kutu"], 0) : (object)sayKutu,
-                onayli ? Tr.SayiBicim(mevcut?["sayilan_acik"], 0) : (object)sayAcik,
+                onayli ? Tr.SayiBicim(mevcut?["sayilan_kutu"], 0) : sayKutu,
+                onayli ? Tr.SayiBicim(mevcut?["sayilan_acik"], 0) : sayAcik,
                 mevcut is null ? "—" : Ui.Rozet(Tr.SayiBicim(fark, 0), fark == 0 ? "yesil" : "kirmizi"),
-                onayli ? Pk.Metin(mevcut?["fark_aciklama"]) : (object)fkAciklama,
+                onayli ? Pk.Metin(mevcut?["fark_aciklama"]) : fkAciklama,
             });
         }
         kok.Children.Add(Ui.Kart(Ui.Tablo(new[]
@@ -108,19 +109,19 @@ public static class GunSonuSayfasi
         var silahlar = app.Listele("silah", new Kosul { ["durum !="] = "hurda" },
                                    "dolap_no ASC, envanter_no ASC");
         var eksikSeriler = (kapanis?.Metin("silah_sayim_notu") ?? string.Empty).Split([' ', ','], StringSplitOptions.RemoveEmptyEntries);
-        var kutular = new System.Collections.Generic.List<(Kayit Silah, System.Windows.Controls.CheckBox Kutu)>();
-        var silahPan = new System.Windows.Controls.WrapPanel();
+        var kutular = new List<(Kayit Silah, CheckBox Kutu)>();
+        var silahPan = new WrapPanel();
         foreach (var silah in silahlar)
         {
             var varKasada = kapanis is not null ? !eksikSeriler.Contains(silah.Metin("seri_no"))
                                    : silah.Metin("durum") != "kullanimda";
-            var kutu = new System.Windows.Controls.CheckBox
+            var kutu = new CheckBox
             {
                 Content = silah.Metin("envanter_no") + " · " + silah.Metin("seri_no")
                           + (Pk.Metin(silah["dolap_no"]) is { Length: > 0 } dp ? " · " + dp : string.Empty),
                 IsChecked = varKasada,
                 IsEnabled = !onayli && duzenle,
-                Margin = new System.Windows.Thickness(0, 0, 16, 8),
+                Margin = new Thickness(0, 0, 16, 8),
                 MinWidth = 230,
             };
             kutular.Add((silah, kutu));
@@ -258,21 +259,20 @@ public static class GunSonuSayfasi
         var tarih = Ui.Tarih(null, DateTime.ParseExact(gun, "yyyy-MM-dd", Pk.Inv));
         tarih.Width = 160;
         void GunGit(string g) { b.Parametreler.Clear(); b.Parametreler["gun"] = g; b.Yenile(); }
-        var satir = new System.Windows.Controls.WrapPanel();
+        var satir = new WrapPanel();
         foreach (var m in new UIElement[]
         {
             Ui.Buton("Önceki gün", "hayalet", "geri", () => GunGit(Tr.TarihEkle(gun, -1, "day"))),
             tarih,
             Ui.Buton("Göster", "ikincil", "filtre", () =>
             {
-                var d = tarih.Deger;
-                GunGit(d?.ToString("yyyy-MM-dd", Pk.Inv) ?? gun);
+                GunGit(tarih.Deger?.ToString("yyyy-MM-dd", Pk.Inv) ?? gun);
             }),
             Ui.Buton("Bugün", "hayalet", "takvim", () => GunGit(Tr.Bugun())),
         })
         {
-            if (m is System.Windows.FrameworkElement fe)
-                fe.Margin = new System.Windows.Thickness(0, 4, 10, 4);
+            if (m is FrameworkElement fe)
+                fe.Margin = new Thickness(0, 4, 10, 4);
             satir.Children.Add(m);
         }
         return Ui.Kart(satir);

@@ -147,13 +147,13 @@ public static partial class HatPanosuSayfasi
         bool acik = s.Metin("durum") == "acik";
         bool duzenlenebilir = acik && app.Kimlik.Izin("atis_seans", "yaz") && !s.Bool("kilitli");
         bool ucretGorur = Pk.ParaGorur(app);
-        bool dahilFiseg = !Pk.AyarEvet(app, "poligon_fisegi_disari_cikamaz", true);
+        bool fisekDisariCikabilir = !Pk.AyarEvet(app, "poligon_fisegi_disari_cikamaz", true);
 
         // Fişek kalem kimliğine göre; aynı çap birden çok kez var olabilir.
         Dictionary<long, (SayiAlani? Iade, SayiAlani? Disari, SayiAlani? Kendi)> girdiler = new();
 
         List<IEnumerable<object?>> satirlar = [];
-        const int fisekBos = 1;
+        const int enAzAdet = 1;
         foreach (Kayit k in kalemler)
         {
             string tur = k.Metin("kalem_turu");
@@ -162,25 +162,25 @@ public static partial class HatPanosuSayfasi
             object? kull = Tr.SayiBicim(k["kullanilan_adet"]);
             if (duzenlenebilir && tur == "poligon_fisegi" && k.Metin("kaynak") != "uyelik")
             {
-                SayiAlani fis = Ui.Sayi(null, k.Tam("iade_adet"), 0, null, false, null, null, 0,
+                SayiAlani iadeGirdi = Ui.Sayi(null, k.Tam("iade_adet"), 0, null, false, null, null, 0,
                     k.Tam("satin_alinan_adet"));
-                fis.Width = 90;
-                SayiAlani? disF = null;
-                if (dahilFiseg)
+                iadeGirdi.Width = 90;
+                SayiAlani? disariGirdi = null;
+                if (fisekDisariCikabilir)
                 {
-                    disF = Ui.Sayi(null, k.Tam("disari_cikan_adet"), 0, null, false, null, null, 0);
-                    disF.Width = 90;
+                    disariGirdi = Ui.Sayi(null, k.Tam("disari_cikan_adet"), 0, null, false, null, null, 0);
+                    disariGirdi.Width = 90;
                 }
-                iade = fis;
-                dis = disF ?? dis;
-                girdiler[k.Id] = (fis, disF, null);
+                iade = iadeGirdi;
+                dis = disariGirdi ?? dis;
+                girdiler[k.Id] = (iadeGirdi, disariGirdi, null);
             }
             else if (duzenlenebilir && tur == "kendi_fisegi")
             {
-                SayiAlani ken = Ui.Sayi(null, k.Tam("kullanilan_adet"), 0, null, false, null, null, fisekBos);
-                ken.Width = 90;
-                kull = ken;
-                girdiler[k.Id] = (null, null, ken);
+                SayiAlani kendiGirdi = Ui.Sayi(null, k.Tam("kullanilan_adet"), 0, null, false, null, null, enAzAdet);
+                kendiGirdi.Width = 90;
+                kull = kendiGirdi;
+                girdiler[k.Id] = (null, null, kendiGirdi);
             }
 
             string aciklama = tur switch
@@ -265,7 +265,7 @@ public static partial class HatPanosuSayfasi
         if (duzenlenebilir)
             govde.Children.Add(Ui.Yatay(8,
                 Ui.Buton(Cevir.Bos(s["cikis_saati"]) ? "Atışı bitir ve hesapla" : "Yeniden hesapla",
-                    "ikincil", "hesap", AtisiBit),
+                    "ikincil", "hesap", AtisiBitir),
                 Ui.Buton("Vazgeç", "hayalet", "kapat", () => Kaldir(b))));
 
         // Atış bitince: tarife ve kalemlerle kasa düzeltilebilir, ödeme alınır, seans kapanır.
@@ -279,7 +279,7 @@ public static partial class HatPanosuSayfasi
                 Ui.Buton("Seans kartı", "hayalet", "dis_baglanti", () => Gezgin.Ac("atis_seans", s.Id))),
             "Seans işlemleri — iade adetlerini girip atışı bitirin, ardından tahsilatla kapatın");
 
-        void AtisiBit()
+        void AtisiBitir()
         {
             if (!KayitIslemleri.Dene(app, () => app.Kaydet("atis_seans",
                 new Kayit { ["cikis_saati"] = cikis.Deger, ["skor"] = skor.Deger }, s.Id, Girdi())))
@@ -323,8 +323,8 @@ public static partial class HatPanosuSayfasi
     /// </summary>
     private static UIElement EkFisek(Uygulama app, SayfaBaglami b, Kayit s, List<Kayit> kalemler)
     {
-        const int bos = 50;
-        const int bosA = 1;
+        const int varsayilanAdet = 50;
+        const int enAzAdet = 1;
 
         // Hattın atabildiği çaplar; yalnızca bu çaplara uygun fişekler listelenir.
         HashSet<string> caplar = Pk.IzinliCaplar(Pk.Bul(app, "hat", s["hat_id"]));
@@ -334,18 +334,18 @@ public static partial class HatPanosuSayfasi
         // Atıcının kendi silahı varsa onun çapı da listede görünür (kendi fişeği kalemi ayrıca eklenir).
         string kaynak = s.Metin("silah_kaynagi");
         Kayit? asilah = kaynak is "kendi" or "her_ikisi" ? Pk.Bul(app, "atici_silah", s["atici_silah_id"]) : null;
-        HashSet<string> caplar2 = silahlar.Select(x => x.Metin("cap"))
+        HashSet<string> seansCaplari = silahlar.Select(x => x.Metin("cap"))
             .Concat(asilah is null ? Array.Empty<string>() : new[] { asilah.Metin("cap") })
             .Where(caplar.Contains).ToHashSet();
         List<Kayit> urunler = app.Listele("urun", new Kosul
         { ["tur"] = "fisek", ["aktif"] = 1, ["mevcut_stok >"] = 0 }, "cap ASC, ad ASC")
-            .Where(u => caplar2.Contains(u.Metin("cap"))).ToList();
+            .Where(u => seansCaplari.Contains(u.Metin("cap"))).ToList();
 
         SecimAlani sec = Ui.Secim(null, urunler.Select(u => new SecimOgesi(u.Id.ToString(Pk.Inv),
             Pk.CapAdi(app, u["cap"]) + " · " + u.Metin("ad") + " · stok " + Tr.SayiBicim(u["mevcut_stok"]))),
             null, "Ek poligon fişeği…");
         sec.Width = 340;
-        SayiAlani adet = Ui.Sayi(null, bos, 0, null, false, null, null, bosA);
+        SayiAlani adet = Ui.Sayi(null, varsayilanAdet, 0, null, false, null, null, enAzAdet);
         adet.Width = 90;
         Button ekle = Ui.Buton("Fişek ekle", "ikincil", "ekle", () =>
         {
@@ -387,7 +387,7 @@ public static partial class HatPanosuSayfasi
         }
         if (asilah is not null)
         {
-            SayiAlani kendiAdet = Ui.Sayi(null, null, 0, null, false, null, null, bosA);
+            SayiAlani kendiAdet = Ui.Sayi(null, null, 0, null, false, null, null, enAzAdet);
             kendiAdet.Width = 90;
             Button kendi = Ui.Buton("Kendi fişeği ekle", "hayalet", "ekle", () =>
             {
@@ -428,7 +428,7 @@ public static partial class HatPanosuSayfasi
     /// <summary>Seansa ek ekipman, ürün, hedef veya hizmet kalemi.</summary>
     private static UIElement EkUrun(Uygulama app, SayfaBaglami b, Kayit s, List<Kayit> kalemler)
     {
-        const int bos = 1;
+        const int enAzMiktar = 1;
         List<Kayit> urunler = app.Listele("urun",
             new Kosul { ["tur"] = new[] { "kiralik_ekipman", "satis_urunu", "hedef_sarf", "hizmet" }, ["aktif"] = 1 },
             "tur ASC, ad ASC");
@@ -436,7 +436,7 @@ public static partial class HatPanosuSayfasi
             u.Metin("ad") + (Pk.ParaGorur(app) ? " · " + Tr.ParaBicim(u["satis_fiyati"]) : ""))),
             null, "Ekipman / ürün / hizmet…");
         sec.Width = 340;
-        SayiAlani miktar = Ui.Sayi(null, bos, 0, null, false, null, null, bos);
+        SayiAlani miktar = Ui.Sayi(null, enAzMiktar, 0, null, false, null, null, enAzMiktar);
         miktar.Width = 90;
         Button ekle = Ui.Buton("Ekle", "ikincil", "ekle", () =>
         {
@@ -495,16 +495,16 @@ public static partial class HatPanosuSayfasi
                 app.Kaydet("atis_seans", new Kayit { ["cikis_saati"] = cikis.Deger, ["skor"] = skor.Deger },
                     seansId, kalemler());
                 Kayit guncel = app.Bul("atis_seans", seansId)!;
-                decimal tt = tutar.Deger ?? 0;
-                if (tahsil && tt > 0)
+                decimal tahsilTutari = tutar.Deger ?? 0;
+                if (tahsil && tahsilTutari > 0)
                 {
-                    if (tt > guncel.Ondalik("kalan") + 0.009m)
+                    if (tahsilTutari > guncel.Ondalik("kalan") + 0.009m)
                         throw new Hata("Tahsilat kalan tutarı (" + Tr.ParaBicim(guncel["kalan"]) + ") aşamaz.");
                     app.Kaydet("tahsilat", new Kayit
                     {
                         ["kaynak"] = "seans",
                         ["atis_seans_id"] = seansId,
-                        ["tutar"] = tt,
+                        ["tutar"] = tahsilTutari,
                         ["odeme_yontemi"] = yontem.SeciliDeger ?? "nakit",
                         ["tarih"] = Tr.Simdi(),
                     });
@@ -522,7 +522,7 @@ public static partial class HatPanosuSayfasi
             b.Yenile();
         }
 
-        var gvde = Ui.Dikey(10, Ui.UstBaslik("Kasa"), Ui.TanimListesi(
+        var govde = Ui.Dikey(10, Ui.UstBaslik("Kasa"), Ui.TanimListesi(
         [
             ("Ara toplam", Tr.ParaBicim(s["ara_toplam"])),
             ("Ek indirim", Tr.ParaBicim(s["indirim_tutari"])),
@@ -533,20 +533,20 @@ public static partial class HatPanosuSayfasi
         ]));
         if (cari)
         {
-            gvde.Children.Add(Ui.Uyari(app.GorunumAdi("kurum", s.Tam("kurum_id"))
+            govde.Children.Add(Ui.Uyari(app.GorunumAdi("kurum", s.Tam("kurum_id"))
                 + " carisiyle çalışır: tutar kurum bakiyesine yazılır.", "bilgi"));
-            gvde.Children.Add(Ui.Buton("Kurum carisine yaz ve kapat", "ana", "onay",
+            govde.Children.Add(Ui.Buton("Kurum carisine yaz ve kapat", "ana", "onay",
                 () => Kapat(false)));
         }
         else if (app.Kimlik.Izin("tahsilat", "yaz"))
         {
-            gvde.Children.Add(Ui.Yatay(10, tutar, yontem));
-            gvde.Children.Add(Ui.Yatay(8,
+            govde.Children.Add(Ui.Yatay(10, tutar, yontem));
+            govde.Children.Add(Ui.Yatay(8,
                 Ui.Buton("Tahsil et ve kapat", "ana", "onay", () => Kapat(true)),
                 s.Bool("acik_hesap_onayi") ? Ui.Buton("Ödenmeden kapat (onaylı)", "tehlike",
                     "kapat", () => Kapat(false)) : null));
         }
-        return gvde;
+        return govde;
     }
 
 }

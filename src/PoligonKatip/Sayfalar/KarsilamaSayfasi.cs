@@ -156,12 +156,12 @@ public static class KarsilamaSayfasi
         };
         void Ara()
         {
-            string text = Pk.Metin(kutu.Deger);
-            if (text.Length < 2) { app.Bildir("uyari", "En az 2 karakter yazın ya da kimliği okutun."); return; }
-            var bulunan = Pk.AticiAra(app, text);
+            string aranan = Pk.Metin(kutu.Deger);
+            if (aranan.Length < 2) { app.Bildir("uyari", "En az 2 karakter yazın ya da kimliği okutun."); return; }
+            var bulunan = Pk.AticiAra(app, aranan);
             // Tek bulgu → doğrudan karşılama; bulunamadı → aynı metinle kısa kayıt formu; birden çok → liste.
             if (bulunan.Count == 1) Git(b, new() { ["atici"] = bulunan[0].Id.ToString(Pk.Inv) });
-            else Git(b, new() { ["q"] = Pk.KimlikCoz(text).Item1 ?? text });
+            else Git(b, new() { ["q"] = Pk.KimlikCoz(aranan).Item1 ?? aranan });
         }
         var ara = new WrapPanel();
         foreach (UIElement o in new UIElement[]
@@ -169,7 +169,7 @@ public static class KarsilamaSayfasi
             kutu, Ui.Buton("Bul", "ana", "ara", Ara), Ui.Buton("Temizle", "hayalet", "kapat", () => Git(b, new())),
         })
         {
-            if (o is System.Windows.FrameworkElement f) f.Margin = new Thickness(0, 4, 10, 4);
+            if (o is FrameworkElement f) f.Margin = new Thickness(0, 4, 10, 4);
             ara.Children.Add(o);
         }
         return Ui.Kart(Ui.Dikey(6, ara, Ui.Ipucu("Okuyucu klavye gibi yazar; MRZ satırı okutulursa kimlik / pasaport numarası kendiliğinden ayıklanır.")), "Atıcıyı bulun");
@@ -269,7 +269,7 @@ public static class KarsilamaSayfasi
         void ekle(UIElement? o)
         {
             if (o is null) return;
-            if (o is System.Windows.FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 8);
+            if (o is FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 8);
             dugmeler.Children.Add(o);
         }
         ekle(Ui.Buton("KVKK / kayıt formu", "hayalet", "yazdir", () => Gezgin.Yazdir("atici", a.Id, "atici-kayit-formu")));
@@ -309,9 +309,9 @@ public static class KarsilamaSayfasi
         var izinli = Pk.IzinliCaplar(hat);
         var asilahSec = Ui.Secim("Atıcının silahı", aktifSilahlar.Select(s =>
         {
-            int gun2 = Tr.GunFarki(gun, s["ruhsat_bitis"]);
+            int kalanGun = Tr.GunFarki(gun, s["ruhsat_bitis"]);
             return new SecimOgesi(s.Id.ToString(Pk.Inv), $"{s.Metin("marka")} {s.Metin("model")} · {Pk.CapAdi(app, s["cap"])} · ruhsat {Tr.TarihBicim(s["ruhsat_bitis"])}",
-                gun2 < 0 ? "kirmizi" : gun2 <= 30 ? "sari" : null);
+                kalanGun < 0 ? "kirmizi" : kalanGun <= 30 ? "sari" : null);
         }), seans["atici_silah_id"] is null ? null : Cevir.Tam(seans["atici_silah_id"]).ToString(Pk.Inv),
             aktifSilahlar.Count == 0 ? "Kayıtlı silah yok" : "Seçin…");
         // Kiralanabilir, depoda ve uygun durumdaki silahlar; hat seçiliyse yalnız izinli çaplar.
@@ -347,7 +347,7 @@ public static class KarsilamaSayfasi
 
         var onay = Ui.OnayKutusu("Kimlik görüldü, güvenlik kontrol listesi yapıldı", seans.Bool("guvenlik_kontrol_onay"),
             "Kara liste, yaş, KVKK, feragat, ruhsat ve hat kontrolü personelce teyit edildi.");
-        void yorum()
+        void ParametreleriYaz()
         {
             var p = b.Parametreler;
             p["atici"] = atici.Id.ToString(Pk.Inv);
@@ -364,8 +364,8 @@ public static class KarsilamaSayfasi
             p.Remove("acilan");
         }
         foreach (GirdiAlani g in new[] { hatSec, kaynakSec, asilahSec, psilahSec, fisekSec, egitmenSec, uyelikSec, kursSec })
-            g.Degisti += (_, _) => { yorum(); b.Yenile(); };
-        onay.Degisti += (_, _) => { yorum(); b.Yenile(); };
+            g.Degisti += (_, _) => { ParametreleriYaz(); b.Yenile(); };
+        onay.Degisti += (_, _) => { ParametreleriYaz(); b.Yenile(); };
         var engeller = maddeler.Where(m => m.Engel && !m.Tamam).ToList();
         var alanlar = new List<(UIElement, AlanGenisligi)> { (hatSec, AlanGenisligi.Yarim), (kaynakSec, AlanGenisligi.Yarim) };
         if (kaynak == "kendi" || kaynak == "her_ikisi") alanlar.Add((asilahSec, AlanGenisligi.Tam));
@@ -379,19 +379,19 @@ public static class KarsilamaSayfasi
         var tutar = TahminiTutar(app, seans, kalemler, hat);
         var giris = Ui.Buton("Seansı aç", "ana", "giris", () =>
         {
-            yorum();
+            ParametreleriYaz();
             var q = b.Parametreler;
             var kayit = seans.Kopya();
             kayit["hat_id"] = Cevir.SayisalMi(q["hat"]) ? Cevir.Tam(q["hat"]) : null;
             kayit["guvenlik_kontrol_onay"] = onay.Deger ? 1 : 0;
             kayit["giris_saati"] = Pk.SaatSimdi();
             kayit["atis_sorumlusu_id"] = app.Db.DegerTam("SELECT `id` FROM `personel` WHERE `gorev` = 'atis_alani_sorumlusu' AND `aktif` = 1 ORDER BY `id` LIMIT 1") is > 0 and var sg ? sg : null;
-            var psilah2 = Pk.Bul(app, "silah", Cevir.Tam(q["psilah"]));
-            var fisek2 = Pk.Bul(app, "urun", Cevir.Tam(q["fisek"]));
-            var kalemler2 = Kalemler(kayit.Metin("silah_kaynagi") is "kiralik" or "her_ikisi" ? psilah2 : null, fisek2,
+            var secilenPSilah = Pk.Bul(app, "silah", Cevir.Tam(q["psilah"]));
+            var secilenFisek = Pk.Bul(app, "urun", Cevir.Tam(q["fisek"]));
+            var seansKalemleri = Kalemler(kayit.Metin("silah_kaynagi") is "kiralik" or "her_ikisi" ? secilenPSilah : null, secilenFisek,
                 adetGirdi.Deger is { } d ? (long)d : 0);
             long id = 0;
-            if (KayitIslemleri.Dene(app, () => id = app.Kaydet("atis_seans", kayit, null, kalemler2)))
+            if (KayitIslemleri.Dene(app, () => id = app.Kaydet("atis_seans", kayit, null, seansKalemleri)))
             {
                 KayitIslemleri.Duyur("atis_seans", id);
                 app.Bildir("basari", "Seans açıldı: " + app.Db.DegerMetin("SELECT `seans_no` FROM `atis_seans` WHERE `id` = ?", id));

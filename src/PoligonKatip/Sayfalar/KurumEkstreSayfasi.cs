@@ -36,13 +36,13 @@ public static class KurumEkstreSayfasi
             b.Yenile();
         }
         sec.Degisti += (_, _) => Filtrele();
-        var toolbar = new WrapPanel();
+        var cubuk = new WrapPanel();
         foreach (var c in new UIElement[] { sec, d1, d2, Ui.Buton("Göster", "ikincil", "filtre", Filtrele) })
         {
             if (c is FrameworkElement f) f.Margin = new Thickness(0, 4, 10, 4);
-            toolbar.Children.Add(c);
+            cubuk.Children.Add(c);
         }
-        var ic = Ui.Dikey(16, Ui.Kart(toolbar));
+        var ic = Ui.Dikey(16, Ui.Kart(cubuk));
         var kurum = Pk.Bul(app, "kurum", kurumId);
         if (kurum is null)
         {
@@ -114,16 +114,16 @@ public static class KurumEkstreSayfasi
     public static List<PersonelAtisi> PersonelDokumu(Uygulama app, long kurumId, string bas, string bit)
     {
         var sonuc = new List<PersonelAtisi>();
-        foreach (var row in app.Listele("atis_seans",
+        foreach (var seans in app.Listele("atis_seans",
             new Kosul { ["kurum_id"] = kurumId, ["durum"] = "kapali", ["tarih >="] = bas, ["tarih <="] = bit },
             "tarih ASC, giris_saati ASC"))
         {
-            var kalemler = app.Kalemler("atis_seans", row.Id);
+            var kalemler = app.Kalemler("atis_seans", seans.Id);
             string cap = string.Join(", ", kalemler.Where(k => Pk.FisekTurleri.Contains(k.Metin("kalem_turu")))
                 .Select(k => Pk.CapAdi(app, k["cap"])).Distinct());
-            sonuc.Add(new PersonelAtisi(app.GorunumAdi("atici", row.Tam("atici_id")),
-                row.Metin("tarih"), row.Metin("seans_no"),
-                Pk.SilahOzeti(app, row, kalemler), cap, row.Tam("kullanilan_fisek")));
+            sonuc.Add(new PersonelAtisi(app.GorunumAdi("atici", seans.Tam("atici_id")),
+                seans.Metin("tarih"), seans.Metin("seans_no"),
+                Pk.SilahOzeti(app, seans, kalemler), cap, seans.Tam("kullanilan_fisek")));
         }
         return sonuc;
     }

@@ -20,8 +20,8 @@ public static class MerkeziKayitSayfasi
         // Seans detayından gelindiyse o seansın gününe atla
         if (b.Varlik == "atis_seans" && b.Id is long sid)
         {
-            var s0 = app.Bul("atis_seans", sid);
-            if (s0 != null && Pk.Metin(b.Al("gun")).Length == 0) gun = s0.Metin("tarih");
+            var seans = app.Bul("atis_seans", sid);
+            if (seans != null && Pk.Metin(b.Al("gun")).Length == 0) gun = seans.Metin("tarih");
         }
         var seanslar = Pk.GununSeanslari(app, gun);
         var yaz = app.Kimlik.Izin("atis_seans", "yaz");
@@ -30,7 +30,7 @@ public static class MerkeziKayitSayfasi
         int Say(string p) => seanslar.Count(s => s.Metin("merkezi_kayit_durumu") == p);
         var gecikmeli = seanslar.Count(s => s.Bool("merkezi_kayit_gecikmeli"));
 
-        var lay = Ui.Dikey(16,
+        var kok = Ui.Dikey(16,
             Ui.Uyari("Program merkezi kayıt sistemine bağlanmaz: aşağıdaki alanları sisteme sırasıyla girin, her satırı 'Girildi' işaretleyin. Sistemin web servisi doğrulanırsa otomatik gönderim bu ekrana eklenecektir.", "bilgi"),
             UstCubuk(app, b, gun, seanslar),
             Ui.DengeliIzgara(new UIElement[]
@@ -50,12 +50,12 @@ public static class MerkeziKayitSayfasi
                 Pk.KimlikGoruntulemeKaydet(app, a, "merkezi kayıt dökümü");
 
         if (seanslar.Count == 0)
-            lay.Children.Add(Ui.Kart(Ui.Bos(Tr.TarihBicim(gun) + " günü seans yok.", "liste")));
+            kok.Children.Add(Ui.Kart(Ui.Bos(Tr.TarihBicim(gun) + " günü seans yok.", "liste")));
         var sira = 0;
         foreach (var s in seanslar)
-            lay.Children.Add(SeansSatiri(app, b, s, ++sira, yaz, maskeli));
+            kok.Children.Add(SeansSatiri(app, b, s, ++sira, yaz, maskeli));
 
-        return new SayfaIcerigi(lay, "Merkezi kayıt dökümü — " + Tr.TarihBicim(gun))
+        return new SayfaIcerigi(kok, "Merkezi kayıt dökümü — " + Tr.TarihBicim(gun))
             { AltBaslik = Tr.TarihUzun(gun) + " · " + seanslar.Count + " seans" };
     }
 
@@ -95,10 +95,10 @@ public static class MerkeziKayitSayfasi
     static void Aktar(Uygulama app, string gun, List<Kayit> seanslar)
     {
         if (seanslar.Count == 0) { app.Bildir("bilgi", "Aktarılacak seans yok."); return; }
-        var beyaz = Pk.MerkeziAlanListesi(app);
+        var merkeziAlanlar = Pk.MerkeziAlanListesi(app);
         var maskeli = !Pk.KimlikGorur(app);
         var basliklar = new List<string> { "Sıra", "Seans no", "Tarih" };
-        basliklar.AddRange(beyaz.Select(a => a.Item2));
+        basliklar.AddRange(merkeziAlanlar.Select(a => a.Etiket));
         basliklar.AddRange(new[] { "Merkezi kayıt", "Giriş zamanı", "Giren", "Not" });
         var satirlar = new List<IReadOnlyList<object?>>();
         var sira = 0;
@@ -106,7 +106,7 @@ public static class MerkeziKayitSayfasi
         {
             var alanlar = Pk.MerkeziSatir(app, s, null, maskeli);
             var satir = new List<object?> { ++sira, s.Metin("seans_no"), Tr.TarihBicim(s["tarih"]) };
-            satir.AddRange(alanlar.Select(x => (object?)(x.Eksik ? "EKSİK" : x.Deger)));
+            satir.AddRange(alanlar.Select(x => x.Eksik ? "EKSİK" : x.Deger));
             satir.AddRange(new object?[] { app.Goster("atis_seans", "merkezi_kayit_durumu", s["merkezi_kayit_durumu"]),
                 Tr.TarihSaatBicim(s["merkezi_kayit_zamani"]), s.Metin("merkezi_kayit_giren"), s.Metin("merkezi_kayit_not") });
             satirlar.Add(satir);
