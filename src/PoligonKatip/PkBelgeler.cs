@@ -13,7 +13,7 @@ public static class PkBelgeler
     // ========================================================= KİŞİ BELGELERİ
 
     /// <summary>Belge biçimi için metin kaçışı</summary>
-    private static string K(string metin) => CY.Belge.BelgeBicim.Kacis(metin ?? string.Empty);
+    private static string K(string metin) => BelgeBicim.Kacis(metin ?? string.Empty);
     private static string Bos(string metin, string yer = "………………") => !string.IsNullOrWhiteSpace(metin) ? K(metin) : yer;
     private static string Firma(Uygulama app) => K(app.Ayar("firma_adi", app.Marka.Ad));
     private static string Kimlik(Uygulama app, Kayit a) => a == null ? "—" : (Pk.Metin(a["uyruk"]) == "yabanci" ? "Pasaport: " : "T.C. kimlik no: ") + K(Pk.KimlikGoster(app, a));
@@ -158,7 +158,7 @@ public static class PkBelgeler
             if (s.Ondalik("indirim_tutari") > 0) toplamlar.Add(("Ek indirim", "−" + Tr.ParaBicim(s["indirim_tutari"], "₺")));
             toplamlar.Add(("İçindeki KDV", Tr.ParaBicim(s["kdv_tutari"], "₺")));
             toplamlar.Add(("Ödenen", Tr.ParaBicim(s["odenen"], "₺")));
-            toplamlar.Add((s.Metin("odeme_durumu") == "cari" ? "Kurum carisine" : "Kalan", Tr.ParaBicim(s.Metin("odeme_durumu") == "cari" ? s["kalan"] : s["kalan"], "₺")));
+            toplamlar.Add((s.Metin("odeme_durumu") == "cari" ? "Kurum carisine" : "Kalan", Tr.ParaBicim(s["kalan"], "₺")));
             toplamlar.Add(("Toplam (KDV dahil)", Tr.ParaBicim(s["toplam"], "₺")));
             b.Toplamlar(toplamlar);
         }
@@ -522,7 +522,7 @@ public static class PkBelgeler
         var gunler = app.Db.Satirlar("SELECT DISTINCT `tarih` FROM `atis_seans` WHERE `tarih` >= ? AND `tarih` <= ? AND `durum` != 'iptal' ORDER BY `tarih`", bas, bit)
             .Select(r => r.Metin("tarih")).ToList();
         var silahlar = app.Db.KolonTam("SELECT DISTINCT k.`silah_id` FROM `atis_seans_kalem` k JOIN `atis_seans` x ON x.`id` = k.`seans_id` WHERE k.`silah_id` IS NOT NULL AND x.`tarih` >= ? AND x.`tarih` <= ? AND x.`durum` != 'iptal' ORDER BY k.`silah_id`", bas, bit);
-        var capsilari = app.Db.Satirlar("SELECT DISTINCT k.`cap` FROM `atis_seans_kalem` k JOIN `atis_seans` x ON x.`id` = k.`seans_id` WHERE k.`cap` IS NOT NULL AND x.`tarih` >= ? AND x.`tarih` <= ? AND x.`durum` != 'iptal' UNION SELECT DISTINCT u.`cap` FROM `stok_hareket_kalem` k JOIN `stok_hareket` h ON h.`id` = k.`stok_hareket_id` JOIN `urun` u ON u.`id` = k.`urun_id` WHERE h.`tarih` >= ? AND h.`tarih` <= ? AND u.`cap` IS NOT NULL",
+        var caplar = app.Db.Satirlar("SELECT DISTINCT k.`cap` FROM `atis_seans_kalem` k JOIN `atis_seans` x ON x.`id` = k.`seans_id` WHERE k.`cap` IS NOT NULL AND x.`tarih` >= ? AND x.`tarih` <= ? AND x.`durum` != 'iptal' UNION SELECT DISTINCT u.`cap` FROM `stok_hareket_kalem` k JOIN `stok_hareket` h ON h.`id` = k.`stok_hareket_id` JOIN `urun` u ON u.`id` = k.`urun_id` WHERE h.`tarih` >= ? AND h.`tarih` <= ? AND u.`cap` IS NOT NULL",
             bas, bit, bas, bit).Select(r => r.Metin("cap")).Where(c => c.Length > 0).Distinct().OrderBy(static c => c, StringComparer.Ordinal).ToList();
         var kapanislar = app.Listele("gunluk_kapanis", new Kosul { ["tarih >="] = bas, ["tarih <="] = bit }, "tarih ASC");
         var olaylar = app.Listele("olay", new Kosul { ["tarih_saat >="] = bas, ["tarih_saat <="] = bit + " 23:59:59" }, "tarih_saat ASC");
@@ -532,7 +532,7 @@ public static class PkBelgeler
         {
             new[] { "1. Merkezi kayıt günlük dökümleri", gunler.Count + " gün" },
             new[] { "2. Silah defterleri", silahlar.Count + " poligon silahı" },
-            new[] { "3. Çap / mühimmat defterleri", string.Join(", ", capsilari.Select(c => Pk.CapAdi(app, c))) },
+            new[] { "3. Çap / mühimmat defterleri", string.Join(", ", caplar.Select(c => Pk.CapAdi(app, c))) },
             new[] { "4. Gün sonu mutabakat tutanakları", kapanislar.Count + " kapanış (" + kapanislar.Count(k => k.Metin("durum") == "onaylandi") + " onaylı)" },
             new[] { "5. Olay kayıtları", olaylar.Count + " kayıt" },
             new[] { "6. Belge geçerlilik listesi", app.Say("belge_takip") + " belge" }
@@ -552,7 +552,7 @@ public static class PkBelgeler
             b.Bolum("2. Silah defteri — " + d.Baslik);
             SilahDefteriYaz(b, app, d, bas, bit);
         }
-        foreach (string cap in capsilari)
+        foreach (string cap in caplar)
         {
             b.SayfaSonu();
             b.Bolum("3. Çap defteri — " + Pk.CapAdi(app, cap));

@@ -16,7 +16,7 @@ public static partial class PkRaporlar
         if (!Pk.ParaGorur(app)) return Ui.Uyari("Gelir raporunu yalnız muhasebe, resepsiyon ve yönetici görebilir.", "uyari");
         var (bas, bit) = Donem(b);
         var kirilim = GelirKirilimi(app, bas, bit);
-        var satirEli = kirilim.Sum(k => k.Tutar);
+        var toplamGelir = kirilim.Sum(k => k.Tutar);
         var tahsilat = app.Db.Satirlar("SELECT `odeme_yontemi`, SUM(`tutar`) AS `t` FROM `tahsilat` WHERE substr(`tarih`,1,10) >= ? AND substr(`tarih`,1,10) <= ? GROUP BY `odeme_yontemi`", bas, bit);
         var kurumsal = app.Db.DegerOndalik("SELECT COALESCE(SUM(`toplam`),0) FROM `atis_seans` WHERE `durum` != 'iptal' AND `tarih` >= ? AND `tarih` <= ? AND `kurum_id` IS NOT NULL", bas, bit);
         var bireysel = app.Db.DegerOndalik("SELECT COALESCE(SUM(`toplam`),0) FROM `atis_seans` WHERE `durum` != 'iptal' AND `tarih` >= ? AND `tarih` <= ? AND `kurum_id` IS NULL", bas, bit);
@@ -33,7 +33,7 @@ public static partial class PkRaporlar
             Filtre(b, bas, bit, Excel(app, "gelir", "Gelir", ["Kalem", "Tutar"], excel)),
             Ui.DengeliIzgara(new UIElement[]
             {
-                Ui.Istatistik("Toplam gelir", Tr.ParaBicim(satirEli), "para", "yesil", "KDV dahil"),
+                Ui.Istatistik("Toplam gelir", Tr.ParaBicim(toplamGelir), "para", "yesil", "KDV dahil"),
                 Ui.Istatistik("Bireysel / kurumsal", Tr.ParaBicim(bireysel), "kullanici", "mavi", "Kurumsal " + Tr.ParaBicim(kurumsal)),
                 Ui.Istatistik("Fişek brüt kârı", Tr.ParaBicim(brutKar), "artis", brutKar >= 0 ? "yesil" : "kirmizi", "Satış " + Tr.ParaBicim(fisek["satis"]) + " − alış " + Tr.ParaBicim(fisek["maliyet"])),
                 Ui.Istatistik("Tahsilat", Tr.ParaBicim(tahsilat.Sum(t => t.Ondalik("t"))), "cuzdan", "mor"),
@@ -44,8 +44,8 @@ public static partial class PkRaporlar
                     {
                         new TabloSutunu("Kalem", false, "*", 0, false), new TabloSutunu("Tutar", true, "Auto", 0, false),
                         new TabloSutunu("Pay", true, "Auto", 0, false),
-                    }, T(kirilim.Select(k => new object?[] { k.Ad, Tr.ParaBicim(k.Tutar), Y(k.Tutar, satirEli) })),
-                    new object?[] { "Toplam", Tr.ParaBicim(satirEli), "%100" }, null, "Kayıt bulunamadı.", true, null, false),
+                    }, T(kirilim.Select(k => new object?[] { k.Ad, Tr.ParaBicim(k.Tutar), Y(k.Tutar, toplamGelir) })),
+                    new object?[] { "Toplam", Tr.ParaBicim(toplamGelir), "%100" }, null, "Kayıt bulunamadı.", true, null, false),
                     "Gelir kırılımı"),
                 Ui.Kart(tahsilat.Count > 0 ? Ui.HalkaGrafik(tahsilat.Select(t => (app.Goster("tahsilat", "odeme_yontemi", t["odeme_yontemi"]), (double)t.Ondalik("t"))),
                     Tr.ParaBicim(tahsilat.Sum(t => t.Ondalik("t"))), "tahsilat", 140, "para", true) : Ui.Bos("Tahsilat yok.", "para"), "Ödeme yöntemine göre tahsilat"),
@@ -67,14 +67,14 @@ public static partial class PkRaporlar
             "WHERE COALESCE(a.`anonim`,0) = 0 GROUP BY a.`id` ORDER BY a.`ziyaret_sayisi` DESC, `harcama` DESC");
         var satirlar = tumu.Take(60).ToList();
         var sinir = Pk.GunOnce(60);
-        var geriDonmesin = tumu.Where(r => r.Tam("ziyaret_sayisi") > 0 && string.CompareOrdinal(r.Metin("son_ziyaret"), sinir) < 0).ToList();
+        var gelmeyenler = tumu.Where(r => r.Tam("ziyaret_sayisi") > 0 && string.CompareOrdinal(r.Metin("son_ziyaret"), sinir) < 0).ToList();
         var excel = satirlar.Select(r => (IReadOnlyList<object?>)new object?[] { r.Metin("ad") + " " + r.Metin("soyad"), r.Tam("ziyaret_sayisi"), Tr.TarihBicim(r["son_ziyaret"]), para ? r.Ondalik("harcama") : null, Pk.Yuvarla(r.Ondalik("ort"), 0) }).ToList();
         return Ui.Dikey(16,
             Ui.DengeliIzgara(new UIElement[]
             {
                 Ui.Istatistik("Aktif atıcı (90 gün)", app.Db.DegerTam("SELECT COUNT(DISTINCT `atici_id`) FROM `atis_seans` WHERE `tarih` >= ? AND `durum` = 'kapali'", Pk.GunOnce(90)).ToString(Pk.Inv), "kullanicilar", "mavi"),
                 Ui.Istatistik("Ort. ziyaret", Tr.SayiKisa(satirlar.Count > 0 ? (decimal)satirlar.Average(r => r.Tam("ziyaret_sayisi")) : 0m), "hedef", "yesil"),
-                Ui.Istatistik("60 gündür gelmeyen", geriDonmesin.Count.ToString(Pk.Inv), "saat", "turuncu", geriDonmesin.Count(r => r.Bool("acik_riza_iletisim")) + " iletişim izinli"),
+                Ui.Istatistik("60 gündür gelmeyen", gelmeyenler.Count.ToString(Pk.Inv), "saat", "turuncu", gelmeyenler.Count(r => r.Bool("acik_riza_iletisim")) + " iletişim izinli"),
                 Ui.Istatistik("Yeni atıcı (30 gün)", app.Db.DegerTam("SELECT COUNT(*) FROM `atici` WHERE substr(`olusturma`,1,10) >= ?", Pk.GunOnce(30)).ToString(Pk.Inv), "kullanici_ekle", "mor"),
             }, 4, 16, 200),
             Ui.Kart(Ui.Tablo(new[]
@@ -90,7 +90,7 @@ public static partial class PkRaporlar
                 {
                     new TabloSutunu("Atıcı", false, "*", 0, false), new TabloSutunu("Son ziyaret", false, "Auto", 0, false),
                     new TabloSutunu("İletişim", false, "Auto", 0, false),
-                }, T(geriDonmesin.Select(r =>
+                }, T(gelmeyenler.Select(r =>
                 {
                     var atici = app.Bul("atici", r.Tam("id"));
                     var wa = Pk.WhatsApp(atici, r.Metin("telefon"), "Merhaba " + r.Metin("ad") + ", sizi " + app.Ayar("firma_adi", "poligonumuzda") + " yeniden görmek isteriz. Bu hafta hat rezervasyonu için bize yazabilirsiniz.", false);
@@ -117,8 +117,8 @@ public static partial class PkRaporlar
                 return Pk.Yuvarla(u.Ondalik("tutar") * u.Tam("kalan_seans") / Math.Max(1, u.Tam("seans_hakki")), 2);
             var toplam = Math.Max(1, Tr.GunFarki(u["baslangic_tarihi"], u["bitis_tarihi"]) + 1);
             var kalan = Math.Clamp(Tr.GunFarki(Tr.Bugun(), u["bitis_tarihi"]) + 1, 0, toplam);
-            var hizmetALL = u.Ondalik("tutar") * kalan / toplam;
-            return Pk.Yuvarla(Math.Min(u.Ondalik("tutar"), hizmetALL), 2);
+            var kalanPay = u.Ondalik("tutar") * kalan / toplam;
+            return Pk.Yuvarla(Math.Min(u.Ondalik("tutar"), kalanPay), 2);
         }
         var satirlar = uyelikler.Select(u => new object?[]
         {

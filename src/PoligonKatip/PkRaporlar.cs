@@ -13,8 +13,8 @@ public static partial class PkRaporlar
     /// <summary>Sayfanın bağlam değerlerinden (varsayılanla) normalize dönem.</summary>
     public static (string Bas, string Bit) Donem(SayfaBaglami b, int varsayilanGun = 30)
     {
-        var bas = Alan.TarihCoz(Pk.Metin(b.Al("bas", (string?)null))) ?? Pk.GunOnce(varsayilanGun);
-        var bit = Alan.TarihCoz(Pk.Metin(b.Al("bit", (string?)null))) ?? Tr.Bugun();
+        var bas = Alan.TarihCoz(Pk.Metin(b.Al("bas"))) ?? Pk.GunOnce(varsayilanGun);
+        var bit = Alan.TarihCoz(Pk.Metin(b.Al("bit"))) ?? Tr.Bugun();
         if (string.CompareOrdinal(bit, bas) < 0) (bas, bit) = (bit, bas);
         return (bas, bit);
     }
@@ -26,8 +26,8 @@ public static partial class PkRaporlar
         d1.Width = 150;
         var d2 = Ui.Tarih(null, DateTime.ParseExact(bit, "yyyy-MM-dd", Pk.Inv), false, null, null);
         d2.Width = 150;
-        var r1 = Ui.Yazi("Dönem", false, 13, true, false);
-        r1.VerticalAlignment = VerticalAlignment.Center;
+        var etiket = Ui.Yazi("Dönem", false, 13, true, false);
+        etiket.VerticalAlignment = VerticalAlignment.Center;
         var filtre = Ui.Buton("Göster", "ikincil", "filtre", () =>
         {
             b.Parametreler["bas"] = d1.Deger?.ToString("yyyy-MM-dd", Pk.Inv) ?? bas;
@@ -35,7 +35,7 @@ public static partial class PkRaporlar
             b.Yenile();
         });
         var panel = new WrapPanel();
-        foreach (var c in new UIElement?[] { r1, d1, d2, filtre }.Concat(ekler))
+        foreach (var c in new UIElement?[] { etiket, d1, d2, filtre }.Concat(ekler))
             if (c != null)
             {
                 if (c is FrameworkElement fe) fe.Margin = new Thickness(0, 4, 10, 4);
@@ -160,7 +160,7 @@ public static partial class PkRaporlar
             Ui.DengeliIzgara(new UIElement[]
             {
                 Ui.Istatistik("Toplam mühimmat", Tr.SayiBicim(toplamFisek), "kutu", toplamFisek > azami ? "kirmizi" : "mavi", "İzin sınırı " + Tr.SayiBicim(azami)),
-                Ui.Istatistik("Kritik ürün", urunler.Count(u => u.Tam("kritik_stok") > 0 && !(u.Tam("mevcut_stok") > u.Tam("kritik_stok"))).ToString(Pk.Inv), "uyari", "kirmizi"),
+                Ui.Istatistik("Kritik ürün", urunler.Count(u => u.Tam("kritik_stok") > 0 && u.Tam("mevcut_stok") <= u.Tam("kritik_stok")).ToString(Pk.Inv), "uyari", "kirmizi"),
                 Ui.Istatistik("Stok değeri", maliyetGorur ? Tr.ParaBicim(toplam) : "—", "para", "yesil", "Alış fiyatıyla"),
                 Ui.Istatistik("Açık lot", lotlar.Count.ToString(Pk.Inv), "etiket", "mor"),
             }, 4, 16, 200),
@@ -345,7 +345,7 @@ public static partial class PkRaporlar
     public static object BelgeBitis(Uygulama app, SayfaBaglami b)
     {
         var sinir = Tr.TarihEkle(Tr.Bugun(), 60, "day");
-        var satirlar = new List<(string Tur, string Sahip, string Belgeno, string Bitis, int Kalan, string Sayfa, long Id)>();
+        var satirlar = new List<(string Tur, string Sahip, string BelgeNo, string Bitis, int Kalan, string Sayfa, long Id)>();
         foreach (var kb in app.Listele("belge_takip", new() { ["bitis_tarihi <="] = sinir }, "bitis_tarihi ASC"))
         {
             var sahip = kb.Metin("sahip_turu") switch
@@ -366,14 +366,14 @@ public static partial class PkRaporlar
         satirlar = satirlar.OrderBy(s => s.Bitis, StringComparer.Ordinal).ToList();
         static string Durum(int kalan) => kalan < 0 ? "Doldu (" + -kalan + " gün)" : kalan + " gün";
         // Bitmiş, 30 ve 60 gün içinde bitecek; üçü tek listede.
-        var kirmizi = satirlar.Count(s => s.Kalan < 0);
+        var suresiDolan = satirlar.Count(s => s.Kalan < 0);
         var otuz = satirlar.Count(s => s.Kalan is >= 0 and <= 30);
         var altmis = satirlar.Count(s => s.Kalan is > 30 and <= 60);
         string[] baslik = ["Belge", "Sahibi", "Belge no", "Bitiş", "Kalan gün"];
         return Ui.Dikey(16,
             Ui.DengeliIzgara(new UIElement[]
             {
-                Ui.Istatistik("Süresi dolmuş", kirmizi.ToString(Pk.Inv), "uyari", "kirmizi"),
+                Ui.Istatistik("Süresi dolmuş", suresiDolan.ToString(Pk.Inv), "uyari", "kirmizi"),
                 Ui.Istatistik("30 gün içinde", otuz.ToString(Pk.Inv), "saat", "sari"),
                 Ui.Istatistik("31–60 gün", altmis.ToString(Pk.Inv), "takvim", "mavi"),
                 Ui.Istatistik("Toplam belge", app.Say("belge_takip", null).ToString(Pk.Inv), "sertifika", "yesil"),
@@ -385,11 +385,11 @@ public static partial class PkRaporlar
                     new TabloSutunu("Kalan", false, "Auto", 0, false),
                 }, T(satirlar.Select(s => new object?[]
                 {
-                    s.Tur, s.Sahip, s.Belgeno, Tr.TarihBicim(s.Bitis),
+                    s.Tur, s.Sahip, s.BelgeNo, Tr.TarihBicim(s.Bitis),
                     Ui.Rozet(Durum(s.Kalan), s.Kalan < 0 ? "kirmizi" : s.Kalan <= 30 ? "sari" : "mavi", false),
                 })), null, i => Gezgin.Ac(satirlar[i].Sayfa, satirlar[i].Id), "60 gün içinde biten belge ya da ruhsat yok.", true, null, true),
                 "Bitmiş, 30 ve 60 gün içinde bitecek belgeler", Excel(app, "belge-bitis", "Belge bitişleri", baslik,
-                    satirlar.Select(s => (IReadOnlyList<object?>)new object?[] { s.Tur, s.Sahip, s.Belgeno, Tr.TarihBicim(s.Bitis), s.Kalan }).ToList())));
+                    satirlar.Select(s => (IReadOnlyList<object?>)new object?[] { s.Tur, s.Sahip, s.BelgeNo, Tr.TarihBicim(s.Bitis), s.Kalan }).ToList())));
     }
 
     // ---------------------------------------------------------------- Kimlik ve KVKK

@@ -164,7 +164,7 @@ public sealed class PoligonKatipSektoru : ArayuzSektoru
         // ==================================================================
         // Atış seansı
         // ==================================================================
-        d.Varsayilan("atis_seans", "giris_saati", app => (object)Pk.SaatSimdi());
+        d.Varsayilan("atis_seans", "giris_saati", app => Pk.SaatSimdi());
         d.KaydetOnce("atis_seans", (k, eski, app, kalemler) => Pk.SeansOnce(k, eski, app, kalemler));
         d.KaydetSonra("atis_seans", (k, eski, app, kalemler) => Pk.SeansSonra(k, eski, app));
         d.SilOnce("atis_seans", (k, app) => Pk.SeansSilOnce(k, app));
