@@ -177,7 +177,7 @@ public static class PkDemo
 
     private static void Silahlar(Uygulama app, Veri v)
     {
-        long Sil(string seri, string tip, string marka, string model, string cap, string dolap, decimal kira, int sayac, int periyot, int gun, int sonBakim, bool kiralanabilir = true, string durum = "depoda")
+        long SilahEkle(string seri, string tip, string marka, string model, string cap, string dolap, decimal kira, int sayac, int periyot, int gun, int sonBakim, bool kiralanabilir = true, string durum = "depoda")
         {
             var id = app.Kaydet("silah", new Kayit
             {
@@ -193,22 +193,22 @@ public static class PkDemo
             return id;
         }
 
-        Sil("BWX-418273", "tabanca", "Glock", "17 Gen5", "9x19", "D-1", 350, 12400, 5000, 120, 11800);
-        Sil("BWX-418291", "tabanca", "Glock", "17 Gen5", "9x19", "D-1", 350, 9600, 5000, 120, 9200);
-        Sil("F-702144", "tabanca", "CZ", "75 SP-01 Shadow", "9x19", "D-2", 400, 15800, 4000, 120, 15400);
-        Sil("T1102-21-AB4471", "tabanca", "Canik", "TP9 SF Elite", "9x19", "D-2", 300, 7200, 5000, 150, 6900);
-        Sil("SAR9-0031887", "tabanca", "Sarsılmaz", "SAR9 Sport", "9x19", "D-3", 300, 10400, 3000, 90, 7900);
-        Sil("C38-55120", "tabanca", "Beretta", "84 FS Cheetah", "380acp", "D-3", 300, 6100, 4000, 150, 5800);
-        Sil("RMK4-20991", "tabanca", "Ruger", "Mark IV 22/45", "22lr", "D-4", 200, 21500, 8000, 180, 19800);
-        Sil("R1022-77314", "tufek", "Ruger", "10/22 Carbine", "22lr", "D-4", 300, 8800, 8000, 180, 8100);
-        Sil("MKE-T556-0419", "tufek", "MKE", "MPT-55", "556", "T-1", 600, 4300, 3000, 120, 4000);
-        Sil("HTS-ES-88412", "av_tufegi", "Hatsan", "Escort Aimguard Trap", "12ga", "T-2", 400, 18200, 6000, 180, 17000);
-        Sil("HTS-AT-12087", "havali", "Hatsan", "AirTact 4,5 mm", "45havali", "H-1", 100, 3100, 10000, 365, 2800);
-        Sil("HTS-AT-12093", "havali", "Hatsan", "AirTact 4,5 mm", "45havali", "H-1", 100, 2950, 10000, 365, 2800);
-        Sil("BWX-402115", "tabanca", "Glock", "19 Gen4", "9x19", "D-5", 350, 19700, 5000, 120, 14500, durum: "bakimda");
+        SilahEkle("BWX-418273", "tabanca", "Glock", "17 Gen5", "9x19", "D-1", 350, 12400, 5000, 120, 11800);
+        SilahEkle("BWX-418291", "tabanca", "Glock", "17 Gen5", "9x19", "D-1", 350, 9600, 5000, 120, 9200);
+        SilahEkle("F-702144", "tabanca", "CZ", "75 SP-01 Shadow", "9x19", "D-2", 400, 15800, 4000, 120, 15400);
+        SilahEkle("T1102-21-AB4471", "tabanca", "Canik", "TP9 SF Elite", "9x19", "D-2", 300, 7200, 5000, 150, 6900);
+        SilahEkle("SAR9-0031887", "tabanca", "Sarsılmaz", "SAR9 Sport", "9x19", "D-3", 300, 10400, 3000, 90, 7900);
+        SilahEkle("C38-55120", "tabanca", "Beretta", "84 FS Cheetah", "380acp", "D-3", 300, 6100, 4000, 150, 5800);
+        SilahEkle("RMK4-20991", "tabanca", "Ruger", "Mark IV 22/45", "22lr", "D-4", 200, 21500, 8000, 180, 19800);
+        SilahEkle("R1022-77314", "tufek", "Ruger", "10/22 Carbine", "22lr", "D-4", 300, 8800, 8000, 180, 8100);
+        SilahEkle("MKE-T556-0419", "tufek", "MKE", "MPT-55", "556", "T-1", 600, 4300, 3000, 120, 4000);
+        SilahEkle("HTS-ES-88412", "av_tufegi", "Hatsan", "Escort Aimguard Trap", "12ga", "T-2", 400, 18200, 6000, 180, 17000);
+        SilahEkle("HTS-AT-12087", "havali", "Hatsan", "AirTact 4,5 mm", "45havali", "H-1", 100, 3100, 10000, 365, 2800);
+        SilahEkle("HTS-AT-12093", "havali", "Hatsan", "AirTact 4,5 mm", "45havali", "H-1", 100, 2950, 10000, 365, 2800);
+        SilahEkle("BWX-402115", "tabanca", "Glock", "19 Gen4", "9x19", "D-5", 350, 19700, 5000, 120, 14500, durum: "bakimda");
     }
 
-    private static void Kurumlar(Uygulama app, PkDemo.Veri v)
+    private static void Kurumlar(Uygulama app, Veri v)
     {
         void K(string anahtar, string unvan, string tur, bool cari, int vade, decimal risk, decimal ind, int? atisAyi, string yetkili)
         {
@@ -314,7 +314,7 @@ public static class PkDemo
         Ruhsat(28, "spor_atici", "tufek", "Ruger", "American Rimfire", "22lr", 1200);
     }
 
-    private static CY.Veri.Kayit Kalem(Veri v, string urun, string? lot, int adet, decimal fiyat) =>
+    private static Kayit Kalem(Veri v, string urun, string? lot, int adet, decimal fiyat) =>
         new() { ["urun_id"] = v.Urun[urun], ["lot_no"] = lot, ["adet"] = adet, ["birim_fiyat"] = fiyat };
 
     /// <summary>Programa geçişteki sayımın devir olarak girildiği ilk stok hareketi.</summary>
@@ -381,7 +381,7 @@ public static class PkDemo
     private static IDisposable An(string gun, int dakika) =>
         Saat.Sabitle(DateTime.ParseExact(gun, "yyyy-MM-dd", Inv).AddMinutes(Math.Clamp(dakika, 0, 1439)));
 
-    private static string Saat2(int dk) => Pk.SaatMetni(dk);
+    private static string SaatMetni(int dk) => Pk.SaatMetni(dk);
 
     private static bool Dene(Uygulama app, Action islem)
     {
@@ -446,7 +446,7 @@ public static class PkDemo
 
     private static void Uyelikler(Uygulama app, Veri v)
     {
-        const int no = 2000;
+        const int kismiOdeme = 2000;
         void U(int atici, string paket, int bas, int dondurma = 0, decimal? odeme = null)
         {
             var gun = Gun(v, bas);
@@ -470,7 +470,7 @@ public static class PkDemo
 
         U(15, "AYLIK", -40);
         U(16, "FP500", -15);
-        U(22, "AYLIK", -24, odeme: no);
+        U(22, "AYLIK", -24, odeme: kismiOdeme);
         U(11, "YILLIK", -200);
         U(12, "YILLIK", -90);
         U(29, "P10", -35);
@@ -523,15 +523,15 @@ public static class PkDemo
             if (!havali && v.Kucukler.Contains(atici)) continue;   // küçükler yalnız havalı silah salonunda
 
             var ruhsatlar = v.AticiSilah.TryGetValue(atici, out var ids) ? ids : [];
-            var uygunPersonel = ruhsatlar.Select(id => app.Bul("atici_silah", id)!)
+            var uygunRuhsatlar = ruhsatlar.Select(id => app.Bul("atici_silah", id)!)
                 .Where(s => s.Bool("aktif") && string.CompareOrdinal(s.Metin("ruhsat_bitis"), gun) >= 0
                     && kabul.Contains(s.Metin("ruhsat_turu")) && izinliCaplar.Contains(s.Metin("cap"))).ToList();
 
-            var kendi = uygunPersonel.Count > 0 && kurs == null && Demo.Olasilik(75) ? "kendi" : "kiralik";
-            Kayit? ruhsat = kendi == "kendi" ? Demo.Sec(uygunPersonel) : null;
+            var kaynak = uygunRuhsatlar.Count > 0 && kurs == null && Demo.Olasilik(75) ? "kendi" : "kiralik";
+            Kayit? ruhsat = kaynak == "kendi" ? Demo.Sec(uygunRuhsatlar) : null;
 
             Kayit? silah = null;
-            if (kendi == "kiralik")
+            if (kaynak == "kiralik")
             {
                 var dolap = v.Silahlar.Select(id => app.Bul("silah", id)!)
                     .Where(s => s.Bool("kiralanabilir") && izinliCaplar.Contains(s.Metin("cap")) && Pk.SilahUygunsuz(app, s, 0, gun) == null).ToList();
@@ -547,7 +547,7 @@ public static class PkDemo
 
             var cap = ruhsat?.Metin("cap") ?? silah!.Metin("cap");
             var adet = FisekAdedi(hat.Metin("hat_tipi"));
-            var kendiFisek = kendi == "kendi" && Demo.Olasilik(30);
+            var kendiFisek = kaynak == "kendi" && Demo.Olasilik(30);
 
             Kayit? urun = null;
             if (!kendiFisek)
@@ -559,12 +559,12 @@ public static class PkDemo
 
             // kursta, ruhsatsız kiralık atışta ve havalı atışların bir kısmında eğitmen eşlik eder
             long? egitmen = null;
-            if (kurs != null || (kendi == "kiralik" && !Pk.RuhsatliMi(app, atici, gun)) || (havali && Demo.Olasilik(50)))
+            if (kurs != null || (kaynak == "kiralik" && !Pk.RuhsatliMi(app, atici, gun)) || (havali && Demo.Olasilik(50)))
                 egitmen = havali ? v.Personel["derya"] : Demo.Sec(new[] { v.Personel["ufuk"], v.Personel["ufuk"], v.Personel["derya"] });
 
-            var u2 = AktifUyelik(app, atici, gun);
+            var uyelik = AktifUyelik(app, atici, gun);
 
-            return new SeansSecimi(atici, hat.Id, kendi, ruhsat?.Id, silah?.Id, urun?.Id, adet, kendiFisek, egitmen, u2?.Id, kurs);
+            return new SeansSecimi(atici, hat.Id, kaynak, ruhsat?.Id, silah?.Id, urun?.Id, adet, kendiFisek, egitmen, uyelik?.Id, kurs);
         }
         return null;
     }
@@ -589,7 +589,7 @@ public static class PkDemo
 
     private static long SeansAc(Uygulama app, Veri v, string gun, int dk, SeansSecimi s, bool rezervasyon)
     {
-        long? onay = null;
+        long? rezervasyonId = null;
         if (rezervasyon)
         {
             var atici = app.Bul("atici", s.Atici)!;
@@ -598,13 +598,13 @@ public static class PkDemo
                 long r = 0;
                 if (Dene(app, () => r = app.Kaydet("rezervasyon", new Kayit
                 {
-                    ["tarih"] = gun, ["baslangic_saati"] = Saat2(dk), ["bitis_saati"] = Saat2(dk + 60),
+                    ["tarih"] = gun, ["baslangic_saati"] = SaatMetni(dk), ["bitis_saati"] = SaatMetni(dk + 60),
                     ["hat_id"] = s.Hat, ["atici_id"] = s.Atici, ["kisi_sayisi"] = 1, ["kaynak"] = Demo.Sec(["telefon", "whatsapp", "web", "yuzyuze"]),
                     ["kiralik_silah_talebi"] = s.Kaynak == "kiralik" ? 1 : 0, ["egitmen_talebi"] = s.Egitmen is null ? 0 : 1,
                     ["kapora"] = atici.Tam("gelmedi_sayisi") >= 2 ? atici.Ondalik("toplam_tutar") > 0 ? 300 : 150 : 0,
                     ["durum"] = "onayli",
                 })))
-                    onay = r;
+                    rezervasyonId = r;
             }
         }
 
@@ -613,9 +613,9 @@ public static class PkDemo
         {
             var seans = new Kayit
             {
-                ["tarih"] = gun, ["giris_saati"] = Saat2(dk), ["atici_id"] = s.Atici, ["hat_id"] = s.Hat,
+                ["tarih"] = gun, ["giris_saati"] = SaatMetni(dk), ["atici_id"] = s.Atici, ["hat_id"] = s.Hat,
                 ["silah_kaynagi"] = s.Kaynak, ["atici_silah_id"] = s.AticiSilah, ["egitmen_id"] = s.Egitmen,
-                ["uyelik_id"] = s.Uyelik, ["kurs_id"] = s.Kurs, ["rezervasyon_id"] = onay,
+                ["uyelik_id"] = s.Uyelik, ["kurs_id"] = s.Kurs, ["rezervasyon_id"] = rezervasyonId,
                 ["guvenlik_kontrol_onay"] = 1, ["durum"] = "acik", ["atis_sorumlusu_id"] = v.Personel["atis"],
             };
             var kalemler = SecimKalemleri(app, v, s);
@@ -649,7 +649,7 @@ public static class PkDemo
                     return kopya;
                 }).ToList();
 
-                app.Kaydet("atis_seans", new Kayit { ["cikis_saati"] = Saat2(dk), ["skor"] = Demo.Olasilik(40) ? Demo.Sayi(120, 290) : null }, id, kalemler);
+                app.Kaydet("atis_seans", new Kayit { ["cikis_saati"] = SaatMetni(dk), ["skor"] = Demo.Olasilik(40) ? Demo.Sayi(120, 290) : null }, id, kalemler);
 
                 if (!kapat) return;
                 var seans = app.Bul("atis_seans", id)!;
@@ -678,8 +678,8 @@ public static class PkDemo
     private static void GunSimule(Uygulama app, Veri v, int d)
     {
         var gun = Gun(v, d);
-        var hafta = DateTime.ParseExact(gun, "yyyy-MM-dd", Inv).DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday;
-        var plan = Enumerable.Range(0, hafta ? (int)Demo.Sayi(7, 10) : (int)Demo.Sayi(3, 6))
+        var haftaSonu = DateTime.ParseExact(gun, "yyyy-MM-dd", Inv).DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday;
+        var plan = Enumerable.Range(0, haftaSonu ? (int)Demo.Sayi(7, 10) : (int)Demo.Sayi(3, 6))
             .Select(_ => new Plan((int)Demo.Sayi(120, 216) * 5, (int)Demo.Sayi(7, 22) * 5)).OrderBy(p => p.Bas).ToList();
 
         var olaylar = new List<(int Dk, int Bayrak, int No)>();
@@ -743,7 +743,7 @@ public static class PkDemo
             using (An(Tr.TarihEkle(gun, -1, "day"), 17 * 60))
                 Dene(app, () => r = app.Kaydet("rezervasyon", new Kayit
                 {
-                    ["tarih"] = gun, ["baslangic_saati"] = Saat2(20 * 60 - 60 * (i + 1)), ["bitis_saati"] = Saat2(20 * 60 - 60 * i),
+                    ["tarih"] = gun, ["baslangic_saati"] = SaatMetni(20 * 60 - 60 * (i + 1)), ["bitis_saati"] = SaatMetni(20 * 60 - 60 * i),
                     ["hat_id"] = d == -20 ? v.Hat["H-03"] : hat, ["atici_id"] = atici, ["kisi_sayisi"] = 1, ["kaynak"] = "telefon", ["durum"] = "onayli",
                 }));
             if (r > 0)
@@ -975,9 +975,9 @@ public static class PkDemo
         }
 
         // çıkışı girilmiş ama kapatılmamış seans
-        SeansSecimi? sec1;
-        using (An(gun, OnceKadar(95))) sec1 = Sec(app, v, gun);
-        if (sec1 != null) { var id = SeansAc(app, v, gun, OnceKadar(95), sec1, false); if (id > 0) SeansKapat(app, v, gun, OnceKadar(10), id, false, false); }
+        SeansSecimi? secim;
+        using (An(gun, OnceKadar(95))) secim = Sec(app, v, gun);
+        if (secim != null) { var id = SeansAc(app, v, gun, OnceKadar(95), secim, false); if (id > 0) SeansKapat(app, v, gun, OnceKadar(10), id, false, false); }
 
         // hâlâ açık seanslar
         foreach (var (geri, zorunlu) in new (int, long?)[] { (62, v.Aticilar[6]), (38, null), (14, null) })
@@ -995,7 +995,7 @@ public static class PkDemo
             using (An(gun, OnceKadar(geri + 600)))
                 Dene(app, () => app.Kaydet("rezervasyon", new Kayit
                 {
-                    ["tarih"] = gun, ["baslangic_saati"] = Saat2(bas), ["bitis_saati"] = Saat2(Math.Min(bas + 60, 1439)), ["hat_id"] = v.Hat[hat],
+                    ["tarih"] = gun, ["baslangic_saati"] = SaatMetni(bas), ["bitis_saati"] = SaatMetni(Math.Min(bas + 60, 1439)), ["hat_id"] = v.Hat[hat],
                     ["iletisim_adi"] = Demo.AdSoyad(), ["telefon"] = Demo.Telefon(), ["kisi_sayisi"] = 1, ["kaynak"] = "whatsapp", ["durum"] = "onayli",
                 }));
         }
@@ -1005,14 +1005,14 @@ public static class PkDemo
 
     private static void GelecekRezervasyonlar(Uygulama app, Veri v)
     {
-        var bireyselSaatler = new[] { "H-01", "H-02", "H-03", "H-06", "H-07", "T-01", "HV-1" };
+        var bireyselHatlar = new[] { "H-01", "H-02", "H-03", "H-06", "H-07", "T-01", "HV-1" };
         for (var ofset = 0; ofset <= 7; ofset++)
         {
             var gun = Gun(v, ofset);
             var adet = ofset == 0 ? 3 : (int)Demo.Sayi(1, 4);
             for (var i = 0; i < adet; i++)
             {
-                var hat = bireyselSaatler[(ofset * 3 + i) % bireyselSaatler.Length];
+                var hat = bireyselHatlar[(ofset * 3 + i) % bireyselHatlar.Length];
                 var bas = ofset == 0
                     ? Math.Min(22 * 60, (int)(Saat.Simdi - Saat.Bugun).TotalMinutes / 30 * 30 + 60 + i * 60)
                     : (int)Demo.Sayi(20, 36) * 30;
@@ -1022,7 +1022,7 @@ public static class PkDemo
                 var kisi = hat == "T-01" ? (int)Demo.Sayi(2, 4) : hat is "H-06" or "H-07" ? (int)Demo.Sayi(1, 2) : 1;
                 Dene(app, () => app.Kaydet("rezervasyon", new Kayit
                 {
-                    ["tarih"] = gun, ["baslangic_saati"] = PkDemo.Saat2(bas), ["bitis_saati"] = PkDemo.Saat2(bas + (hat == "T-01" ? 90 : 60)),
+                    ["tarih"] = gun, ["baslangic_saati"] = SaatMetni(bas), ["bitis_saati"] = SaatMetni(bas + (hat == "T-01" ? 90 : 60)),
                     ["hat_id"] = v.Hat[hat], ["atici_id"] = kayitli ? atici : null,
                     ["iletisim_adi"] = kayitli ? null : Demo.AdSoyad(), ["telefon"] = kayitli ? null : Demo.Telefon(),
                     ["kisi_sayisi"] = kisi, ["kaynak"] = Demo.Sec(["telefon", "whatsapp", "web", "yuzyuze"]),
@@ -1040,7 +1040,7 @@ public static class PkDemo
             var bas = 14 * 60 + i * 60;
             Dene(app, () => app.Kaydet("rezervasyon", new Kayit
             {
-                ["tarih"] = kurumGun, ["baslangic_saati"] = Saat2(bas), ["bitis_saati"] = Saat2(bas + 60), ["hat_id"] = v.Hat["H-04"],
+                ["tarih"] = kurumGun, ["baslangic_saati"] = SaatMetni(bas), ["bitis_saati"] = SaatMetni(bas + 60), ["hat_id"] = v.Hat["H-04"],
                 ["iletisim_adi"] = "Kalkan Koruma — " + (i + 1) + ". grup", ["telefon"] = Demo.SabitTelefon("312"), ["kisi_sayisi"] = 1,
                 ["kaynak"] = "kurum", ["kiralik_silah_talebi"] = 1, ["durum"] = "talep", ["notlar"] = "Yıllık atış öncesi tatbikat.",
             }));
@@ -1105,8 +1105,8 @@ public static class PkDemo
     private static void Bakim(Uygulama app, Veri v, string gun, int silahSira, string tur, string islem, string? parca, decimal maliyet)
     {
         var id = v.Silahlar[silahSira];
-        CY.Veri.Kayit s;
-        List<CY.Veri.Kayit> kalemler;
+        Kayit s;
+        List<Kayit> kalemler;
         using (An(gun, 9 * 60 + 30))
         {
             s = app.Bul("silah", id)!;
@@ -1117,7 +1117,7 @@ public static class PkDemo
                 ["degisen_parca"] = parca, ["maliyet"] = maliyet, ["yapan_id"] = v.Personel["ali"],
             });
             // silahın durumu korunarak bakım kaydı eklenir
-            Pk.IcIcinde(() => Dene(app, () => app.Kaydet("silah", new Kayit { ["durum"] = s.Metin("durum") == "kullanimda" ? "kullanimda" : s.Metin("durum") }, id, kalemler)));
+            Pk.IcIcinde(() => Dene(app, () => app.Kaydet("silah", new Kayit { ["durum"] = s.Metin("durum") }, id, kalemler)));
         }
     }
 

@@ -495,10 +495,10 @@ public static class PkTestler
         d.Test("Hat ücreti dilimli hesaplanır; üyelik indirimi ve fişek hakkı uygulanır", app =>
         {
             var hat = Hat(app);
-            var hatBit = app.Bul("hat", hat);
-            app.Dogrula(Pk.HatUcreti(app, hatBit, 40) is { } u && u.UcretliDk == 45 && Yakin(u.Tutar, 450m),
+            var hatKaydi = app.Bul("hat", hat);
+            app.Dogrula(Pk.HatUcreti(app, hatKaydi, 40) is { } u && u.UcretliDk == 45 && Yakin(u.Tutar, 450m),
                 "40 dk → 45 dk dilim → 450 TL olmalı.");
-            app.Dogrula(Pk.HatUcreti(app, hatBit, 10) is { } asg && asg.UcretliDk == 30 && Yakin(asg.Tutar, 300m),
+            app.Dogrula(Pk.HatUcreti(app, hatKaydi, 10) is { } asg && asg.UcretliDk == 30 && Yakin(asg.Tutar, 300m),
                 "10 dk → asgari 30 dk → 300 TL olmalı.");
             var seansHat = app.Bul("hat", Hat(app, "9x19,22lr,380acp", "tabanca", 10, "seans", 900m));
             app.Dogrula(Yakin(Pk.HatUcreti(app, seansHat, 140)!.Tutar, 900m), "Seans modelinde sabit seans ücreti alınmalı.");
@@ -522,9 +522,9 @@ public static class PkTestler
             app.Dogrula(Yakin(hatKalemi.Ondalik("birim_fiyat"), 450m) && Yakin(hatKalemi.Ondalik("indirim_yuzde"), 30m)
                         && Yakin(hatKalemi.Ondalik("tutar"), 315m),
                 "Hat ücreti 450 TL, üyelik indirimi %30 → 315 TL olmalı: " + hatKalemi.Ondalik("tutar"));
-            var fisKalemi = kalemler.First(k => k.Metin("kalem_turu") == "poligon_fisegi");
-            app.Dogrula(Yakin(fisKalemi.Ondalik("indirim_yuzde"), 10m) && Yakin(fisKalemi.Ondalik("tutar"), 1800m),
-                "Fişek indirimi %10 → 100 × 20 × 0,9 = 1.800 TL olmalı: " + fisKalemi.Ondalik("tutar"));
+            var fisekKalemi = kalemler.First(k => k.Metin("kalem_turu") == "poligon_fisegi");
+            app.Dogrula(Yakin(fisekKalemi.Ondalik("indirim_yuzde"), 10m) && Yakin(fisekKalemi.Ondalik("tutar"), 1800m),
+                "Fişek indirimi %10 → 100 × 20 × 0,9 = 1.800 TL olmalı: " + fisekKalemi.Ondalik("tutar"));
 
             // 500 adetlik paket: fişek hakkından ücretsiz düşülür
             var a2 = Atici(app);
@@ -694,15 +694,15 @@ public static class PkTestler
 
             List<Kayit> Sayim(string? aciklama) => fisekler.Select(u =>
             {
-                var kg = Pk.FisekGunHesabi(app, u.Id, gun);
+                var hesap = Pk.FisekGunHesabi(app, u.Id, gun);
                 var kutu = Math.Max(1, u.Tam("kutu_adet"));
-                var birim = kg.Beklenen - (u.Id == hedef.Id ? 4 : 0);
+                var sayilan = hesap.Beklenen - (u.Id == hedef.Id ? 4 : 0);
                 return new Kayit
                 {
                     ["urun_id"] = u.Id,
                     ["kutu_adet"] = kutu,
-                    ["sayilan_kutu"] = birim / kutu,
-                    ["sayilan_acik"] = birim % kutu,
+                    ["sayilan_kutu"] = sayilan / kutu,
+                    ["sayilan_acik"] = sayilan % kutu,
                     ["fark_aciklama"] = u.Id == hedef.Id ? aciklama : null,
                 };
             }).ToList();
@@ -868,8 +868,8 @@ public static class PkTestler
             var cari = app.Bul("atis_seans", id2);
             app.Dogrula(cari.Metin("odeme_durumu") == "cari" && cari.Metin("durum") == "kapali",
                 "Cari kurumun seansı tahsilatsız kapanıp 'kurum carisi' olmalı.");
-            var fiche = app.Kalemler("atis_seans", id2).First(k => k.Metin("kalem_turu") == "poligon_fisegi");
-            app.Dogrula(Yakin(fiche.Ondalik("indirim_yuzde"), 10), "Kurum anlaşmalı indirimi fişeğe uygulanmalı.");
+            var fisekKalemi = app.Kalemler("atis_seans", id2).First(k => k.Metin("kalem_turu") == "poligon_fisegi");
+            app.Dogrula(Yakin(fisekKalemi.Ondalik("indirim_yuzde"), 10), "Kurum anlaşmalı indirimi fişeğe uygulanmalı.");
             app.Dogrula(Yakin(Pk.KurumBakiye(app, kurum), cari.Ondalik("toplam")), "Cari seans tutarı kurum bakiyesine yazılmalı.");
             app.Kaydet("tahsilat", new Kayit { ["kaynak"] = "cari_tahsilat", ["kurum_id"] = kurum, ["tutar"] = 100, ["odeme_yontemi"] = "havale_eft" });
             app.Dogrula(Yakin(Pk.KurumBakiye(app, kurum), cari.Ondalik("toplam") - 100), "Cari tahsilat bakiyeyi düşürmeli.");
@@ -882,7 +882,7 @@ public static class PkTestler
 
         d.Test("Kurs: kontenjan, başarı kuralı ve otomatik sertifika numarası", app =>
         {
-            var b = Egitmen(app);
+            var egitmen = Egitmen(app);
             var a1 = Atici(app);
             var a2 = Atici(app);
             var a3 = Atici(app);
@@ -890,7 +890,7 @@ public static class PkTestler
             {
                 ["ad"] = "Test kursu",
                 ["kurs_turu"] = "temel_atis",
-                ["egitmen_id"] = b,
+                ["egitmen_id"] = egitmen,
                 ["baslangic_tarihi"] = Tr.Bugun(),
                 ["oturum_sayisi"] = 4,
                 ["kontenjan"] = 2,
