@@ -1,7 +1,5 @@
-using System.IO;
 using CY.Arayuz;
 using CY.Veri;
-using PoligonKatip;
 using UglyToad.PdfPig;
 using Xunit;
 

@@ -14,11 +14,11 @@ public sealed class RaporTestleri(DemoOrtami f)
     {
         var app = f.App;
         var kirilim = PkRaporlar.GelirKirilimi(app, _bas, _bit).ToDictionary(k => k.Ad, k => k.Tutar);
-        var tur = app.Db.Satirlar(
+        var turToplamlari = app.Db.Satirlar(
             "SELECT k.`kalem_turu` AS `tur`, SUM(k.`tutar`) AS `t` FROM `atis_seans_kalem` k JOIN `atis_seans` s ON s.`id` = k.`seans_id` " +
             "WHERE s.`durum` != 'iptal' AND s.`tarih` BETWEEN ? AND ? GROUP BY k.`kalem_turu`", _bas, _bit)
             .ToDictionary(r => r.Metin("tur"), r => r.Ondalik("t"));
-        decimal T(string t) => tur.GetValueOrDefault(t);
+        decimal T(string t) => turToplamlari.GetValueOrDefault(t);
 
         Assert.True(T("hat_ucreti") > 0 && T("poligon_fisegi") > 0);
         Assert.Equal(T("hat_ucreti"), kirilim["Hat ücreti"]);

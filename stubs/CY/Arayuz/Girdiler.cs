@@ -2,7 +2,6 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -79,7 +78,7 @@ public class SayiAlani : GirdiAlani
 {
     private readonly TextBox _kutu;
     private readonly int _ondalik;
-    private readonly decimal? _en, _enCok;
+    private readonly decimal? _enAz, _enCok;
 
     public SayiAlani(string? etiket, decimal? deger, int ondalik, string? ipucu, bool zorunlu, string? aciklama, decimal? minimum, decimal? maksimum)
         : this(new TextBox { Padding = new(4, 3, 4, 3), HorizontalContentAlignment = HorizontalAlignment.Right },
@@ -88,7 +87,7 @@ public class SayiAlani : GirdiAlani
     private SayiAlani(TextBox kutu, string? etiket, decimal? deger, int ondalik, string? ipucu, bool zorunlu, string? aciklama, decimal? minimum, decimal? maksimum)
         : base(etiket, zorunlu, Ipuculu(kutu, ipucu, () => kutu.Text.Length == 0, g => kutu.TextChanged += (_, _) => g()), aciklama)
     {
-        (_kutu, _ondalik, _en, _enCok) = (kutu, ondalik, minimum, maksimum);
+        (_kutu, _ondalik, _enAz, _enCok) = (kutu, ondalik, minimum, maksimum);
         kutu.Text = Yaz(deger);
         kutu.TextChanged += (_, _) => Degistir();
         kutu.LostFocus += (_, _) => kutu.Text = Yaz(Deger);
@@ -102,7 +101,7 @@ public class SayiAlani : GirdiAlani
             if (m.Contains(',')) m = m.Replace(".", "").Replace(',', '.');
             if (!decimal.TryParse(m, NumberStyles.Number, CultureInfo.InvariantCulture, out var d)) return null;
             d = Math.Round(d, _ondalik);
-            if (_en is { } en && d < en) d = en;
+            if (_enAz is { } enAz && d < enAz) d = enAz;
             if (_enCok is { } enCok && d > enCok) d = enCok;
             return d;
         }

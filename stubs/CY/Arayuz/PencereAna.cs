@@ -277,7 +277,7 @@ internal sealed class PencereAna : Window
     private void Bildir(string tur, string mesaj)
     {
         _durum.Text = Ui.Simge(tur == "basari" ? "onay" : "uyari") + " " + mesaj;
-        _durum.Foreground = Tema.Firca(tur switch { "hata" => "kirmizi", "uyari" => "turuncu", "basari" => "yesil", _ => "mavi" });
+        _durum.Foreground = Tema.Firca(Ui.TurRengi(tur));
         _durumSayaci.Stop();
         _durumSayaci.Start();
     }

@@ -52,7 +52,7 @@ internal sealed class PencereForm : Window
             govde.Children.Add(Ui.Kart(_kalemIzgarasi, kalemTablo.Baslik, sil));
         }
         var butonlar = new WrapPanel();
-        if (id is { } kid)
+        if (id is { } kayitId)
         {
             if (app.Davranis.DetayEkler.TryGetValue(tablo, out var detay))
             {
@@ -67,13 +67,13 @@ internal sealed class PencereForm : Window
                 var b = Ui.Buton(islem.Ad, "ikincil", "ileri", () =>
                 {
                     Close();
-                    islemAc(islem.Sayfa, tablo, kid);
+                    islemAc(islem.Sayfa, tablo, kayitId);
                 });
                 b.IsEnabled = app.IslemKosulu(tablo, i, kayit);
                 Ekle(butonlar, b);
             }
             foreach (var belge in _t.Belgeler.Where(bl => app.BelgeKosulu(bl, kayit)))
-                Ekle(butonlar, Ui.Buton(app.Sema.Baslik(belge), "hayalet", "yazdir", () => Gezgin.Yazdir(tablo, kid, belge)));
+                Ekle(butonlar, Ui.Buton(app.Sema.Baslik(belge), "hayalet", "yazdir", () => Gezgin.Yazdir(tablo, kayitId, belge)));
             if (app.Kimlik.Izin(tablo, "yaz")) Ekle(butonlar, Ui.Buton("Sil", "tehlike", "sil", Sil));
         }
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", Kaydet);

@@ -26,7 +26,7 @@ public static partial class Ui
     /// <summary>Bir simge adının kısa işareti.</summary>
     public static string Simge(string? ikon) => ikon is not null && Simgeler.TryGetValue(ikon, out var s) ? s : "•";
 
-    private static string TurRengi(string tur) => tur switch { "hata" => "kirmizi", "uyari" => "turuncu", "basari" => "yesil", _ => "mavi" };
+    internal static string TurRengi(string tur) => tur switch { "hata" => "kirmizi", "uyari" => "turuncu", "basari" => "yesil", _ => "mavi" };
 
     public static StackPanel Dikey(double bosluk, params UIElement?[] ogeler) => Yigin(Orientation.Vertical, bosluk, ogeler);
 

@@ -11,7 +11,7 @@ namespace CY.Belge;
 public abstract class BelgeIcerigi
 {
     private readonly List<Action<Section>> _parcalar = [];
-    private static readonly Color Gri = new(0x66, 0x66, 0x66), Cizgi = new(0xAA, 0xAA, 0xAA), Zemin = new(0xEE, 0xEE, 0xEE);
+    protected static readonly Color Gri = new(0x66, 0x66, 0x66), Cizgi = new(0xAA, 0xAA, 0xAA), Zemin = new(0xEE, 0xEE, 0xEE);
 
     /// <summary>Nokta cinsinden kullanılabilir sayfa genişliği; sayfalar yerleştirilirken belli olur.</summary>
     protected double Genislik { get; private set; }

@@ -13,7 +13,7 @@ namespace CY.Belge;
 public sealed class BelgeYazici(string firma, string baslik, string? altBaslik, string? belgeNo, DateTime tarih) : BelgeIcerigi
 {
     /// <summary>Kuruluysa DejaVu Sans (Linux), değilse Arial (Windows); ikisinde de Türkçe harfler var.</summary>
-    private static readonly string Yazi = OperatingSystem.IsWindows() ? "Arial" : "DejaVu Sans";
+    private static readonly string YaziTipi = OperatingSystem.IsWindows() ? "Arial" : "DejaVu Sans";
 
     static BelgeYazici()
     {
@@ -35,7 +35,7 @@ public sealed class BelgeYazici(string firma, string baslik, string? altBaslik, 
         var belge = new Document();
         belge.Info.Title = Baslik;
         var duzStil = belge.Styles[StyleNames.Normal];
-        duzStil.Font.Name = Yazi;
+        duzStil.Font.Name = YaziTipi;
         duzStil.Font.Size = Fis ? 8 : 9;
         var s = belge.AddSection();
         var sayfaAyari = s.PageSetup;
@@ -77,7 +77,7 @@ public sealed class BelgeYazici(string firma, string baslik, string? altBaslik, 
         r.Borders.Bottom.Width = 1;
         r.BottomPadding = 4;
         var f = r.Cells[0].AddParagraph(Firma);
-        f.Format.Font.Color = new Color(0x66, 0x66, 0x66);
+        f.Format.Font.Color = Gri;
         f.Format.Font.Bold = true;
         var b = r.Cells[0].AddParagraph(Baslik);
         b.Format.Font.Size = 14;
@@ -91,7 +91,7 @@ public sealed class BelgeYazici(string firma, string baslik, string? altBaslik, 
 
         var alt = s.Footers.Primary.AddParagraph(Firma + " · " + Baslik + "\t");
         alt.Format.Font.Size = 7;
-        alt.Format.Font.Color = new Color(0x66, 0x66, 0x66);
+        alt.Format.Font.Color = Gri;
         alt.Format.AddTabStop(Unit.FromMillimeter((Yatay ? 297 : 210) - 30), TabAlignment.Right);
         alt.AddText("Sayfa ");
         alt.AddPageField();

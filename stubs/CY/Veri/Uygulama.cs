@@ -73,9 +73,9 @@ public sealed partial class Uygulama : IDisposable
             k["guncelleme"] = Tr.Simdi();
 
             var liste = kalemler as List<Kayit> ?? kalemler?.ToList();
-            if (liste is not null && t.KalemTablo is { } yt)
+            if (liste is not null && t.KalemTablo is { } kalemTablo)
                 foreach (var r in liste.Where(r => r.Id == 0))
-                    foreach (var (a, v) in YeniKayitVarsayilanlari(yt)) r[a] ??= v;
+                    foreach (var (a, v) in YeniKayitVarsayilanlari(kalemTablo)) r[a] ??= v;
             foreach (var once in Davranis.KaydetOnceler.GetValueOrDefault(tablo) ?? []) k = once(k, eski, this, liste);
 
             ZorunlulariDenetle(t, k);
