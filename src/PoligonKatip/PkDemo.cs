@@ -381,8 +381,6 @@ public static class PkDemo
     private static IDisposable An(string gun, int dakika) =>
         Saat.Sabitle(DateTime.ParseExact(gun, "yyyy-MM-dd", Inv).AddMinutes(Math.Clamp(dakika, 0, 1439)));
 
-    private static string SaatMetni(int dk) => Pk.SaatMetni(dk);
-
     private static bool Dene(Uygulama app, Action islem)
     {
         try { app.Db.KayitNoktasi(islem); return true; }
@@ -598,7 +596,7 @@ public static class PkDemo
                 long r = 0;
                 if (Dene(app, () => r = app.Kaydet("rezervasyon", new Kayit
                 {
-                    ["tarih"] = gun, ["baslangic_saati"] = SaatMetni(dk), ["bitis_saati"] = SaatMetni(dk + 60),
+                    ["tarih"] = gun, ["baslangic_saati"] = Pk.SaatMetni(dk), ["bitis_saati"] = Pk.SaatMetni(dk + 60),
                     ["hat_id"] = s.Hat, ["atici_id"] = s.Atici, ["kisi_sayisi"] = 1, ["kaynak"] = Demo.Sec(["telefon", "whatsapp", "web", "yuzyuze"]),
                     ["kiralik_silah_talebi"] = s.Kaynak == "kiralik" ? 1 : 0, ["egitmen_talebi"] = s.Egitmen is null ? 0 : 1,
                     ["kapora"] = atici.Tam("gelmedi_sayisi") >= 2 ? atici.Ondalik("toplam_tutar") > 0 ? 300 : 150 : 0,
@@ -613,7 +611,7 @@ public static class PkDemo
         {
             var seans = new Kayit
             {
-                ["tarih"] = gun, ["giris_saati"] = SaatMetni(dk), ["atici_id"] = s.Atici, ["hat_id"] = s.Hat,
+                ["tarih"] = gun, ["giris_saati"] = Pk.SaatMetni(dk), ["atici_id"] = s.Atici, ["hat_id"] = s.Hat,
                 ["silah_kaynagi"] = s.Kaynak, ["atici_silah_id"] = s.AticiSilah, ["egitmen_id"] = s.Egitmen,
                 ["uyelik_id"] = s.Uyelik, ["kurs_id"] = s.Kurs, ["rezervasyon_id"] = rezervasyonId,
                 ["guvenlik_kontrol_onay"] = 1, ["durum"] = "acik", ["atis_sorumlusu_id"] = v.Personel["atis"],
@@ -649,7 +647,7 @@ public static class PkDemo
                     return kopya;
                 }).ToList();
 
-                app.Kaydet("atis_seans", new Kayit { ["cikis_saati"] = SaatMetni(dk), ["skor"] = Demo.Olasilik(40) ? Demo.Sayi(120, 290) : null }, id, kalemler);
+                app.Kaydet("atis_seans", new Kayit { ["cikis_saati"] = Pk.SaatMetni(dk), ["skor"] = Demo.Olasilik(40) ? Demo.Sayi(120, 290) : null }, id, kalemler);
 
                 if (!kapat) return;
                 var seans = app.Bul("atis_seans", id)!;
@@ -743,7 +741,7 @@ public static class PkDemo
             using (An(Tr.TarihEkle(gun, -1, "day"), 17 * 60))
                 Dene(app, () => r = app.Kaydet("rezervasyon", new Kayit
                 {
-                    ["tarih"] = gun, ["baslangic_saati"] = SaatMetni(20 * 60 - 60 * (i + 1)), ["bitis_saati"] = SaatMetni(20 * 60 - 60 * i),
+                    ["tarih"] = gun, ["baslangic_saati"] = Pk.SaatMetni(20 * 60 - 60 * (i + 1)), ["bitis_saati"] = Pk.SaatMetni(20 * 60 - 60 * i),
                     ["hat_id"] = d == -20 ? v.Hat["H-03"] : hat, ["atici_id"] = atici, ["kisi_sayisi"] = 1, ["kaynak"] = "telefon", ["durum"] = "onayli",
                 }));
             if (r > 0)
@@ -995,7 +993,7 @@ public static class PkDemo
             using (An(gun, OnceKadar(geri + 600)))
                 Dene(app, () => app.Kaydet("rezervasyon", new Kayit
                 {
-                    ["tarih"] = gun, ["baslangic_saati"] = SaatMetni(bas), ["bitis_saati"] = SaatMetni(Math.Min(bas + 60, 1439)), ["hat_id"] = v.Hat[hat],
+                    ["tarih"] = gun, ["baslangic_saati"] = Pk.SaatMetni(bas), ["bitis_saati"] = Pk.SaatMetni(Math.Min(bas + 60, 1439)), ["hat_id"] = v.Hat[hat],
                     ["iletisim_adi"] = Demo.AdSoyad(), ["telefon"] = Demo.Telefon(), ["kisi_sayisi"] = 1, ["kaynak"] = "whatsapp", ["durum"] = "onayli",
                 }));
         }
@@ -1022,7 +1020,7 @@ public static class PkDemo
                 var kisi = hat == "T-01" ? (int)Demo.Sayi(2, 4) : hat is "H-06" or "H-07" ? (int)Demo.Sayi(1, 2) : 1;
                 Dene(app, () => app.Kaydet("rezervasyon", new Kayit
                 {
-                    ["tarih"] = gun, ["baslangic_saati"] = SaatMetni(bas), ["bitis_saati"] = SaatMetni(bas + (hat == "T-01" ? 90 : 60)),
+                    ["tarih"] = gun, ["baslangic_saati"] = Pk.SaatMetni(bas), ["bitis_saati"] = Pk.SaatMetni(bas + (hat == "T-01" ? 90 : 60)),
                     ["hat_id"] = v.Hat[hat], ["atici_id"] = kayitli ? atici : null,
                     ["iletisim_adi"] = kayitli ? null : Demo.AdSoyad(), ["telefon"] = kayitli ? null : Demo.Telefon(),
                     ["kisi_sayisi"] = kisi, ["kaynak"] = Demo.Sec(["telefon", "whatsapp", "web", "yuzyuze"]),
@@ -1040,7 +1038,7 @@ public static class PkDemo
             var bas = 14 * 60 + i * 60;
             Dene(app, () => app.Kaydet("rezervasyon", new Kayit
             {
-                ["tarih"] = kurumGun, ["baslangic_saati"] = SaatMetni(bas), ["bitis_saati"] = SaatMetni(bas + 60), ["hat_id"] = v.Hat["H-04"],
+                ["tarih"] = kurumGun, ["baslangic_saati"] = Pk.SaatMetni(bas), ["bitis_saati"] = Pk.SaatMetni(bas + 60), ["hat_id"] = v.Hat["H-04"],
                 ["iletisim_adi"] = "Kalkan Koruma — " + (i + 1) + ". grup", ["telefon"] = Demo.SabitTelefon("312"), ["kisi_sayisi"] = 1,
                 ["kaynak"] = "kurum", ["kiralik_silah_talebi"] = 1, ["durum"] = "talep", ["notlar"] = "Yıllık atış öncesi tatbikat.",
             }));
